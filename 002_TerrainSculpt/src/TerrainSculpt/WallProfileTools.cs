@@ -1,0 +1,363 @@
+/*
+ * Turns a drawn path and a terrain element into a chain of walls whose top and bottom follow the
+ * ground. PrepareCurves flattens and checks the path. BuildGroundProfile samples the ground along
+ * it into a TerrainProfile of stations, ground points, Top and Bottom lines and one span per
+ * curve. CreateWallsFromProfile, or UpdateExistingWalls when walls already exist, makes one wall
+ * per span: straight spans get sketched profile walls, and arcs get tall walls trimmed by void-cut
+ * families from AddVoidCuts. FinishWalls, JoinWalls, UnjoinWalls and VerifyWalls then settle the
+ * joins and check each wall against the profile, all inside a transaction group that is
+ * assimilated on success and rolled back on an exception.
+ */
+#nullable disable
+namespace TerrainSculpt;
+using F=Autodesk.Revit.DB;static class WallProfileTools
+{
+/// <summary>
+/// Returns one open chain of flat curves, reversed in order and direction when ab is true. Lines
+/// are projected to Z 0, and arcs must have a vertical normal and are shifted down by their start
+/// Z. Any other curve, or a tilted arc, throws.
+/// </summary>
+internal static System.Collections.Generic.List<F.Curve> PrepareCurves(System.Collections.Generic.IEnumerable<F.Curve>aa,bool ab)
+{
+var ac=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(aa,aad=>(F.Curve)(aad is F.Line?F.Line.CreateBound(new(aad.GetEndPoint(0).X,aad.GetEndPoint(0).Y,0),new(aad.GetEndPoint(1).X,aad.GetEndPoint(1).Y,0)):aad is F.Arc{Normal:var aae}aaf&&System.Math.Abs(aae.DotProduct(F.XYZ.BasisZ))>.99999?aad.CreateTransformed(F.Transform.CreateTranslation(F.XYZ.BasisZ*-aad.GetEndPoint(0).Z)):throw new System.ArgumentException(Localization.Messages.LS()))));
+// Distance within which arc midpoints and ends count as matching in the duplicate check below.
+double tolerance=global::App.Railings.LandscapeBuilder.ToFeet(.01);
+// Removes duplicates pairwise. After each removal, ad=-1 and break make the outer ++ restart the
+// scan at 0, so indices stay valid after RemoveAt shortens the list.
+for(int ad=0;ad<ac.Count;ad++)
+for(int ae=ad+1;ae<ac.Count;ae++)
+{var cu=ac[ad];var af=ac[ae];var ag=false;
+// For overlapping collinear lines, the first line is rebuilt from its start along its own
+// direction between the distances am and an, and the second line is then dropped.
+if(cu is F.Line&&af is F.Line)
+{var ah=cu.GetEndPoint(0);var ai=cu.GetEndPoint(1);var aj=af.GetEndPoint(0);var ak=af.GetEndPoint(1);if(LineGeometry.TryGetOverlap(ah.X,ah.Y,ai.X,ai.Y,aj.X,aj.Y,ak.X,ak.Y,global::App.Railings.LandscapeBuilder.ToFeet(.01),out var am,out var an)){var ao=(ai-ah).Normalize();ac[ad]=F.Line.CreateBound(ah+ao*am,ah+ao*an);ag=true;}}
+else if(cu is F.Arc&&af is F.Arc)
+{
+bool ar(F.XYZ p,F.XYZ q)=>p.DistanceTo(q)<tolerance;
+// Arcs are duplicates when their midpoints match and their ends match in the same or the opposite
+// direction.
+ag=ar(cu.Evaluate(.5,true),af.Evaluate(.5,true))&&((ar(cu.GetEndPoint(0),af.GetEndPoint(0))&&ar(cu.GetEndPoint(1),af.GetEndPoint(1)))||(ar(cu.GetEndPoint(0),af.GetEndPoint(1))&&ar(cu.GetEndPoint(1),af.GetEndPoint(0))));
+}
+if(ag){ac.RemoveAt(ae);ad=-1;break;}}
+// The remaining curves must form exactly one non-empty chain, or the call throws.
+var au=global::App.Railings.LandscapeBuilder.SplitIntoLoops(ac);
+if(au.Count!=1||au[0].Count==0)throw new System.ArgumentException(Localization.Messages.gG());
+var av=au[0];
+// A chain whose first start lies within ToFeet(.5) of its last end is rejected, so a path that
+// closes on itself is refused.
+if(av[0].GetEndPoint(0).DistanceTo(av[av.Count-1].GetEndPoint(1))<global::App.Railings.LandscapeBuilder.ToFeet(.5))throw new System.ArgumentException(Localization.Messages.gg());
+// Self-intersection check over every pair. Parallel lines whose second start lies on the first
+// line are skipped, and overlapping pieces throw. A crossing is allowed only within ToFeet(.5) of
+// an end of both curves, which is where neighbours meet.
+for(int aw=0;aw<av.Count;++aw)
+for(int ax=aw+1;ax<av.Count;++ax)
+{if(av[aw]is F.Line a1&&av[ax]is F.Line a2&&a1.Direction.CrossProduct(a2.Direction)is var ay&&ay.GetLength()<1e-9&&(a2.GetEndPoint(0)-a1.GetEndPoint(0)).CrossProduct(a1.Direction).GetLength()<global::App.Railings.LandscapeBuilder.ToFeet(.01))continue;
+// The intersection result is disposable, hence the using.
+using var az=av[aw].Intersect(av[ax],F.CurveIntersectResultOption.Detailed);
+if(az.Result==F.SetComparisonResult.Disjoint)continue;
+if(az.Result is F.SetComparisonResult.Subset or F.SetComparisonResult.Superset or F.SetComparisonResult.Equal)
+throw new System.ArgumentException(Localization.Messages.gH());
+foreach(var ba in az.GetOverlaps())
+{var bb=ba;bool bc(F.Curve @as){var bd=global::App.Railings.LandscapeBuilder.ToFeet(.5);return System.Math.Min(@as.GetEndPoint(0).DistanceTo(bb.Point),@as.GetEndPoint(1).DistanceTo(bb.Point))<bd;}
+if(!bc(av[aw])||!bc(av[ax]))throw new System.ArgumentException(Localization.Messages.gh());
+}}
+// Reversing both list order and each curve keeps the chain connected end to start.
+return!ab?av:System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Reverse(System.Linq.Enumerable.AsEnumerable(av)),(F.Curve be)=>be.CreateReversed()));
+}
+/// <summary>
+/// Samples the ground under the path into stations (cumulative length) and ground points, then
+/// derives Top and Bottom. Offsets are rejected when non-finite or negative, or when above plus
+/// below is under 100.
+/// </summary>
+internal static TerrainProfile BuildGroundProfile(F.Element aa,System.Collections.Generic.List<F.Curve>ab,WallOffsetSettings ac)
+{
+if(aa==null)throw new System.ArgumentException(Localization.Messages.gI());
+// Testing the sum catches a NaN or an infinity in any of the three values with one check.
+if(!double.IsFinite(ac.AboveMm+ac.BelowMm+ac.DepartureMm)||ac.AboveMm<0||ac.BelowMm<0||ac.AboveMm+ac.BelowMm<100||ac.DepartureMm<0)throw new System.ArgumentException(Localization.Messages.gi());
+var ad=PrepareCurves(ab,ac.Reverse);
+var ae=new global::App.Railings.TriangulatedSurface(aa);
+var af=new TerrainProfile();
+// Running length of the earlier curves, so stations continue across curves.
+double ag=0;
+double j(F.XYZ v)=>v.Z+global::App.Railings.LandscapeBuilder.ToFeet(ac.AboveMm);
+double k(F.XYZ v)=>v.Z-global::App.Railings.LandscapeBuilder.ToFeet(ac.BelowMm);
+foreach(var bf in ad)
+{int ah=System.Math.Max(1,(int)System.Math.Ceiling(bf.Length/global::App.Railings.LandscapeBuilder.ToFeet(250)));
+// For arcs, the step angle is the smaller of 5 degrees (2π/72) and 2·acos(1−s/R), the angle whose
+// sagitta is s = ToFeet(.25). The clamp keeps acos defined when s exceeds 2R. A quarter arc with a
+// 5 degree step gets 18 segments.
+if(bf is F.Arc bg){double bh=System.Math.Min(2*System.Math.PI/72,2*System.Math.Acos(System.Math.Clamp(1-global::App.Railings.LandscapeBuilder.ToFeet(.25)/bg.Radius,-1,1)));ah=System.Math.Max(ah,(int)System.Math.Ceiling(bg.Length/bg.Radius/System.Math.Max(bh,1e-5)));}
+if(af.Ground.Count+ah>4000)throw new System.ArgumentException(Localization.Messages.gJ());
+// Index of this curve's first ground point. It is the previous curve's last point, because l skips
+// a repeated station.
+int ai=System.Math.Max(0,af.Ground.Count-1);
+// Merges the surface's own parameters on the curve with the even split, sorts them, and keeps only
+// values more than ToFeet(1) apart along the curve. The end value 1 is always kept and replaces a
+// last kept value that lies within ToFeet(1) of it.
+var bj=System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Concat(ae.CurveParameters(bf),System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0,ah+1),bi=>(double)bi/ah)),bi=>bi));var bk=new System.Collections.Generic.List<double>();foreach(var v in bj)if(bk.Count==0||(v-bk[bk.Count-1])*bf.Length>global::App.Railings.LandscapeBuilder.ToFeet(1))bk.Add(v);if(bk[bk.Count-1]<1){if((1-bk[bk.Count-1])*bf.Length<global::App.Railings.LandscapeBuilder.ToFeet(1))bk.RemoveAt(bk.Count-1);bk.Add(1);}
+// Adds one ground point and its station. A station equal to the last one within 1e-9 is skipped,
+// and the call throws when no elevation is found or when there are more than 4001 points.
+void l(double v){F.XYZ m=ae.ElevationAt(bf.Evaluate(v,true))??throw new System.ArgumentException(Localization.Messages.Ls());if(af.Ground.Count>0&&System.Math.Abs(ag+bf.Length*v-af.Stations[^1])<1e-9)return;af.Ground.Add(m);af.Stations.Add(ag+bf.Length*v);if(af.Ground.Count>4001)throw new System.ArgumentException(Localization.Messages.LT());}
+// Adaptive refinement: if the ground at the midpoint differs from the average of the two ends by
+// more than ToFeet(.25), the interval is halved recursively. It throws at depth 12 or below
+// ToFeet(2) of length. Only the right end is added, because the left end was already added.
+void n(double v,double x,int bh){F.XYZ q(double w){F.XYZ g=ae.ElevationAt(bf.Evaluate(w,true))??throw new System.ArgumentException(Localization.Messages.Ls());return g;}F.XYZ m=q(v),o=q(x);double p=(v+x)*.5,r=q(p).Z;if(System.Math.Abs(r-(m.Z+o.Z)*.5)>global::App.Railings.LandscapeBuilder.ToFeet(.25)){if(bh>=12||(x-v)*bf.Length<global::App.Railings.LandscapeBuilder.ToFeet(2))throw new System.ArgumentException(Localization.Messages.Lt());n(v,p,bh+1);n(p,x,bh+1);return;}l(x);}
+l(0);
+for(int s=1;s<bk.Count;s++)n(bk[s-1],bk[s],0);
+// A span records the first and last ground index of its curve.
+af.Spans.Add(new(bf,ai,af.Ground.Count-1));
+ag+=bf.Length;}
+// Top is ground Z plus the above offset, and Bottom is ground Z minus the below offset.
+var aj=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(af.Ground,z=>j(z)));
+var ak=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(af.Ground,y=>k(y)));
+// With Limited set, both lines go through SlopeMath with their own slope bounds and the departure
+// allowance; otherwise the raw offsets are used.
+af.Top=ac.Limited?SlopeMath.ComputeSmoothProfile(af.Stations,aj,ac.TopMinimum,ac.TopMaximum,global::App.Railings.LandscapeBuilder.ToFeet(ac.DepartureMm)):aj;
+af.Bottom=ac.Limited?SlopeMath.ComputeSmoothProfile(af.Stations,ak,ac.BottomMinimum,ac.BottomMaximum,global::App.Railings.LandscapeBuilder.ToFeet(ac.DepartureMm)):ak;
+// Smoothing can bring the lines closer, so the ToFeet(100) minimum gap is checked again at every
+// index.
+if(System.Linq.Enumerable.Any(System.Linq.Enumerable.Where(af.Top,(x,y)=>x-af.Bottom[y]<global::App.Railings.LandscapeBuilder.ToFeet(100))))throw new System.ArgumentException(Localization.Messages.gj());
+return af;
+}
+/// <summary>
+/// Copies the settings with PreviewOnly set, builds the walls inside a group that the finally
+/// always rolls back, and returns the walls' fine-detail solids.
+/// </summary>
+internal static System.Collections.Generic.List<F.Solid> BuildSolidsPreview(F.Document aa,F.Element ab,System.Collections.Generic.List<F.Curve>ac,WallOffsetSettings ad)
+{
+var ae=new WallOffsetSettings{WallType=ad.WallType,AboveMm=ad.AboveMm,BelowMm=ad.BelowMm,TopMinimum=ad.TopMinimum,TopMaximum=ad.TopMaximum,BottomMinimum=ad.BottomMinimum,BottomMaximum=ad.BottomMaximum,DepartureMm=ad.DepartureMm,Limited=ad.Limited,Reverse=ad.Reverse,PreviewOnly=true};
+using var af=new F.TransactionGroup(aa,Localization.Messages.gK());
+af.Start();
+try
+{var ag=System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<F.Wall>(System.Linq.Enumerable.Select(ad.Existing,ah=>aa.GetElement(ah))));
+// Existing walls listed in the settings have both end joins disallowed in their own committed
+// transaction before the preview walls are built.
+if(ag.Count>0)using(var ai=new F.Transaction(aa,Localization.Messages.gk())){ai.Start();l.A(ai);foreach(var aj in ag){F.WallUtils.DisallowWallJoinAtEnd(aj,0);F.WallUtils.DisallowWallJoinAtEnd(aj,1);}if(ai.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gL());}
+// The solids are cloned because the rollback deletes the walls they came from.
+return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.SelectMany(CreateWallsFromProfile(aa,ab,ac,ae),ah=>SolidExtractor.CollectSolids(aa.GetElement(ah).get_Geometry(new F.Options{DetailLevel=F.ViewDetailLevel.Fine}))),F.SolidUtils.Clone));
+}finally{af.RollBack();}
+}
+internal static System.Collections.Generic.List<F.ElementId> CreateWallsFromProfile(F.Document aa,F.Element ab,System.Collections.Generic.List<F.Curve>ac,WallOffsetSettings ad)
+{
+LicenceGuard.EnsureLicence();
+// When the settings list existing walls, they are reshaped instead of new ones being created.
+if(ad.Existing.Count>0)return UpdateExistingWalls(aa,ab,ac,ad);
+// The terrain element is fetched again by this id for WritePathRecords.
+var ah=ab.Id;
+var ai=BuildGroundProfile(ab,ac,ad);
+if(aa.GetElement(ad.WallType)is not F.WallType{Kind:F.WallKind.Basic}ak)throw new System.ArgumentException(Localization.Messages.gl());
+// The element's own level is used if it has one; otherwise the level nearest the lowest Bottom
+// value. With no level at all, First throws.
+var am=aa.GetElement(ab.LevelId)as F.Level??System.Linq.Enumerable.First(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Cast<F.Level>(new F.FilteredElementCollector(aa).OfClass(typeof(F.Level))),aj=>System.Math.Abs(aj.Elevation-System.Linq.Enumerable.Min(ai.Bottom))));
+using var an=new F.TransactionGroup(aa,Localization.Messages.gM());
+an.Start();
+try
+{var ao=new System.Collections.Generic.List<F.Wall>();
+using(var ap=new F.Transaction(aa,Localization.Messages.gm()))
+{ap.Start();l.A(ap);
+// Arc walls span from ToFeet(10) below the lowest Bottom to ToFeet(10) above the highest Top, so
+// the void cuts can trim them down to the profile.
+var ar=System.Linq.Enumerable.Min(ai.Bottom)-global::App.Railings.LandscapeBuilder.ToFeet(10);
+var @as=System.Linq.Enumerable.Max(ai.Top)+global::App.Railings.LandscapeBuilder.ToFeet(10);
+// One GUID shared by every wall of this run, stored on each.
+string at=System.Guid.NewGuid().ToString(Localization.Messages.aw());
+foreach(var au in ai.Spans)
+{F.Curve av=au.Curve.CreateTransformed(F.Transform.CreateTranslation(F.XYZ.BasisZ*am.Elevation));
+F.Wall aw=au.Curve is F.Line?CreateProfileWall(aa,ai,au,ak.Id,am.Id):F.Wall.Create(aa,av,ak.Id,am.Id,@as-ar,ar-am.Elevation,false,false);
+F.WallUtils.DisallowWallJoinAtEnd(aw,0);F.WallUtils.DisallowWallJoinAtEnd(aw,1);
+StorageSchema.StoreValues(aw,at,Localization.Messages.gN());ao.Add(aw);}
+aa.Regenerate();
+if(ap.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gn());}
+// Top cuts (false) run first and bottom cuts (true) second. Each wall pairs with ai.Spans[ay]
+// because walls were added in span order.
+foreach(bool ax in new[]{false,true})for(int ay=0;ay<ao.Count;ay++)
+{var az=new System.Collections.Generic.List<F.Solid>();
+var ba=ai.Spans[ay];
+if(ba.Curve is not F.Line)
+{var bb=ax?ai.Bottom:ai.Top;
+for(int bc=ba.First;bc<ba.Last;++bc)
+{
+var bd=ba.Curve.Clone();
+// Stations are normalised over the span. With a span starting at station 8, a curve length of 8
+// and a segment from 10 to 12, be=0.25 and bf=0.5, and ComputeRawParameter maps these to the arc's
+// raw range.
+double be=(ai.Stations[bc]-ai.Stations[ba.First])/ba.Curve.Length,bf=(ai.Stations[bc+1]-ai.Stations[ba.First])/ba.Curve.Length;
+bd.MakeBound(bd.ComputeRawParameter(be),bd.ComputeRawParameter(bf));az.AddRange(WallPlanner.CreatePartSolids(new SculptPart(ao[ay],bd,0),bb[bc],bb[bc+1],bd.Length,ax));}
+// Solids go to AddVoidCuts in batches of eight, one family per batch.
+for(int bg=0;bg<az.Count;bg+=8)AddVoidCuts(aa,[ao[ay]],System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(az,bg),8)),ax);}}
+// End joins are allowed again only when the run is not a preview.
+FinishWalls(aa,ao,ai,!ad.PreviewOnly);
+using(var bh=new F.Transaction(aa,Localization.Messages.gO()))
+{bh.Start();l.A(bh);
+if(!ad.PreviewOnly)JoinWalls(aa,ao);
+aa.Regenerate();
+UnjoinWalls(aa,ao);VerifyWalls(ao,ai);
+global::App.Railings.RailingUpdater.ApplyHiding(aa);
+global::App.Railings.WallPathData.WritePathRecords(aa,aa.GetElement(ah),ac,ad,ao);
+if(bh.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.go());}
+// Assimilate merges the inner transactions into one undo step, and the catch rolls the whole group
+// back.
+an.Assimilate();
+return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ao,a=>a.Id));}
+catch{an.RollBack();throw;}
+}
+/// <summary>
+/// Removes geometry joins between each listed wall and anything outside the list, keeping joins
+/// among the walls themselves. ToList finishes reading the joins before any are removed.
+/// </summary>
+internal static void UnjoinWalls(F.Document aa,System.Collections.Generic.List<F.Wall>ab)
+{
+var ac=new{own=System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(ab,ad=>ad.Id))};
+foreach(var ad in ab)
+foreach(var ae in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(F.JoinGeometryUtils.GetJoinedElements(aa,ad),ag=>!ac.own.Contains(ag))))
+F.JoinGeometryUtils.UnjoinGeometry(aa,ad,aa.GetElement(ae));
+aa.Regenerate();
+}
+/// <summary>
+/// Allows end joins, then sets a miter at each straight wall end that meets exactly one other
+/// straight wall from the list, when the two are not parallel (cross product above 1e-6).
+/// </summary>
+internal static void JoinWalls(F.Document aa,System.Collections.Generic.List<F.Wall>ab)
+{
+foreach(var ac in ab){F.WallUtils.AllowWallJoinAtEnd(ac,0);F.WallUtils.AllowWallJoinAtEnd(ac,1);}
+aa.Regenerate();UnjoinWalls(aa,ab);
+var own=System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(ab,ac=>ac.Id));
+foreach(var wall in ab)
+{if(wall.Location is not F.LocationCurve lc)continue;
+if(lc.Curve is not F.Line)continue;
+for(int w=0;w<2;w++)
+{if(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.OfType<F.Wall>(System.Linq.Enumerable.Cast<F.Element>(lc.get_ElementsAtJoin(w))),ad=>ad.Id!=wall.Id&&own.Contains(ad.Id))) is [F.Wall{Location:F.LocationCurve{Curve:F.Line}}wll])
+{var va=(lc.Curve.GetEndPoint(1)-lc.Curve.GetEndPoint(0)).Normalize();
+var vb=(wll.Location as F.LocationCurve).Curve;
+var vbn=(vb.GetEndPoint(1)-vb.GetEndPoint(0)).Normalize();
+if(va.CrossProduct(vbn).GetLength()>1e-6&&lc.get_JoinType(w)!=F.JoinType.Miter)
+lc.set_JoinType(w,F.JoinType.Miter);}}}
+aa.Regenerate();UnjoinWalls(aa,ab);
+}
+/// <summary>
+/// Unjoins and verifies the walls, and when ad is true allows end joins again, regenerates and
+/// strips outside joins once more, all in one committed transaction.
+/// </summary>
+static void FinishWalls(F.Document aa,System.Collections.Generic.List<F.Wall>ab,TerrainProfile ac,bool ad)
+{
+using var ae=new F.Transaction(aa,Localization.Messages.gP());
+ae.Start();l.A(ae);UnjoinWalls(aa,ab);VerifyWalls(ab,ac);
+if(ad)
+{foreach(var ag in ab){F.WallUtils.AllowWallJoinAtEnd(ag,0);F.WallUtils.AllowWallJoinAtEnd(ag,1);}aa.Regenerate();UnjoinWalls(aa,ab);}
+if(ae.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gp());
+}
+/// <summary>
+/// For each segment, compares the wall's top and bottom edge heights at its mid-parameter with the
+/// averaged profile. A gap over ToFeet(1) throws with the values in millimetres (feet × 304.8), and
+/// so does a total volume of 1e-9 or less.
+/// </summary>
+static void VerifyWalls(System.Collections.Generic.List<F.Wall>aa,TerrainProfile ab)
+{
+for(int ac=0;ac<aa.Count;ac++)
+{var ad=ab.Spans[ac];
+for(int ae=ad.First;ae<ad.Last;++ae)
+{double af=(ab.Stations[ae]+ab.Stations[ae+1]-2*ab.Stations[ad.First])/(2*ad.Curve.Length),ag=(ab.Top[ae]+ab.Top[ae+1])/2,ah=(ab.Bottom[ae]+ab.Bottom[ae+1])/2,ai=WallPlanner.GetWallEdgeHeight(aa[ac],ad.Curve,af,false),aj=WallPlanner.GetWallEdgeHeight(aa[ac],ad.Curve,af,true);
+if(System.Math.Abs(ai-ag)>global::App.Railings.LandscapeBuilder.ToFeet(1)||System.Math.Abs(aj-ah)>global::App.Railings.LandscapeBuilder.ToFeet(1))throw new System.InvalidOperationException(string.Concat(new[]{Localization.Messages.gQ(),ac.ToString(),Localization.Messages.gq(),ae.ToString(),Localization.Messages.gR(),(ag*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gS(),(ah*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gs(),(ai*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gS(),(aj*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gT()}));}
+if(System.Linq.Enumerable.Sum(SolidExtractor.CollectSolids(aa[ac].get_Geometry(new())),ak=>ak.Volume)<=1e-9)throw new System.InvalidOperationException(Localization.Messages.gt());}}
+/// <summary>
+/// Builds a closed outline in the wall plane: simplified Bottom points forward, then simplified Top
+/// points backward, with the last edge wrapping back to the first point.
+/// </summary>
+internal static System.Collections.Generic.List<F.Curve>BuildSpanOutline(F.Document aa,TerrainProfile ab,CurveSpan ac)
+{var d=aa;var points=new System.Collections.Generic.List<F.XYZ>();
+F.XYZ b(int ai,double aj)
+{double ak=(ab.Stations[ai]-ab.Stations[ac.First])/ac.Curve.Length;var al=ac.Curve.Evaluate(System.Math.Clamp(ak,0,1),true);return new(al.X,al.Y,aj);}
+void c(F.XYZ ai)
+{
+// Points within the document's short-curve tolerance of the last point are dropped, since they
+// would make edges too short.
+if(points.Count>0&&ai.DistanceTo(points[^1])<=d.Application.ShortCurveTolerance)return;
+// While the last point lies on a straight, same-direction run from its predecessor to the new
+// point, it is removed, so collinear points collapse into one edge.
+while(points.Count>1){var al=points[^1]-points[^2];var am=ai-points[^1];if(al.CrossProduct(am).GetLength()<=1e-9*al.GetLength()*am.GetLength()&&al.DotProduct(am)>0)points.RemoveAt(points.Count-1);else break;}
+points.Add(ai);
+}
+foreach(int ai in global::App.Railings.LineSimplifier.Simplify(ab.Stations,ab.Bottom,ac.First,ac.Last,global::App.Railings.LandscapeBuilder.ToFeet(.15)))c(b(ai,ab.Bottom[ai]));
+foreach(int ai in System.Linq.Enumerable.Reverse(global::App.Railings.LineSimplifier.Simplify(ab.Stations,ab.Top,ac.First,ac.Last,global::App.Railings.LandscapeBuilder.ToFeet(.15))))c(b(ai,ab.Top[ai]));
+var ae=new System.Collections.Generic.List<F.Curve>();
+for(int ai=0;ai<points.Count;ai++)
+ae.Add(F.Line.CreateBound(points[ai],points[(ai+1)%points.Count]));
+return ae;
+}
+static F.Wall CreateProfileWall(F.Document aa,TerrainProfile ab,CurveSpan ac,F.ElementId ad,F.ElementId ae)
+{
+var profile=BuildSpanOutline(aa,ab,ac);
+// The wall normal is the span direction crossed with Z, which is horizontal and perpendicular to
+// the line.
+var normal=(ac.Curve.GetEndPoint(1)-ac.Curve.GetEndPoint(0)).Normalize().CrossProduct(F.XYZ.BasisZ);
+var aj=F.Wall.Create(aa,profile,ad,ae,false,normal);
+F.Level level=(F.Level)aa.GetElement(ae);
+// The base offset is placed at the lowest Bottom value in the span, measured from the level.
+double bottomZ=System.Linq.Enumerable.Min(System.Linq.Enumerable.Range(ac.First,ac.Last-ac.First+1),bi=>ab.Bottom[bi]);
+aj.get_Parameter(F.BuiltInParameter.WALL_BASE_OFFSET).Set(bottomZ-level.Elevation);
+return aj;
+}
+/// <summary>
+/// Creates a family document from a template file, adds each solid as a cutting free-form element,
+/// and loads the family into the model. It then places one instance per wall at the origin, tags it
+/// with the wall's UniqueId under a top or bottom key, and adds it as a void cut.
+/// </summary>
+static void AddVoidCuts(F.Document aa,System.Collections.Generic.List<F.Wall>ab,System.Collections.Generic.List<F.Solid>ac,bool ad)
+{
+string path=System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),Localization.Messages.gU(),Localization.Messages.gu()+aa.Application.VersionNumber,Localization.Messages.gV(),Localization.Messages.gv(),Localization.Messages.gW());
+if(!System.IO.File.Exists(path))throw new System.IO.FileNotFoundException(Localization.Messages.gw(),path);
+F.Document doc=null;
+try
+{doc=aa.Application.NewFamilyDocument(path);using(var tr=new F.Transaction(doc,Localization.Messages.gX())){tr.Start();((F.Element)doc.OwnerFamily).get_Parameter(F.BuiltInParameter.FAMILY_ALLOW_CUT_WITH_VOIDS).Set(1);foreach(var s in ac)if(F.FreeFormElement.Create(doc,s).get_Parameter(F.BuiltInParameter.ELEMENT_IS_CUTTING)?.Set(1)!=true)throw new System.InvalidOperationException(Localization.Messages.gx());if(tr.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gY());}
+// The family document is closed and nulled at once, so the finally does not close it a second
+// time.
+var fam=FamilyLoader.LoadRenamedFamily(doc,aa,Localization.Messages.gy());doc.Close(false);doc=null;if(fam==null)throw new System.InvalidOperationException(Localization.Messages.gZ());
+using var gg=new F.Transaction(aa,Localization.Messages.gz()+(ad?Localization.Messages.HA():Localization.Messages.Cj()));gg.Start();l.A(gg);var sym=(F.FamilySymbol)aa.GetElement(System.Linq.Enumerable.First(fam.GetFamilySymbolIds()));if(!sym.IsActive)sym.Activate();aa.Regenerate();
+// The tag lets UpdateExistingWalls find and delete this wall's cuts later.
+foreach(var w in ab){var zy=aa.Create.NewFamilyInstance(F.XYZ.Zero,sym,F.Structure.StructuralType.NonStructural);StorageSchema.StoreValues(zy,w.UniqueId,ad?Localization.Messages.HB():Localization.Messages.Ha());aa.Regenerate();F.InstanceVoidCutUtils.AddInstanceVoidCut(aa,w,zy);}
+aa.Regenerate();global::App.Railings.RailingUpdater.ApplyHiding(aa);if(gg.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.Hb());}finally{doc?.Close(false);}}
+static System.Collections.Generic.List<F.ElementId>UpdateExistingWalls(F.Document aa,F.Element ab,System.Collections.Generic.List<F.Curve>ac,WallOffsetSettings ad)
+{var d=aa;
+F.Wall gw(F.ElementId ag)=>d.GetElement(ag)as F.Wall;
+(F.ElementId,DisplaySettings,DisplaySettings)b(F.Wall ag)=>(ag.Id,SweepProfiles.FindProfile(d,ag,false),SweepProfiles.FindProfile(d,ag,true));
+var ah=ab.Id;var ai=System.Linq.Enumerable.ToList(ad.Existing);
+var aj=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ai,gw));
+// If every listed wall is gone, the list is cleared and new walls are created. If only some are
+// gone, or the span count differs from the wall count, the call throws.
+if(System.Linq.Enumerable.All(aj,ak=>ak==null)){ad.Existing.Clear();return CreateWallsFromProfile(aa,d.GetElement(ah),ac,ad);}
+if(System.Linq.Enumerable.Any(aj,ak=>ak==null))throw new System.ArgumentException(Localization.Messages.HC());var al=BuildGroundProfile(ab,ac,ad);if(al.Spans.Count!=aj.Count)throw new System.ArgumentException(Localization.Messages.Hc());var am=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(aj,b));using var an=new F.TransactionGroup(d,Localization.Messages.HD());an.Start();
+try
+{using(var ao=new F.Transaction(d,Localization.Messages.Hd()))
+{ao.Start();l.A(ao);foreach(var ax in aj)
+{bool ay(F.ElementId az){var ba=d.GetElement(az);return StorageSchema.ReadValue(ba,Localization.Messages.Ha())==ax.UniqueId||StorageSchema.ReadValue(ba,Localization.Messages.HB())==ax.UniqueId;}
+F.WallUtils.DisallowWallJoinAtEnd(ax,0);F.WallUtils.DisallowWallJoinAtEnd(ax,1);var bb=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(F.InstanceVoidCutUtils.GetCuttingVoidInstances(ax),ay));if(bb.Count>0)d.Delete(bb);if(ax.GetTypeId()!=ad.WallType)ax.ChangeTypeId(ad.WallType);
+// Arc walls are reset to the tall range, ToFeet(10) beyond the profile at both ends, before they
+// are cut again.
+if(((F.LocationCurve)ax.Location).Curve is F.Arc)
+{var level=(F.Level)d.GetElement(ax.LevelId);double baseZ=System.Linq.Enumerable.Min(al.Bottom)-global::App.Railings.LandscapeBuilder.ToFeet(10);var baseParam=ax.get_Parameter(F.BuiltInParameter.WALL_BASE_OFFSET);baseParam.Set(baseZ-level.Elevation);var topParam=ax.get_Parameter(F.BuiltInParameter.WALL_TOP_OFFSET);topParam.Set(System.Linq.Enumerable.Max(al.Top)+global::App.Railings.LandscapeBuilder.ToFeet(10)-baseZ);}
+else if(ax.SketchId==F.ElementId.InvalidElementId)ax.CreateProfileSketch();}
+d.Regenerate();
+if(ao.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HE());}
+for(int be=0;be<ai.Count;be++){F.Wall bf=(F.Wall)d.GetElement(ai[be]);CurveSpan bg=al.Spans[be];
+if(bg.Curve is F.Line)
+{global::App.Railings.WallSketchEditor.ReshapeWallSketch(d,bf,BuildSpanOutline(d,al,bg));continue;}
+foreach(var bi in new[]{false,true})
+{bf=(F.Wall)d.GetElement(ai[be]);
+var bh=bi?al.Bottom:al.Top;
+var solids=new System.Collections.Generic.List<F.Solid>();
+for(int bo=bg.First;bo<bg.Last;++bo)
+{
+var bp=bg.Curve.Clone();
+double bq=(al.Stations[bo]-al.Stations[bg.First])/bg.Curve.Length,br=(al.Stations[bo+1]-al.Stations[bg.First])/bg.Curve.Length;
+bp.MakeBound(bp.ComputeRawParameter(bq),bp.ComputeRawParameter(br));
+solids.AddRange(WallPlanner.CreatePartSolids(new SculptPart(bf,bp,0),bh[bo],bh[bo+1],bp.Length,bi));}
+for(int bl=0;bl<solids.Count;bl+=8)AddVoidCuts(d,[bf],System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(solids,bl),8)),bi);}
+}
+aj=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ai,ag=>(F.Wall)d.GetElement(ag)));
+FinishWalls(d,aj,al,true);
+using(var bj=new F.Transaction(d,Localization.Messages.He()))
+{bj.Start();l.A(bj);
+JoinWalls(d,aj);d.Regenerate();UnjoinWalls(d,aj);VerifyWalls(aj,al);
+// After the commit, wall cuts are recreated from each non-null profile captured at the start.
+global::App.Railings.WallPathData.WritePathRecords(d,d.GetElement(ah),ac,ad,aj);global::App.Railings.RailingUpdater.ApplyHiding(d);if(bj.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HF());}foreach(var bk in am)foreach(var bm in new[]{bk.Item2,bk.Item3})if(bm!=null)WallBuilder.CreateWallCuts(d,[(F.Wall)d.GetElement(bk.Item1)],bm,true);an.Assimilate();return ai;}catch{an.RollBack();throw;}}
+}
