@@ -1,0 +1,11 @@
+/*
+ * Members newer than net48 that the code calls and that no served package (Polyfill and the rest)
+ * supplies. Compiled into every project through Directory.Build.props.
+ */
+static class NetFrameworkShims
+{
+    extension(double)
+    {
+        public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+    }
+}
