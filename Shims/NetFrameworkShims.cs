@@ -8,4 +8,8 @@ static class NetFrameworkShims
     {
         public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
     }
+    extension(DateTimeOffset)
+    {
+        public static DateTimeOffset UnixEpoch => new(1970, 1, 1, 0, 0, 0, TimeSpan.Zero);
+    }
 }

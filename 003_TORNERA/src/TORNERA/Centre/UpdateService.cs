@@ -72,6 +72,12 @@ internal static class UpdateService
         uri.AbsolutePath.StartsWith("/downloads/TORNERA/", StringComparison.Ordinal);
 
     /// <summary>
+    /// The address a request goes to: the trusted URL itself, or the same path on the server that
+    /// the TORNERA_UPDATE_SERVER setting names, such as a local stand-in.
+    /// </summary>
+    private static Uri Address(Uri uri) => Environment.GetEnvironmentVariable("TORNERA_UPDATE_SERVER") is { Length: > 0 } server ? new Uri(new Uri(server), uri.PathAndQuery) : uri;
+
+    /// <summary>
     /// A missing key resource throws, so verification cannot go ahead without a key.
     /// </summary>
     private static string PublicKey()
@@ -164,7 +170,7 @@ internal static class UpdateService
     /// </summary>
     internal static async Task<string> ReadBounded(HttpContent content, int limit, CancellationToken token)
     {
-        await using var input = await content.ReadAsStreamAsync(token);
+        using var input = await content.ReadAsStreamAsync(token);
         using var output = new MemoryStream();
         var buffer = new byte[8192];
         int count;
@@ -187,7 +193,7 @@ internal static class UpdateService
             // Linking lets either the 12-second limit or caller cancellation stop the request.
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
             timeout.CancelAfter(TimeSpan.FromSeconds(12));
-            using var response = await Client.GetAsync(Feed, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+            using var response = await Client.GetAsync(Address(new Uri(Feed)), HttpCompletionOption.ResponseHeadersRead, timeout.Token);
             response.EnsureSuccessStatusCode();
             var text = await ReadBounded(response.Content, 1024 * 1024, timeout.Token);
             var fresh = Parse(text);
@@ -211,9 +217,9 @@ internal static class UpdateService
         }
     }
 
-    internal static async Task<bool> Verify(string file, string hash, CancellationToken token)
+    internal static async Task<bool> Verify(string file, string hash, CancellationToken token = default)
     {
-        await using var stream = File.OpenRead(file);
+        using var stream = File.OpenRead(file);
         var actual = await SHA256.HashDataAsync(stream, token);
         // Case is ignored because ToHexString produces uppercase.
         return Convert.ToHexString(actual).Equals(hash, StringComparison.OrdinalIgnoreCase);
@@ -238,14 +244,14 @@ internal static class UpdateService
             var destination = Path.Combine(Root, "Downloads", package.Id + "-" + package.ReleaseSequence + Path.GetExtension(uri.AbsolutePath));
             if (File.Exists(destination) && await Verify(destination, package.Sha256, token)) return destination;
             temporary = destination + ".partial";
-            using var response = await Client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, token);
+            using var response = await Client.GetAsync(Address(uri), HttpCompletionOption.ResponseHeadersRead, token);
             response.EnsureSuccessStatusCode();
             var total = response.Content.Headers.ContentLength;
             // A declared length over 512 MB is refused before reading; when no length is declared,
             // the running count below still enforces the limit.
             if (total > 512L * 1024 * 1024) throw new InvalidDataException("Update exceeds size limit.");
-            await using var input = await response.Content.ReadAsStreamAsync(token);
-            await using (var output = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
+            using var input = await response.Content.ReadAsStreamAsync(token);
+            using (var output = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
             {
                 var buffer = new byte[81920];
                 long count = 0;
