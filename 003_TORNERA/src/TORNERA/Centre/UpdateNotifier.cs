@@ -26,7 +26,7 @@ sealed class UpdateNotifier : IDisposable
         var uiApp = sender as UIApplication; if (uiApp == null || uiApp.ActiveUIDocument?.Document.IsModifiable == true) { pending = done; return; }
         try
         {
-            Products.Discover(app.GetRibbonPanels("TORNERA"), refreshContent: false);
+            Products.Discover(app.GetRibbonPanels("TORNERA"), hide: false);
             var avail = new System.Collections.Generic.List<UpdatePackage>();
             foreach (var u in done.Result.Item1.Packages)
             {

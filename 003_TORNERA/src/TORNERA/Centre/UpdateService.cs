@@ -421,8 +421,9 @@ internal static class UpdateService
         var source = Path.Combine(running, "Updater", 2026121102L.ToString());
         var directory = Path.Combine(Root, "Runner", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(directory);
-        foreach (var file in new[] { "TORNERA.Centre.Updater.exe", "TORNERA.Centre.Updater.dll", "TORNERA.Centre.Updater.deps.json", "TORNERA.Centre.Updater.runtimeconfig.json" })
-            File.Copy(Path.Combine(source, file), Path.Combine(directory, file));
+        // The update manager's whole folder: its executable and the assemblies it depends on.
+        foreach (var file in Directory.GetFiles(source))
+            File.Copy(file, Path.Combine(directory, Path.GetFileName(file)));
         File.Copy(Path.Combine(running, "catalogue.signed.json"), Path.Combine(directory, "catalogue.signed.json"));
         return Path.Combine(directory, "TORNERA.Centre.Updater.exe");
     }

@@ -71,6 +71,12 @@ namespace TORNERA.Shared
         /// </summary>
         internal static string Portal(string product)
         { Name(product); return "https://tornera.example/licensing/" + product + "/"; }
+        /// <summary>
+        /// Sends a licensing request to the host that the TORNERA_LICENSING_SERVER setting names,
+        /// such as a local stand-in, keeping its path and query.
+        /// </summary>
+        internal static string Address(string url)
+        { string server = Environment.GetEnvironmentVariable("TORNERA_LICENSING_SERVER"); return string.IsNullOrEmpty(server) ? url : new Uri(new Uri(server), new Uri(url).PathAndQuery).ToString(); }
         private static string Root(string product)
         {
             Name(product);
@@ -122,7 +128,7 @@ namespace TORNERA.Shared
         private static JsonElement Call(string product, string action, Device device, Dictionary<string, object> data, bool register = false)
         {
             if (!register) data["deviceId"] = device.deviceId;
-            using (var request = new HttpRequestMessage(HttpMethod.Post, Portal(product) + "?action=" + action))
+            using (var request = new HttpRequestMessage(HttpMethod.Post, Address(Portal(product) + "?action=" + action)))
             {
                 request.Content = new StringContent(JsonSerializer.Serialize(data), Encoding.UTF8, "application/json");
                 if (!register) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", device.secret);

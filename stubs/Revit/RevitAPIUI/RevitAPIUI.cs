@@ -1,0 +1,146 @@
+/*
+ * Stand-in for Autodesk Revit's RevitAPIUI assembly. Revit is a host program and is not rebuilt:
+ * this holds only the members that the TORNERA add-ins call. The ribbon keeps the tabs, panels
+ * and buttons created in it, and task dialogs print their text instead of showing a window.
+ */
+using System.Windows.Media;
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+
+    /// <summary>Tabs, each with its panels in creation order.</summary>
+    public sealed class Ribbon
+    {
+        public readonly Dictionary<string, List<RibbonPanel>> Tabs = new();
+        internal List<RibbonPanel> Panels(string tab) =>
+            Tabs.TryGetValue(tab, out var panels) ? panels : throw new Exceptions.ArgumentException("The tab " + tab + " does not exist.");
+    }
+
+    public class UIControlledApplication
+    {
+        readonly UIApplication ui;
+        public UIControlledApplication(UIApplication ui) { this.ui = ui; }
+        public event EventHandler<Events.IdlingEventArgs>? Idling;
+        /// <summary>Raises the Idling event with the running UIApplication as its sender, as the host does.</summary>
+        public void RaiseIdling() => Idling?.Invoke(ui, new Events.IdlingEventArgs());
+        public void CreateRibbonTab(string tabName)
+        {
+            if (ui.Ribbon.Tabs.ContainsKey(tabName)) throw new Exceptions.ArgumentException("The tab " + tabName + " already exists.");
+            ui.Ribbon.Tabs[tabName] = new List<RibbonPanel>();
+        }
+        public List<RibbonPanel> GetRibbonPanels(string tabName) => ui.GetRibbonPanels(tabName);
+        public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
+        {
+            var panels = ui.Ribbon.Panels(tabName);
+            if (panels.Any(p => p.Name == panelName)) throw new Exceptions.ArgumentException("The panel " + panelName + " already exists.");
+            var panel = new RibbonPanel(panelName); panels.Add(panel); return panel;
+        }
+    }
+
+    public class UIApplication
+    {
+        public Ribbon Ribbon { get; } = new();
+        public UIDocument? ActiveUIDocument { get; set; }
+        public IntPtr MainWindowHandle { get; set; }
+        public List<RibbonPanel> GetRibbonPanels(string tabName) => new(Ribbon.Panels(tabName));
+    }
+
+    public class UIDocument
+    {
+        public UIDocument(Document document) { Document = document; }
+        public Document Document { get; }
+    }
+
+    public class ExternalCommandData
+    {
+        public ExternalCommandData(UIApplication application) { Application = application; }
+        public UIApplication Application { get; }
+    }
+
+    public class RibbonPanel
+    {
+        readonly List<RibbonItem> items = new();
+        internal RibbonPanel(string name) { Name = name; }
+        public string Name { get; }
+        public IList<RibbonItem> GetItems() => items.ToList();
+        public RibbonItem AddItem(RibbonItemData data)
+        {
+            if (items.Any(i => i.Name == data.Name)) throw new Exceptions.ArgumentException("The item " + data.Name + " already exists.");
+            var item = data.Create(); items.Add(item); return item;
+        }
+    }
+
+    public abstract class RibbonItemData
+    {
+        protected RibbonItemData(string name, string text) { Name = name; Text = text; }
+        public string Name { get; }
+        public string Text { get; set; }
+        public string? ToolTip { get; set; }
+        internal abstract RibbonItem Create();
+    }
+
+    public class PushButtonData : RibbonItemData
+    {
+        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text) { AssemblyName = assemblyName; ClassName = className; }
+        public string AssemblyName { get; set; }
+        public string ClassName { get; set; }
+        internal override RibbonItem Create() => new PushButton(this);
+    }
+
+    public abstract class RibbonItem
+    {
+        protected RibbonItem(RibbonItemData data) { Name = data.Name; ItemText = data.Text; ToolTip = data.ToolTip; }
+        public string Name { get; }
+        public string ItemText { get; set; }
+        public string? ToolTip { get; set; }
+        public bool Visible { get; set; } = true;
+    }
+
+    public class PushButton : RibbonItem
+    {
+        internal PushButton(PushButtonData data) : base(data) { AssemblyName = data.AssemblyName; ClassName = data.ClassName; }
+        public string AssemblyName { get; }
+        public string ClassName { get; }
+        // Held as object, so the button loads where the WPF assemblies are absent.
+        object? image, largeImage;
+        public ImageSource? Image { get => (ImageSource?)image; set => image = value; }
+        public ImageSource? LargeImage { get => (ImageSource?)largeImage; set => largeImage = value; }
+    }
+
+    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Close = 8 }
+
+    /// <summary>Prints the dialog's text to the console in place of a window.</summary>
+    public class TaskDialog
+    {
+        public TaskDialog(string title) { Title = title; }
+        public string Title { get; }
+        public string? MainInstruction { get; set; }
+        public string? MainContent { get; set; }
+        public TaskDialogCommonButtons CommonButtons { get; set; }
+        public TaskDialogResult Show()
+        {
+            Console.WriteLine("[" + Title + "] " + string.Join("\n", new[] { MainInstruction, MainContent }.Where(s => !string.IsNullOrEmpty(s))));
+            return TaskDialogResult.Close;
+        }
+        public static TaskDialogResult Show(string title, string mainInstruction) => new TaskDialog(title) { MainInstruction = mainInstruction }.Show();
+    }
+}
+
+namespace Autodesk.Revit.UI.Events
+{
+    public class IdlingEventArgs : EventArgs { }
+}
