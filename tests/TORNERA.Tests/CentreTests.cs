@@ -1,7 +1,4 @@
 extern alias centre;
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using centre::TORNERA.Centre;
 using centre::TORNERA.Shared;
@@ -24,15 +21,12 @@ public class CentreTests : IDisposable
 
     public void Dispose() => Directory.Delete(temp, true);
 
-    static Process Start(string exe, string arguments) =>
-        Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppContext.BaseDirectory, exe) + "\" " + arguments) { UseShellExecute = false, RedirectStandardOutput = true })!;
-
     /// <summary>Copies the Centre's build to a folder of its own and starts it in the host example.</summary>
     string Host(Action<string>? change = null)
     {
         foreach (var file in Directory.GetFiles(Build)) File.Copy(file, Path.Combine(temp, Path.GetFileName(file)), true);
         change?.Invoke(temp);
-        using var host = Start("TORNERA.StandIn.RevitHost.exe", "\"" + Path.Combine(temp, "TORNERA.Centre.addin") + "\"");
+        using var host = UpdateManagerTests.Start("TORNERA.StandIn.RevitHost.exe", "\"" + Path.Combine(temp, "TORNERA.Centre.addin") + "\"");
         var output = host.StandardOutput.ReadToEnd(); host.WaitForExit();
         return output;
     }
@@ -70,14 +64,13 @@ public class CentreTests : IDisposable
     [Fact]
     public void LicenceActivationIsRefusedByTheLicensingServerAndReported()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
-        var prefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/"; probe.Stop();
+        var prefix = UpdateManagerTests.FreePrefix();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data"));
         Environment.SetEnvironmentVariable("TORNERA_LICENSING_SERVER", prefix);
         // Windows' part: the machine identity that the device fingerprint is made from.
         using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Cryptography"))
             if (key.GetValue("MachineGuid") == null) key.SetValue("MachineGuid", Guid.NewGuid().ToString());
-        using var server = Start("TORNERA.StandIn.LicensingServer.exe", prefix);
+        using var server = UpdateManagerTests.Start("TORNERA.StandIn.LicensingServer.exe", prefix);
         server.StandardOutput.ReadLine();
         string? reported = null;
         // Agrees to connect, presses Connect / Buy once, reads the licence window's text and closes it.

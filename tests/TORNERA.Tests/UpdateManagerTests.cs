@@ -18,8 +18,7 @@ public class UpdateManagerTests : IDisposable
 
     public UpdateManagerTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
-        var prefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/"; probe.Stop();
+        var prefix = FreePrefix();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data"));
         Environment.SetEnvironmentVariable("TORNERA_UPDATE_SERVER", prefix);
         var packages = Directory.CreateDirectory(Path.Combine(temp, "packages")).FullName;
@@ -35,7 +34,16 @@ public class UpdateManagerTests : IDisposable
         Directory.Delete(temp, true);
     }
 
-    static Process Start(string exe, string arguments) =>
+    /// <summary>An address on a free port of this machine, for a server stand-in.</summary>
+    internal static string FreePrefix()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
+        var prefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/"; probe.Stop();
+        return prefix;
+    }
+
+    /// <summary>Starts an executable from beside the tests under Mono, reading its output.</summary>
+    internal static Process Start(string exe, string arguments) =>
         Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppContext.BaseDirectory, exe) + "\" " + arguments) { UseShellExecute = false, RedirectStandardOutput = true })!;
 
     static async Task<string> QueueWalls()

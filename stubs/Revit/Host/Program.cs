@@ -27,10 +27,11 @@ static class Program
             var assembly = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(manifest)!, (string)addIn.Element("Assembly")!));
             assemblies.Add(assembly);
             if ((string?)addIn.Attribute("Type") != "Application") continue;
-            var application = (IExternalApplication)Activator.CreateInstance(assembly.GetType((string)addIn.Element("FullClassName")!, true)!)!;
+            var className = (string)addIn.Element("FullClassName")!;
+            var application = (IExternalApplication)Activator.CreateInstance(assembly.GetType(className, true)!)!;
             // As Revit does, an add-in whose start throws is reported and left out.
-            try { Console.WriteLine("OnStartup " + addIn.Element("FullClassName")!.Value + ": " + application.OnStartup(controlled)); applications.Add(application); }
-            catch (Exception ex) { Console.WriteLine("OnStartup " + addIn.Element("FullClassName")!.Value + " failed: " + ex.Message); }
+            try { Console.WriteLine("OnStartup " + className + ": " + application.OnStartup(controlled)); applications.Add(application); }
+            catch (Exception ex) { Console.WriteLine("OnStartup " + className + " failed: " + ex.Message); }
         }
         controlled.RaiseIdling();
         Console.WriteLine("Ribbon:");

@@ -23,21 +23,12 @@ namespace Autodesk.Revit.Exceptions
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>A model; modifiable only while a transaction is open on it.</summary>
+    /// <summary>A model. No transaction is open on it, so it is not modifiable.</summary>
     public class Document
     {
-        public string Title { get; set; } = "Project1";
         public bool IsModifiable { get; internal set; }
     }
 
-    public class Element { }
-
-    public class ElementSet : IEnumerable<Element>
-    {
-        readonly List<Element> items = new();
-        public void Insert(Element e) => items.Add(e);
-        public int Size => items.Count;
-        public IEnumerator<Element> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    /// <summary>The elements selected when a command runs; the host passes an empty set.</summary>
+    public class ElementSet { }
 }

@@ -102,10 +102,9 @@ namespace Autodesk.Revit.UI
 
     public abstract class RibbonItem
     {
-        protected RibbonItem(RibbonItemData data) { Name = data.Name; ItemText = data.Text; ToolTip = data.ToolTip; }
+        protected RibbonItem(RibbonItemData data) { Name = data.Name; ItemText = data.Text; }
         public string Name { get; }
         public string ItemText { get; set; }
-        public string? ToolTip { get; set; }
         public bool Visible { get; set; } = true;
     }
 
