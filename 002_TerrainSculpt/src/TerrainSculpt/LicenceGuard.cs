@@ -10,10 +10,10 @@ internal static class LicenceGuard
   {
     try
     {
-      // If a.A fails, its error is returned without trying any licence source.
-      if(!a.A(out error)) return false;
+      // If the package check fails, its error is returned without trying any licence source.
+      if(!TORNERA.Shared.BinaryIntegrity.Verify(out error)) return false;
       if(TORNERA.Shared.SuiteLicence.Check(Localization.Messages.aa(), out error) ||
-         B.A(Localization.Messages.aa(), out error)) return true;
+         TORNERA.Shared.OnlineProductLicence.CheckExisting(Localization.Messages.aa(), out error)) return true;
       // Activation is reached only when neither existing check passes, and allowEvaluation is
       // passed through to it.
       return LicenceActivator.TryActivate(Localization.Messages.aa(),

@@ -169,7 +169,7 @@ private void BuildSculptPanel()
 /// millimetres becomes feet (aa/304.8) at that XY, is sampled against the grid reference, and the
 /// resulting Z is shown multiplied by .3048.
 /// </summary>
-private string FormatSculptHeight(double aa,bool ab){var ac=state.SculptPlan==null?XYZ.Zero:ab?state.SculptPlan.Last:state.SculptPlan.First;return ElevationGrid.FormatLength(ElevationSampler.A(doc,new XYZ(ac.X,ac.Y,aa/304.8),state.Terrain.Grid.Reference).Z*.3048);}
+private string FormatSculptHeight(double aa,bool ab){var ac=state.SculptPlan==null?XYZ.Zero:ab?state.SculptPlan.Last:state.SculptPlan.First;return ElevationGrid.FormatLength(ElevationReference.ToReference(doc,new XYZ(ac.X,ac.Y,aa/304.8),state.Terrain.Grid.Reference).Z*.3048);}
 /// <summary>
 /// Does the reverse of FormatSculptHeight. The ground Z is sampled at the same XY, the parsed text
 /// is divided by .3048, the ground Z is subtracted, and the result is multiplied by 304.8. For
@@ -177,7 +177,7 @@ private string FormatSculptHeight(double aa,bool ab){var ac=state.SculptPlan==nu
 /// 308.0.
 /// </summary>
 private double ParseSculptHeight(string aa,bool ab)
-{var ac=state.SculptPlan==null?XYZ.Zero:ab?state.SculptPlan.Last:state.SculptPlan.First;var ad=ElevationSampler.A(doc,new XYZ(ac.X,ac.Y,0),state.Terrain.Grid.Reference).Z;return(ElevationGrid.ParseLength(aa)/.3048-ad)*304.8;}
+{var ac=state.SculptPlan==null?XYZ.Zero:ab?state.SculptPlan.Last:state.SculptPlan.First;var ad=ElevationReference.ToReference(doc,new XYZ(ac.X,ac.Y,0),state.Terrain.Grid.Reference).Z;return(ElevationGrid.ParseLength(aa)/.3048-ad)*304.8;}
 /// <summary>
 /// Builds the capping panel in the current options panel. The first choice row's default follows
 /// state.NativeCapping, which also decides, in IsActionAvailable, whether paths or walls are

@@ -224,7 +224,7 @@ namespace TerrainSculpt
             double opacity = mode == Localization.Messages.BU() ? 1 - state.NewWall.TerrainTransparency / 100.0 : .35;
             // Every fine-detail solid of the element is passed to SurfaceRenderer with a face
             // filter that accepts all faces.
-            SurfaceRenderer.Add(group, EnumerateSolids(element.get_Geometry(new Autodesk.Revit.DB.Options { DetailLevel = ViewDetailLevel.Fine })), doc, element, f => true, null, opacity);
+            SurfaceRenderer.A(group, EnumerateSolids(element.get_Geometry(new Autodesk.Revit.DB.Options { DetailLevel = ViewDetailLevel.Fine })), doc, element, f => true, null, opacity);
         }
         /// <summary>
         /// Draws the element's control grid as three batched meshes: one for links, one for node
@@ -359,24 +359,6 @@ namespace TerrainSculpt
         /// </summary>
         private static readonly int[] BoxTriangles = { 0,2,1, 0,3,2, 4,5,6, 4,6,7, 0,1,5, 0,5,4,
             1,2,6, 1,6,5, 2,3,7, 2,7,6, 3,0,4, 3,4,7 };
-        /// <summary>
-        /// Walks the visual tree depth first and yields the root itself when it is a button, then
-        /// every button below it in child order.
-        /// </summary>
-        internal static IEnumerable<System.Windows.Controls.Button> FindButtons(System.Windows.DependencyObject root)
-        {
-            if (root is System.Windows.Controls.Button button)
-            {
-                yield return button;
-            }
-            for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(root); i++)
-            {
-                foreach (var child in FindButtons(System.Windows.Media.VisualTreeHelper.GetChild(root, i)))
-                {
-                    yield return child;
-                }
-            }
-        }
         /// <summary>
         /// ApplyChanges runs first, so a failure leaves Action and DialogResult unset and the
         /// window stays open showing the translated error. Setting DialogResult to true closes a

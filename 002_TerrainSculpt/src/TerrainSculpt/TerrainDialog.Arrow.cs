@@ -164,31 +164,6 @@ namespace TerrainSculpt
             return b;
         }
 
-        readonly string activeShapeCategory = Localization.Messages.bF();
-
-
-        /// <summary>
-        /// Scene pieces for the sculpt tool, kept so they can be found again; each moving mesh
-        /// keeps its original positions and a direction.
-        /// </summary>
-        readonly List<GeometryModel3D> sculptArrows = new List<GeometryModel3D>();
-        readonly List<GeometryModel3D> sculptGold = new List<GeometryModel3D>();
-        readonly List<(MeshGeometry3D Mesh, Point3D[] Original, double[] Direction)> sculptMovingMeshes = new List<(MeshGeometry3D, Point3D[], double[])>();
-
-        /// <summary>
-        /// Preview height offsets keyed by a pair of rounded coordinates.
-        /// </summary>
-        Dictionary<(long, long), double> terrainPreviewDelta = new Dictionary<(long, long), double>();
-
-        /// <summary>
-        /// Snapshots of every mesh in the viewport with its original vertex positions, taken at the
-        /// start of an arrow drag and restored from on each frame.
-        /// </summary>
-        List<(MeshGeometry3D Mesh, Point3D[] Original)> arrowMeshes = new List<(MeshGeometry3D, Point3D[])>();
-        /// <summary>
-        /// XY keys of vertices pinned during a drag, rounded to 0.01 mm (feet × 30480).
-        /// </summary>
-        HashSet<(long, long)> brushBoundary = new HashSet<(long, long)>();
 
 
         /// <summary>
@@ -291,28 +266,6 @@ namespace TerrainSculpt
         bool ArrowSecond => false;
         XYZ ArrowPoint => ArrowSecond ? state.EndPoint : state.StartPoint;
 
-        readonly List<Button> commitButtons = new List<Button>();
-
-        StackPanel options = new StackPanel();
-        Viewport3D viewport = new Viewport3D();
-        TextBlock message = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        Dictionary<string, TextBox> numbers = new Dictionary<string, TextBox>();
-        Dictionary<string, ComboBox> choices = new Dictionary<string, ComboBox>();
-        Dictionary<string, CheckBox> checks = new Dictionary<string, CheckBox>();
-        /// <summary>
-        /// Camera orbit state: yaw and pitch in degrees, plus a zoom factor; the yaw starts at 315
-        /// and the slider keeps it between 0 and 360.
-        /// </summary>
-        double Yaw = 315;
-        double pitch = 25;
-        double zoom = 1;
-        Point3D centre = new Point3D(5, 0, 1);
-        double sceneRadius = 10;
-        Point3D fitCentre = new Point3D(5, 0, 1);
-        internal string Action { get; private set; } = Localization.Messages.bs();
-        List<MeshDeform.Triangle> zoneTriangles = new List<MeshDeform.Triangle>();
-        List<(double, double, double)> zoneOriginal = new List<(double, double, double)>();
-        List<(MeshGeometry3D, XYZ, double)> gradeLetters = new List<(MeshGeometry3D, XYZ, double)>();
 
         /// <summary>
         /// Adds a raise button and a lower button that move the start height by plus or minus 10

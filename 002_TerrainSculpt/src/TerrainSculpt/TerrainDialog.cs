@@ -22,7 +22,7 @@ namespace TerrainSculpt;
 
 internal sealed partial class TerrainDialog : Window
 {
-    private string activeShapeCategory;
+    private string activeShapeCategory = Localization.Messages.bF();
     private TextBlock sculptFirstHint, sculptLastHint;
     /// <summary>
     /// Key of the inputs that produced sculptPreviewSolids; BuildSculptSolids rebuilds the solids
@@ -77,7 +77,7 @@ internal sealed partial class TerrainDialog : Window
     private List<Autodesk.Revit.DB.Solid> nativeTerrainSolids;
     private List<Autodesk.Revit.DB.Solid> pendingTerrainSolids;
     private string pendingTerrainKey;
-    private HashSet<(long, long)> brushBoundary;
+    private HashSet<(long, long)> brushBoundary = [];
     internal int GridSnapshotReads;
     private ControlGrid cachedTerrainGrid;
     private string cachedTerrainGridKey;
@@ -87,31 +87,35 @@ internal sealed partial class TerrainDialog : Window
     private readonly SculptState state;
     private readonly Autodesk.Revit.DB.Document doc;
     private readonly string mode;
-    private StackPanel options;
-    private readonly Viewport3D viewport;
-    private readonly TextBlock message;
+    private StackPanel options = new();
+    private readonly Viewport3D viewport = new();
+    private readonly TextBlock message = new() { TextWrapping = TextWrapping.Wrap };
     private readonly Dictionary<string, TextBox> numbers = new();
     private readonly Dictionary<string, ComboBox> choices = new();
     private readonly Dictionary<string, CheckBox> checks = new();
     private readonly List<ElementLabel> profiles = [];
     private DataGrid railGrid;
-    private double Yaw;
-    private double pitch;
-    private double zoom;
-    private System.Windows.Media.Media3D.Point3D centre;
-    private double sceneRadius;
+    /// <summary>
+    /// Camera orbit state: yaw and pitch in degrees, plus a zoom factor; the yaw starts at 315
+    /// and the slider keeps it between 0 and 360.
+    /// </summary>
+    private double Yaw = 315;
+    private double pitch = 25;
+    private double zoom = 1;
+    private System.Windows.Media.Media3D.Point3D centre = new(5, 0, 1);
+    private double sceneRadius = 10;
     private bool orbiting;
     private bool panning;
-    private System.Windows.Media.Media3D.Point3D fitCentre;
+    private System.Windows.Media.Media3D.Point3D fitCentre = new(5, 0, 1);
     private System.Windows.Point mouse;
-    internal string Action;
+    internal string Action = Localization.Messages.bs();
     private CheckBox zonePreviewToggle;
     private Slider zoneRadius;
     private Slider zoneStrength;
     private TextBlock zoneSizeText;
     private TextBlock zoneLevelText;
     private System.Windows.Media.Media3D.GeometryModel3D zoneHighlight;
-    private List<MeshDeform.Triangle> zoneTriangles;
+    private List<MeshDeform.Triangle> zoneTriangles = [];
     private bool zoneDragging;
     private MeshDeform.Vector3? zoneHover;
     private System.Windows.Threading.DispatcherTimer zoneTimer;

@@ -53,7 +53,7 @@ internal static class WireframeText
     // point.
     var origin = node.Point + xAxis * (height * .3) + yAxis * (height * .25) + XYZ.BasisZ * LandscapeBuilder.ToFeet(15);
     // The node's Z from j.A, scaled by 0.3048, is formatted into the label string.
-    var text = ElevationGrid.FormatLength(j.A(hostDocument, node.Point, o.Reference).Z * .3048);
+    var text = ElevationGrid.FormatLength(ElevationReference.ToReference(hostDocument, node.Point, o.Reference).Z * .3048);
     for(var index = 0; index < text.Length; index++)
     {
       // Characters with no glyph draw nothing but still take up their slot, because index keeps

@@ -23,12 +23,6 @@ namespace Autodesk.Revit.Exceptions
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>A model. No transaction is open on it, so it is not modifiable.</summary>
-    public class Document
-    {
-        public bool IsModifiable { get; internal set; }
-    }
-
     /// <summary>The elements selected when a command runs; the host passes an empty set.</summary>
     public class ElementSet { }
 }

@@ -39,7 +39,7 @@ namespace App.Railings
         readonly Canvas canvas = new Canvas { Background = null };
         readonly System.Windows.Controls.TextBox elevation = new System.Windows.Controls.TextBox { Width = 120, FontSize = 15, Margin = new Thickness(8), ToolTip = Localization.Messages.Jt() };
         readonly TextBlock status = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 420 };
-        readonly GridModel cachedGrid;
+        readonly ControlGrid cachedGrid;
         readonly List<XYZ> anchors = new List<XYZ>();
         /// <summary>
         /// Per-anchor ground offset in metres, added to the stored millimetre height for display
@@ -128,7 +128,7 @@ namespace App.Railings
             }
             // Ground offset is sampled at Z = 0 for each anchor's XY, and its Z (in feet) is
             // converted to metres.
-            foreach (var point in anchors) offsets.Add(TerrainRevit.ElevationAboveGround(document, new XYZ(point.X, point.Y, 0), state.Terrain.Grid.Reference).Z * 0.3048);
+            foreach (var point in anchors) offsets.Add(ElevationReference.ToReference(document, new XYZ(point.X, point.Y, 0), state.Terrain.Grid.Reference).Z * 0.3048);
             external = ExternalEvent.Create(this);
             window = new Window { WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = Brushes.Transparent, ShowInTaskbar = true, ResizeMode = ResizeMode.NoResize, Content = canvas, Title = Localization.Messages.Ju() };
             new WindowInteropHelper(window).Owner = app.MainWindowHandle;

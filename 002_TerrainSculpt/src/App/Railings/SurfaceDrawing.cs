@@ -339,7 +339,7 @@ namespace App.Railings
         public double ZoneStepMm = 100;
 
         public ElevationGrid Pending = new ElevationGrid();
-        public SurfaceGrid Grid = new SurfaceGrid();
+        public GridOptions Grid = new GridOptions();
         public double SubdivisionMm = 500;
         public double Strength = 70;
         public double BrushRadiusMm = 2000;

@@ -33,7 +33,7 @@ internal static class WallBuilder
     /// </summary>
     private static WallPart GetDraft(
         Document document,
-        PlanPart part,
+        SculptPart part,
         double first,
         double last,
         double total,
@@ -201,7 +201,7 @@ internal static class WallBuilder
     /// Keeps only parts whose wall has no edit sketch, for WallPlanner; Length is copied so those
     /// parts are still graded over the whole plan.
     /// </summary>
-    private static WallPlan Active(WallPlan plan) => new()
+    private static SculptPlanData Active(SculptPlanData plan) => new()
     {
         Length = plan.Length,
         Parts = plan.Parts.Where(part => part.Wall.SketchId == ElementId.InvalidElementId)
@@ -214,7 +214,7 @@ internal static class WallBuilder
     /// </summary>
     private static List<WallPart> GetDrafts(
         Document document,
-        WallPlan plan,
+        SculptPlanData plan,
         double first,
         double last,
         bool cutOnly,
@@ -271,7 +271,7 @@ internal static class WallBuilder
     /// profiles for top and bottom caps.
     /// </summary>
     private sealed record WallPart(
-        PlanPart Part,
+        SculptPart Part,
         List<Curve> Curves,
         List<ElementId> Retained,
         double[] OriginalTop,
@@ -288,7 +288,7 @@ internal static class WallBuilder
     /// </summary>
     internal static List<Solid> BuildSolids(
         Document document,
-        WallPlan plan,
+        SculptPlanData plan,
         double first,
         double last,
         bool cutOnly,
@@ -400,7 +400,7 @@ internal static class WallBuilder
     /// </summary>
     internal static void RebuildWalls(
         Document document,
-        WallPlan plan,
+        SculptPlanData plan,
         double first,
         double last,
         bool cutOnly,

@@ -21,7 +21,7 @@ public sealed partial class App : IExternalApplication
     {
         try
         {
-            if (!StartupCheck.Validate(out string message))
+            if (!TORNERA.Shared.BinaryIntegrity.Verify(out string message))
             {
                 TaskDialog.Show(Messages.aP(), message);
                 return Result.Failed;

@@ -1,7 +1,7 @@
 /*
  * Holds the add-in's geometry maths and two licence entry points. LandscapeMath weights brush
  * strokes with a smoothstep falloff, outlines a section profile as points, and blends a height
- * toward a sloped line inside a corridor. LicenceCommand passes Revit's main window to B.A, and
+ * toward a sloped line inside a corridor. LicenceCommand passes Revit's main window to OnlineProductLicence.Show, and
  * CentreStatus reports licence state as JSON after trying each licence source in turn.
  */
 using System.Text.Json;
@@ -98,8 +98,8 @@ public sealed class LicenceCommand: IExternalCommand
   public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
   {
     // The main window handle is wrapped in IWin32Window, the Windows Forms window-handle
-    // interface, before it is passed to B.A.
-    TerrainSculpt.B.A(aa(),new WindowHandleWrapper(data.Application.MainWindowHandle));
+    // interface, before it is passed to OnlineProductLicence.Show.
+    OnlineProductLicence.Show(aa(),new WindowHandleWrapper(data.Application.MainWindowHandle));
     return Result.Succeeded;
   }
   private sealed class WindowHandleWrapper(IntPtr handle): IWin32Window
@@ -112,11 +112,11 @@ public static class CentreStatus
 {
   public static string GetStatusJson()
   {
-    // Tries the suite licence, then B.A, then an online activation request, stopping at the first
+    // Tries the suite licence, then the online product licence, then an online activation request, stopping at the first
     // that succeeds.
     var checkedOnline=false;var expires=default(DateTimeOffset);string error;
     try{checkedOnline=SuiteLicence.TryRead(aa(),out expires,out error);}catch(Exception exception){error=exception.Message;}
-    if(!checkedOnline) checkedOnline=TerrainSculpt.B.A(aa(),out expires,out error);
+    if(!checkedOnline) checkedOnline=OnlineProductLicence.CheckExisting(aa(),out expires,out error);
     if(!checkedOnline)
     {
       try
@@ -127,7 +127,7 @@ public static class CentreStatus
         // A live online licence returns its own JSON shape here, while an exception inside this
         // block sets the fl() message and falls through to the generic output.
         if(checkedOnline)
-          return JsonSerializer.Serialize(new{status=fk(),remaining=TerrainSculpt.B.A(expires),access=fL(),detail=error});
+          return JsonSerializer.Serialize(new{status=fk(),remaining=OnlineProductLicence.Remaining(expires),access=fL(),detail=error});
       }
       catch{error=fl();}
     }
@@ -139,7 +139,7 @@ public static class CentreStatus
       // Each of the four properties picks its value from checkedOnline; without a success the
       // expiry property gets ad() and the last error text is kept.
       json.WriteString(i(),checkedOnline?aD():aF());
-      json.WriteString(fM(),checkedOnline?TerrainSculpt.B.A(expires):ad());
+      json.WriteString(fM(),checkedOnline?OnlineProductLicence.Remaining(expires):ad());
       json.WriteString(fm(),checkedOnline?af():aF());
       json.WriteString(fN(),error);
       json.WriteEndObject();

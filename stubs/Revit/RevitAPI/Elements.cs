@@ -1,0 +1,209 @@
+/*
+ * Stand-in for the Revit API's model: a document that keeps the elements created in it under
+ * numbered ids, elements with their stored entities, and transactions that must be open to change
+ * the document and that take back the elements added or deleted when they are rolled back.
+ */
+namespace Autodesk.Revit.DB
+{
+    public class ElementId : IEquatable<ElementId>
+    {
+        public ElementId(long value) { Value = value; }
+        public long Value { get; }
+        public static ElementId InvalidElementId { get; } = new(-1);
+        public bool Equals(ElementId other) => other is not null && other.Value == Value;
+        public override bool Equals(object obj) => Equals(obj as ElementId);
+        public override int GetHashCode() => Value.GetHashCode();
+        public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(ElementId a, ElementId b) => !(a == b);
+        public override string ToString() => Value.ToString();
+    }
+
+    public class Element
+    {
+        internal readonly Dictionary<Guid, ExtensibleStorage.Entity> entities = [];
+        public Document Document { get; internal set; }
+        public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
+        public string UniqueId { get; internal set; } = "";
+        public virtual string Name { get; set; } = "";
+        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+        public bool IsValidObject => Document != null && Document.elements.ContainsKey(Id.Value);
+        public virtual BoundingBoxXYZ get_BoundingBox(View view) => null;
+        public virtual GeometryElement get_Geometry(Options options) => new();
+
+        public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) =>
+            entities.TryGetValue(schema.GUID, out var entity) ? entity : new ExtensibleStorage.Entity();
+
+        public bool SetEntity(ExtensibleStorage.Entity entity)
+        {
+            Document.CheckModifiable();
+            entities[entity.Schema.GUID] = entity;
+            return true;
+        }
+
+        public bool DeleteEntity(ExtensibleStorage.Schema schema)
+        {
+            Document.CheckModifiable();
+            return entities.Remove(schema.GUID);
+        }
+    }
+
+    public class ElementType : Element { }
+
+    public class Level : Element
+    {
+        public double Elevation { get; set; }
+    }
+
+    public class Options
+    {
+        public ViewDetailLevel DetailLevel { get; set; }
+    }
+
+    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
+    {
+        internal readonly List<GeometryObject> objects = [];
+        public IEnumerator<GeometryObject> GetEnumerator() => objects.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>A model. It is modifiable only while one of its transactions is open.</summary>
+    public class Document
+    {
+        internal readonly SortedDictionary<long, Element> elements = [];
+        private long nextId = 100000;
+        internal Transaction openTransaction;
+        public bool IsModifiable { get; internal set; }
+        public bool IsReadOnly => false;
+        public bool IsFamilyDocument { get; internal set; }
+
+        internal void CheckModifiable()
+        {
+            if (!IsModifiable) throw new Exceptions.ModificationOutsideTransactionException("The document can be changed only inside an open transaction.");
+        }
+
+        /// <summary>Adds a newly made element to the model, giving it an id and a unique id.</summary>
+        public T AddElement<T>(T element) where T : Element
+        {
+            CheckModifiable();
+            element.Document = this;
+            element.Id = new ElementId(nextId++);
+            element.UniqueId = Guid.NewGuid() + "-" + element.Id.Value.ToString("x8");
+            elements[element.Id.Value] = element;
+            openTransaction?.added.Add(element);
+            return element;
+        }
+
+        public Element GetElement(ElementId id) => id is not null && elements.TryGetValue(id.Value, out var element) ? element : null;
+        public Element GetElement(string uniqueId) => elements.Values.FirstOrDefault(element => element.UniqueId == uniqueId);
+        public Element GetElement(Reference reference) => reference is null ? null : GetElement(reference.ElementId);
+
+        /// <summary>All elements of the document, in id order.</summary>
+        public IEnumerable<Element> Elements => elements.Values;
+
+        public ICollection<ElementId> Delete(ElementId id)
+        {
+            CheckModifiable();
+            if (!elements.TryGetValue(id.Value, out var element)) throw new Exceptions.ArgumentException("The element does not exist in the document.");
+            elements.Remove(id.Value);
+            openTransaction?.deleted.Add(element);
+            return [id];
+        }
+
+        public ICollection<ElementId> Delete(ICollection<ElementId> ids) => ids.SelectMany(Delete).ToList();
+
+        public void Regenerate() => CheckModifiable();
+    }
+
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error }
+
+    public class Transaction : IDisposable
+    {
+        private readonly Document document;
+        internal readonly List<Element> added = [], deleted = [];
+        private FailureHandlingOptions options = new();
+
+        public Transaction(Document document, string name) { this.document = document; Name = name; }
+        public string Name { get; }
+        public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
+
+        public TransactionStatus Start()
+        {
+            if (document.openTransaction != null) throw new Exceptions.InvalidOperationException("Another transaction is already open in the document.");
+            document.openTransaction = this;
+            document.IsModifiable = true;
+            return Status = TransactionStatus.Started;
+        }
+
+        public FailureHandlingOptions GetFailureHandlingOptions() => options;
+        public void SetFailureHandlingOptions(FailureHandlingOptions value) => options = value;
+
+        public TransactionStatus Commit()
+        {
+            if (Status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
+            Close();
+            return Status = TransactionStatus.Committed;
+        }
+
+        /// <summary>Takes the elements added in the transaction out again and puts the deleted ones back.</summary>
+        public TransactionStatus RollBack()
+        {
+            if (Status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
+            foreach (var element in added) document.elements.Remove(element.Id.Value);
+            foreach (var element in deleted) document.elements[element.Id.Value] = element;
+            Close();
+            return Status = TransactionStatus.RolledBack;
+        }
+
+        private void Close()
+        {
+            document.openTransaction = null;
+            document.IsModifiable = false;
+        }
+
+        public void Dispose()
+        {
+            if (Status == TransactionStatus.Started) RollBack();
+        }
+    }
+
+    public class FailureHandlingOptions
+    {
+        public IFailuresPreprocessor FailuresPreprocessor { get; private set; }
+        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { FailuresPreprocessor = preprocessor; return this; }
+    }
+
+    public interface IFailuresPreprocessor
+    {
+        FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor);
+    }
+
+    public enum FailureProcessingResult { Continue, ProceedWithCommit, ProceedWithRollBack, WaitForUserInput }
+
+    public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
+
+    public class FailureMessageAccessor
+    {
+        internal FailureSeverity severity;
+        public FailureSeverity GetSeverity() => severity;
+    }
+
+    public class FailuresAccessor
+    {
+        internal readonly List<FailureMessageAccessor> messages = [];
+        public IList<FailureMessageAccessor> GetFailureMessages() => messages.ToList();
+        public void DeleteWarning(FailureMessageAccessor message) => messages.Remove(message);
+    }
+}
+
+namespace Autodesk.Revit.Exceptions
+{
+    public class InvalidOperationException : System.InvalidOperationException
+    {
+        public InvalidOperationException(string message) : base(message) { }
+    }
+
+    public class ModificationOutsideTransactionException : InvalidOperationException
+    {
+        public ModificationOutsideTransactionException(string message) : base(message) { }
+    }
+}
