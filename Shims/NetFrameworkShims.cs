@@ -8,6 +8,11 @@ static class NetFrameworkShims
     {
         public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
     }
+    extension(Environment)
+    {
+        /// <summary>Milliseconds since the system started.</summary>
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
+    }
     extension(DateTimeOffset)
     {
         public static DateTimeOffset UnixEpoch => new(1970, 1, 1, 0, 0, 0, TimeSpan.Zero);

@@ -20,7 +20,7 @@ internal sealed class SculptPlanData
     internal XYZ Last => Parts[^1].Path.GetEndPoint(1);
 
     /// <summary>The same chain walked from the other end: parts in reverse order, paths reversed, stations measured from the new start.</summary>
-    internal SculptPlanData A() => new()
+    internal SculptPlanData Reversed() => new()
     {
         Length = Length,
         Parts = Enumerable.Reverse(Parts).Select(part => new SculptPart(part.Wall, part.Path.CreateReversed(), Length - part.Station - part.Path.Length)).ToList()

@@ -7,7 +7,6 @@
  * keys back, so a row's key must match between building and reading. ApplyChanges picks one branch
  * by mode, and the terrain settings are the fallback when no earlier mode matches.
  */
-namespace TerrainSculpt; // dialog shell
 
 using App.Railings;
 using Autodesk.Revit.DB;
@@ -20,6 +19,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
+namespace TerrainSculpt; // dialog shell
 
 internal sealed partial class TerrainDialog:Window
 {

@@ -205,7 +205,7 @@ namespace TerrainSculpt
             state.StartPoint = hit;
             // A pending elevation at that vertex wins over its stored Z; the value in feet becomes
             // millimetres, e.g. 2.5 ft × 304.8 = 762 mm.
-            state.Terrain.StartMm = (state.Terrain.Pending.A(hit.X, hit.Y, out var elevation) ? elevation : hit.Z) * 304.8;
+            state.Terrain.StartMm = (state.Terrain.Pending.TryGet(hit.X, hit.Y, out var elevation) ? elevation : hit.Z) * 304.8;
             numbers[Localization.Messages.bO()].Text = FormatMm(state.Terrain.StartMm, null);
             RebuildScene();
             // The node id is prefixed to whatever message RebuildScene left, rather than replacing

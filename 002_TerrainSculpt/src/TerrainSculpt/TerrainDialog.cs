@@ -631,7 +631,7 @@ internal sealed partial class TerrainDialog : Window
         // (2.7 radii) and wider (1.15 radii) than node posts and use the already lifted points.
         foreach (GridNode point in this.previewGrid.Nodes)
         {
-            if (!this.state.Terrain.Pending.A(point.Point.X, point.Point.Y, out _))
+            if (!this.state.Terrain.Pending.TryGet(point.Point.X, point.Point.Y, out _))
             {
                 continue;
             }

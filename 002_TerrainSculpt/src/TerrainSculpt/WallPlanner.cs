@@ -148,7 +148,7 @@ namespace TerrainSculpt
         internal static void ApplySculptPlan(SculptState state)
         {
             state.SculptPlan = BuildPlan(state.Walls);
-            if (state.SculptReverse) state.SculptPlan = state.SculptPlan.A();
+            if (state.SculptReverse) state.SculptPlan = state.SculptPlan.Reversed();
             state.SculptFirstMm = GetPartElevation(state.SculptPlan.Parts[0], false, state.BottomEdge) * 304.8;
             state.SculptLastMm = GetPartElevation(state.SculptPlan.Parts[^1], true, state.BottomEdge) * 304.8;
             state.SculptReady = true;

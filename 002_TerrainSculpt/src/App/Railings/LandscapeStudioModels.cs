@@ -27,6 +27,9 @@ internal sealed class RailSpec
     public double Offset { get; set; }
 
     public ElementLabel? Profile { get; set; }
+
+    /// <summary>Id of the chosen profile, so it can be found again in a newly read profile list.</summary>
+    public Autodesk.Revit.DB.ElementId ProfileId => Profile?.Id ?? Autodesk.Revit.DB.ElementId.InvalidElementId;
 }
 
 internal sealed class RailingSettings

@@ -24,7 +24,7 @@ internal static class RailingFactory
     /// </summary>
     internal static List<Curve> TrimCurvesToRange(List<Curve> references, SlopeSettings settings)
     {
-        var oriented = WallProfileTools.OrientCurves(references, settings.Reverse);
+        var oriented = WallProfileTools.PrepareCurves(references, settings.Reverse);
         double start = LandscapeBuilder.ToFeet(settings.StartOffset), end = oriented.Sum(curve => curve.Length) - LandscapeBuilder.ToFeet(settings.EndOffset), cumulative = 0;
         // The sum is not finite if either bound is NaN or infinite; the end offset is checked
         // before conversion.

@@ -112,7 +112,7 @@ else
 {
 u.WallType = n.GetTypeId();
 u.Reverse = false;
-o.Paths = WallProfileTools.A(q.Select(GetWallCurve), false);
+o.Paths = WallProfileTools.PrepareCurves(q.Select(GetWallCurve), false);
 // Each derived path is paired with the wall whose midpoint lies closest in plan.
 q = o.Paths.Select(c => FindNearestWall(q, c)).ToList();
 }
