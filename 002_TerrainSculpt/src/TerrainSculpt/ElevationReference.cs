@@ -17,6 +17,4 @@ internal static class ElevationReference
             : XYZ.Zero;
         return new XYZ(point.X, point.Y, point.Z - origin.Z);
     }
-
-    internal static XYZ Resolve(Document document, XYZ point, string reference) => ToReference(document, point, reference);
 }

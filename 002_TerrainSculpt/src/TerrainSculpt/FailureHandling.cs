@@ -19,8 +19,4 @@ internal sealed class FailureHandling : IFailuresPreprocessor
     /// <summary>Attaches a new preprocessor to a started transaction.</summary>
     internal static void A(Transaction transaction) =>
         transaction.SetFailureHandlingOptions(transaction.GetFailureHandlingOptions().SetFailuresPreprocessor(new FailureHandling()));
-
-    internal static void Enable(Transaction transaction) => A(transaction);
-
-    internal static void SuppressProfile(Transaction transaction) => A(transaction);
 }

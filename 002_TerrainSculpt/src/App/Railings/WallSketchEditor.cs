@@ -243,7 +243,7 @@ internal static class WallSketchEditor
             transaction.Start();
             // Attaches TerrainSculpt.FailureHandling to this transaction before any curve is
             // changed.
-            TerrainSculpt.FailureHandling.Enable(transaction);
+            TerrainSculpt.FailureHandling.A(transaction);
             // The first piece of each segment reuses the existing curve element, so its id stays
             // the same; the true argument overrides the curve's joins.
             foreach (var intermediateCurve in intermediateCurves)
