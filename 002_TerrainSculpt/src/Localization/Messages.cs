@@ -913,6 +913,7 @@ internal static class Messages
     internal static string id() => nameof(id);
     internal static string ie() => nameof(ie);
     internal static string @if() => nameof(@if);
+    internal static string @do() => nameof(@do);
     internal static string ig() => nameof(ig);
     internal static string ih() => nameof(ih);
     internal static string ii() => nameof(ii);

@@ -119,7 +119,7 @@ internal sealed class GlowBadgeOverlay : IDisposable
         new System.Windows.Interop.WindowInteropHelper(glow).Owner = host;
         // The native handle exists only once SourceInitialized fires, so the flag bits at index
         // -20 are ORed in here rather than in the constructor.
-        glow.SourceInitialized += (s, a) => { var handle = new System.Windows.Interop.WindowInteropHelper(glow).Handle; SetWindowLongPtr(handle, -20, new IntPtr(GetWindowLongPtr(handle, -20).ToInt64() | 0x20 | 0x08000000)); };
+        glow.SourceInitialized += (s, a) => { var handle = new System.Windows.Interop.WindowInteropHelper(glow).Handle; SetWindowLongPtr(handle, -20, new IntPtr((long)GetWindowLongPtr(handle, -20) | 0x20 | 0x08000000)); };
         Align(); glow.Show(); app.Idling += Idle;
     }
     private void Align()

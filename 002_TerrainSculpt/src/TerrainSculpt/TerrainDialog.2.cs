@@ -108,7 +108,7 @@ options=pages[1];
  // type exists or IsTopRail matches none.
  var posts=LoadElementTypes<TopRailType>();posts.Insert(0,CreateKeepTypeOption(Localization.Messages.CJ()));AddChoiceRow(Localization.Messages.Cj(),Localization.Messages.CK(),posts.Cast<object>(),posts.FirstOrDefault(IsTopRail));
  var handrails=LoadElementTypes<HandRailType>();handrails.Insert(0,CreateKeepTypeOption(Localization.Messages.CJ()));AddChoiceRow(Localization.Messages.Ck(),Localization.Messages.CL(),handrails.Cast<object>(),handrails.FirstOrDefault(IsHandrail));
- var profile=new List<ElementLabel>{CreateKeepTypeOption(Localization.Messages.Cl())};profile.AddRange(profiles);AddChoiceRow(Localization.Messages.CM(),Localization.Messages.Cm(),profile.Cast<object>(),profile.FirstOrDefault(IsTopProfile));AddChoiceRow(Localization.Messages.CN(),Localization.Messages.Cn(),profile.Cast<object>(),profile.FirstOrDefault(IsHandProfile));
+ var profile=new List<ElementLabel>{CreateKeepTypeOption(Localization.Messages.Cl())};profile.AddRange(this.profiles);AddChoiceRow(Localization.Messages.CM(),Localization.Messages.Cm(),profile.Cast<object>(),profile.FirstOrDefault(IsTopProfile));AddChoiceRow(Localization.Messages.CN(),Localization.Messages.Cn(),profile.Cast<object>(),profile.FirstOrDefault(IsHandProfile));
 // Returns to the first tab to append the height and offset rows after the type choice.
 options=pages[0];
  AddNumberRow(Localization.Messages.CO(),Localization.Messages.Co(),state.Rail.Height);

@@ -242,7 +242,7 @@ internal sealed partial class TerrainDialog : Window {
             // that returns within 1E-07 is removed, so it is not written back.
             if (Math.Abs(edited[index].Z - zoneOriginal[index].Item3) > 1E-07) state.Terrain.Pending.Set(edited[index].X, edited[index].Y, edited[index].Z); else state.Terrain.Pending.Remove(edited[index].X, edited[index].Y);
             // Storing the new position makes the next pass build on this one.
-            var revisedControl = zoneControls[index]; revisedControl.Position = edited[index]; zoneControls[index] = revisedControl;
+            zoneControls[index] = zoneControls[index] with { Position = edited[index] };
         }
         // Heights are keyed by plan position, and ToDictionary throws if two edited vertices share
         // a key.

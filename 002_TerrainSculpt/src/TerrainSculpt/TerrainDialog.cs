@@ -73,7 +73,7 @@ internal sealed partial class TerrainDialog : Window
     private double arrowCurrentMm;
     private bool arrowSecond;
     private Autodesk.Revit.DB.XYZ arrowAnchor;
-    private readonly List<(System.Windows.Media.Media3D.MeshGeometry3D Mesh, System.Windows.Media.Media3D.Point3D[] Positions)> arrowMeshes = [];
+    private readonly List<(System.Windows.Media.Media3D.MeshGeometry3D Mesh, System.Windows.Media.Media3D.Point3D[] Original)> arrowMeshes = [];
     private List<Autodesk.Revit.DB.Solid> nativeTerrainSolids;
     private List<Autodesk.Revit.DB.Solid> pendingTerrainSolids;
     private string pendingTerrainKey;

@@ -39,8 +39,8 @@ internal static class WallGeometry
             // faces.
             if (obj is Solid solid && solid.Volume > 1e-9) yield return solid;
             else if (obj is GeometryInstance instance)
-                foreach (Solid solid in Solids(instance.GetInstanceGeometry()))
-                    yield return solid;
+                foreach (Solid nested in Solids(instance.GetInstanceGeometry()))
+                    yield return nested;
         }
     }
 

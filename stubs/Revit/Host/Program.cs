@@ -54,7 +54,9 @@ static class Program
             catch (Exception ex) { result = Result.Failed; message = ex.Message; }
             Console.WriteLine("Command " + args[1] + ": " + result + (message.Length > 0 ? " " + message : ""));
         }
-        foreach (var application in applications) application.OnShutdown(controlled);
+        foreach (var application in applications)
+            try { application.OnShutdown(controlled); }
+            catch (Exception ex) { Console.WriteLine("OnShutdown " + application.GetType().FullName + " failed: " + ex.Message); }
         return result == Result.Failed ? 1 : 0;
     }
 }

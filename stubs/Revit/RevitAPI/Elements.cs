@@ -8,6 +8,8 @@ namespace Autodesk.Revit.DB
     public class ElementId : IEquatable<ElementId>
     {
         public ElementId(long value) { Value = value; }
+        public ElementId(BuiltInCategory category) : this((long)category) { }
+        public ElementId(BuiltInParameter parameter) : this((long)parameter) { }
         public long Value { get; }
         public static ElementId InvalidElementId { get; } = new(-1);
         public bool Equals(ElementId other) => other is not null && other.Value == Value;
@@ -18,7 +20,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => Value.ToString();
     }
 
-    public class Element
+    public partial class Element
     {
         internal readonly Dictionary<Guid, ExtensibleStorage.Entity> entities = [];
         public Document Document { get; internal set; }
@@ -47,7 +49,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ElementType : Element { }
+    public partial class ElementType : Element { }
 
     public class Level : Element
     {
@@ -75,6 +77,16 @@ namespace Autodesk.Revit.DB
         public bool IsModifiable { get; internal set; }
         public bool IsReadOnly => false;
         public bool IsFamilyDocument { get; internal set; }
+        internal readonly BasePoint[] basePoints = new BasePoint[2];
+        internal TransactionGroup openGroup;
+        public string Title { get; set; } = "Project";
+        public ApplicationServices.Application Application { get; internal set; } = new();
+        public Creation.Document Create => new(this);
+        public Creation.FamilyItemFactory FamilyCreate => new(this);
+        public FamilyManager FamilyManager { get; } = new();
+        public Family OwnerFamily { get; internal set; }
+        public View ActiveView { get; set; }
+        internal readonly List<FailureMessage> failures = [];
 
         internal void CheckModifiable()
         {
@@ -111,7 +123,34 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> Delete(ICollection<ElementId> ids) => ids.SelectMany(Delete).ToList();
 
-        public void Regenerate() => CheckModifiable();
+        public bool Regenerate() { CheckModifiable(); return true; }
+
+        /// <summary>Keeps how to take back a change to an element, for when the open transaction is rolled back.</summary>
+        internal void Record(Action undo) { CheckModifiable(); openTransaction?.undo.Add(undo); }
+
+        /// <summary>Family files are Revit's own format, which this stand-in cannot read: nothing is loaded.</summary>
+        public bool LoadFamily(string fileName, out Family family) { CheckModifiable(); family = null; return false; }
+        public void Close(bool saveModified) => elements.Clear();
+        public void PostFailure(FailureMessage message) => failures.Add(message);
+
+        /// <summary>A family document with the family's forms, for editing.</summary>
+        public Document EditFamily(Family family) => family.source ?? throw new Exceptions.ArgumentException("The family cannot be edited.");
+
+        /// <summary>
+        /// Loads this family document into another document as a family with one symbol per family
+        /// type; the symbol's geometry is the document's forms and extrusions.
+        /// </summary>
+        public Family LoadFamily(Document target)
+        {
+            if (!IsFamilyDocument) throw new Exceptions.InvalidOperationException("Only a family document can be loaded.");
+            target.CheckModifiable();
+            var family = target.AddElement(new Family { Name = Title, source = this, FamilyCategory = OwnerFamily.FamilyCategory });
+            var geometry = new GeometryElement();
+            foreach (var element in Elements) geometry.objects.AddRange(element.get_Geometry(new Options()).OfType<Solid>());
+            foreach (var type in FamilyManager.types.DefaultIfEmpty(new FamilyType(Title)))
+                family.symbols.Add(target.AddElement(new FamilySymbol { Name = type.Name, Family = family, Category = family.FamilyCategory, geometry = geometry }).Id);
+            return family;
+        }
     }
 
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error }
@@ -120,6 +159,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document document;
         internal readonly List<Element> added = [], deleted = [];
+        internal readonly List<Action> undo = [];
         private FailureHandlingOptions options = new();
 
         public Transaction(Document document, string name) { this.document = document; Name = name; }
@@ -140,6 +180,8 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Commit()
         {
             if (Status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
+            document.openGroup?.added.AddRange(added);
+            document.openGroup?.deleted.AddRange(deleted);
             Close();
             return Status = TransactionStatus.Committed;
         }
@@ -150,6 +192,7 @@ namespace Autodesk.Revit.DB
             if (Status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
             foreach (var element in added) document.elements.Remove(element.Id.Value);
             foreach (var element in deleted) document.elements[element.Id.Value] = element;
+            for (int i = undo.Count - 1; i >= 0; i--) undo[i]();
             Close();
             return Status = TransactionStatus.RolledBack;
         }
@@ -164,6 +207,78 @@ namespace Autodesk.Revit.DB
         {
             if (Status == TransactionStatus.Started) RollBack();
         }
+    }
+
+    /// <summary>Groups transactions so that they can be taken back together.</summary>
+    public class TransactionGroup : IDisposable
+    {
+        private readonly Document document;
+        private TransactionGroup outer;
+        internal readonly List<Element> added = [], deleted = [];
+        public TransactionGroup(Document document, string name) { this.document = document; Name = name; }
+        public string Name { get; }
+        public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
+
+        public TransactionStatus Start()
+        {
+            outer = document.openGroup;
+            document.openGroup = this;
+            return Status = TransactionStatus.Started;
+        }
+
+        private TransactionStatus Close(TransactionStatus status)
+        {
+            if (Status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction group has not been started.");
+            document.openGroup = outer;
+            if (status == TransactionStatus.Committed) { outer?.added.AddRange(added); outer?.deleted.AddRange(deleted); }
+            return Status = status;
+        }
+
+        public TransactionStatus Commit() => Close(TransactionStatus.Committed);
+        public TransactionStatus Assimilate() => Close(TransactionStatus.Committed);
+
+        public TransactionStatus RollBack()
+        {
+            foreach (var element in added) document.elements.Remove(element.Id.Value);
+            foreach (var element in deleted) document.elements[element.Id.Value] = element;
+            return Close(TransactionStatus.RolledBack);
+        }
+
+        public void Dispose() { if (Status == TransactionStatus.Started) RollBack(); }
+    }
+
+    /// <summary>A part of the open transaction that can be taken back alone.</summary>
+    public class SubTransaction : IDisposable
+    {
+        private readonly Document document;
+        private int addedMark, deletedMark, undoMark;
+        public SubTransaction(Document document) { this.document = document; }
+        public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
+
+        public TransactionStatus Start()
+        {
+            var open = document.openTransaction ?? throw new Exceptions.InvalidOperationException("A sub-transaction needs an open transaction.");
+            addedMark = open.added.Count;
+            deletedMark = open.deleted.Count;
+            undoMark = open.undo.Count;
+            return Status = TransactionStatus.Started;
+        }
+
+        public TransactionStatus Commit() => Status = TransactionStatus.Committed;
+
+        public TransactionStatus RollBack()
+        {
+            var open = document.openTransaction;
+            foreach (var element in open.added.Skip(addedMark)) document.elements.Remove(element.Id.Value);
+            foreach (var element in open.deleted.Skip(deletedMark)) document.elements[element.Id.Value] = element;
+            for (int i = open.undo.Count - 1; i >= undoMark; i--) open.undo[i]();
+            open.undo.RemoveRange(undoMark, open.undo.Count - undoMark);
+            open.added.RemoveRange(addedMark, open.added.Count - addedMark);
+            open.deleted.RemoveRange(deletedMark, open.deleted.Count - deletedMark);
+            return Status = TransactionStatus.RolledBack;
+        }
+
+        public void Dispose() { if (Status == TransactionStatus.Started) RollBack(); }
     }
 
     public class FailureHandlingOptions
@@ -200,6 +315,16 @@ namespace Autodesk.Revit.Exceptions
     public class InvalidOperationException : System.InvalidOperationException
     {
         public InvalidOperationException(string message) : base(message) { }
+    }
+
+    public class OperationCanceledException : System.OperationCanceledException
+    {
+        public OperationCanceledException(string message) : base(message) { }
+    }
+
+    public class InvalidObjectException : InvalidOperationException
+    {
+        public InvalidObjectException(string message) : base(message) { }
     }
 
     public class ModificationOutsideTransactionException : InvalidOperationException

@@ -82,6 +82,7 @@ namespace Autodesk.Revit.DB
 
     public abstract class GeometryObject { }
 
+
     public enum SetComparisonResult { Disjoint, Overlap, Subset, Superset, Equal }
 
     /// <summary>The closest point found by a projection, its raw curve parameter or surface UV, and the distance.</summary>
@@ -97,7 +98,7 @@ namespace Autodesk.Revit.DB
     /// A curve over a raw parameter range [start, end]; normalized parameters map that range to
     /// [0, 1]. Unbound curves are not made here.
     /// </summary>
-    public abstract class Curve : GeometryObject
+    public abstract partial class Curve : GeometryObject
     {
         private protected double start, end;
         public bool IsBound => true;
@@ -248,7 +249,9 @@ namespace Autodesk.Revit.DB
     public class CurveLoop : IEnumerable<Curve>
     {
         private readonly List<Curve> curves = [];
-        public void Append(Curve curve) => curves.Add(curve);
+        public static CurveLoop Create(IList<Curve> curves) { var loop = new CurveLoop(); loop.curves.AddRange(curves); return loop; }
+        public int NumberOfCurves() => curves.Count;
+        public bool Append(Curve curve) { curves.Add(curve); return true; }
         public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }

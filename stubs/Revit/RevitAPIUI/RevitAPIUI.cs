@@ -42,6 +42,8 @@ namespace Autodesk.Revit.UI
             ui.Ribbon.Tabs[tabName] = new List<RibbonPanel>();
         }
         public List<RibbonPanel> GetRibbonPanels(string tabName) => ui.GetRibbonPanels(tabName);
+        public AddInId ActiveAddInId { get; set; } = new(Guid.Empty);
+        public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication { get; } = new();
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
             var panels = ui.Ribbon.Panels(tabName);
@@ -52,6 +54,12 @@ namespace Autodesk.Revit.UI
 
     public class UIApplication
     {
+        public UIApplication() { }
+        public UIApplication(Autodesk.Revit.ApplicationServices.Application application) { Application = application; }
+        public Autodesk.Revit.ApplicationServices.Application Application { get; } = new();
+        public event EventHandler<Events.IdlingEventArgs>? Idling;
+        /// <summary>Raises Idling, as the host does when it has nothing else to do.</summary>
+        public void RaiseIdling() => Idling?.Invoke(this, new Events.IdlingEventArgs());
         public Ribbon Ribbon { get; } = new();
         public UIDocument? ActiveUIDocument { get; set; }
         public IntPtr MainWindowHandle { get; set; }
@@ -62,6 +70,10 @@ namespace Autodesk.Revit.UI
     {
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
+        public Selection.Selection Selection { get; } = new();
+        public View? ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+        public IList<UIView> GetOpenUIViews() => ActiveView is null ? [] : [new UIView(ActiveView)];
+        public void RefreshActiveView() { }
     }
 
     public class ExternalCommandData
@@ -142,4 +154,87 @@ namespace Autodesk.Revit.UI
 namespace Autodesk.Revit.UI.Events
 {
     public class IdlingEventArgs : EventArgs { }
+}
+
+namespace Autodesk.Revit.UI
+{
+    public interface IExternalEventHandler
+    {
+        void Execute(UIApplication app);
+        string GetName();
+    }
+
+    /// <summary>A request to run a handler when the host is next idle; the host runs raised events through RunPending.</summary>
+    public class ExternalEvent : IDisposable
+    {
+        private static readonly List<ExternalEvent> raised = [];
+        private readonly IExternalEventHandler handler;
+        private ExternalEvent(IExternalEventHandler handler) { this.handler = handler; }
+        public static ExternalEvent Create(IExternalEventHandler handler) => new(handler);
+        public ExternalEventRequest Raise() { if (raised.Contains(this)) return ExternalEventRequest.Pending; raised.Add(this); return ExternalEventRequest.Accepted; }
+        public static void RunPending(UIApplication app) { var now = raised.ToList(); raised.Clear(); foreach (var e in now) e.handler.Execute(app); }
+        public void Dispose() => raised.Remove(this);
+    }
+
+    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+
+    /// <summary>The window of an open view: its place on screen and the model corners it shows.</summary>
+    public class UIView
+    {
+        private readonly View view;
+        internal UIView(View view) { this.view = view; }
+        public ElementId ViewId => view.Id;
+        public Rectangle GetWindowRectangle() => new(0, 0, 800, 600);
+        public IList<XYZ> GetZoomCorners() => [new XYZ(-50, -37.5, 0), new XYZ(50, 37.5, 0)];
+    }
+}
+
+namespace Autodesk.Revit.UI.Selection
+{
+    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement, Subelement }
+
+    [Flags]
+    public enum ObjectSnapTypes { None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4, WorkPlaneGrid = 8, Intersections = 16, Centers = 32, Perpendicular = 64, Tangents = 128, Quadrants = 256, Points = 512, CodePoints = 1024 }
+
+    public interface ISelectionFilter
+    {
+        bool AllowElement(Element elem);
+        bool AllowReference(Reference reference, XYZ position);
+    }
+
+    /// <summary>
+    /// The selection, and the user's picks: the host has no user, so each pick takes the next
+    /// reference or point queued for it and, when none is left, is cancelled as when the user
+    /// presses Escape.
+    /// </summary>
+    public class Selection
+    {
+        private List<ElementId> selected = [];
+        public Queue<Reference> PendingPicks { get; } = new();
+        public Queue<XYZ> PendingPoints { get; } = new();
+        public ICollection<ElementId> GetElementIds() => selected.ToList();
+        public void SetElementIds(ICollection<ElementId> ids) => selected = ids.ToList();
+
+        public Reference PickObject(ObjectType objectType, ISelectionFilter filter, string statusPrompt)
+        {
+            while (PendingPicks.Count > 0)
+            {
+                var pick = PendingPicks.Dequeue();
+                if (filter is null || filter.AllowElement(pick.Element)) return pick;
+            }
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user cancelled the pick.");
+        }
+
+        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null!, statusPrompt);
+
+        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter filter, string statusPrompt)
+        {
+            var picks = new List<Reference>();
+            while (PendingPicks.Count > 0) { var pick = PendingPicks.Dequeue(); if (filter is null || filter.AllowElement(pick.Element)) picks.Add(pick); }
+            return picks.Count > 0 ? picks : throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user cancelled the pick.");
+        }
+
+        public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt) =>
+            PendingPoints.Count > 0 ? PendingPoints.Dequeue() : throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user cancelled the pick.");
+    }
 }
