@@ -250,7 +250,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Curve> curves = [];
         public static CurveLoop Create(IList<Curve> curves) { var loop = new CurveLoop(); loop.curves.AddRange(curves); return loop; }
-        public int NumberOfCurves() => curves.Count;
         public bool Append(Curve curve) { curves.Add(curve); return true; }
         public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

@@ -9,8 +9,7 @@ namespace Autodesk.Revit.DB
 {
     public enum BuiltInCategory : long
     {
-        INVALID = -1, OST_GenericModel = -2000151, OST_ProfileFamilies = -2000127, OST_Walls = -2000011, OST_Floors = -2000032,
-        OST_StairsRailing = -2000126, OST_Lines = -2000051, OST_Toposolid = -2000180, OST_DetailComponents = -2002000,
+        OST_GenericModel = -2000151, OST_Walls = -2000011, OST_Floors = -2000032, OST_StairsRailing = -2000126, OST_Lines = -2000051, OST_Toposolid = -2000180,
     }
 
     public enum BuiltInParameter : long
@@ -116,14 +115,13 @@ namespace Autodesk.Revit.DB
         public ElementId SketchId { get; internal set; } = ElementId.InvalidElementId;
         public WallType WallType => Document.GetElement(typeId) as WallType;
         public double Width => WallType?.Width ?? 0.5;
-        public bool Flipped { get; internal set; }
         private double Height => get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble();
         private double BaseOffset => get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble();
         private double Base => ((Document.GetElement(LevelId) as Level)?.Elevation ?? 0) + BaseOffset;
 
         public static Wall Create(Document document, Curve curve, ElementId wallTypeId, ElementId levelId, double height, double offset, bool flip, bool structural)
         {
-            var wall = document.AddElement(new Wall { LevelId = levelId, typeId = wallTypeId, Location = new LocationCurve(curve), Flipped = flip });
+            var wall = document.AddElement(new Wall { LevelId = levelId, typeId = wallTypeId, Location = new LocationCurve(curve) });
             wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).Set(height);
             wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).Set(offset);
             return wall;
@@ -209,7 +207,6 @@ namespace Autodesk.Revit.DB
     {
         internal List<CompoundStructureLayer> layers = [];
         public void SetLayers(IList<CompoundStructureLayer> newLayers) => layers = newLayers.ToList();
-        public IList<CompoundStructureLayer> GetLayers() => layers.ToList();
         public double GetWidth() => layers.Sum(layer => layer.Width);
     }
 
@@ -254,13 +251,6 @@ namespace Autodesk.Revit.DB
     public class Toposolid : Floor
     {
         public Toposolid() { Category = new(BuiltInCategory.OST_Toposolid); }
-
-        public static new Toposolid Create(Document document, IList<CurveLoop> profile, ElementId typeId, ElementId levelId)
-        {
-            var solid = document.AddElement(new Toposolid { LevelId = levelId, typeId = typeId, boundary = GeometryCreationUtilities.Polygon(profile[0]) });
-            solid.editor = new SlabShapeEditor(solid);
-            return solid;
-        }
     }
 
     public enum SlabShapeVertexType { Invalid, Corner, Edge, Interior }
@@ -366,8 +356,6 @@ namespace Autodesk.Revit.DB
             floor.Document.Record(() => vertex.offset = old);
             vertex.offset = offset;
         }
-
-        public void ResetSlabShape() { foreach (var v in vertices) v.offset = 0; }
 
         /// <summary>The offset of the top at a plan point: the offset of the nearest shaping point.</summary>
         internal double OffsetAt(XYZ point) =>

@@ -24,7 +24,6 @@ namespace Autodesk.Revit.ApplicationServices
     public class ControlledApplication
     {
         public event EventHandler<DB.Events.DocumentOpenedEventArgs> DocumentOpened;
-        public void RaiseDocumentOpened(Document document) => DocumentOpened?.Invoke(this, new DB.Events.DocumentOpenedEventArgs(document));
     }
 }
 
@@ -68,7 +67,6 @@ namespace Autodesk.Revit.DB
     {
         public AddInId(Guid value) { Value = value; }
         public Guid Value { get; }
-        public Guid GetGUID() => Value;
     }
 
     public class UpdaterId
@@ -76,7 +74,6 @@ namespace Autodesk.Revit.DB
         public UpdaterId(AddInId addInId, Guid updaterGuid) { AddInId = addInId; Guid = updaterGuid; }
         public AddInId AddInId { get; }
         public Guid Guid { get; }
-        public Guid GetGUID() => Guid;
     }
 
     public enum ChangePriority { Views, Annotations, MEPCalculations, GridsLevelsReferencePlanes, FloorsRoofsStructuralWalls, DoorsOpeningsWindows, MEPAccessoriesFittingsSegmentsWires, MEPFixtures, MEPSystems, RoomsSpacesZones, Structure, Rebar }
@@ -93,12 +90,11 @@ namespace Autodesk.Revit.DB
     public class UpdaterData
     {
         private readonly Document document;
-        private readonly List<ElementId> added, modified, deleted;
-        public UpdaterData(Document document, IEnumerable<ElementId> added, IEnumerable<ElementId> modified, IEnumerable<ElementId> deleted) { this.document = document; this.added = added.ToList(); this.modified = modified.ToList(); this.deleted = deleted.ToList(); }
+        private readonly List<ElementId> added, modified;
+        public UpdaterData(Document document, IEnumerable<ElementId> added, IEnumerable<ElementId> modified) { this.document = document; this.added = added.ToList(); this.modified = modified.ToList(); }
         public Document GetDocument() => document;
         public ICollection<ElementId> GetAddedElementIds() => added;
         public ICollection<ElementId> GetModifiedElementIds() => modified;
-        public ICollection<ElementId> GetDeletedElementIds() => deleted;
     }
 
     /// <summary>The updaters registered in the session, each with the triggers added for it.</summary>
@@ -115,7 +111,6 @@ namespace Autodesk.Revit.DB
         public static bool IsUpdaterRegistered(UpdaterId id) => registered.ContainsKey(id.Guid);
         public static void UnregisterUpdater(UpdaterId id) => registered.Remove(id.Guid);
         public static void AddTrigger(UpdaterId id, ElementFilter filter, ChangeType change) => registered[id.Guid].Triggers.Add((filter, change));
-        public static void AddTrigger(UpdaterId id, Document document, ElementFilter filter, ChangeType change) => AddTrigger(id, filter, change);
     }
 
     public class FailureDefinitionId
@@ -137,8 +132,8 @@ namespace Autodesk.Revit.DB
     {
         public FailureMessage(FailureDefinitionId id) { Id = id; }
         public FailureDefinitionId Id { get; }
-        public ICollection<ElementId> FailingElements { get; } = new List<ElementId>();
-        public FailureMessage SetFailingElement(ElementId id) { FailingElements.Add(id); return this; }
+        public ElementId FailingElement { get; private set; } = ElementId.InvalidElementId;
+        public FailureMessage SetFailingElement(ElementId id) { FailingElement = id; return this; }
     }
 
     public enum RevitAPIEventStatus { Cancelled = -2, Failed = -1, Succeeded = 0 }

@@ -67,9 +67,7 @@ namespace Autodesk.Revit.DB
     /// <summary>A reference to an element picked or found in the model, with the point it was picked at.</summary>
     public class Reference
     {
-        public Reference(Element element) { Element = element; ElementId = element.Id; }
-        /// <summary>The element referred to, which a pick filter is asked about.</summary>
-        public Element Element { get; }
+        public Reference(Element element) { ElementId = element.Id; }
         public ElementId ElementId { get; }
         public XYZ GlobalPoint { get; set; }
     }

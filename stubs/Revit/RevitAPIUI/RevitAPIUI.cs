@@ -164,19 +164,14 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-    /// <summary>A request to run a handler when the host is next idle; the host runs raised events through RunPending.</summary>
+    /// <summary>A request to run a handler in the API context when Revit is next idle; the host example takes no such requests.</summary>
     public class ExternalEvent : IDisposable
     {
-        private static readonly List<ExternalEvent> raised = [];
-        private readonly IExternalEventHandler handler;
-        private ExternalEvent(IExternalEventHandler handler) { this.handler = handler; }
-        public static ExternalEvent Create(IExternalEventHandler handler) => new(handler);
-        public ExternalEventRequest Raise() { if (raised.Contains(this)) return ExternalEventRequest.Pending; raised.Add(this); return ExternalEventRequest.Accepted; }
-        public static void RunPending(UIApplication app) { var now = raised.ToList(); raised.Clear(); foreach (var e in now) e.handler.Execute(app); }
-        public void Dispose() => raised.Remove(this);
+        private ExternalEvent() { }
+        public static ExternalEvent Create(IExternalEventHandler handler) => new();
+        public void Raise() { }
+        public void Dispose() { }
     }
-
-    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
 
     /// <summary>The window of an open view: its place on screen and the model corners it shows.</summary>
     public class UIView
@@ -203,38 +198,18 @@ namespace Autodesk.Revit.UI.Selection
     }
 
     /// <summary>
-    /// The selection, and the user's picks: the host has no user, so each pick takes the next
-    /// reference or point queued for it and, when none is left, is cancelled as when the user
-    /// presses Escape.
+    /// The selection, and the user's picks: the host example has no user, so every pick is
+    /// cancelled, as when the user presses Escape.
     /// </summary>
     public class Selection
     {
         private List<ElementId> selected = [];
-        public Queue<Reference> PendingPicks { get; } = new();
-        public Queue<XYZ> PendingPoints { get; } = new();
         public ICollection<ElementId> GetElementIds() => selected.ToList();
         public void SetElementIds(ICollection<ElementId> ids) => selected = ids.ToList();
-
-        public Reference PickObject(ObjectType objectType, ISelectionFilter filter, string statusPrompt)
-        {
-            while (PendingPicks.Count > 0)
-            {
-                var pick = PendingPicks.Dequeue();
-                if (filter is null || filter.AllowElement(pick.Element)) return pick;
-            }
-            throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user cancelled the pick.");
-        }
-
-        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null!, statusPrompt);
-
-        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter filter, string statusPrompt)
-        {
-            var picks = new List<Reference>();
-            while (PendingPicks.Count > 0) { var pick = PendingPicks.Dequeue(); if (filter is null || filter.AllowElement(pick.Element)) picks.Add(pick); }
-            return picks.Count > 0 ? picks : throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user cancelled the pick.");
-        }
-
-        public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt) =>
-            PendingPoints.Count > 0 ? PendingPoints.Dequeue() : throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user cancelled the pick.");
+        private static Exception Cancelled() => new Autodesk.Revit.Exceptions.OperationCanceledException("The user cancelled the pick.");
+        public Reference PickObject(ObjectType objectType, ISelectionFilter filter, string statusPrompt) => throw Cancelled();
+        public Reference PickObject(ObjectType objectType, string statusPrompt) => throw Cancelled();
+        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter filter, string statusPrompt) => throw Cancelled();
+        public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt) => throw Cancelled();
     }
 }
