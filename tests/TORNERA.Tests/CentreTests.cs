@@ -6,6 +6,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Microsoft.Win32;
 using Xunit;
+using Form = System.Windows.Forms.Form;
 
 // The tests set process-wide settings (XDG_DATA_HOME, server addresses), so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -7,6 +7,7 @@
  * builds one from the same array layout.
  */
 using Velrivia.WallsExchange;
+using Z = Autodesk.Revit.DB;
 
 namespace Licensing;
 

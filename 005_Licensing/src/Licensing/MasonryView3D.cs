@@ -89,7 +89,7 @@ internal sealed class MasonryView3D : Grid
             // A piece with its own colour gets that colour's mesh; mortar, and pieces whose label
             // equals the resource string, go to the mortar mesh; everything else goes to the brick
             // mesh.
-            var target = !string.IsNullOrEmpty(piece.Colour) ? GetMesh(piece.Colour, ref colours) : piece.Mortar || piece.Label == Velrivia.WallsExchange.Resources.Messages.eW() ? mortar : brick;
+            var target = !string.IsNullOrEmpty(piece.Colour) ? GetMesh(piece.Colour, ref colours) : piece.Mortar || piece.Label == global::Resources.Messages.eW() ? mortar : brick;
             var end = profile.Select(q => point(q, length)).ToArray();
             var start = profile.Select(flat).ToArray();
             // The far cap takes each triangle in reverse order so that the two caps wind in
@@ -162,7 +162,7 @@ internal sealed class MasonryView3D : Grid
                 if (indices.Any(d => d != a && d != b && d != c && sign * CrossProduct(points[a], points[b], points[d]) >= -1e-9 && sign * CrossProduct(points[b], points[c], points[d]) >= -1e-9 && sign * CrossProduct(points[c], points[a], points[d]) >= -1e-9)) continue;
                 triangles.Add((a, b, c)); indices.RemoveAt(i); clipped = true; break;
             }
-            if (!clipped) throw new System.InvalidOperationException(Velrivia.WallsExchange.Resources.Messages.fL());
+            if (!clipped) throw new System.InvalidOperationException(global::Resources.Messages.fL());
         }
         triangles.Add((indices[0], indices[1], indices[2]));
         return triangles;

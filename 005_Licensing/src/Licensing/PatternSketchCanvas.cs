@@ -7,6 +7,11 @@
  * undo stack, clears redo and raises Changed. Undo, Redo and ClearStrokes swap whole copies
  * through Restore.
  */
+using Y = System.Windows;
+using YW = System.Windows;
+using YM = System.Windows.Media;
+using YI = System.Windows.Input;
+
 namespace Licensing;
 
 internal sealed class PatternSketchCanvas : Y.FrameworkElement
@@ -23,7 +28,7 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
     /// of Area.
     /// </summary>
     internal int Divisions = 20;
-    internal string Tool = Resources.Messages.ID();
+    internal string Tool = global::Resources.Messages.ID();
     internal readonly List<List<Velrivia.WallsExchange.SketchEdge>> Strokes = new();
     /// <summary>
     /// Each entry is a full copy of Strokes, not a difference.
@@ -145,12 +150,12 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
             YM.Pen preview = new(YM.Brushes.DodgerBlue, 1.5);
             // Preview of the four-edge tool: a box from start to hover, matching the edges built
             // on release.
-            if (Tool == Resources.Messages.Jp())
+            if (Tool == global::Resources.Messages.Jp())
             {
                 YW.Point corner = ToScreen(start.Value), opposite = ToScreen(hover.Value);
                 dc.DrawRectangle(null, preview, new YW.Rect(corner, opposite));
             }
-            else if (Tool == Resources.Messages.JQ())
+            else if (Tool == global::Resources.Messages.JQ())
             {
                 // The freehand preview shows the raw trace, not the simplified path that is
                 // stored.
@@ -173,7 +178,7 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
         // With an anchor set, the tool that sets polyStart adds a segment on each click and moves
         // the anchor without starting a drag; the first click still falls through to a normal
         // drag.
-        if (Tool == Resources.Messages.Jq() && polyStart.HasValue)
+        if (Tool == global::Resources.Messages.Jq() && polyStart.HasValue)
         {
             AddStroke(new() { new(polyStart.Value, p) });
             polyStart = p;
@@ -194,7 +199,7 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
         if (!start.HasValue) return;
         hover = ToGrid(e.GetPosition(this));
         // trace[^1] always exists because mouse down added the first point.
-        if (Tool == Resources.Messages.JQ() && trace[^1] != hover && trace.Count < 4000)
+        if (Tool == global::Resources.Messages.JQ() && trace[^1] != hover && trace.Count < 4000)
             trace.Add(hover.Value);
         InvalidateVisual();
     }
@@ -205,14 +210,14 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
         if (!start.HasValue) return;
         Velrivia.WallsExchange.SketchPoint from = start.Value, to = ToGrid(e.GetPosition(this));
         List<Velrivia.WallsExchange.SketchEdge> edges = new();
-        if (Tool == Resources.Messages.Jp())
+        if (Tool == global::Resources.Messages.Jp())
         {
             // c and d are the other two corners, and the edges run from, c, to, d, back to from.
             // From (2,3) to (6,8) gives c (6,3) and d (2,8).
             Velrivia.WallsExchange.SketchPoint c = new(to.X, from.Y), d = new(from.X, to.Y);
             edges.AddRange(new Velrivia.WallsExchange.SketchEdge[] { new(from, c), new(c, to), new(to, d), new(d, from) });
         }
-        else if (Tool == Resources.Messages.JQ())
+        else if (Tool == global::Resources.Messages.JQ())
         {
             List<Velrivia.WallsExchange.SketchPoint> points = Velrivia.WallsExchange.PatSketch.Simplify(trace, .7);
             for (int i = 1; i < points.Count; i++)
@@ -221,7 +226,7 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
         else
             edges.Add(new(from, to));
         // The first drag of the polyline tool leaves its end as the anchor for later clicks.
-        if (Tool == Resources.Messages.Jq())
+        if (Tool == global::Resources.Messages.Jq())
             polyStart = to;
         start = hover = null;
         ReleaseMouseCapture();
@@ -255,7 +260,7 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
         // whole, with a message and no undo entry.
         if (Strokes.Sum(stroke => stroke.Count) + edges.Count > 256)
         {
-            System.Windows.MessageBox.Show(Resources.Messages.JR(), Resources.Messages.Jr());
+            System.Windows.MessageBox.Show(global::Resources.Messages.JR(), global::Resources.Messages.Jr());
             return;
         }
         // The state is saved before the stroke is added, so Undo removes just this stroke.

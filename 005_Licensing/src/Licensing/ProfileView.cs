@@ -20,7 +20,7 @@ internal sealed class ProfileView : FrameworkElement
         dc.DrawRectangle(Brushes.WhiteSmoke, null, new(RenderSize));
         // Past the background, nothing is drawn unless the design's mode equals the mode string
         // taken from the resources.
-        if (d.Mode != Velrivia.WallsExchange.Resources.Messages.CK()) return;
+        if (d.Mode != global::Resources.Messages.CK()) return;
         var profile = JointProfile.Sample(JointProfile.Outline(d.BedProfile, d.Bed, d.BedDepth, System.Math.Max(20, d.BedDepth + 10), false), 12);
         // Fits 25 depth units into the width less 50 pixels, and the joint height plus 10 (at
         // least 18) into the height less 30; a 250×150 view with Bed 10 gives min(200/25, 120/20)

@@ -176,7 +176,7 @@ internal static class ShellBuilder
             // A partial panel is retriangulated from its clipped pieces. With topologyCheck on,
             // this goes through TriangulatePanelOutline, which rebuilds the pieces from their
             // boundary loops.
-            triangles = topologyCheck ? TriangulatePanelOutline(triangles) : PolygonOps.RefineUnchecked(triangles);
+            triangles = topologyCheck ? TriangulatePanelOutline(triangles) : PolygonOps.SplitAtVertices(triangles);
         }
         var refined = new List<Point2[]>();
         // Midpoint subdivision splits a triangle into four at each level, so depth 3 yields 64
@@ -228,15 +228,15 @@ internal static class ShellBuilder
             // RefineEdges is given 0.8 on planar faces, and CurvedEdgeTolerance with its last flag
             // set on curved faces; only curved faces also go through RefineByQuality.
             refined = source.Face is PlanarFace
-                ? PolygonOps.RefineEdges(refined, 0.8, Dist, false)
-                : PolygonOps.RefineEdges(refined, CurvedEdgeTolerance, Dist, true);
+                ? PolygonOps.CollapseShortEdges(refined, 0.8, Dist, false)
+                : PolygonOps.CollapseShortEdges(refined, CurvedEdgeTolerance, Dist, true);
             if (source.Face is not PlanarFace)
-                refined = PolygonOps.RefineByQuality(refined, Quality);
+                refined = PolygonOps.FlipEdges(refined, Quality);
         }
         // BuildTopology merges the triangles into unique points and index triples. Each point's
         // two vertices are added in this fixed order because Coincident, the caps and the walls
         // all address them as 2k and 2k+1.
-        var (points, indexedTriangles) = PolygonOps.BuildTopology(refined);
+        var (points, indexedTriangles) = PolygonOps.BuildMesh(refined);
         foreach (var point in points)
         {
             double offset = Geometry.BowOffset(point, panel.Cell, data);
@@ -259,7 +259,7 @@ internal static class ShellBuilder
         bool Coincident(int a, int b) => mesh.Vertices[a * 2].DistanceTo(mesh.Vertices[b * 2]) < 1e-08
             && mesh.Vertices[a * 2 + 1].DistanceTo(mesh.Vertices[b * 2 + 1]) < 1e-08;
 
-        foreach (var face in PolygonOps.WeldFaces(indexedTriangles, Coincident))
+        foreach (var face in PolygonOps.MergeVertices(indexedTriangles, Coincident))
         {
             // Indices are doubled to address each point's inner vertex. A triangle with zero area
             // on the inner layer is dropped.
@@ -304,7 +304,7 @@ internal static class ShellBuilder
     /// </summary>
     internal static void OrientFaces(MeshGeometry mesh)
     {
-        var normalised = PolygonOps.NormaliseFaces(mesh.Faces);
+        var normalised = PolygonOps.OrientFaces(mesh.Faces);
         mesh.Faces.Clear();
         mesh.Faces.AddRange(normalised);
         foreach (var component in PolygonOps.FaceComponents(mesh.Faces))
@@ -619,9 +619,9 @@ internal static class ShellBuilder
     /// </summary>
     internal static List<Point2[]> TriangulatePanelOutline(IReadOnlyList<Point2[]> triangles)
     {
-        var components = PolygonOps.TriangleComponents(triangles);
+        var components = PolygonOps.SplitIntoPatches(triangles);
         if (components.Count > 1) return components.SelectMany(c => TriangulatePanelOutline(c)).ToList();
-        var loops = PolygonOps.BoundaryLoops(triangles);
+        var loops = PolygonOps.ExtractOutlines(triangles);
         var islands = loops.Where(l => Geometry.SignedArea(l) > 0).ToList();
         var holes = loops.Where(l => Geometry.SignedArea(l) < 0).ToList();
         var refined = new List<Point2[]>();
@@ -631,7 +631,7 @@ internal static class ShellBuilder
             // is applied to every triangle vertex when mapping back.
             double minX = boundary.Min(p => p.X), minY = boundary.Min(p => p.Y);
             var localLoops = new List<List<Point2>> { boundary };
-            localLoops.AddRange(holes.Where(h => PolygonOps.PointInLoop(h[0], boundary)));
+            localLoops.AddRange(holes.Where(h => PolygonOps.ContainsPoint(h[0], boundary)));
             // Enlarges the loops so that their shortest edge longer than 1e-08 becomes at least
             // 0.01. A shortest edge of 0.002 gives scale 5; one of 0.5 leaves scale 1. If no edge
             // exceeds 1e-08, Min throws on the empty sequence.

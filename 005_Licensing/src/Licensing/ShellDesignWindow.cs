@@ -425,8 +425,8 @@ namespace Licensing
                     int count = design.Layout(dimensions.Item1, dimensions.Item2, dimensions.Item3).Count;
                     if (count > 150)
                     {
-                        preview.ViewFromDirection(e.A(selected, design.Interior));
-                        preview.LoadMeshes(e.A(selected));
+                        preview.ViewFromDirection(WallsExchangeGeometry.FaceDirection(selected, design.Interior));
+                        preview.LoadMeshes(WallsExchangeGeometry.Read(selected));
                         counts.Text = global::Resources.Messages.hP() + count + global::Resources.Messages.hp();
                         status.Text = global::Resources.Messages.hQ();
                         Result = design;
@@ -456,7 +456,7 @@ namespace Licensing
                     NativeShellDesign copy = WallSync.CloneDesign(design);
                     List<ElementId> sweepIds = WallShellTools.CreateWallSweeps(wall, copy);
                     sweepCount = sweepIds.Count;
-                    direction = e.A(wall, design.Interior);
+                    direction = WallsExchangeGeometry.FaceDirection(wall, design.Interior);
                     // Collects meshes for the wall followed by each sweep. Elements that are
                     // FamilyInstance are skipped.
                     foreach (ElementId id in new ElementId[1] { wall.Id }.Concat(sweepIds))
@@ -464,7 +464,7 @@ namespace Licensing
                         Element element = doc.GetElement(id);
                         if (!(element is FamilyInstance))
                         {
-                            meshes.AddRange(e.A(element));
+                            meshes.AddRange(WallsExchangeGeometry.Read(element));
                         }
                     }
                     // Rolling back discards the temporary wall and sweeps made inside this

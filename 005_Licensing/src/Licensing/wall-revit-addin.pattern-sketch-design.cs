@@ -32,9 +32,9 @@ internal static class WallPatternSelfTest
         List<PatDefinition> patterns = catalog.Where(x => x.Source == Resources.Messages.aC()).Concat(new[]
         {
             marking, marking.Transform(2, 30), PatSketch.WithJoints(marking, 2, 2, 0), PatSketch.WithJoints(marking, 2, 0, 0), PatSketch.WithJoints(marking, 0, 2, 0),
-            PatSketch.Generate(Resources.Messages.jG(), Resources.Messages.Iw(), 400, 400, 4,
+            PatSketch.Generate(Resources.Messages.jG(), Resources.Messages.Iw(), 400, 400, 4, new[] {
                 new SketchEdge(new SketchPoint(0, 0), new SketchPoint(4, 0)),
-                new SketchEdge(new SketchPoint(0, 0), new SketchPoint(0, 2)))
+                new SketchEdge(new SketchPoint(0, 0), new SketchPoint(0, 2)) })
         }).ToList();
         int checkedCount = 0;
         foreach (PatDefinition pattern in patterns)

@@ -23,6 +23,7 @@ namespace Autodesk.Revit.DB
     public partial class Element
     {
         internal readonly Dictionary<Guid, ExtensibleStorage.Entity> entities = [];
+        internal object MemberwiseCloneElement() { var copy = (Element)MemberwiseClone(); if (Location is LocationCurve c) copy.Location = new LocationCurve(c.Curve.Clone()); return copy; }
         public Document Document { get; internal set; }
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public string UniqueId { get; internal set; } = "";
@@ -54,10 +55,12 @@ namespace Autodesk.Revit.DB
     public class Level : Element
     {
         public double Elevation { get; set; }
+        public double ProjectElevation => Elevation;
     }
 
     public class Options
     {
+        public bool ComputeReferences { get; set; }
         public ViewDetailLevel DetailLevel { get; set; }
     }
 
@@ -87,6 +90,42 @@ namespace Autodesk.Revit.DB
         public Family OwnerFamily { get; internal set; }
         public View ActiveView { get; set; }
         internal readonly List<FailureMessage> failures = [];
+        internal readonly BindingMap bindings = new();
+        private readonly Dictionary<ElementTypeGroup, ElementId> defaultTypes = [];
+        public BindingMap ParameterBindings => bindings;
+        public bool IsLinked { get; internal set; }
+        public string PathName { get; internal set; } = "";
+        public ProjectInfo ProjectInformation { get; } = new() { UniqueId = Guid.NewGuid().ToString() };
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup group) => defaultTypes.TryGetValue(group, out var id) ? id : ElementId.InvalidElementId;
+        public void SetDefaultElementTypeId(ElementTypeGroup group, ElementId id) { CheckModifiable(); defaultTypes[group] = id; }
+
+        /// <summary>Revit writes the model file; the stand-in keeps only its path.</summary>
+        public void SaveAs(string path, SaveAsOptions options) { PathName = path; saved[path] = this; }
+        internal static readonly Dictionary<string, Document> saved = [];
+        public static Document Open(string path) => saved.TryGetValue(path, out var document) ? document : throw new Exceptions.ArgumentException("The model cannot be found.");
+        public bool IsValidObject => true;
+        public Settings Settings => new(this);
+
+        /// <summary>A rectangular opening cut through a wall between two points.</summary>
+        internal Opening NewOpening(Wall wall, XYZ first, XYZ second) => AddElement(new Opening { Host = wall, LevelId = wall.LevelId });
+
+        /// <summary>Rendering views to image files is Revit's; the stand-in makes none.</summary>
+        public void ExportImage(ImageExportOptions options) { }
+
+        /// <summary>A copy of an element from another document, moved by the transform.</summary>
+        internal ElementId Copy(Element element, Transform transform)
+        {
+            var copy = (Element)element.MemberwiseCloneElement();
+            AddElement(copy);
+            Move(copy, transform);
+            return copy.Id;
+        }
+
+        internal void Move(Element element, Transform transform)
+        {
+            CheckModifiable();
+            if (element.Location is LocationCurve curve) curve.Curve = curve.Curve.CreateTransformed(transform);
+        }
 
         internal void CheckModifiable()
         {
@@ -153,6 +192,13 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    /// <summary>The document's categories, with the built-in ones the add-ins use.</summary>
+    public class Settings
+    {
+        internal Settings(Document document) { }
+        public IEnumerable<Category> Categories => Enum.GetValues(typeof(BuiltInCategory)).Cast<BuiltInCategory>().Select(c => new Category(c));
+    }
+
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error }
 
     public class Transaction : IDisposable
@@ -216,6 +262,7 @@ namespace Autodesk.Revit.DB
         private TransactionGroup outer;
         internal readonly List<Element> added = [], deleted = [];
         public TransactionGroup(Document document, string name) { this.document = document; Name = name; }
+        public TransactionStatus GetStatus() => Status;
         public string Name { get; }
         public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
 
@@ -285,6 +332,8 @@ namespace Autodesk.Revit.DB
     {
         public IFailuresPreprocessor FailuresPreprocessor { get; private set; }
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { FailuresPreprocessor = preprocessor; return this; }
+        public bool ClearAfterRollback { get; private set; }
+        public FailureHandlingOptions SetClearAfterRollback(bool value) { ClearAfterRollback = value; return this; }
     }
 
     public interface IFailuresPreprocessor
@@ -299,7 +348,9 @@ namespace Autodesk.Revit.DB
     public class FailureMessageAccessor
     {
         internal FailureSeverity severity;
+        internal string description = "";
         public FailureSeverity GetSeverity() => severity;
+        public string GetDescriptionText() => description;
     }
 
     public class FailuresAccessor
@@ -317,9 +368,14 @@ namespace Autodesk.Revit.Exceptions
         public InvalidOperationException(string message) : base(message) { }
     }
 
-    public class OperationCanceledException : System.OperationCanceledException
+    public class OperationCanceledException : ApplicationException
     {
         public OperationCanceledException(string message) : base(message) { }
+    }
+
+    public class ApplicationException : System.Exception
+    {
+        public ApplicationException(string message) : base(message) { }
     }
 
     public class InvalidObjectException : InvalidOperationException

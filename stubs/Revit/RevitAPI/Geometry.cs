@@ -64,11 +64,37 @@ namespace Autodesk.Revit.DB
         }
 
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
+        public bool HasReflection => BasisX.CrossProduct(BasisY).DotProduct(BasisZ) < 0;
+        public Transform ScaleBasis(double scale) => new() { Origin = Origin, BasisX = BasisX * scale, BasisY = BasisY * scale, BasisZ = BasisZ * scale };
+
+        /// <summary>This transform applied after the other one.</summary>
+        public Transform Multiply(Transform right) => new() { Origin = OfPoint(right.Origin), BasisX = OfVector(right.BasisX), BasisY = OfVector(right.BasisY), BasisZ = OfVector(right.BasisZ) };
+
+        public static Transform CreateReflection(Plane plane)
+        {
+            XYZ Reflect(XYZ v) => v - plane.Normal * (2 * v.DotProduct(plane.Normal));
+            return new() { BasisX = Reflect(XYZ.BasisX), BasisY = Reflect(XYZ.BasisY), BasisZ = Reflect(XYZ.BasisZ), Origin = plane.Normal * (2 * plane.Origin.DotProduct(plane.Normal)) };
+        }
+
+        /// <summary>The inverse map, by the adjugate of the basis matrix.</summary>
+        public Transform Inverse
+        {
+            get
+            {
+                XYZ a = BasisX, b = BasisY, c = BasisZ;
+                var det = a.DotProduct(b.CrossProduct(c));
+                XYZ r0 = b.CrossProduct(c) / det, r1 = c.CrossProduct(a) / det, r2 = a.CrossProduct(b) / det;
+                var inverse = new Transform { BasisX = new XYZ(r0.X, r1.X, r2.X), BasisY = new XYZ(r0.Y, r1.Y, r2.Y), BasisZ = new XYZ(r0.Z, r1.Z, r2.Z) };
+                inverse.Origin = inverse.OfVector(Origin).Negate();
+                return inverse;
+            }
+        }
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
     }
 
     public class BoundingBoxXYZ
     {
+        public Transform Transform { get; set; } = Transform.Identity;
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
     }
@@ -255,8 +281,9 @@ namespace Autodesk.Revit.DB
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Plane
+    public class Plane : IDisposable
     {
+        public void Dispose() { }
         public XYZ Origin { get; private set; }
         public XYZ Normal { get; private set; }
         public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new() { Normal = normal.Normalize(), Origin = origin };

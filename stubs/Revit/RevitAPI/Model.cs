@@ -17,12 +17,17 @@ namespace Autodesk.Revit.DB
         INVALID = -1, ALL_MODEL_INSTANCE_COMMENTS = -1010106, ELEMENT_IS_CUTTING = -1013401, FAMILY_ALLOW_CUT_WITH_VOIDS = -1013403,
         FLOOR_HEIGHTABOVELEVEL_PARAM = -1001529, FLOOR_PARAM_IS_STRUCTURAL = -1001527, STAIRS_RAILING_HEIGHT_OFFSET = -1008550,
         WALL_BASE_OFFSET = -1001108, WALL_BOTTOM_IS_ATTACHED = -1001111, WALL_HEIGHT_TYPE = -1001107, WALL_TOP_IS_ATTACHED = -1001110,
-        WALL_TOP_OFFSET = -1001105, WALL_USER_HEIGHT_PARAM = -1001300,
+        WALL_TOP_OFFSET = -1001105, WALL_USER_HEIGHT_PARAM = -1001300, ALL_MODEL_MARK = -1001203, ALL_MODEL_TYPE_COMMENTS = -1010105,
+        FIRE_RATING = -1001013, SYMBOL_FAMILY_CLASS_NAME_PARAM = -1002050, VIEW_PHASE = -1012101, WALL_BASE_CONSTRAINT = -1001106,
+        WALL_REVEAL_PROFILE_PARAM = -1001314, WALL_SWEEP_CUTS_WALL_PARAM = -1001316, WALL_SWEEP_PROFILE_PARAM = -1001312,
     }
 
     public class Category
     {
         internal Category(BuiltInCategory id) { Id = new ElementId((long)id); Name = id.ToString(); }
+        public static Category GetCategory(Document document, BuiltInCategory id) => new(id);
+        public Category Parent => null;
+        public CategoryType CategoryType => CategoryType.Model;
         public ElementId Id { get; }
         public string Name { get; }
     }
@@ -32,6 +37,8 @@ namespace Autodesk.Revit.DB
     {
         private object value;
         public bool IsReadOnly { get; internal set; }
+        public StorageType StorageType { get; internal set; } = StorageType.Double;
+        public Definition Definition { get; internal set; }
         public bool HasValue => value != null;
         public double AsDouble() => value is double d ? d : value is int i ? i : 0;
         public int AsInteger() => value is int i ? i : value is double d ? (int)d : 0;
@@ -50,6 +57,14 @@ namespace Autodesk.Revit.DB
         internal readonly List<ElementId> cuttingVoids = [];
         internal ElementId typeId = ElementId.InvalidElementId;
         public Category Category { get; set; }
+        internal readonly Dictionary<string, Parameter> named = [];
+        internal readonly Dictionary<Guid, Parameter> shared = [];
+        public IList<Parameter> GetParameters(string name) => named.TryGetValue(name, out var found) ? [found] : [];
+        public Parameter LookupParameter(string name) => named.TryGetValue(name, out var found) ? found : null;
+        /// <summary>A shared parameter's value, made the first time when the document binds its definition.</summary>
+        public Parameter get_Parameter(Guid guid) =>
+            shared.TryGetValue(guid, out var found) ? found : Document.bindings.Definitions.Any(d => d.GUID == guid) ? shared[guid] = new Parameter { StorageType = StorageType.String } : null;
+        public static ChangeType GetChangeTypeGeometry() => new();
         public bool Pinned { get; set; }
         public ElementId GroupId { get; internal set; } = ElementId.InvalidElementId;
         public virtual Location Location { get; internal set; }
@@ -101,14 +116,36 @@ namespace Autodesk.Revit.DB
     public enum JoinType { Abut, Miter, SquareOff }
     public enum WallKind { Unknown = -1, Basic, Curtain, Stacked }
 
-    public class WallType : ElementType
+    public class WallType : HostObjAttributes
     {
+        public string FamilyName => Kind.ToString();
         public WallKind Kind { get; set; } = WallKind.Basic;
         public double Width { get; set; } = 0.5;
     }
 
-    public class Wall : Element
+    public class Wall : HostObject
     {
+        public bool Flipped { get; set; }
+        public bool IsStackedWallMember => false;
+        public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
+        public WallCrossSection CrossSection { get; set; }
+        public CurtainGrid CurtainGrid => WallType?.Kind == WallKind.Curtain ? new CurtainGrid() : null;
+        public bool IsValidType(ElementId typeId) => Document.GetElement(typeId) is WallType type && type.Kind == WallType.Kind;
+        public ICollection<ElementId> GetAttachmentIds(AttachmentLocation location) => [];
+        /// <summary>The openings and instances hosted by or cutting the wall.</summary>
+        public IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts) =>
+            Document.Elements.Where(e => e is Opening o && o.Host == this || e is FamilyInstance f && f.Host == this).Select(e => e.Id).ToList();
+
+        /// <summary>The exterior side: to the left of the location line's direction, or the right when flipped.</summary>
+        public XYZ Orientation
+        {
+            get
+            {
+                var curve = ((LocationCurve)Location).Curve;
+                var normal = (curve.GetEndPoint(1) - curve.GetEndPoint(0)).CrossProduct(XYZ.BasisZ).Normalize();
+                return Flipped ? normal.Negate() : normal;
+            }
+        }
         internal readonly bool[] joinAllowed = [true, true];
         internal List<Curve> profile;
         public Wall() { Category = new(BuiltInCategory.OST_Walls); }
@@ -206,21 +243,25 @@ namespace Autodesk.Revit.DB
     public class CompoundStructure
     {
         internal List<CompoundStructureLayer> layers = [];
+        internal (int Exterior, int Interior) shells;
+        public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) => new() { layers = layers.ToList() };
+        public IList<CompoundStructureLayer> GetLayers() => layers.ToList();
+        public int StructuralMaterialIndex { get; set; }
+        public void SetNumberOfShellLayers(ShellLayerType side, int count) { if (side == ShellLayerType.Exterior) shells.Exterior = count; else shells.Interior = count; }
+        public int GetFirstCoreLayerIndex() => shells.Exterior;
+        public int GetLastCoreLayerIndex() => layers.Count - 1 - shells.Interior;
         public void SetLayers(IList<CompoundStructureLayer> newLayers) => layers = newLayers.ToList();
         public double GetWidth() => layers.Sum(layer => layer.Width);
     }
 
-    public class FloorType : ElementType
+    public class FloorType : HostObjAttributes
     {
-        private CompoundStructure structure = new() { layers = { new(1, MaterialFunctionAssignment.Structure, ElementId.InvalidElementId) } };
+        public FloorType() { structure = new() { layers = { new(1, MaterialFunctionAssignment.Structure, ElementId.InvalidElementId) } }; }
         public bool IsFoundationSlab { get; set; }
-        public CompoundStructure GetCompoundStructure() => new() { layers = structure.layers.ToList() };
-        public void SetCompoundStructure(CompoundStructure value) { Document.CheckModifiable(); structure = new() { layers = value.layers.ToList() }; }
-        public override ElementType Duplicate(string name) { var copy = (FloorType)base.Duplicate(name); copy.structure = GetCompoundStructure(); return copy; }
     }
 
     /// <summary>A slab over a closed boundary whose top can be shaped by its editor's points.</summary>
-    public class Floor : Element
+    public class Floor : HostObject
     {
         internal List<XYZ> boundary;
         internal SlabShapeEditor editor;
@@ -452,6 +493,7 @@ namespace Autodesk.Revit.DB
 
     public class Family : Element
     {
+        internal int placementPoints;
         internal readonly List<ElementId> symbols = [];
         internal Document source;
         public Category FamilyCategory { get; set; }
@@ -470,6 +512,9 @@ namespace Autodesk.Revit.DB
 
     public class FamilyInstance : Element
     {
+        internal readonly List<ElementId> placementPoints = [];
+        public bool Flipped { get; internal set; }
+        public Element Host { get; internal set; }
         public FamilySymbol Symbol { get; internal set; }
         public XYZ Point { get; internal set; }
         public override GeometryElement get_Geometry(Options options) => Geometry(new GeometryInstance(Symbol.geometry, Transform.CreateTranslation(Point)));
@@ -481,10 +526,19 @@ namespace Autodesk.Revit.DB
         public string Name { get; }
     }
 
+    public class FamilyTypeSet : IEnumerable<FamilyType>
+    {
+        private readonly List<FamilyType> items;
+        internal FamilyTypeSet(List<FamilyType> items) { this.items = items.ToList(); }
+        public int Size => items.Count;
+        public IEnumerator<FamilyType> GetEnumerator() => items.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
     public class FamilyManager
     {
         internal readonly List<FamilyType> types = [];
-        public IEnumerable<FamilyType> Types => types;
+        public FamilyTypeSet Types => new(types);
         public FamilyType CurrentType { get; set; }
         public FamilyType NewType(string typeName) { var type = new FamilyType(typeName); types.Add(type); return CurrentType = type; }
     }
@@ -512,7 +566,18 @@ namespace Autodesk.Revit.DB
             document.AddElement(new DirectShape { Category = new((BuiltInCategory)categoryId.Value) });
         public void SetShape(IList<GeometryObject> geometry) { shape.Clear(); shape.AddRange(geometry); }
         public void SetShape(ShapeBuilder builder) => SetShape(builder.objects);
+        private readonly Dictionary<string, XYZ> points = [];
+        public static bool IsValidCategoryId(ElementId categoryId, Document document) => Enum.IsDefined(typeof(BuiltInCategory), categoryId.Value);
+        public bool IsValidShape(IList<GeometryObject> shape) => shape.All(o => o is Solid solid ? solid.Volume > 0 : o is Curve or Mesh);
+        public void AddReferencePoint(XYZ point, DirectShapeReferenceOptions options) => points[options.Name] = point;
+        public void RemoveReferenceObject(string name) => points.Remove(name);
         public override GeometryElement get_Geometry(Options options) => Geometry(shape.ToArray());
+    }
+
+    public class DirectShapeReferenceOptions : IDisposable
+    {
+        public string Name { get; set; } = "";
+        public void Dispose() { }
     }
 
     public abstract class ShapeBuilder
@@ -529,6 +594,7 @@ namespace Autodesk.Revit.DB
     {
         public static bool CanBeCutWithVoid(Element element) => element is Wall or Floor or FamilyInstance;
         public static bool IsVoidInstanceCuttingElement(Element element) => element is FamilyInstance instance && instance.Document.Elements.Any(e => e.cuttingVoids.Contains(instance.Id));
+        public static ICollection<ElementId> GetElementsBeingCut(Element cuttingInstance) => cuttingInstance.Document.Elements.Where(e => e.cuttingVoids.Contains(cuttingInstance.Id)).Select(e => e.Id).ToList();
         public static ICollection<ElementId> GetCuttingVoidInstances(Element element) => element.cuttingVoids.Where(id => element.Document.GetElement(id) != null).ToList();
 
         public static void AddInstanceVoidCut(Document document, Element element, Element cuttingInstance)
@@ -569,6 +635,12 @@ namespace Autodesk.Revit.DB
         private IEnumerable<Element> elements;
         public FilteredElementCollector(Document document) { elements = document.Elements.ToList(); }
         public FilteredElementCollector OfClass(Type type) { elements = elements.Where(type.IsInstanceOfType); return this; }
+        public FilteredElementCollector WhereElementIsElementType() { elements = elements.Where(e => e is ElementType); return this; }
+        public FilteredElementCollector WhereElementIsNotElementType() { elements = elements.Where(e => e is not ElementType); return this; }
+        public ElementId FirstElementId() => elements.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
+        public int GetElementCount() => elements.Count();
+        public IList<Element> ToElements() => elements.ToList();
+        public ICollection<ElementId> ToElementIds() => elements.Select(e => e.Id).ToList();
         public FilteredElementCollector WherePasses(ElementFilter filter) { elements = elements.Where(filter.Passes); return this; }
         public IEnumerator<Element> GetEnumerator() => elements.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -588,6 +660,9 @@ namespace Autodesk.Revit.DB
         public XYZ RightDirection { get; set; } = XYZ.BasisX;
         public XYZ UpDirection { get; set; } = XYZ.BasisY;
         public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
+        public int Scale { get; set; } = 100;
+        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Coarse;
+        public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.HLR;
         public void HideElements(ICollection<ElementId> ids) { Document.CheckModifiable(); hidden.UnionWith(ids); }
         public void SetElementOverrides(ElementId id, OverrideGraphicSettings settings) => overrides[id] = settings;
     }
@@ -596,6 +671,13 @@ namespace Autodesk.Revit.DB
     {
         public View3D() { ViewType = ViewType.ThreeD; }
         public bool IsPerspective { get; set; }
+        public bool IsSectionBoxActive { get; set; }
+        public BoundingBoxXYZ SectionBox { get; private set; }
+        public ViewOrientation3D Orientation { get; private set; }
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId) => document.AddElement(new View3D { typeId = viewFamilyTypeId });
+        public void SetSectionBox(BoundingBoxXYZ box) { SectionBox = box; IsSectionBoxActive = true; }
+        public void SetOrientation(ViewOrientation3D orientation) => Orientation = orientation;
+        public void SetCategoryOverrides(ElementId categoryId, OverrideGraphicSettings settings) => overrides[categoryId] = settings;
     }
 
     public class Color
@@ -612,6 +694,8 @@ namespace Autodesk.Revit.DB
         public int ProjectionLineWeight { get; private set; }
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
         public OverrideGraphicSettings SetProjectionLineWeight(int weight) { ProjectionLineWeight = weight; return this; }
+        public int CutLineWeight { get; private set; }
+        public OverrideGraphicSettings SetCutLineWeight(int weight) { CutLineWeight = weight; return this; }
     }
 
     /// <summary>The project base point or survey point of a document, at the internal origin unless moved.</summary>

@@ -10,6 +10,22 @@ namespace Autodesk.Revit.ApplicationServices
     public class Application
     {
         public string VersionNumber => "2026";
+        public Creation.Application Create { get; } = new();
+        public string SharedParametersFilename { get; set; } = "";
+
+        /// <summary>The shared parameter file named by SharedParametersFilename, kept for the session; null when none is named.</summary>
+        public DefinitionFile OpenSharedParameterFile() =>
+            string.IsNullOrEmpty(SharedParametersFilename) ? null : DefinitionFile.files.TryGetValue(SharedParametersFilename, out var file) ? file : DefinitionFile.files[SharedParametersFilename] = new DefinitionFile();
+
+        /// <summary>The appearance assets of the material library: the generic one, with a diffuse colour.</summary>
+        public IList<DB.Visual.Asset> GetAssets(DB.Visual.AssetType type)
+        {
+            var generic = new DB.Visual.Asset { Name = "Generic" };
+            generic.Add(new DB.Visual.AssetPropertyDouble { Name = DB.Visual.Generic.GenericDiffuse });
+            return [generic];
+        }
+
+        public Document NewProjectDocument(string templateFileName) => new() { Application = this, Title = System.IO.Path.GetFileNameWithoutExtension(templateFileName) };
         public double ShortCurveTolerance => 1.0 / 256;
 
         /// <summary>An empty family document named after its template.</summary>
@@ -24,6 +40,7 @@ namespace Autodesk.Revit.ApplicationServices
     public class ControlledApplication
     {
         public event EventHandler<DB.Events.DocumentOpenedEventArgs> DocumentOpened;
+        public event EventHandler<DB.Events.DocumentChangedEventArgs> DocumentChanged;
     }
 }
 
@@ -31,12 +48,27 @@ namespace Autodesk.Revit.Creation
 {
     using Autodesk.Revit.DB;
 
+    public class Application
+    {
+        public CategorySet NewCategorySet() => new();
+        public InstanceBinding NewInstanceBinding(CategorySet categories) => new(categories);
+    }
+
     public class Document
     {
         private protected readonly DB.Document document;
         internal Document(DB.Document document) { this.document = document; }
 
         public ModelCurve NewModelCurve(Curve curve, SketchPlane sketchPlane) => document.AddElement(new ModelCurve(curve, sketchPlane));
+        public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd) => document.NewOpening(wall, pntStart, pntEnd);
+
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, DB.Structure.StructuralType structuralType)
+        {
+            var instance = NewFamilyInstance(location, symbol, structuralType);
+            instance.Host = host;
+            instance.LevelId = level?.Id ?? ElementId.InvalidElementId;
+            return instance;
+        }
         public DetailCurve NewDetailCurve(View view, Curve curve) => document.AddElement(new DetailCurve(curve));
 
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, DB.Structure.StructuralType structuralType)
@@ -51,6 +83,26 @@ namespace Autodesk.Revit.Creation
         internal FamilyItemFactory(DB.Document document) : base(document) { }
 
         /// <summary>The profile's first loop extruded along the sketch plane's normal from 0 to end.</summary>
+        public ReferencePoint NewReferencePoint(XYZ position) => document.AddElement(new ReferencePoint { Position = position });
+
+        public CurveByPoints NewCurveByPoints(ReferencePointArray points)
+        {
+            var p = points.ToList();
+            var line = Line.CreateBound(p[0].Position, p[p.Count - 1].Position);
+            var element = document.AddElement(new CurveByPoints { GeometryCurve = line });
+            line.Reference = new Reference(element);
+            return element;
+        }
+
+        /// <summary>A form capping the closed profile: a thin slab on its polygon.</summary>
+        public Form NewFormByCap(bool isSolid, ReferenceArray profile)
+        {
+            var loop = new CurveLoop();
+            foreach (var curve in document.Elements.OfType<CurveByPoints>().Where(c => profile.Any(r => r.ElementId == c.Id))) loop.Append(curve.GeometryCurve);
+            var polygon = GeometryCreationUtilities.Polygon(loop);
+            return document.AddElement(new Form { solid = GeometryCreationUtilities.Join([polygon, polygon.Select(p => p + XYZ.BasisZ * 0.01).ToList()]) });
+        }
+
         public Extrusion NewExtrusion(bool isSolid, CurveArrArray profile, SketchPlane sketchPlane, double end)
         {
             var loop = new CurveLoop();
@@ -76,7 +128,7 @@ namespace Autodesk.Revit.DB
         public Guid Guid { get; }
     }
 
-    public enum ChangePriority { Views, Annotations, MEPCalculations, GridsLevelsReferencePlanes, FloorsRoofsStructuralWalls, DoorsOpeningsWindows, MEPAccessoriesFittingsSegmentsWires, MEPFixtures, MEPSystems, RoomsSpacesZones, Structure, Rebar }
+    public enum ChangePriority { Views, Annotations, InteriorWalls, MEPCalculations, GridsLevelsReferencePlanes, FloorsRoofsStructuralWalls, DoorsOpeningsWindows, MEPAccessoriesFittingsSegmentsWires, MEPFixtures, MEPSystems, RoomsSpacesZones, Structure, Rebar }
 
     public interface IUpdater
     {

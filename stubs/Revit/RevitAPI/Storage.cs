@@ -59,6 +59,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public bool IsValid() => Schema != null;
         public bool Set<T>(Field field, T value) { values[field.FieldName] = value; return true; }
         public T Get<T>(Field field) => values.TryGetValue(field.FieldName, out var value) ? (T)value : default;
+        public bool Set<T>(string fieldName, T value) => Set(Schema.GetField(fieldName), value);
+        public T Get<T>(string fieldName) => Get<T>(Schema.GetField(fieldName));
     }
 }
 
@@ -68,7 +70,22 @@ namespace Autodesk.Revit.DB
     public class Reference
     {
         public Reference(Element element) { ElementId = element.Id; }
-        public ElementId ElementId { get; }
+        public ElementId ElementId { get; private set; }
+        public ElementId LinkedElementId { get; private set; } = ElementId.InvalidElementId;
+
+        /// <summary>The element's unique id, with the linked element's id after a colon for a reference into a link.</summary>
+        public string ConvertToStableRepresentation(Document document) =>
+            document.GetElement(ElementId).UniqueId + (LinkedElementId == ElementId.InvalidElementId ? "" : ":" + LinkedElementId.Value);
+
+        public static Reference ParseFromStableRepresentation(Document document, string representation)
+        {
+            var parts = representation.Split(':');
+            var element = document.GetElement(parts[0]) ?? throw new Exceptions.ArgumentException("The representation does not name an element of the document.");
+            return new Reference(element) { LinkedElementId = parts.Length > 1 ? new ElementId(long.Parse(parts[1])) : ElementId.InvalidElementId };
+        }
+
+        public Reference CreateReferenceInLink() => new Reference(this) { ElementId = LinkedElementId };
+        private Reference(Reference other) { ElementId = other.ElementId; GlobalPoint = other.GlobalPoint; }
         public XYZ GlobalPoint { get; set; }
     }
 }

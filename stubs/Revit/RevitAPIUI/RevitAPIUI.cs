@@ -62,6 +62,11 @@ namespace Autodesk.Revit.UI
         public void RaiseIdling() => Idling?.Invoke(this, new Events.IdlingEventArgs());
         public Ribbon Ribbon { get; } = new();
         public UIDocument? ActiveUIDocument { get; set; }
+        public bool CanPostCommand(RevitCommandId id) => false;
+        /// <summary>Posting a command to Revit's own tools needs Revit; the host example has none to post to.</summary>
+        public void PostCommand(RevitCommandId id) => throw new Autodesk.Revit.Exceptions.InvalidOperationException("The host example cannot run Revit's own commands.");
+        /// <summary>Makes a document saved in this session the active one.</summary>
+        public UIDocument OpenAndActivateDocument(string path) => ActiveUIDocument = new UIDocument(Document.Open(path));
         public IntPtr MainWindowHandle { get; set; }
         public List<RibbonPanel> GetRibbonPanels(string tabName) => new(Ribbon.Panels(tabName));
     }
@@ -74,6 +79,7 @@ namespace Autodesk.Revit.UI
         public View? ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
         public IList<UIView> GetOpenUIViews() => ActiveView is null ? [] : [new UIView(ActiveView)];
         public void RefreshActiveView() { }
+        public void ShowElements(ICollection<ElementId> ids) { }
     }
 
     public class ExternalCommandData
@@ -158,6 +164,15 @@ namespace Autodesk.Revit.UI.Events
 
 namespace Autodesk.Revit.UI
 {
+    public enum PostableCommand { ArchitecturalWall, StructuralWall, Floor }
+
+    public class RevitCommandId
+    {
+        private RevitCommandId(PostableCommand command) { Command = command; }
+        public PostableCommand Command { get; }
+        public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new(command);
+    }
+
     public interface IExternalEventHandler
     {
         void Execute(UIApplication app);

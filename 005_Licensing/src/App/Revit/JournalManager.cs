@@ -205,7 +205,7 @@ internal static class JournalManager
             return command();
         }
 
-        if (!global::Licensing.b.A(out var error) || !License(out error))
+        if (!TORNERA.Shared.BinaryIntegrity.Verify(out var error) || !License(out error))
         {
             Show(Resources.Messages.Oi(), error);
             return Autodesk.Revit.UI.Result.Cancelled;
@@ -412,9 +412,9 @@ internal static class JournalManager
             Width = 390,
             DropDownStyle = global::System.Windows.Forms.ComboBoxStyle.DropDownList
         };
-        foreach (var level in levels)
+        foreach (var item in levels)
         {
-            levelBox.Items.Add(level.Name);
+            levelBox.Items.Add(item.Name);
         }
 
         // FindIndex gives -1 when the active view has no level or it is not in the list, and Max

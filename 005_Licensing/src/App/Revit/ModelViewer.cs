@@ -17,6 +17,7 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using Autodesk.Revit.DB;
 using Licensing;
+using Color = System.Windows.Media.Color;
 
 internal sealed class ModelViewer : Grid
 {

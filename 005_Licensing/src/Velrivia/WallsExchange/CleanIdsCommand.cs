@@ -24,7 +24,7 @@ public sealed class CleanIdsCommand:IExternalCommand{
  Result Run(ExternalCommandData data,ref string message,ElementSet elements){
   // Both checks run before any dialog or document access, and failing either ends the command as
   // Cancelled.
-  if(!global::Licensing.CommandValidator.A(data))return Result.Cancelled;
+  if(!global::Licensing.CommandValidator.Run(data))return Result.Cancelled;
   if(!Licensing.Require())return Result.Cancelled;
   // Non-wall elements in the selection are dropped, so selecting three walls and two doors gives a
   // count of three.

@@ -34,7 +34,7 @@ namespace Velrivia.WallsExchange
           ExternalCommandData data, ref string message, ElementSet elements)
         {
             // Validate the command and the licence before showing the designer or modifying a model.
-            if (!global::Licensing.CommandValidator.ShowBlockingState(data)
+            if (!global::Licensing.CommandValidator.Run(data)
                     || !Licensing.Require())
                 return Result.Cancelled;
 

@@ -245,7 +245,7 @@ namespace Velrivia.WallsExchange
                     // according to whether they are horizontal. Mortar and backing take the mortar
                     // colour and all other pieces the layer colour, and every piece carries the
                     // layer name.
-                    pieces.Add(new MasonryPiece(piece.X, piece.Y + layerY, piece.Width, piece.Height, piece.Mortar, piece.Horizontal, piece.Partial,
+                    pieces.Add(new MasonryPiece(piece.X, piece.Y + layerY, piece.Width, piece.Height, piece.Mortar, piece.Horizontal, piece.Cut,
                         piece.Z, piece.Thickness > 0 ? piece.Thickness : layer.Thickness, piece.Label, piece.Mortar ? piece.Horizontal ? d.BedProfile : d.PerpendProfile : "",
                         piece.Horizontal ? d.BedDepth : d.PerpendDepth, d.BothFaces, piece.Mortar || piece.Label == "Cladding backing" ? d.MortarColour : layer.Colour,
                         piece.Mortar ? d.JointMaterial : layer.Name, piece.Mortar ? d.MortarCategory : d.BrickCategory, layer.Name));

@@ -21,6 +21,9 @@ using System.Windows.Interop;
 namespace Velrivia.WallsExchange {
     [Transaction(TransactionMode.Manual)]
     public sealed class NativeShellCommand : global::Autodesk.Revit.UI.IExternalCommand {
+        // Shell patterns and profiles that the self-check builds by name: the two brick patterns and the first two profiles.
+        internal static readonly string StretchBond = NativeShellDesign.Patterns[4], StructuralStretcher = NativeShellDesign.Patterns[5];
+        internal static readonly string Common = NativeShellDesign.Profiles[0], UtilityInside = NativeShellDesign.Profiles[1];
         /// <summary>
         /// Used while copying between documents: when an incoming type name already exists in the
         /// destination, the destination's type is kept rather than creating a renamed duplicate.
@@ -52,14 +55,14 @@ namespace Velrivia.WallsExchange {
 
         private Result ExecuteInternal(ExternalCommandData data, ref string message, ElementSet elements) {
             // Both checks return before any dialog or model change.
-            if (!CommandValidator.IsSupported(data)) return Result.Cancelled;
+            if (!CommandValidator.Run(data)) return Result.Cancelled;
             if (!Licensing.Require()) return Result.Cancelled;
             try {
                 UIDocument uiDoc = data.Application.ActiveUIDocument;
                 Document doc = uiDoc.Document;
                 // OfType drops elements that AsSupportedWall maps to null, so sourceWall is the
                 // first qualifying wall, or null.
-                Wall? sourceWall = uiDoc.Selection.GetElementIds().Select(doc.GetElement).Select(WallShellTools.AsSupportedWall).OfType<Wall>().FirstOrDefault();
+                Wall? sourceWall = uiDoc.Selection.GetElementIds().Select(doc.GetElement).Select(WallShellTools.GetHostWall).OfType<Wall>().FirstOrDefault();
                 // A wall that already carries a design opens with it; otherwise the dialog starts
                 // from defaults.
                 NativeShellDesign design = WallShellTools.FindHostWall(sourceWall) ?? new NativeShellDesign();

@@ -46,7 +46,7 @@ namespace Velrivia.WallsExchange
                         ? FaceUvMesh.PickFace(ui)
                         : FaceUvMesh.FromStoredReference(doc, editing);
                     editing ??= new TileSettings();
-                    var dialog = new PatternDialog(doc, mapping, editing);
+                    var dialog = new global::App.Revit.PatternDialog(doc, mapping, editing);
                     // Makes the main application window the owner of the WPF dialog, so the dialog
                     // stays tied to that window while it is modal.
                     new System.Windows.Interop.WindowInteropHelper(dialog)

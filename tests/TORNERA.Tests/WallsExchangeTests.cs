@@ -1,0 +1,101 @@
+extern alias wallsexchange;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using wallsexchange::Licensing;
+using wallsexchange::Velrivia.WallsExchange;
+using Xunit;
+
+/// <summary>
+/// The walls exchange and masonry add-in as the host example loads it from its manifest, its
+/// commands at the licence check, and the work they run behind it on a small document with two
+/// walls. Messages are the string table's keys (see Resources.Messages).
+/// </summary>
+public class WallsExchangeTests
+{
+    static readonly string Build = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../005_Licensing/bin/Debug/net48"));
+
+    static (Document Doc, Wall[] Walls, WallType Target) Site()
+    {
+        var doc = new Document();
+        using var t = new Transaction(doc, "site");
+        t.Start();
+        var level = doc.AddElement(new Level { Name = "Level 0" });
+        var basic = doc.AddElement(new WallType { Name = "Basic 200" });
+        var target = doc.AddElement(new WallType { Name = "Brick 300" });
+        var walls = new[] { (0, 0, 20, 0), (20, 0, 20, 15) }
+            .Select(w => Wall.Create(doc, Line.CreateBound(new XYZ(w.Item1, w.Item2, 0), new XYZ(w.Item3, w.Item4, 0)), basic.Id, level.Id, 10, 0, false, false)).ToArray();
+        t.Commit();
+        return (doc, walls, target);
+    }
+
+    [Fact]
+    public void HostRunsEachCommandAndTheLicenceCheckRefusesIt()
+    {
+        foreach (var command in new[] { "CleanIdsCommand", "SurfaceCommand", "MasonryCommand", "NativeShellCommand", "ActivateLicenseCommand" })
+        {
+            using var host = UpdateManagerTests.Start("TORNERA.StandIn.RevitHost.exe", "\"" + Path.Combine(Build, "TORNERA.WallsExchange.addin") + "\" Velrivia.WallsExchange." + command);
+            var output = host.StandardOutput.ReadToEnd(); host.WaitForExit();
+            Assert.Contains("Command Velrivia.WallsExchange." + command + ": Failed", output);
+        }
+        // Behind the journal, the command's own gate: no stored licence, so Require refuses.
+        Assert.False(wallsexchange::Velrivia.WallsExchange.Licensing.Require());
+    }
+
+    [Fact]
+    public void ExchangeGivesEachWallTheTargetTypeAndASourceIdAndCleaningClearsIt()
+    {
+        var (doc, walls, target) = Site();
+        var report = WallConverter.Convert(doc, walls, target, false, new SourceIdOptions { Prefix = "C" });
+        Assert.True(report.Committed);
+        Assert.All(walls, w => Assert.Equal(target.Id, w.GetTypeId()));
+        Assert.Equal(walls.Select(w => "C" + w.Id.Value), report.Results.Select(r => r.SourceValue));
+        Assert.All(walls, w => Assert.True(SourceIdStore.HasSourceId(w)));
+        Assert.Equal((walls[0].Id.Value, doc.Title), (SourceIdStore.ReadSourceId(walls[0]).Id, SourceIdStore.ReadSourceId(walls[0]).Source));
+
+        var cleaned = E.A(doc, walls, false);
+        Assert.True(cleaned.Committed);
+        Assert.All(walls, w => Assert.Equal("", w.get_Parameter(SourceIdStore.ParameterId).AsString()));
+        // A wall whose mark was changed by hand is reported and left alone.
+        using (var t = new Transaction(doc, "edit")) { t.Start(); walls[1].get_Parameter(SourceIdStore.ParameterId).Set("edited"); t.Commit(); }
+        var refused = E.A(doc, [walls[1]], true);
+        Assert.False(refused.Committed);
+        Assert.Equal("DA", Assert.Single(refused.Results).Status);
+    }
+
+    [Fact]
+    public void ExchangeWithoutATargetReportsEachWallAsFailed()
+    {
+        var (doc, walls, _) = Site();
+        var report = WallConverter.Convert(doc, walls, null, false, new SourceIdOptions());
+        Assert.False(report.Committed);
+        Assert.All(report.Results, r => Assert.Equal("DA", r.Status));
+        Assert.Throws<InvalidOperationException>(() => new SourceIdOptions { Prefix = "a marker that is too long" }.Validate());
+    }
+
+    [Fact]
+    public void MasonryLaysRunningBondCoursesAndRejectsUnsafeSizes()
+    {
+        // The joint profiles are named by the string table, so the design names one of its entries.
+        var profile = JointProfile.Names[0];
+        var design = new MasonryDesign { Mode = wallsexchange::Modes.CladdingPanel, Width = 900, Height = 300, Bond = "Running", BedProfile = profile, PerpendProfile = profile };
+        var pieces = design.Layout();
+        var bricks = pieces.Where(p => !p.Mortar).ToList();
+        // 300 mm holds four 75 mm courses; odd courses start half a cell early, so they hold a cut brick more.
+        Assert.Equal(4, bricks.Select(p => p.Z).Distinct().Count());
+        Assert.Contains(bricks, p => p.Cut && p.X == 0);
+        Assert.All(bricks, p => Assert.InRange(p.X + p.Width, 0, 900 + 1e-9));
+        Assert.Throws<InvalidOperationException>(() => new MasonryDesign { Mode = wallsexchange::Modes.CladdingPanel, BrickLength = 10, BedProfile = profile, PerpendProfile = profile }.Layout());
+        Assert.Throws<InvalidOperationException>(() => new MasonryDesign { Mode = "Unknown", BedProfile = profile, PerpendProfile = profile }.Layout());
+    }
+
+    [Fact]
+    public void ShellJointsFallAtEachPitchInsideTheWall()
+    {
+        var design = new NativeShellDesign { Pattern = NativeShellDesign.Patterns[1], Profile = NativeShellDesign.Profiles[0], PitchZ = 1200, Width = 10 };
+        var joints = design.Layout(3000, 0, 3000);
+        Assert.Equal([1200.0, 2400.0], joints.Select(j => j.Z));
+        Assert.Empty(new NativeShellDesign { Pattern = NativeShellDesign.Patterns[0], Profile = NativeShellDesign.Profiles[0] }.Layout(3000, 0, 3000));
+        Assert.Equal("gV", Assert.Throws<InvalidOperationException>(() => new NativeShellDesign { Pattern = NativeShellDesign.Patterns[1], Profile = NativeShellDesign.Profiles[0], PitchX = 10 }.Validate()).Message);
+        Assert.Equal("gw", Assert.Throws<InvalidOperationException>(() => design.Layout(3000, 10, 5)).Message);
+    }
+}
