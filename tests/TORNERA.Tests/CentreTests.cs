@@ -10,6 +10,15 @@ using Form = System.Windows.Forms.Form;
 
 // The tests set process-wide settings (XDG_DATA_HOME, server addresses), so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// The Centre's tests run first: the Centre reflects over every loaded add-in, and under Mono, which has
+// no WPF, a type of the other add-ins' with a WPF field fails when it is inspected.
+[assembly: TestCollectionOrderer("CentreTestsFirst", "TORNERA.Tests")]
+
+public class CentreTestsFirst : ITestCollectionOrderer
+{
+    public IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(IEnumerable<Xunit.Abstractions.ITestCollection> collections) =>
+        collections.OrderBy(c => c.DisplayName.EndsWith(" " + nameof(CentreTests)) ? 0 : 1);
+}
 
 /// <summary>
 /// The Add-in Centre as the host example loads it from its manifest, and its licence activation

@@ -189,9 +189,7 @@ namespace TORNERA.Centre
         /// <summary>
         /// When some types fail to load, the types that did load are returned instead of throwing.
         /// </summary>
-        internal static IEnumerable<Type> GetTypesSafe(this Assembly a){try{return a.GetTypes();}catch(ReflectionTypeLoadException e){return e.Types.Where(t=>t!=null);}
-            // Mono reports a type whose field type can't load (such as a WPF type, which it lacks) with a TypeLoadException instead.
-            catch(TypeLoadException){return Type.EmptyTypes;}}
+        internal static IEnumerable<Type> GetTypesSafe(this Assembly a){try{return a.GetTypes();}catch(ReflectionTypeLoadException e){return e.Types.Where(t=>t!=null);}}
     }
     [Transaction(TransactionMode.ReadOnly)]
     public sealed class OpenCentreCommand : IExternalCommand
