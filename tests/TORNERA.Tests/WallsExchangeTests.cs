@@ -37,7 +37,10 @@ public class WallsExchangeTests
             var output = host.StandardOutput.ReadToEnd(); host.WaitForExit();
             Assert.Contains("Command Velrivia.WallsExchange." + command + ": Failed", output);
         }
-        // Behind the journal, the command's own gate: no stored licence, so Require refuses.
+        // Behind the journal, each command's own checks: with no document open the validator stops it, and with
+        // no stored licence Require refuses.
+        Assert.False(CommandValidator.Run(new ExternalCommandData(new UIApplication())));
+        Assert.True(CommandValidator.Run(new ExternalCommandData(new UIApplication { ActiveUIDocument = new UIDocument(Site().Doc) })));
         Assert.False(wallsexchange::Velrivia.WallsExchange.Licensing.Require());
     }
 

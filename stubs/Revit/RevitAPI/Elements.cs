@@ -94,13 +94,12 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<ElementTypeGroup, ElementId> defaultTypes = [];
         public BindingMap ParameterBindings => bindings;
         public bool IsLinked { get; internal set; }
-        public string PathName { get; internal set; } = "";
         public ProjectInfo ProjectInformation { get; } = new() { UniqueId = Guid.NewGuid().ToString() };
         public ElementId GetDefaultElementTypeId(ElementTypeGroup group) => defaultTypes.TryGetValue(group, out var id) ? id : ElementId.InvalidElementId;
         public void SetDefaultElementTypeId(ElementTypeGroup group, ElementId id) { CheckModifiable(); defaultTypes[group] = id; }
 
         /// <summary>Revit writes the model file; the stand-in keeps only its path.</summary>
-        public void SaveAs(string path, SaveAsOptions options) { PathName = path; saved[path] = this; }
+        public void SaveAs(string path, SaveAsOptions options) => saved[path] = this;
         internal static readonly Dictionary<string, Document> saved = [];
         public static Document Open(string path) => saved.TryGetValue(path, out var document) ? document : throw new Exceptions.ArgumentException("The model cannot be found.");
         public bool IsValidObject => true;

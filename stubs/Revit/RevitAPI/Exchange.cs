@@ -243,10 +243,8 @@ namespace Autodesk.Revit.DB
 
     public class ViewOrientation3D
     {
-        public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) { EyePosition = eyePosition; UpDirection = upDirection; ForwardDirection = forwardDirection; }
-        public XYZ EyePosition { get; }
-        public XYZ UpDirection { get; }
-        public XYZ ForwardDirection { get; }
+        internal readonly XYZ eye, up, forward;
+        public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) { eye = eyePosition; up = upDirection; forward = forwardDirection; }
     }
 
     public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Realistic }
@@ -322,8 +320,7 @@ namespace Autodesk.Revit.DB
 
     public class RevitLinkOptions
     {
-        public RevitLinkOptions(bool relative) { IsRelative = relative; }
-        public bool IsRelative { get; }
+        public RevitLinkOptions(bool relative) { }
     }
 
     public class ModelPath
@@ -362,7 +359,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Definition> items = [];
         public Definition Create(ExternalDefinitionCreationOptions options) { var definition = new Definition(options.Name, options.DataType, options.GUID); items.Add(definition); return definition; }
-        public Definition get_Item(string name) => items.FirstOrDefault(d => d.Name == name);
         public IEnumerator<Definition> GetEnumerator() => items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -378,7 +374,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<DefinitionGroup> items = [];
         public DefinitionGroup Create(string name) { var group = new DefinitionGroup(name); items.Add(group); return group; }
-        public DefinitionGroup get_Item(string name) => items.FirstOrDefault(g => g.Name == name);
         public IEnumerator<DefinitionGroup> GetEnumerator() => items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -413,7 +408,6 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<Definition, Binding> bindings = [];
         public Binding this[Definition definition] => definition != null && bindings.TryGetValue(definition, out var binding) ? binding : null;
         public bool Insert(Definition definition, Binding binding, ForgeTypeId group) { if (bindings.ContainsKey(definition)) return false; bindings[definition] = binding; return true; }
-        public bool Contains(Definition definition) => bindings.ContainsKey(definition);
         public DefinitionBindingMapIterator ForwardIterator() => new(bindings.ToList());
         internal IEnumerable<Definition> Definitions => bindings.Keys;
     }
@@ -426,15 +420,14 @@ namespace Autodesk.Revit.DB
         public bool MoveNext() => ++index < items.Count;
         public Definition Key => items[index].Key;
         public object Current => items[index].Value;
-        public void Reset() => index = -1;
     }
 
     public class SharedParameterElement : Element
     {
-        public Guid GuidValue { get; internal set; }
-        public Definition GetDefinition() => Document.bindings.Definitions.First(d => d.GUID == GuidValue);
+        internal Guid guid;
+        public Definition GetDefinition() => Document.bindings.Definitions.First(d => d.GUID == guid);
         public static SharedParameterElement Lookup(Document document, Guid guid) =>
-            document.bindings.Definitions.Any(d => d.GUID == guid) ? new SharedParameterElement { GuidValue = guid, Document = document } : null;
+            document.bindings.Definitions.Any(d => d.GUID == guid) ? new SharedParameterElement { guid = guid, Document = document } : null;
     }
 
     public class DataStorage : Element

@@ -60,7 +60,6 @@ namespace Autodesk.Revit.DB
         internal readonly Dictionary<string, Parameter> named = [];
         internal readonly Dictionary<Guid, Parameter> shared = [];
         public IList<Parameter> GetParameters(string name) => named.TryGetValue(name, out var found) ? [found] : [];
-        public Parameter LookupParameter(string name) => named.TryGetValue(name, out var found) ? found : null;
         /// <summary>A shared parameter's value, made the first time when the document binds its definition.</summary>
         public Parameter get_Parameter(Guid guid) =>
             shared.TryGetValue(guid, out var found) ? found : Document.bindings.Definitions.Any(d => d.GUID == guid) ? shared[guid] = new Parameter { StorageType = StorageType.String } : null;
@@ -448,7 +447,6 @@ namespace Autodesk.Revit.DB
         private Sketch sketch;
         public SketchEditScope(Document document, string name) { this.document = document; Name = name; }
         public string Name { get; }
-        public bool IsActive => transaction?.Status == TransactionStatus.Started;
 
         public void Start(ElementId sketchId)
         {

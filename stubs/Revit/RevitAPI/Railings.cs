@@ -93,7 +93,6 @@ namespace Autodesk.Revit.DB.Architecture
     {
         internal List<NonContinuousRailInfo> rails = [];
         public int GetNonContinuousRailCount() => rails.Count;
-        public NonContinuousRailInfo GetNonContinuousRail(int index) => rails[index];
         public void RemoveNonContinuousRail(int index) => rails.RemoveAt(index);
         public NonContinuousRailInfo AddNonContinuousRail(string name, double height, double offset) { var rail = new NonContinuousRailInfo(name, height, offset); rails.Add(rail); return rail; }
     }
