@@ -76,6 +76,18 @@ public class WallsExchangeTests
     }
 
     [Fact]
+    public void SurfacePanelsTileTheWallFace()
+    {
+        var (_, walls, _) = Site();
+        // The wall's long outer face, 20 ft by 10 ft.
+        var face = walls[0].get_Geometry(new Options()).OfType<Solid>().Single().Faces.Cast<Face>().OrderByDescending(f => f.Area).First();
+        var source = FaceUvMesh.FromFace(face);
+        var cells = ShellBuilder.BuildPanels(source, new TileSettings());
+        Assert.NotEmpty(cells);
+        Assert.Throws<InvalidOperationException>(() => ShellBuilder.BuildPanels(source, new TileSettings { ModuleWidth = -1 }));
+    }
+
+    [Fact]
     public void MasonryLaysRunningBondCoursesAndRejectsUnsafeSizes()
     {
         // The joint profiles are named by the string table, so the design names one of its entries.
