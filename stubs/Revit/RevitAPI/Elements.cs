@@ -1,7 +1,8 @@
 /*
  * Stand-in for the Revit API's model: a document that keeps the elements created in it under
  * numbered ids, elements with their stored entities, and transactions that must be open to change
- * the document and that take back the elements added or deleted when they are rolled back.
+ * the document and that take back what was changed in them (elements added or deleted, values set)
+ * when they are rolled back.
  */
 namespace Autodesk.Revit.DB
 {
@@ -139,7 +140,7 @@ namespace Autodesk.Revit.DB
             element.Id = new ElementId(nextId++);
             element.UniqueId = Guid.NewGuid() + "-" + element.Id.Value.ToString("x8");
             elements[element.Id.Value] = element;
-            openTransaction?.added.Add(element);
+            Record(() => elements.Remove(element.Id.Value));
             return element;
         }
 
@@ -155,7 +156,7 @@ namespace Autodesk.Revit.DB
             CheckModifiable();
             if (!elements.TryGetValue(id.Value, out var element)) throw new Exceptions.ArgumentException("The element does not exist in the document.");
             elements.Remove(id.Value);
-            openTransaction?.deleted.Add(element);
+            Record(() => elements[id.Value] = element);
             return [id];
         }
 
@@ -163,8 +164,15 @@ namespace Autodesk.Revit.DB
 
         public bool Regenerate() { CheckModifiable(); return true; }
 
-        /// <summary>Keeps how to take back a change to an element, for when the open transaction is rolled back.</summary>
+        /// <summary>Keeps how to take back a change (an element added, deleted or changed), for when the open transaction is rolled back.</summary>
         internal void Record(Action undo) { CheckModifiable(); openTransaction?.undo.Add(undo); }
+
+        /// <summary>Takes back the recorded changes from the given one on, latest first, and forgets them.</summary>
+        internal static void TakeBack(List<Action> undo, int from = 0)
+        {
+            for (int i = undo.Count - 1; i >= from; i--) undo[i]();
+            undo.RemoveRange(from, undo.Count - from);
+        }
 
         /// <summary>Family files are Revit's own format, which this stand-in cannot read: nothing is loaded.</summary>
         public bool LoadFamily(string fileName, out Family family) { CheckModifiable(); family = null; return false; }
@@ -203,7 +211,6 @@ namespace Autodesk.Revit.DB
     public class Transaction : IDisposable
     {
         private readonly Document document;
-        internal readonly List<Element> added = [], deleted = [];
         internal readonly List<Action> undo = [];
         private FailureHandlingOptions options = new();
 
@@ -225,19 +232,16 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Commit()
         {
             if (Status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
-            document.openGroup?.added.AddRange(added);
-            document.openGroup?.deleted.AddRange(deleted);
+            document.openGroup?.undo.AddRange(undo);
             Close();
             return Status = TransactionStatus.Committed;
         }
 
-        /// <summary>Takes the elements added in the transaction out again and puts the deleted ones back.</summary>
+        /// <summary>Takes back what the transaction changed: elements added go, elements deleted come back.</summary>
         public TransactionStatus RollBack()
         {
             if (Status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
-            foreach (var element in added) document.elements.Remove(element.Id.Value);
-            foreach (var element in deleted) document.elements[element.Id.Value] = element;
-            for (int i = undo.Count - 1; i >= 0; i--) undo[i]();
+            Document.TakeBack(undo);
             Close();
             return Status = TransactionStatus.RolledBack;
         }
@@ -259,7 +263,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document document;
         private TransactionGroup outer;
-        internal readonly List<Element> added = [], deleted = [];
+        internal readonly List<Action> undo = [];
         public TransactionGroup(Document document, string name) { this.document = document; Name = name; }
         public TransactionStatus GetStatus() => Status;
         public string Name { get; }
@@ -276,17 +280,17 @@ namespace Autodesk.Revit.DB
         {
             if (Status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction group has not been started.");
             document.openGroup = outer;
-            if (status == TransactionStatus.Committed) { outer?.added.AddRange(added); outer?.deleted.AddRange(deleted); }
+            if (status == TransactionStatus.Committed) outer?.undo.AddRange(undo);
             return Status = status;
         }
 
         public TransactionStatus Commit() => Close(TransactionStatus.Committed);
         public TransactionStatus Assimilate() => Close(TransactionStatus.Committed);
 
+        /// <summary>Takes back what the group's committed transactions changed.</summary>
         public TransactionStatus RollBack()
         {
-            foreach (var element in added) document.elements.Remove(element.Id.Value);
-            foreach (var element in deleted) document.elements[element.Id.Value] = element;
+            Document.TakeBack(undo);
             return Close(TransactionStatus.RolledBack);
         }
 
@@ -297,15 +301,13 @@ namespace Autodesk.Revit.DB
     public class SubTransaction : IDisposable
     {
         private readonly Document document;
-        private int addedMark, deletedMark, undoMark;
+        private int undoMark;
         public SubTransaction(Document document) { this.document = document; }
         public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
 
         public TransactionStatus Start()
         {
             var open = document.openTransaction ?? throw new Exceptions.InvalidOperationException("A sub-transaction needs an open transaction.");
-            addedMark = open.added.Count;
-            deletedMark = open.deleted.Count;
             undoMark = open.undo.Count;
             return Status = TransactionStatus.Started;
         }
@@ -314,13 +316,7 @@ namespace Autodesk.Revit.DB
 
         public TransactionStatus RollBack()
         {
-            var open = document.openTransaction;
-            foreach (var element in open.added.Skip(addedMark)) document.elements.Remove(element.Id.Value);
-            foreach (var element in open.deleted.Skip(deletedMark)) document.elements[element.Id.Value] = element;
-            for (int i = open.undo.Count - 1; i >= undoMark; i--) open.undo[i]();
-            open.undo.RemoveRange(undoMark, open.undo.Count - undoMark);
-            open.added.RemoveRange(addedMark, open.added.Count - addedMark);
-            open.deleted.RemoveRange(deletedMark, open.deleted.Count - deletedMark);
+            Document.TakeBack(document.openTransaction.undo, undoMark);
             return Status = TransactionStatus.RolledBack;
         }
 

@@ -154,21 +154,14 @@ namespace Autodesk.Revit.DB
         internal int placementNumber;
     }
 
-    public class ReferencePointArray : IEnumerable<ReferencePoint>
+    public class ReferencePointArray : ItemArray<ReferencePoint>
     {
-        private readonly List<ReferencePoint> items = [];
         public void Append(ReferencePoint point) => items.Add(point);
-        public IEnumerator<ReferencePoint> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class ReferenceArray : IEnumerable<Reference>
+    public class ReferenceArray : ItemArray<Reference>
     {
-        private readonly List<Reference> items = [];
-        public int Size => items.Count;
         public void Append(Reference reference) => items.Add(reference);
-        public IEnumerator<Reference> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class CurveByPoints : CurveElement { }
@@ -355,12 +348,9 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public class Definitions : IEnumerable<Definition>
+    public class Definitions : ItemArray<Definition>
     {
-        private readonly List<Definition> items = [];
         public Definition Create(ExternalDefinitionCreationOptions options) { var definition = new Definition(options.Name, options.DataType, options.GUID); items.Add(definition); return definition; }
-        public IEnumerator<Definition> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class DefinitionGroup
@@ -370,12 +360,9 @@ namespace Autodesk.Revit.DB
         public Definitions Definitions { get; } = new();
     }
 
-    public class DefinitionGroups : IEnumerable<DefinitionGroup>
+    public class DefinitionGroups : ItemArray<DefinitionGroup>
     {
-        private readonly List<DefinitionGroup> items = [];
         public DefinitionGroup Create(string name) { var group = new DefinitionGroup(name); items.Add(group); return group; }
-        public IEnumerator<DefinitionGroup> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>The shared parameter file, kept in memory for the session under its file name.</summary>
@@ -385,13 +372,10 @@ namespace Autodesk.Revit.DB
         public DefinitionGroups Groups { get; } = new();
     }
 
-    public class CategorySet : IEnumerable<Category>
+    public class CategorySet : ItemArray<Category>
     {
-        private readonly List<Category> items = [];
         public bool Insert(Category category) { if (items.Any(c => c.Id == category.Id)) return false; items.Add(category); return true; }
         public bool Contains(Category category) => items.Any(c => c.Id == category.Id);
-        public IEnumerator<Category> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Binding { }

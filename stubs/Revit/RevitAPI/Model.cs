@@ -104,13 +104,7 @@ namespace Autodesk.Revit.DB
         public ElementArray get_ElementsAtJoin(int end) => new();
     }
 
-    public class ElementArray : IEnumerable<Element>
-    {
-        internal readonly List<Element> items = [];
-        public int Size => items.Count;
-        public IEnumerator<Element> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    public class ElementArray : ItemArray<Element> { }
 
     public enum JoinType { Abut, Miter, SquareOff }
     public enum WallKind { Unknown = -1, Basic, Curtain, Stacked }
@@ -312,21 +306,9 @@ namespace Autodesk.Revit.DB
         public SlabShapeCreaseType CreaseType { get; internal set; }
     }
 
-    public class SlabShapeVertexArray : IEnumerable<SlabShapeVertex>
-    {
-        internal readonly List<SlabShapeVertex> items = [];
-        public int Size => items.Count;
-        public IEnumerator<SlabShapeVertex> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    public class SlabShapeVertexArray : ItemArray<SlabShapeVertex> { }
 
-    public class SlabShapeCreaseArray : IEnumerable<SlabShapeCrease>
-    {
-        internal readonly List<SlabShapeCrease> items = [];
-        public int Size => items.Count;
-        public IEnumerator<SlabShapeCrease> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    public class SlabShapeCreaseArray : ItemArray<SlabShapeCrease> { }
 
     /// <summary>The points and split lines that shape a slab's top; the boundary corners are its first points.</summary>
     public class SlabShapeEditor
@@ -457,7 +439,8 @@ namespace Autodesk.Revit.DB
 
         public void Commit(IFailuresPreprocessor preprocessor)
         {
-            foreach (var curve in transaction.added.OfType<ModelCurve>().Where(c => c.SketchPlane == sketch.SketchPlane)) sketch.owned.Add(curve.Id);
+            // The model lines drawn on the sketch's plane during the scope become part of the sketch.
+            foreach (var curve in document.Elements.OfType<ModelCurve>().Where(c => c.SketchPlane == sketch.SketchPlane && !sketch.owned.Contains(c.Id))) sketch.owned.Add(curve.Id);
             var loop = new CurveArray();
             foreach (var id in sketch.GetAllElements()) if (document.GetElement(id) is ModelCurve curve) loop.Append(curve.GeometryCurve);
             sketch.Profile.items.Clear();
@@ -469,22 +452,14 @@ namespace Autodesk.Revit.DB
         public void Dispose() => transaction?.Dispose();
     }
 
-    public class CurveArray : IEnumerable<Curve>
+    public class CurveArray : ItemArray<Curve>
     {
-        internal readonly List<Curve> items = [];
-        public int Size => items.Count;
         public void Append(Curve curve) => items.Add(curve);
-        public IEnumerator<Curve> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class CurveArrArray : IEnumerable<CurveArray>
+    public class CurveArrArray : ItemArray<CurveArray>
     {
-        internal readonly List<CurveArray> items = [];
-        public int Size => items.Count;
         public void Append(CurveArray curves) => items.Add(curves);
-        public IEnumerator<CurveArray> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public enum FamilyPlacementType { Invalid, OneLevelBased, OneLevelBasedHosted, TwoLevelsBased, ViewBased, WorkPlaneBased, CurveBased, CurveBasedDetail, CurveDrivenStructural, Adaptive }
@@ -524,13 +499,9 @@ namespace Autodesk.Revit.DB
         public string Name { get; }
     }
 
-    public class FamilyTypeSet : IEnumerable<FamilyType>
+    public class FamilyTypeSet : ItemArray<FamilyType>
     {
-        private readonly List<FamilyType> items;
-        internal FamilyTypeSet(List<FamilyType> items) { this.items = items.ToList(); }
-        public int Size => items.Count;
-        public IEnumerator<FamilyType> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        internal FamilyTypeSet(List<FamilyType> types) { items.AddRange(types); }
     }
 
     public class FamilyManager

@@ -25,4 +25,13 @@ namespace Autodesk.Revit.DB
 {
     /// <summary>The elements selected when a command runs; the host passes an empty set.</summary>
     public class ElementSet { }
+
+    /// <summary>The API's item collections (FaceArray, CurveArray and the like): a list counted by Size and read by enumerating.</summary>
+    public abstract class ItemArray<T> : IEnumerable<T>
+    {
+        internal readonly List<T> items = [];
+        public int Size => items.Count;
+        public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
 }

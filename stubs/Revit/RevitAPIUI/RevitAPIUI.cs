@@ -33,9 +33,10 @@ namespace Autodesk.Revit.UI
     {
         readonly UIApplication ui;
         public UIControlledApplication(UIApplication ui) { this.ui = ui; }
-        public event EventHandler<Events.IdlingEventArgs>? Idling;
+        /// <summary>The running UIApplication's Idling event; Revit has one, whichever object the add-in subscribes through.</summary>
+        public event EventHandler<Events.IdlingEventArgs>? Idling { add => ui.Idling += value; remove => ui.Idling -= value; }
         /// <summary>Raises the Idling event with the running UIApplication as its sender, as the host does.</summary>
-        public void RaiseIdling() => Idling?.Invoke(ui, new Events.IdlingEventArgs());
+        public void RaiseIdling() => ui.RaiseIdling();
         public void CreateRibbonTab(string tabName)
         {
             if (ui.Ribbon.Tabs.ContainsKey(tabName)) throw new Exceptions.ArgumentException("The tab " + tabName + " already exists.");
@@ -58,8 +59,7 @@ namespace Autodesk.Revit.UI
         public UIApplication(Autodesk.Revit.ApplicationServices.Application application) { Application = application; }
         public Autodesk.Revit.ApplicationServices.Application Application { get; } = new();
         public event EventHandler<Events.IdlingEventArgs>? Idling;
-        /// <summary>Raises Idling, as the host does when it has nothing else to do.</summary>
-        public void RaiseIdling() => Idling?.Invoke(this, new Events.IdlingEventArgs());
+        internal void RaiseIdling() => Idling?.Invoke(this, new Events.IdlingEventArgs());
         public Ribbon Ribbon { get; } = new();
         public UIDocument? ActiveUIDocument { get; set; }
         public bool CanPostCommand(RevitCommandId id) => false;
