@@ -10,19 +10,10 @@ namespace Licensing;
 
 internal static class E
 {
-    internal static Report A(Document document, IList<Wall> walls, bool replace)
-    {
-        var report = new Report { HostProject = document.Title };
-        using var transaction = new Transaction(document, Resources.Messages.cK());
-        transaction.Start();
-        foreach (var wall in walls)
+    internal static Report A(Document document, IList<Wall> walls, bool replace) =>
+        WallConverter.EachWall(document, Resources.Messages.cK(), walls, (wall, row) =>
         {
-            var row = new ResultRow { SourceId = wall.Id.Value, SourceUniqueId = wall.UniqueId, SourceFile = document.Title, SourceType = wall.WallType?.Name, DestinationId = wall.Id.Value };
-            try { row.SourceValue = SourceIdStore.RestoreSourceId(wall, replace); row.Status = Resources.Messages.DD(); }
-            catch (Exception ex) { row.Status = Resources.Messages.DA(); row.Details = ex.Message; }
-            report.Results.Add(row);
-        }
-        report.Committed = report.Results.Any(row => row.Status != Resources.Messages.DA()) && transaction.Commit() == TransactionStatus.Committed;
-        return report;
-    }
+            row.DestinationId = wall.Id.Value;
+            row.SourceValue = SourceIdStore.RestoreSourceId(wall, replace);
+        });
 }

@@ -493,7 +493,7 @@ namespace Licensing
         /// Flattens geometry into one triangle list. Instances are expanded recursively through
         /// their instance geometry, and each face of a solid is triangulated.
         /// </summary>
-        private static void AppendGeometry(GeometryElement geometry, MeshGeometry target)
+        internal static void AppendGeometry(GeometryElement geometry, MeshGeometry target)
         {
             if (!(geometry == null))
             {

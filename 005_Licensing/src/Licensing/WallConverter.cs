@@ -13,26 +13,37 @@ internal static class WallConverter
 {
     internal static Report Convert(Document document, IList<Wall> walls, WallType? target, bool keepOriginal, SourceIdOptions ids)
     {
+        var report = EachWall(document, Resources.Messages.OX(), walls, (wall, row) =>
+        {
+            row.Category = wall.WallType.Kind.ToString();
+            if (!keepOriginal) wall.ChangeTypeId(target!.Id);
+            row.SourceValue = SourceIdStore.AssignSourceId(wall, wall.Id.Value, document.Title, ids);
+            row.TargetType = wall.WallType.Name;
+            row.DestinationId = wall.Id.Value;
+        }, () => { if (ids.Enabled) SourceIdStore.EnsureSharedParameter(document); });
+        CommandValidator.Last = report;
+        return report;
+    }
+
+    /// <summary>
+    /// Runs the change on each wall in one transaction, after prepare, and reports a row per wall:
+    /// DD when it changed, DA with the reason when it threw. The transaction is committed when any
+    /// wall changed.
+    /// </summary>
+    internal static Report EachWall(Document document, string name, IEnumerable<Wall> walls, Action<Wall, ResultRow> change, Action? prepare = null)
+    {
         var report = new Report { HostProject = document.Title };
-        using var transaction = new Transaction(document, Resources.Messages.OX());
+        using var transaction = new Transaction(document, name);
         transaction.Start();
-        if (ids.Enabled) SourceIdStore.EnsureSharedParameter(document);
+        prepare?.Invoke();
         foreach (var wall in walls)
         {
-            var row = new ResultRow { SourceId = wall.Id.Value, SourceUniqueId = wall.UniqueId, SourceFile = document.Title, SourceType = wall.WallType.Name, Category = wall.WallType.Kind.ToString() };
-            try
-            {
-                if (!keepOriginal) wall.ChangeTypeId(target!.Id);
-                row.SourceValue = SourceIdStore.AssignSourceId(wall, wall.Id.Value, document.Title, ids);
-                row.TargetType = wall.WallType.Name;
-                row.DestinationId = wall.Id.Value;
-                row.Status = Resources.Messages.DD();
-            }
+            var row = new ResultRow { SourceId = wall.Id.Value, SourceUniqueId = wall.UniqueId, SourceFile = document.Title, SourceType = wall.WallType?.Name };
+            try { change(wall, row); row.Status = Resources.Messages.DD(); }
             catch (Exception ex) { row.Status = Resources.Messages.DA(); row.Details = ex.Message; }
             report.Results.Add(row);
         }
         report.Committed = report.Results.Any(row => row.Status != Resources.Messages.DA()) && transaction.Commit() == TransactionStatus.Committed;
-        CommandValidator.Last = report;
         return report;
     }
 }
