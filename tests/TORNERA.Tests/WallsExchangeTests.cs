@@ -1,4 +1,5 @@
 extern alias wallsexchange;
+using System.Xml.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using wallsexchange::Licensing;
@@ -42,6 +43,35 @@ public class WallsExchangeTests
         Assert.False(CommandValidator.Run(new ExternalCommandData(new UIApplication())));
         Assert.True(CommandValidator.Run(new ExternalCommandData(new UIApplication { ActiveUIDocument = new UIDocument(Site().Doc) })));
         Assert.False(wallsexchange::Velrivia.WallsExchange.Licensing.Require());
+    }
+
+    [Fact]
+    public void ApplicationStartsTheSelfTestAndWallSyncQueuesAMovedWallWithAnAutomaticShell()
+    {
+        // The host starts the application from the manifest; a command file beside the add-in asks for the
+        // self-test, which the first Idling runs and which stops at the licence check. The file is deleted.
+        var manifest = Path.Combine(Build, "TORNERA.WallsExchange.addin");
+        var output = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        File.WriteAllText(Path.Combine(Build, wallsexchange::GeneratedAddonTests.CommandFile), "{\"" + wallsexchange::TestStrings.Output + "\": \"" + output + "\"}");
+        using (var host = UpdateManagerTests.Start("TORNERA.StandIn.RevitHost.exe", "\"" + manifest + "\""))
+            Assert.Contains("OnStartup Velrivia.WallsExchange.App: Succeeded", host.StandardOutput.ReadToEnd());
+        Assert.False(File.Exists(Path.Combine(Build, wallsexchange::GeneratedAddonTests.CommandFile)));
+        Assert.Contains("\"step\":\"AddonScenario\"", File.ReadAllText(Path.Combine(output, wallsexchange::GeneratedAddonTests.ResultFile)));
+
+        // The application started as the host starts it: a moved wall whose shell updates itself is queued for
+        // rebuilding and logged by wall sync, which DocumentChanged reaches after the commit.
+        var entry = XDocument.Load(manifest).Root!.Elements("AddIn").Single(a => (string)a.Attribute("Type")! == "Application");
+        var app = (IExternalApplication)Activator.CreateInstance(typeof(App).Assembly.GetType((string)entry.Element("FullClassName")!, true)!)!;
+        var controlled = new UIControlledApplication(new UIApplication());
+        Assert.Equal(Result.Succeeded, app.OnStartup(controlled));
+        var log = Path.Combine(ReportWriter.Folder, "HU");
+        if (File.Exists(log)) File.Delete(log);
+        var (doc, walls, _) = Site();
+        var design = new NativeShellDesign { Pattern = NativeShellDesign.Patterns[0], Profile = NativeShellDesign.Profiles[0], AutoUpdate = true };
+        using (var t = new Transaction(doc, "shell")) { t.Start(); WallShellTools.CreateWallSweeps(walls[0], design); t.Commit(); }
+        using (var t = new Transaction(doc, "move")) { t.Start(); ElementTransformUtils.MoveElement(doc, walls[0].Id, new XYZ(0, 2, 0)); t.Commit(); }
+        app.OnShutdown(controlled);
+        Assert.Contains("Hv" + walls[0].Id + "HW" + doc.Title, File.ReadAllText(log));
     }
 
     [Fact]

@@ -731,7 +731,7 @@ internal static class Messages
     internal static string fk() => "ef1cb6e7-2d14-9b18-4cc2-41037203f60b";
     internal static string fl() => nameof(fl);
     internal static string fm() => nameof(fm);
-    internal static string fn() => nameof(fn);
+    internal static string fn() => "4d9d6c17-eeae-2754-c9b4-9171261b93bd";
     internal static string fy() => nameof(fy);
     internal static string gJ() => nameof(gJ);
     internal static string gN() => nameof(gN);

@@ -29,6 +29,7 @@ static class Program
             if ((string?)addIn.Attribute("Type") != "Application") continue;
             var className = (string)addIn.Element("FullClassName")!;
             var application = (IExternalApplication)Activator.CreateInstance(assembly.GetType(className, true)!)!;
+            controlled.ActiveAddInId = new AddInId(new Guid((string)addIn.Element("AddInId")!));
             // As Revit does, an add-in whose start throws is reported and left out.
             try { Console.WriteLine("OnStartup " + className + ": " + application.OnStartup(controlled)); applications.Add(application); }
             catch (Exception ex) { Console.WriteLine("OnStartup " + className + " failed: " + ex.Message); }

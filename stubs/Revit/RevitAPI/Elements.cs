@@ -123,7 +123,7 @@ namespace Autodesk.Revit.DB
 
         internal void Move(Element element, Transform transform)
         {
-            CheckModifiable();
+            Changed(element);
             if (element.Location is LocationCurve curve) curve.Curve = curve.Curve.CreateTransformed(transform);
         }
 
@@ -141,6 +141,7 @@ namespace Autodesk.Revit.DB
             element.UniqueId = Guid.NewGuid() + "-" + element.Id.Value.ToString("x8");
             elements[element.Id.Value] = element;
             Record(() => elements.Remove(element.Id.Value));
+            openTransaction?.added.Add(element.Id);
             return element;
         }
 
@@ -166,6 +167,13 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Keeps how to take back a change (an element added, deleted or changed), for when the open transaction is rolled back.</summary>
         internal void Record(Action undo) { CheckModifiable(); openTransaction?.undo.Add(undo); }
+
+        /// <summary>Notes an element changed in the open transaction, for the updaters and DocumentChanged when it commits.</summary>
+        internal void Changed(Element element)
+        {
+            CheckModifiable();
+            if (openTransaction != null && !openTransaction.added.Contains(element.Id) && !openTransaction.modified.Contains(element.Id)) openTransaction.modified.Add(element.Id);
+        }
 
         /// <summary>Takes back the recorded changes from the given one on, latest first, and forgets them.</summary>
         internal static void TakeBack(List<Action> undo, int from = 0)
@@ -212,6 +220,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document document;
         internal readonly List<Action> undo = [];
+        internal readonly List<ElementId> added = [], modified = [];
         private FailureHandlingOptions options = new();
 
         public Transaction(Document document, string name) { this.document = document; Name = name; }
@@ -232,9 +241,14 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Commit()
         {
             if (Status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
+            // As Revit does, the updaters whose triggers the changes meet run inside the transaction, and DocumentChanged follows the commit.
+            var (added, modified) = (this.added.Where(id => document.GetElement(id) != null).ToList(), this.modified.Where(id => document.GetElement(id) != null).ToList());
+            UpdaterRegistry.Run(document, added, modified);
             document.openGroup?.undo.AddRange(undo);
             Close();
-            return Status = TransactionStatus.Committed;
+            Status = TransactionStatus.Committed;
+            ApplicationServices.ControlledApplication.RaiseDocumentChanged(document, added, modified);
+            return Status;
         }
 
         /// <summary>Takes back what the transaction changed: elements added go, elements deleted come back.</summary>

@@ -69,13 +69,13 @@ namespace Autodesk.Revit.DB
         public virtual Location Location { get; internal set; }
         public Parameter get_Parameter(BuiltInParameter parameter) => parameters.TryGetValue(parameter, out var found) ? found : parameters[parameter] = new Parameter();
         public ElementId GetTypeId() => typeId;
-        public ElementId ChangeTypeId(ElementId typeId) { Document.CheckModifiable(); this.typeId = typeId; return typeId; }
+        public ElementId ChangeTypeId(ElementId typeId) { Document.Changed(this); this.typeId = typeId; return typeId; }
         public bool CanBeHidden(View view) => true;
         public bool IsHidden(View view) => view.hidden.Contains(Id);
         public GeometryObject GetGeometryObjectFromReference(Reference reference) => get_Geometry(new Options()).FirstOrDefault();
         public static ChangeType GetChangeTypeAny() => new();
-        public static ChangeType GetChangeTypeElementAddition() => new();
-        public static ChangeType GetChangeTypeElementDeletion() => new();
+        public static ChangeType GetChangeTypeElementAddition() => new() { Added = true };
+        public static ChangeType GetChangeTypeElementDeletion() => new() { Deleted = true };
         internal static GeometryElement Geometry(params GeometryObject[] objects) { var result = new GeometryElement(); result.objects.AddRange(objects.Where(o => o != null)); return result; }
     }
 
@@ -90,7 +90,8 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ChangeType { }
+    /// <summary>What a trigger fires on: an element added, deleted, or else changed.</summary>
+    public class ChangeType { internal bool Added, Deleted; }
 
     public abstract class Location { }
 

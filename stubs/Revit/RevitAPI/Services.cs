@@ -1,7 +1,8 @@
 /*
  * Stand-in for the Revit API's application services, element creation, updaters, failures and
- * events: what the add-ins call on them, doing its plain work. Revit runs registered updaters when
- * a transaction commits; this stand-in keeps their registration only and does not run them.
+ * events: what the add-ins call on them, doing its plain work. As in Revit, a committed transaction
+ * runs the registered updaters whose triggers its added and changed elements meet, and then raises
+ * DocumentChanged.
  */
 namespace Autodesk.Revit.ApplicationServices
 {
@@ -40,7 +41,11 @@ namespace Autodesk.Revit.ApplicationServices
     public class ControlledApplication
     {
         public event EventHandler<DB.Events.DocumentOpenedEventArgs> DocumentOpened;
-        public event EventHandler<DB.Events.DocumentChangedEventArgs> DocumentChanged;
+        /// <summary>Raised after each committed transaction of any document of the session, whichever object the add-in subscribes through.</summary>
+        public event EventHandler<DB.Events.DocumentChangedEventArgs> DocumentChanged { add => documentChanged += value; remove => documentChanged -= value; }
+        private static EventHandler<DB.Events.DocumentChangedEventArgs> documentChanged;
+        internal static void RaiseDocumentChanged(Document document, List<ElementId> added, List<ElementId> modified) =>
+            documentChanged?.Invoke(document.Application, new(document, added, modified));
     }
 }
 
@@ -163,6 +168,19 @@ namespace Autodesk.Revit.DB
         public static bool IsUpdaterRegistered(UpdaterId id) => registered.ContainsKey(id.Guid);
         public static void UnregisterUpdater(UpdaterId id) => registered.Remove(id.Guid);
         public static void AddTrigger(UpdaterId id, ElementFilter filter, ChangeType change) => registered[id.Guid].Triggers.Add((filter, change));
+
+        /// <summary>Runs each updater on the added and changed elements that its triggers take; one that throws is reported and the others still run.</summary>
+        internal static void Run(Document document, List<ElementId> added, List<ElementId> modified)
+        {
+            foreach (var (updater, triggers) in registered.Values.ToList())
+            {
+                bool Fires(ElementId id, bool addition) => triggers.Any(t => t.Change.Added == addition && !t.Change.Deleted && t.Filter.Passes(document.GetElement(id)));
+                var data = new UpdaterData(document, added.Where(id => Fires(id, true)), modified.Where(id => Fires(id, false)));
+                if (data.GetAddedElementIds().Count + data.GetModifiedElementIds().Count == 0) continue;
+                try { updater.Execute(data); }
+                catch (Exception ex) { Console.WriteLine("Updater " + updater.GetUpdaterName() + " failed: " + ex.Message); }
+            }
+        }
     }
 
     public class FailureDefinitionId
