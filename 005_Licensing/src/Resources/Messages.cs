@@ -2,7 +2,8 @@
  * Stand-in for the add-in's string table, which the first commit reads from but does not hold.
  * Each member returns its own key in place of the hidden text, so keys stay distinct and readable;
  * the few that callers read as a GUID, a format or a JSON schema give a fixed GUID made from the
- * key, the plainest format that the caller accepts (a grey for the colours), or an empty schema.
+ * key, the plainest format that the caller accepts (a grey for the colours), or, for the walls
+ * exchange connector command, the schema of the arguments that its Args record reads.
  */
 namespace Resources;
 
@@ -397,7 +398,7 @@ internal static class Messages
     internal static string OutputDirectShapes() => nameof(OutputDirectShapes);
     internal static string OutputFamilyInstance() => nameof(OutputFamilyInstance);
     internal static string Ow() => nameof(Ow);
-    internal static string Ox() => "{}";
+    internal static string Ox() => "{\"type\":\"object\",\"required\":[\"ids\",\"targetTypeId\",\"keepOriginal\"],\"properties\":{\"ids\":{\"type\":\"array\",\"items\":{\"type\":\"integer\"}},\"targetTypeId\":{\"type\":\"integer\"},\"keepOriginal\":{\"type\":\"boolean\"},\"writeSourceIds\":{\"type\":\"boolean\"},\"prefix\":{\"type\":\"string\"}}}";
     internal static string Oy() => nameof(Oy);
     internal static string Oz() => nameof(Oz);
     internal static string P() => nameof(P);

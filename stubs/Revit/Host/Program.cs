@@ -5,20 +5,32 @@
  * that keeps the ribbon, raises the first Idling event, lists the ribbon, and runs the named
  * command, if any, on an empty document; an add-in or command that throws is reported, as Revit
  * reports it.
- *   mono TORNERA.StandIn.RevitHost.exe <manifest.addin> [command class name]
+ * With --requests, it also does the connector program's part (the program that owns the pipe is
+ * not in this repository): the open document then holds a level, two basic wall types and two
+ * walls, whose ids are printed first; the host creates the connector contract's Executor
+ * (004_TORNERA/src/Connector/Wire.cs), registers the commands of each loaded add-in's
+ * TORNERA.Connector.NativeBridge.Create, prints Executor.List(), and runs each Request of the file
+ * (one JSON object a line) through Executor.Execute, printing each Reply as JSON.
+ *   mono TORNERA.StandIn.RevitHost.exe <manifest.addin> [command class name] [--requests FILE]
  */
 using System.Reflection;
+using System.Text.Json;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using TORNERA.Connector;
 
 static class Program
 {
     [STAThread]
     static int Main(string[] args)
     {
+        var at = Array.IndexOf(args, "--requests");
+        var requests = at >= 0 ? args[at + 1] : null;
+        if (requests != null) args = args.Take(at).Concat(args.Skip(at + 2)).ToArray();
         var manifest = Path.GetFullPath(args[0]);
         var ui = new UIApplication { ActiveUIDocument = new UIDocument(new Document()) };
+        if (requests != null) Site(ui.ActiveUIDocument.Document);
         var controlled = new UIControlledApplication(ui);
         var applications = new List<IExternalApplication>();
         var assemblies = new List<Assembly>();
@@ -55,9 +67,31 @@ static class Program
             catch (Exception ex) { result = Result.Failed; message = ex.Message; }
             Console.WriteLine("Command " + args[1] + ": " + result + (message.Length > 0 ? " " + message : ""));
         }
+        if (requests != null)
+        {
+            var executor = new Executor();
+            foreach (var bridge in assemblies.Distinct().Select(a => a.GetType("TORNERA.Connector.NativeBridge")).Where(t => t != null))
+                foreach (var command in (IEnumerable<ICommand>)bridge!.GetMethod("Create")!.Invoke(null, [ui])!) executor.Register(command);
+            foreach (var info in executor.List()) Console.WriteLine("Command " + info.Name + " " + info.InputSchema.GetRawText());
+            foreach (var line in File.ReadLines(requests).Where(l => l.Trim().Length > 0))
+                Console.WriteLine(JsonSerializer.Serialize(executor.Execute(JsonSerializer.Deserialize<Request>(line, Wire.Json)!), Wire.Json));
+        }
         foreach (var application in applications)
             try { application.OnShutdown(controlled); }
             catch (Exception ex) { Console.WriteLine("OnShutdown " + application.GetType().FullName + " failed: " + ex.Message); }
         return result == Result.Failed ? 1 : 0;
+    }
+
+    /// <summary>A level, two basic wall types and two walls, as an opened project would hold; their ids are printed for the requests.</summary>
+    static void Site(Document document)
+    {
+        using var transaction = new Transaction(document, "Site");
+        transaction.Start();
+        var level = document.AddElement(new Level { Name = "Level 0" });
+        var types = new[] { "Basic 200", "Brick 300" }.Select(name => document.AddElement(new WallType { Name = name })).ToArray();
+        var walls = new[] { (0, 0, 20, 0), (20, 0, 20, 15) }
+            .Select(w => Wall.Create(document, Line.CreateBound(new XYZ(w.Item1, w.Item2, 0), new XYZ(w.Item3, w.Item4, 0)), types[0].Id, level.Id, 10, 0, false, false)).ToArray();
+        transaction.Commit();
+        Console.WriteLine("Level " + level.Id + ", wall types " + string.Join(" ", types.Select(t => t.Id)) + ", walls " + string.Join(" ", walls.Select(w => w.Id)));
     }
 }

@@ -7,6 +7,7 @@
  * and total volume have been read.
  */
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using TerrainSculpt;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -23,10 +24,10 @@ public static class NativeBridge
     public static IEnumerable<ICommand> Create(UIApplication ui) => [new SculptCommand(ui)];
 
     /// <summary>
-    /// A positional record filled from the request JSON. A flag missing from the JSON takes bool's
-    /// default of false, which matches the defaults in the schema.
+    /// A positional record filled from the request JSON, under the schema's argument names. A flag
+    /// missing from the JSON takes bool's default of false, which matches the defaults in the schema.
     /// </summary>
-    private sealed record Args(long[] Ids, double FirstElevationM, double LastElevationM, bool Bottom, bool Reverse, bool CutOnly);
+    private sealed record Args(long[] Ids, [property: JsonPropertyName("first_elevation_m")] double FirstElevationM, [property: JsonPropertyName("last_elevation_m")] double LastElevationM, bool Bottom, bool Reverse, [property: JsonPropertyName("cut_only")] bool CutOnly);
 
     private sealed class SculptCommand(UIApplication ui) : ICommand
     {
