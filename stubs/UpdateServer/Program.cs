@@ -3,7 +3,9 @@
  * this machine, the files of one folder under /downloads/TORNERA/Revit2026/ and a catalogue of
  * them at catalogue-v2.signed.json, signed afresh on each request with the key whose public half
  * the Centre ships as TORNERA.SuitePublicKey. Each package's release (Id, Name, ReleaseSequence,
- * Version, DisplayVersion) is the JSON on its last line, as the installer stand-in reads it.
+ * Version, DisplayVersion) is the JSON on its last line, as the installer stand-in reads it; the
+ * folder's installers (*.exe) are listed as Kind "installer" and its pattern libraries (*.pat, whose
+ * last line is a ';' comment holding that JSON) as Kind "content-pat".
  * The program reaches it through the TORNERA_UPDATE_SERVER setting.
  *   mono TORNERA.StandIn.UpdateServer.exe <packages folder> [http://127.0.0.1:8765/]
  */
@@ -49,13 +51,14 @@ static class Program
     static string Catalogue(string folder)
     {
         var packages = new List<object>();
-        foreach (var file in Directory.GetFiles(folder, "*.exe").OrderBy(f => f, StringComparer.Ordinal))
+        foreach (var file in Directory.GetFiles(folder, "*.exe").Concat(Directory.GetFiles(folder, "*.pat")).OrderBy(f => f, StringComparer.Ordinal))
         {
             var bytes = File.ReadAllBytes(file);
-            var release = Release(bytes);
+            var pat = Path.GetExtension(file) == ".pat";
+            var release = Release(bytes, pat);
             packages.Add(new
             {
-                Id = release.GetProperty("Id").GetString(), Name = release.GetProperty("Name").GetString(), Kind = "installer", Revit = "2026",
+                Id = release.GetProperty("Id").GetString(), Name = release.GetProperty("Name").GetString(), Kind = pat ? "content-pat" : "installer", Revit = "2026",
                 ReleaseSequence = release.GetProperty("ReleaseSequence").GetInt64(), Version = release.GetProperty("Version").GetString(),
                 DisplayVersion = release.GetProperty("DisplayVersion").GetString(),
                 Sha256 = BitConverter.ToString(SHA256.Create().ComputeHash(bytes)).Replace("-", ""),
@@ -69,10 +72,11 @@ static class Program
         return JsonSerializer.Serialize(new { payload = Convert.ToBase64String(payload), signature = Convert.ToBase64String(signature) });
     }
 
-    /// <summary>The JSON object on the package's last line.</summary>
-    static JsonElement Release(byte[] bytes)
+    /// <summary>The JSON object on the package's last line, after the ';' that starts a comment in a PAT file.</summary>
+    static JsonElement Release(byte[] bytes, bool pat)
     {
         var text = Encoding.UTF8.GetString(bytes, 0, bytes.Length).TrimEnd();
-        return JsonDocument.Parse(text.Substring(text.LastIndexOf('\n') + 1)).RootElement.Clone();
+        var line = text.Substring(text.LastIndexOf('\n') + 1);
+        return JsonDocument.Parse(pat ? line.TrimStart().TrimStart(';') : line).RootElement.Clone();
     }
 }

@@ -82,6 +82,21 @@ public class UpdateManagerTests : IDisposable
     }
 
     [Fact]
+    public async Task PatternLibraryIsDownloadedVerifiedAndAppliedOnce()
+    {
+        // A library of two definitions whose release is the ';' comment on its last line.
+        File.WriteAllText(Path.Combine(temp, "packages", "tornera-model-library.pat"), "*Stripes, Horizontal stripes\n;%TYPE=MODEL\n0, 0,0, 0,10\n*Grid, Square grid\n;%TYPE=MODEL\n0, 0,0, 0,10\n90, 0,0, 0,10\n" +
+            ";{\"Id\":\"tornera-model-library\",\"Name\":\"TORNERA model library\",\"ReleaseSequence\":3,\"Version\":\"1.3.0\",\"DisplayVersion\":\"1.3\"}\n");
+        var (catalogue, _) = await UpdateService.Load(CancellationToken.None);
+        var package = catalogue.Packages.Single(p => p.Kind == "content-pat");
+        var file = await UpdateService.Download(package, null, CancellationToken.None);
+        UpdateService.ApplyContent(package, file);
+        Assert.Equal(File.ReadAllText(file), File.ReadAllText(Path.Combine(UpdateService.PatternRoot, "tornera-model-library.pat")));
+        Assert.Equal(3, UpdateService.ContentState("tornera-model-library").ReleaseSequence);
+        Assert.Equal("This PAT release or a newer release is already installed for this computer.", Assert.Throws<InvalidOperationException>(() => UpdateService.ApplyContent(package, file)).Message);
+    }
+
+    [Fact]
     public async Task InstallerChangedAfterDownloadIsRefusedAndStaysQueued()
     {
         File.AppendAllText(await QueueWalls(), "changed");
