@@ -1,3 +1,4 @@
+extern alias host;
 extern alias wallsexchange;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
@@ -15,18 +16,12 @@ public class WallsExchangeTests
 {
     static readonly string Build = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../005_Licensing/bin/Debug/net48"));
 
+    /// <summary>The host example's site: two walls of one basic type, and a second type to exchange them to.</summary>
     static (Document Doc, Wall[] Walls, WallType Target) Site()
     {
         var doc = new Document();
-        using var t = new Transaction(doc, "site");
-        t.Start();
-        var level = doc.AddElement(new Level { Name = "Level 0" });
-        var basic = doc.AddElement(new WallType { Name = "Basic 200" });
-        var target = doc.AddElement(new WallType { Name = "Brick 300" });
-        var walls = new[] { (0, 0, 20, 0), (20, 0, 20, 15) }
-            .Select(w => Wall.Create(doc, Line.CreateBound(new XYZ(w.Item1, w.Item2, 0), new XYZ(w.Item3, w.Item4, 0)), basic.Id, level.Id, 10, 0, false, false)).ToArray();
-        t.Commit();
-        return (doc, walls, target);
+        var (_, types, walls) = host::Program.Site(doc);
+        return (doc, walls, types[1]);
     }
 
     [Fact]

@@ -30,7 +30,11 @@ static class Program
         if (requests != null) args = args.Take(at).Concat(args.Skip(at + 2)).ToArray();
         var manifest = Path.GetFullPath(args[0]);
         var ui = new UIApplication { ActiveUIDocument = new UIDocument(new Document()) };
-        if (requests != null) Site(ui.ActiveUIDocument.Document);
+        if (requests != null)
+        {
+            var (level, types, walls) = Site(ui.ActiveUIDocument.Document);
+            Console.WriteLine("Level " + level.Id + ", wall types " + string.Join(" ", types.Select(t => t.Id)) + ", walls " + string.Join(" ", walls.Select(w => w.Id)));
+        }
         var controlled = new UIControlledApplication(ui);
         var applications = new List<IExternalApplication>();
         var assemblies = new List<Assembly>();
@@ -82,8 +86,8 @@ static class Program
         return result == Result.Failed ? 1 : 0;
     }
 
-    /// <summary>A level, two basic wall types and two walls, as an opened project would hold; their ids are printed for the requests.</summary>
-    static void Site(Document document)
+    /// <summary>A level, two basic wall types and two walls of the first type, as an opened project would hold (the tests' small site too).</summary>
+    internal static (Level Level, WallType[] Types, Wall[] Walls) Site(Document document)
     {
         using var transaction = new Transaction(document, "Site");
         transaction.Start();
@@ -92,6 +96,6 @@ static class Program
         var walls = new[] { (0, 0, 20, 0), (20, 0, 20, 15) }
             .Select(w => Wall.Create(document, Line.CreateBound(new XYZ(w.Item1, w.Item2, 0), new XYZ(w.Item3, w.Item4, 0)), types[0].Id, level.Id, 10, 0, false, false)).ToArray();
         transaction.Commit();
-        Console.WriteLine("Level " + level.Id + ", wall types " + string.Join(" ", types.Select(t => t.Id)) + ", walls " + string.Join(" ", walls.Select(w => w.Id)));
+        return (level, types, walls);
     }
 }
