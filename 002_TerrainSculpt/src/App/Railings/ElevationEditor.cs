@@ -91,7 +91,7 @@ namespace App.Railings
         internal static void Open(UIApplication application, SculptState value, string tool)
         {
             if (!(application.ActiveUIDocument.ActiveView is View3D v) || v.IsPerspective) throw new ArgumentException(Localization.Messages.Js());
-            current?.Abort();
+            if (current != null && !ReferenceEquals(current.state, value)) current.Abort();
             current?.Dispose();
             current = new ElevationEditor(application, value, tool);
             current.window.Show(); Log(Localization.Messages.JT() + tool);
@@ -241,9 +241,9 @@ namespace App.Railings
             var point = ScreenPoint(new XYZ(xyz.X, xyz.Y, RevitUnit(part) / 304.8));
             var ellipse = new System.Windows.Shapes.Ellipse { Width = 10, Height = 10, Fill = part == selected ? System.Windows.Media.Brushes.Goldenrod : WpfControls.Blue, Tag = Localization.Messages.JZ(), Cursor = System.Windows.Input.Cursors.Hand, ToolTip = (mode == Localization.Messages.BQ() ? (part == 0 ? Localization.Messages.ja() : Localization.Messages.jA()) : Localization.Messages.Jz() + (part + 1)) + Localization.Messages.bg() + ElevationGrid.FormatLength(RevitUnit(part) / 1000 + offsets[part]) + Localization.Messages.jB() };
             Canvas.SetLeft(ellipse, point.X - 5); Canvas.SetTop(ellipse, point.Y - 5);
-            // The grip's drag axis comes from the anchor's stored Z plus one foot. Saving the
+            // The grip's drag axis comes from the anchor's current height plus one foot. Saving the
             // typed entry first keeps an unsaved edit on the previous selection from being lost.
-            ellipse.MouseLeftButtonDown += (_, e) => { try { SaveEntry(); selected = part; dragMm = RevitUnit(part); dragStart = e.GetPosition(canvas); dragAxis = (ScreenPoint(new XYZ(xyz.X, xyz.Y, xyz.Z + 1)) - point); dragging = true; window.CaptureMouse(); Editor(); } catch (Exception ex) { status.Text = ex.Message; } e.Handled = true; };
+            ellipse.MouseLeftButtonDown += (_, e) => { try { SaveEntry(); selected = part; dragMm = RevitUnit(part); dragStart = e.GetPosition(canvas); dragAxis = (ScreenPoint(new XYZ(xyz.X, xyz.Y, RevitUnit(part) / 304.8 + 1)) - point); dragging = true; window.CaptureMouse(); Editor(); } catch (Exception ex) { status.Text = ex.Message; } e.Handled = true; };
             canvas.Children.Add(ellipse);
             if (mode != Localization.Messages.BQ() && part != selected) return;
             var axis = ScreenPoint(new XYZ(xyz.X, xyz.Y, RevitUnit(part) / 304.8) + XYZ.BasisZ) - point;
