@@ -55,7 +55,7 @@ internal static class RailingFactory
     /// Vertical is zeroed because the rise is applied to the kerb profile through RaiseProfile
     /// instead; fields not copied take their defaults.
     /// </summary>
-    private static SlopeSettings UnrotatedForSweep(SlopeSettings settings) => new() { Kind = settings.Kind, Profile = settings.Profile, Width = settings.Width, Height = settings.Height, Offset = settings.Offset, Vertical = 0, Rotation = settings.Rotation };
+    private static SlopeSettings UnrotatedForSweep(SlopeSettings settings) => new() { Kind = settings.Kind, Profile = settings.Profile, Width = settings.Width, Height = settings.Height, Offset = settings.Offset, Vertical = 0, Rotation = 0 };
     /// <summary>
     /// Only the top and bottom heights move; spans, ground and stations are passed through
     /// unchanged.
