@@ -114,7 +114,7 @@ internal sealed class RangeSlider : StackPanel
         writing = false;
         // Extent is at least 100 and otherwise 110% of the larger magnitude: a maximum of 250
         // gives 275.
-        extent = Math.Max(100, Math.Max(Math.Abs(minimum), Math.Abs(maximum)) * 1.1);
+        if (!dragging) extent = Math.Max(100, Math.Max(Math.Abs(minimum), Math.Abs(maximum)) * 1.1);
         Draw();
     }
     /// <summary>
@@ -126,7 +126,7 @@ internal sealed class RangeSlider : StackPanel
         // Inverse of X, rounded to 0.1. With a width of 216 and an extent of 100, x = 158 gives
         // (150/200) × 2 − 1 = 0.5, which is 50.
         var value = Math.Round((((x - 8) / Math.Max(1, range.ActualWidth - 16)) * 2 - 1) * extent, 1);
-        value = Math.Clamp(value, -extent, extent);
+        value = Math.Clamp(value, -Math.Min(extent, 10000), Math.Min(extent, 10000));
         // Each marker stops at the other one, so the minimum never exceeds the maximum.
         if (first) minimum = Math.Min(value, maximum);
         else maximum = Math.Max(value, minimum);
