@@ -153,6 +153,23 @@ internal static class WallSketchEditor
             throw new ArgumentException(Localization.Messages.WallResizeSpanMismatch());
         }
 
+        // Height span of the new edges at a station: read directly at a new edge station, and
+        // interpolated between the nearest new edge stations on either side otherwise.
+        (double Min, double Max) GetNewSpanAt(double alongX)
+        {
+            if (newStations.Any(x => Math.Abs(x - alongX) <= epsilon)
+                || !newStations.Any(x => x < alongX) || !newStations.Any(x => x > alongX))
+            {
+                return GetSpanAt(newProfile, alongX);
+            }
+            double before = newStations.Last(x => x < alongX);
+            double after = newStations.First(x => x > alongX);
+            var beforeSpan = GetSpanAt(newProfile, before);
+            var afterSpan = GetSpanAt(newProfile, after);
+            double t = (alongX - before) / (after - before);
+            return (beforeSpan.Min + ((afterSpan.Min - beforeSpan.Min) * t), beforeSpan.Max + ((afterSpan.Max - beforeSpan.Max) * t));
+        }
+
         var intermediateCurves = new List<(ElementId Id, List<Curve> YieldLines)>();
         foreach (CurveEndpoints segment in segments)
         {
@@ -216,8 +233,8 @@ internal static class WallSketchEditor
                 // application's short curve tolerance.
                 for (int index = 1; index < ordered.Count; index++)
                 {
-                    var fromSpan = GetSpanAt(newProfile, ordered[index - 1]);
-                    var toSpan = GetSpanAt(newProfile, ordered[index]);
+                    var fromSpan = GetNewSpanAt(ordered[index - 1]);
+                    var toSpan = GetNewSpanAt(ordered[index]);
                     if (Math.Min(fromSpan.Max - fromSpan.Min, toSpan.Max - toSpan.Min) < LandscapeBuilder.ToFeet(100d))
                     {
                         throw new ArgumentException(Localization.Messages.WallResizeHeightTooSmall());
