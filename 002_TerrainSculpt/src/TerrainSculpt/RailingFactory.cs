@@ -247,9 +247,9 @@ static class RailingFactory
         // nearest to the start of the first curve.
         Level level = host != null && document.GetElement(host.LevelId) is Level hostLevel ? hostLevel : new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().OrderBy(candidate => Math.Abs(candidate.Elevation - curves[0].GetEndPoint(0).Z)).First();
         List<CurveLoop> paths = new List<CurveLoop>();
-        // This original height is kept so an unhosted railing can be lifted back to it after its
-        // path is flattened.
-        double baseZ = curves[0].GetEndPoint(0).Z;
+        // The original height of each loop is kept so an unhosted railing can be lifted back to it
+        // after its path is flattened.
+        List<double> baseHeights = new List<double>();
 
         foreach (List<Curve> loop in loops)
         {
@@ -333,6 +333,7 @@ static class RailingFactory
             }
 
             paths.Add(trimmed);
+            baseHeights.Add(loop[0].GetEndPoint(0).Z);
         }
 
         using TransactionGroup group = new TransactionGroup(document, Localization.Messages.hT());
@@ -425,7 +426,7 @@ static class RailingFactory
 
                 // For an unhosted railing, the offset adds back the height lost by flattening:
                 // with curves at Z 12, a level at 10 and Vertical 0, the offset is 2.
-                _ = railing.get_Parameter(BuiltInParameter.STAIRS_RAILING_HEIGHT_OFFSET)?.Set(LandscapeBuilder.ToFeet(settings.Vertical) + (host == null ? baseZ - level.Elevation : 0));
+                _ = railing.get_Parameter(BuiltInParameter.STAIRS_RAILING_HEIGHT_OFFSET)?.Set(LandscapeBuilder.ToFeet(settings.Vertical) + (host == null ? baseHeights[railings.Count] - level.Elevation : 0));
                 // The railing's own UniqueId is stored as the marker that the update check above
                 // looks for.
                 StorageSchema.StoreValues(railing, railing.UniqueId, Localization.Messages.hw());
