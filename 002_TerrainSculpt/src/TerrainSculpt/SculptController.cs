@@ -101,7 +101,16 @@ namespace TerrainSculpt
 			// Heights already held in state.Terrain.Pending seed controls through CreateVertex,
 			// while original keeps the model heights, so those pending differences are included in
 			// the next commit.
-			LoadShape();
+			try
+			{
+				LoadShape();
+			}
+			catch
+			{
+				external.Dispose();
+				frame.Window.Close();
+				throw;
+			}
 			System.Windows.Controls.ComboBox brushMode = new System.Windows.Controls.ComboBox() { ItemsSource = new String[] { Localization.Messages.Ev(), Localization.Messages.EW(), Localization.Messages.Ew() }, SelectedItem = state.Terrain.ZoneOperation, Margin = new Thickness(0.0, 5.0, 0.0, 5.0) };
 			frame.Panel.Children.Add(brushMode);
 			System.Windows.Controls.TextBox stepBox = new System.Windows.Controls.TextBox() { Text = state.Terrain.ZoneStepMm.ToString(CultureInfo.InvariantCulture), Margin = new Thickness(0.0, 5.0, 0.0, 5.0) };
