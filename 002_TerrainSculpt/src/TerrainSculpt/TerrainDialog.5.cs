@@ -214,9 +214,9 @@ namespace TerrainSculpt
             {
                 return;
             }
-            // In that same mode the element is drawn as a control grid, and no solid surfaces are
+            // In any other mode the element is drawn as a control grid, and no solid surfaces are
             // added.
-            if (mode == Localization.Messages.BU())
+            if (mode != Localization.Messages.BU())
             {
                 AddKerbGeometry(group, element);
                 return;
