@@ -334,7 +334,7 @@ F.WallUtils.DisallowWallJoinAtEnd(ax,0);F.WallUtils.DisallowWallJoinAtEnd(ax,1);
 // Arc walls are reset to the tall range, ToFeet(10) beyond the profile at both ends, before they
 // are cut again.
 if(((F.LocationCurve)ax.Location).Curve is F.Arc)
-{var level=(F.Level)d.GetElement(ax.LevelId);double baseZ=System.Linq.Enumerable.Min(al.Bottom)-global::App.Railings.LandscapeBuilder.ToFeet(10);var baseParam=ax.get_Parameter(F.BuiltInParameter.WALL_BASE_OFFSET);baseParam.Set(baseZ-level.Elevation);var topParam=ax.get_Parameter(F.BuiltInParameter.WALL_TOP_OFFSET);topParam.Set(System.Linq.Enumerable.Max(al.Top)+global::App.Railings.LandscapeBuilder.ToFeet(10)-baseZ);}
+{var level=(F.Level)d.GetElement(ax.LevelId);double baseZ=System.Linq.Enumerable.Min(al.Bottom)-global::App.Railings.LandscapeBuilder.ToFeet(10);var baseParam=ax.get_Parameter(F.BuiltInParameter.WALL_BASE_OFFSET);baseParam.Set(baseZ-level.Elevation);var topParam=ax.get_Parameter(F.BuiltInParameter.WALL_USER_HEIGHT_PARAM);topParam.Set(System.Linq.Enumerable.Max(al.Top)+global::App.Railings.LandscapeBuilder.ToFeet(10)-baseZ);}
 else if(ax.SketchId==F.ElementId.InvalidElementId)ax.CreateProfileSketch();}
 d.Regenerate();
 if(ao.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HE());}
