@@ -70,7 +70,9 @@ sealed internal class CataloguePage : UserControl {
         catch (OperationCanceledException) { } finally { if (!IsDisposed) { busy = false; refresh.Enabled = true; } }
     }
     void Render() {
+        var oldIcons = grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value as Image).ToList();
         grid.Rows.Clear();
+        foreach (var oldIcon in oldIcons) oldIcon?.Dispose();
         var known = new[] { ("doors", "Door Framing", "door"), ("bwic", "BWIC Exchange", "bwic"), ("walls", "Walls Exchange", "walls"), ("landscape", "Landscape Studio", "landscape"), ("centre", "Add-in Centre", "centre") };
         foreach (var (id, name, icon) in known) {
             var p = Find(id); var local = Local(id);
@@ -98,8 +100,8 @@ sealed internal class CataloguePage : UserControl {
             int row = grid.Rows.Add(Icon("walls"), remote.Name, local.ReleaseSequence == 0 ? "Not installed" : local.DisplayVersion, remote.DisplayVersion, "Apply now · no restart", newer ? "Update library" : "Up to date", "—");
             grid.Rows[row].Tag = remote.Id;
         }
-        if (updatesOnly && grid.Rows.Count == 0) status.Text = "No verified updates available. " + status.Text;
-        string runner = UpdateService.RunnerSummary(); if (!string.IsNullOrEmpty(runner)) status.Text += "\r\n" + runner;
+        if (updatesOnly && grid.Rows.Count == 0 && !status.Text.StartsWith("No verified updates available. ")) status.Text = "No verified updates available. " + status.Text;
+        string runner = UpdateService.RunnerSummary(); if (!string.IsNullOrEmpty(runner) && !status.Text.Contains(runner)) status.Text += "\r\n" + runner;
     }
     Image? Icon(string name) {
         var asm = typeof(CataloguePage).Assembly; string? res = asm.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith("catalogue-" + name + ".png"));
@@ -120,10 +122,11 @@ sealed internal class CataloguePage : UserControl {
         var info = new Label { Text = package.Name + " · " + package.DisplayVersion + "\n" + (package.Kind == "content-pat" ? "PAT library · can apply now without restarting" : "Program update · applies after you close Revit 2026"), Dock = DockStyle.Top, Height = 80 };
         ProgressBar bar = new() { Dock = DockStyle.Top, Height = 25 };
         var cancel = new Button { Text = "Cancel", Dock = DockStyle.Bottom, Height = 38 };
-        // Linking to lifetime means either the Cancel button or disposal of the page stops the
-        // download.
+        // Linking to lifetime means the Cancel button, closing the dialog or disposal of the page
+        // stops the download.
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         cancel.Click += (_, _) => { cancellation.Cancel(); dialog.Close(); };
+        dialog.FormClosing += (_, _) => cancellation.Cancel();
         // busy is set before the dialog opens and is cleared only in the Shown handler's finally
         // block.
         dialog.Controls.Add(bar); dialog.Controls.Add(info); dialog.Controls.Add(cancel); busy = true;
