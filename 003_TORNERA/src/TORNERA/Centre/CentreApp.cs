@@ -114,12 +114,12 @@ namespace TORNERA.Centre
         {
             foreach(Assembly a in AppDomain.CurrentDomain.GetAssemblies())
             {
-                if(a.IsDynamic || a==typeof(CentreApp).Assembly)continue;
+                if(a.IsDynamic || string.IsNullOrEmpty(a.Location) || a==typeof(CentreApp).Assembly)continue;
                 if(!a.GetTypesSafe().Any(t=>typeof(IExternalApplication).IsAssignableFrom(t)))continue;
                 // Fallback key from the assembly name; null when no known fragment matches, and
                 // then only a valid descriptor can register the assembly.
                 string n=a.GetName().Name;string key=n.Contains("DoorFraming",StringComparison.OrdinalIgnoreCase)?"doors":n.Contains("BWIC",StringComparison.OrdinalIgnoreCase)?"bwic":(n.Contains("WallFraming",StringComparison.OrdinalIgnoreCase)||n.Contains("WallsExchange",StringComparison.OrdinalIgnoreCase))?"walls":null;
-                string descriptorPath=Path.Combine(Path.GetDirectoryName(a.Location),"TORNERA.Product.json");
+                string descriptorPath=Path.Combine(Path.GetDirectoryName(a.Location),"TORNERA.Product.json");string fallback=key;
                 if(File.Exists(descriptorPath))try{
                     using(JsonDocument d=JsonDocument.Parse(File.ReadAllText(descriptorPath))){var r=d.RootElement;
                         // Only schema version 1 is read. Other versions, missing properties or
@@ -141,7 +141,7 @@ namespace TORNERA.Centre
                             Items[key]=p;continue;
                         }
                     }
-                }catch{}
+                }catch{key=fallback;}
                 if(key==null)continue;
                 // An existing entry under the key is updated in place, and it keeps the Assembly
                 // it was first created with.
