@@ -77,12 +77,15 @@ public class WallsExchangeTests
         var requests = Path.GetTempFileName();
         File.WriteAllLines(requests, [
             "{\"requestId\": \"p1\", \"command\": \"Ow\", \"document\": \"project\", \"arguments\": {\"ids\": [100003, 100004], \"targetTypeId\": 100002, \"keepOriginal\": false}}",
-            "{\"requestId\": \"s1\", \"command\": \"Ow\", \"document\": \"project\", \"arguments\": {\"ids\": \"100003\", \"targetTypeId\": 100002, \"keepOriginal\": false}}"]);
+            "{\"requestId\": \"s1\", \"command\": \"Ow\", \"document\": \"project\", \"arguments\": {\"ids\": \"100003\", \"targetTypeId\": 100002, \"keepOriginal\": false}}",
+            "{\"requestId\": \"n1\", \"document\": \"project\", \"arguments\": {}}"]);
         using var host = UpdateManagerTests.Start("TORNERA.StandIn.RevitHost.exe", "\"" + Path.Combine(Build, "TORNERA.WallsExchange.addin") + "\" --requests \"" + requests + "\"");
         var output = host.StandardOutput.ReadToEnd();
         Assert.Contains("walls 100003 100004", output);
         Assert.Contains("{\"requestId\":\"p1\",\"status\":\"ob\",\"message\":\"oC\",\"data\":{\"ids\":[100003,100004],\"targetTypeId\":100002,\"keepOriginal\":false,\"writeSourceIds\":true,\"prefix\":\"C\"}}", output);
         Assert.Contains("{\"requestId\":\"s1\",\"status\":\"failed\",\"message\":\"arguments.ids: expected array.\",\"data\":null}", output);
+        // A request without a command is answered as unsupported.
+        Assert.Contains("{\"requestId\":\"n1\",\"status\":\"unsupported\"", output);
         // The Landscape add-in's command reads the arguments under its schema's names and reaches its licence check.
         File.WriteAllText(requests, "{\"requestId\": \"l1\", \"command\": \"landscape_sculpt\", \"document\": \"project\", \"arguments\": {\"ids\": [100003], \"first_elevation_m\": 0, \"last_elevation_m\": 2.5}}");
         using var landscape = UpdateManagerTests.Start("TORNERA.StandIn.RevitHost.exe", "\"" + Path.Combine(Build, "../../../../002_TerrainSculpt/bin/Debug/net48/TORNERA.Landscape.addin") + "\" --requests \"" + requests + "\"");

@@ -69,7 +69,7 @@ public sealed class Executor
         // IsNullOrWhiteSpace also catches a null id, and Length counts UTF-16 code units.
         if (string.IsNullOrWhiteSpace(request.RequestId) || request.RequestId.Length > 128)
             return new(request.RequestId, "invalid", "A requestId of 1–128 characters is required.");
-        if (!commands.TryGetValue(request.Command, out var command))
+        if (request.Command is null || !commands.TryGetValue(request.Command, out var command))
             return new(request.RequestId, "unsupported", "This command has no installed executor.");
         if (string.IsNullOrWhiteSpace(request.Document))
             return new(request.RequestId, "needs_input", "Read model_context and supply its document token.");
