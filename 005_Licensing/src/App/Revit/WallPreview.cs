@@ -250,7 +250,7 @@ namespace App.Revit
             var rt = new RenderTargetBitmap(512, 512, 96, 96, PixelFormats.Pbgra32); rt.Render(visual); rt.Freeze(); if(TextureCache.Count>=32)TextureCache.Clear(); TextureCache[key]=rt; return Tile(rt);
             // Each tile covers qw/mw by qh/mh of the surface, so modules keep their real size
             // against a wall of mw by mh; Max(1, …) guards zero or tiny sizes.
-            Brush Tile(BitmapSource src){var tile=new ImageBrush(src);tile.TileMode=TileMode.Tile;tile.ViewportUnits=BrushMappingMode.Absolute;tile.Viewport=new Rect(0,0,qw/Math.Max(1,mw),qh/Math.Max(1,mh));tile.Stretch=Stretch.Fill;tile.Freeze();return tile;}
+            Brush Tile(BitmapSource src){var tile=new ImageBrush(src);tile.TileMode=TileMode.Tile;tile.ViewportUnits=BrushMappingMode.RelativeToBoundingBox;tile.Viewport=new Rect(0,0,qw/Math.Max(1,mw),qh/Math.Max(1,mh));tile.Stretch=Stretch.Fill;tile.Freeze();return tile;}
         }
         internal static Brush CreatePatternBrush(LayerSpec l, double mw, double mh)
         {
@@ -278,9 +278,9 @@ namespace App.Revit
         }
         /// <summary>
         /// Diffuse layer texture plus a faint white highlight that is brighter and tighter when the
-        /// material name contains "Mortar joint".
+        /// material name contains "Mortar joint" in any letter case.
         /// </summary>
-        static Material World(LayerSpec l,double mw,double mh){var m=new MaterialGroup();m.Children.Add(new DiffuseMaterial(CreateLayerBrush(l,mw,mh)));m.Children.Add(new SpecularMaterial(new SolidColorBrush(Color.FromArgb(l.Material.Contains("Mortar joint")?(byte)100:(byte)22,255,255,255)),l.Material.Contains("Mortar joint")?60:12));return m;}
+        static Material World(LayerSpec l,double mw,double mh){var m=new MaterialGroup();m.Children.Add(new DiffuseMaterial(CreateLayerBrush(l,mw,mh)));m.Children.Add(new SpecularMaterial(new SolidColorBrush(Color.FromArgb(l.Material.IndexOf("Mortar joint",StringComparison.OrdinalIgnoreCase)>=0?(byte)100:(byte)22,255,255,255)),l.Material.IndexOf("Mortar joint",StringComparison.OrdinalIgnoreCase)>=0?60:12));return m;}
         static Material Flat(Color c) { return new DiffuseMaterial(new SolidColorBrush(c)); }
         /// <summary>
         /// A diagonal grey gradient with strong specular gives the frame steel a metallic sheen.
