@@ -92,7 +92,7 @@ internal sealed class PatternPickerDialog:Window
   // Keeps patterns whose Target equals the target text, whose Source matches unless the first
   // source entry is chosen, and whose name contains the search text ignoring case, capped at 800.
   // A pattern whose brush throws gets a MistyRose tile instead of stopping the whole list.
-  foreach(var definition in patterns.Where(p=>p.Target==target.Text&&(source.SelectedIndex==0||p.Source==source.Text)&&p.Name.Contains(search.Text,StringComparison.OrdinalIgnoreCase)).Take(800)){Brush preview;try{double s=HatchGeometry.ComputeHatchScale(definition);preview=HatchGeometry.CreateHatchBrush(definition,s,s*0.65,Brushes.White,null);}catch{preview=Brushes.MistyRose;}items.Add(new(){Definition=definition,Preview=preview});}
+  foreach(var definition in patterns.Where(p=>p.Target==(target.SelectedItem as string)&&(source.SelectedIndex==0||p.Source==(source.SelectedItem as string))&&p.Name.Contains(search.Text,StringComparison.OrdinalIgnoreCase)).Take(800)){Brush preview;try{double s=HatchGeometry.ComputeHatchScale(definition);preview=HatchGeometry.CreateHatchBrush(definition,s,s*0.65,Brushes.White,null);}catch{preview=Brushes.MistyRose;}items.Add(new(){Definition=definition,Preview=preview});}
   // Restores the earlier selection by reference, else picks the first item, or none when the list
   // is empty.
   list.ItemsSource=items;list.SelectedItem=items.FirstOrDefault(p=>p.Definition==previous)??items.FirstOrDefault();status.Text=items.Count+R.A(0x2E6,0x799);UpdateSelected();
