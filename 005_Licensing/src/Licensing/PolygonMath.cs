@@ -177,7 +177,7 @@ internal static class Geometry
             outline[i] = new Point2(previous.Start.X + t * previousX, previous.Start.Y + t * previousY);
         }
         // Outlines under 1 square unit are rejected, including ones collapsed by a wide joint.
-        if (Area(outline) < 1) throw new InvalidOperationException("줄눈 폭이 과도하여 현행 모듈이 유효한 형상을 만들지 못합니다.");
+        if (SignedArea(outline) * sign < 1) throw new InvalidOperationException("줄눈 폭이 과도하여 현행 모듈이 유효한 형상을 만들지 못합니다.");
         return outline;
     }
 
