@@ -221,7 +221,9 @@ namespace Licensing
                 {
                     types.ItemsSource = new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>().Where((WallType wallType) => wallType.Kind == WallKind.Basic).OrderBy((WallType wallType) => wallType.Name)
                         .ToList();
-                    types.SelectedItem = doc.GetElement(designer.SelectedTypeId);
+                    types.SelectedItem = (from WallType wallType in (IEnumerable)types.Items
+                                          where wallType.Id == designer.SelectedTypeId
+                                          select wallType).FirstOrDefault();
                     ScheduleUpdate();
                 }
             }));
