@@ -235,8 +235,8 @@ internal static class ShellExporter
                 var structure = CompoundStructure.CreateSimpleCompoundStructure(new List<CompoundStructureLayer>
                 {
                     new(WallTypeBuilder.ToInternalLength(102.5), MaterialFunctionAssignment.Finish1, plasterboard.Id),
-                    new(WallTypeBuilder.ToInternalLength(100), MaterialFunctionAssignment.Insulation, steel.Id),
-                    new(WallTypeBuilder.ToInternalLength(100), MaterialFunctionAssignment.Structure, insulation.Id),
+                    new(WallTypeBuilder.ToInternalLength(100), MaterialFunctionAssignment.Insulation, insulation.Id),
+                    new(WallTypeBuilder.ToInternalLength(100), MaterialFunctionAssignment.Structure, steel.Id),
                 });
                 // One exterior shell layer makes the first layer the exterior shell, and
                 // structural material index 2 points at the third layer in the list.
