@@ -106,7 +106,6 @@ internal static class SourceIdStore
                 "*META\tVERSION\tMINVERSION\n" +
                 "META\t2\t1\n" +
                 "*GROUP\tID\tNAME\n" +
-                "GROUP\t1\tWallsExchange\n" +
                 "*PARAM\tGUID\tNAME\tDATATYPE\tDATACATEGORY\tGROUP\tVISIBLE\tDESCRIPTION\tUSERMODIFIABLE\tHIDEWHENNOVALUE\n");
             application.SharedParametersFilename = temporaryFile;
             var file = application.OpenSharedParameterFile() ??
