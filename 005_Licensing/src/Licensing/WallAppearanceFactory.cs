@@ -385,7 +385,7 @@ namespace Velrivia.WallsExchange
 
             if (vertical)
             {
-                // Vertical joints start at Z 0 and span top − bottom. With length 3000, PitchX 600
+                // Vertical joints start at bottom and span top − bottom. With length 3000, PitchX 600
                 // and width 10, they fall at x = 600, 1200, 1800 and 2400, since 3000 is not below
                 // 2995.
                 for (double x = OriginX + PitchX;
@@ -393,7 +393,7 @@ namespace Velrivia.WallsExchange
                      x += PitchX)
                 {
                     Add(new NativeJoint(
-                        x, 0.0, top - bottom, true, false),
+                        x, bottom, top - bottom, true, false),
                         result);
                 }
             }
