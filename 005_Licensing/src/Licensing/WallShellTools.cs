@@ -476,13 +476,12 @@ internal static class WallShellTools
         }
 
         double parameter = start + (finish - start) * normalized;
-        // Returns the point, the unit first-derivative direction and the raw parameter;
-        // CreateSweepInfo uses the parameter as a vertical joint's distance.
+        // Returns the point, the unit first-derivative direction and the raw parameter.
         return (curve.Evaluate(parameter, false), curve.ComputeDerivatives(parameter, false).BasisX.Normalize(), parameter);
     }
 
     /// <summary>
-    /// Vertical joints are placed by curve parameter at joint.X and horizontal ones at joint.Z
+    /// Vertical joints are placed at distance joint.X along the wall and horizontal ones at joint.Z
     /// above the base. The Messages.gv() pattern yields non-cutting sweeps and every other pattern
     /// yields cutting reveals.
     /// </summary>
@@ -493,7 +492,7 @@ internal static class WallShellTools
             Id = -1,
             WallSide = design.Interior ? WallSide.Interior : WallSide.Exterior,
             DistanceMeasuredFrom = DistanceMeasuredFrom.Base,
-            Distance = joint.Vertical ? GetPointAtDistance(wall, joint.X).Parameter : WallTypeBuilder.ToInternalLength(joint.Z),
+            Distance = joint.Vertical ? WallTypeBuilder.ToInternalLength(joint.X) : WallTypeBuilder.ToInternalLength(joint.Z),
             IsCutByInserts = true,
             CutsWall = design.Pattern != Messages.gv(),
             DefaultSetback = 0
