@@ -167,6 +167,7 @@ internal static class WallSync
         foreach (var update in pending.Values.ToArray())
         {
             pending.Remove((update.Doc, update.Wall.Value));
+            requestedTypes.Remove((update.Doc, update.Wall.Value), out var typeUniqueId);
 
             // The entry was already removed, so a wall skipped here (closed, read-only, or
             // document in a transaction) is not retried.
@@ -183,8 +184,8 @@ internal static class WallSync
 
                 using var transaction = new Transaction(update.Doc, Resources.Messages.Hx());
                 transaction.Start();
-                if (requestedTypes.Remove((update.Doc, update.Wall.Value)!, out var typeUniqueId) &&
-                    update.Doc.GetElement(typeUniqueId!) is WallType wallType &&
+                if (typeUniqueId != null &&
+                    update.Doc.GetElement(typeUniqueId) is WallType wallType &&
                     wall.GetTypeId() != wallType.Id)
                 {
                     wall.ChangeTypeId(wallType.Id);
