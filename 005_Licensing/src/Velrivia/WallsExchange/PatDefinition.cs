@@ -75,8 +75,9 @@ public sealed class PatDefinition
     public string Export()
     {
         Validate();
-        var sb = new StringBuilder("#VELRIVIA .pat\n");
+        var sb = new StringBuilder("#VELRIVIA .pat\n#UNITS MM\n");
         sb.Append('*').Append(Name).Append(", ").Append(Target.ToUpperInvariant()).Append('\n');
+        sb.Append("#TYPE ").Append(Target == PatTypes.Model ? "MODEL" : "DRAFT").Append('\n');
         // Invariant culture keeps a locale's decimal comma from splitting a value.
         foreach (var g in Grids) sb.AppendLine(string.Join(",", g.Select(v => v.ToString("0.#####", CultureInfo.InvariantCulture))));
         return sb.AppendLine().ToString();
@@ -106,7 +107,7 @@ public sealed class PatDefinition
             if (line.StartsWith("#UNITS", StringComparison.OrdinalIgnoreCase))
             {
                 if (current != null) throw new InvalidOperationException("#UNITS must appear before pattern data.");
-                var units = line[8..].Trim();
+                var units = line[6..].Trim();
                 factor = units.Equals("mm", StringComparison.OrdinalIgnoreCase) ? 1.0 :
                     units.Equals("ft", StringComparison.OrdinalIgnoreCase) ? 25.4 :
                     throw new InvalidOperationException("Pattern units must be mm or ft.");
@@ -115,13 +116,13 @@ public sealed class PatDefinition
             if (line.StartsWith("#TYPE", StringComparison.OrdinalIgnoreCase))
             {
                 if (current == null) throw new InvalidOperationException("#TYPE requires an active pattern.");
-                var typeName = line[7..].Trim();
+                var typeName = line[5..].Trim();
                 current.Target = typeName.Equals("MODEL", StringComparison.OrdinalIgnoreCase) ? PatTypes.Model :
                     typeName.Equals("DRAFT", StringComparison.OrdinalIgnoreCase) ? PatTypes.Drafting :
                     throw new InvalidOperationException("Pattern type must be MODEL or DRAFT.");
                 continue;
             }
-            if (line.Length == 0 || line.StartsWith(';')) continue;
+            if (line.Length == 0 || line.StartsWith(';') || line.StartsWith('#')) continue;
             if (line.StartsWith('*'))
             {
                 if (result.Count >= 512) throw new InvalidOperationException("Pattern file contains more than 512 patterns.");
