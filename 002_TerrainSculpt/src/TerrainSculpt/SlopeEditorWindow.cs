@@ -52,7 +52,7 @@ internal sealed class PreviewWindow : Window
         // Only faces whose normal, taken at the centre of the face's UV bounding box, has a Z
         // component of at least 0.05 go into the mesh, so vertical and downward faces are left
         // out.
-        var mesh = SurfaceRenderer.A(lights, SlabGridSampler.GetSlabSolidsPreview(d, host, options), d, host, f => { var b = f.GetBoundingBox(); return f.ComputeNormal((b.Min + b.Max) * .5).Z >= .05; }, null, 1);
+        var mesh = SurfaceRenderer.Add(lights, SlabGridSampler.GetSlabSolidsPreview(d, host, options), d, host, f => { var b = f.GetBoundingBox(); return f.ComputeNormal((b.Min + b.Max) * .5).Z >= .05; }, null, 1);
         viewport.Children.Add(new ModelVisual3D { Content = lights });
         var b = mesh.Bounds;
         var centre = new Point3D(b.X + b.SizeX / 2, b.Y + b.SizeY / 2, b.Z + b.SizeZ / 2);

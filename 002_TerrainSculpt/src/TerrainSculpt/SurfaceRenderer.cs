@@ -13,7 +13,7 @@ namespace TerrainSculpt;
 
 internal static class SurfaceRenderer
 {
-    internal static MeshGeometry3D A(Model3DGroup group, IEnumerable<Solid> solids, Document document, Element element, Func<Face, bool> acceptFace, Func<XYZ, XYZ>? toDisplay, double opacity)
+    internal static MeshGeometry3D Add(Model3DGroup group, IEnumerable<Solid> solids, Document document, Element element, Func<Face, bool> acceptFace, Func<XYZ, XYZ>? toDisplay, double opacity)
     {
         var mesh = new MeshGeometry3D();
         foreach (var solid in solids)

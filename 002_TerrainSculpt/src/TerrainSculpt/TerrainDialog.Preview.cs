@@ -106,7 +106,7 @@ internal sealed partial class TerrainDialog : Window {
             // The returned mesh feeds the camera fit below and, in the terrain mode, the stored
             // surface mesh. The element passed is the terrain in that mode, a single selected
             // wall, or null.
-            var mesh = SurfaceRenderer.A(scene, preview, doc, mode == Localization.Messages.Bp() ? state.TerrainElement : state.Walls.Count == 1 ? state.Walls[0] : null, IsFaceUpward, ToDisplayPoint, 1);
+            var mesh = SurfaceRenderer.Add(scene, preview, doc, mode == Localization.Messages.Bp() ? state.TerrainElement : state.Walls.Count == 1 ? state.Walls[0] : null, IsFaceUpward, ToDisplayPoint, 1);
             viewport.Children.Add(new ModelVisual3D { Content = scene });
             if (mode == Localization.Messages.BU() && gradePreviewPlan is not null) AddGradeLetters(scene, gradePreviewPlan);
             // For controlled-slope kerbs, every Top value is passed through ApplyVertical before

@@ -224,7 +224,7 @@ namespace TerrainSculpt
             double opacity = mode == Localization.Messages.BU() ? 1 - state.NewWall.TerrainTransparency / 100.0 : .35;
             // Every fine-detail solid of the element is passed to SurfaceRenderer with a face
             // filter that accepts all faces.
-            SurfaceRenderer.A(group, EnumerateSolids(element.get_Geometry(new Autodesk.Revit.DB.Options { DetailLevel = ViewDetailLevel.Fine })), doc, element, f => true, null, opacity);
+            SurfaceRenderer.Add(group, EnumerateSolids(element.get_Geometry(new Autodesk.Revit.DB.Options { DetailLevel = ViewDetailLevel.Fine })), doc, element, f => true, null, opacity);
         }
         /// <summary>
         /// Draws the element's control grid as three batched meshes: one for links, one for node
