@@ -41,7 +41,7 @@ internal sealed record GridNode
     internal double OriginalZ;
 
     /// <summary>A copy that can be moved without touching this node.</summary>
-    internal GridNode A() => this with { };
+    internal GridNode Copy() => this with { };
 
-    internal GridNode Project() => A();
+    internal GridNode Project() => Copy();
 }

@@ -576,7 +576,7 @@ internal sealed partial class TerrainDialog : Window
         // later drawing step uses lifted positions.
         for (int index = 0; index < this.previewGrid.Nodes.Count; index++)
         {
-            GridNode node = this.previewGrid.Nodes[index].A();
+            GridNode node = this.previewGrid.Nodes[index].Copy();
             node.Point = this.ApplyTerrainPreview(this.previewGrid.Nodes[index].Point);
             this.previewGrid.Nodes[index] = node;
         }
