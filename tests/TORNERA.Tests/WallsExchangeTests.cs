@@ -104,12 +104,12 @@ public class WallsExchangeTests
         Assert.All(walls, w => Assert.True(SourceIdStore.HasSourceId(w)));
         Assert.Equal((walls[0].Id.Value, doc.Title), (SourceIdStore.ReadSourceId(walls[0]).Id, SourceIdStore.ReadSourceId(walls[0]).Source));
 
-        var cleaned = E.A(doc, walls, false);
+        var cleaned = SourceIdCleaner.Clean(doc, walls, false);
         Assert.True(cleaned.Committed);
         Assert.All(walls, w => Assert.Equal("", w.get_Parameter(SourceIdStore.ParameterId).AsString()));
         // A wall whose mark was changed by hand is reported and left alone.
         using (var t = new Transaction(doc, "edit")) { t.Start(); walls[1].get_Parameter(SourceIdStore.ParameterId).Set("edited"); t.Commit(); }
-        var refused = E.A(doc, [walls[1]], true);
+        var refused = SourceIdCleaner.Clean(doc, [walls[1]], true);
         Assert.False(refused.Committed);
         Assert.Equal("DA", Assert.Single(refused.Results).Status);
     }

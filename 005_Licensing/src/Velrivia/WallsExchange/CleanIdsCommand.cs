@@ -50,7 +50,7 @@ public sealed class CleanIdsCommand:IExternalCommand{
    // The all-walls choice takes only the document walls for which SourceIdStore.HasSourceId holds,
    // while the selected choice keeps every selected wall.
    List<Wall>targets=selected.Checked?walls:new FilteredElementCollector(ui.Document).OfClass(typeof(Wall)).Cast<Wall>().Where(global::Licensing.SourceIdStore.HasSourceId).ToList();
-   global::Licensing.Report result=global::Licensing.E.A(ui.Document,targets,replace.Checked);global::Licensing.ReportWriter.Save(result);using(global::Licensing.ReportForm report=new(result))report.ShowDialog(new global::Licensing.OwnerWindow(data.Application.MainWindowHandle));
+   global::Licensing.Report result=global::Licensing.SourceIdCleaner.Clean(ui.Document,targets,replace.Checked);global::Licensing.ReportWriter.Save(result);using(global::Licensing.ReportForm report=new(result))report.ShowDialog(new global::Licensing.OwnerWindow(data.Application.MainWindowHandle));
    // The result follows Committed, so a run that committed nothing returns Cancelled even though
    // the report was shown.
    return result.Committed?Result.Succeeded:Result.Cancelled;

@@ -8,9 +8,9 @@ using Autodesk.Revit.DB;
 
 namespace Licensing;
 
-internal static class E
+internal static class SourceIdCleaner
 {
-    internal static Report A(Document document, IList<Wall> walls, bool replace) =>
+    internal static Report Clean(Document document, IList<Wall> walls, bool replace) =>
         WallConverter.EachWall(document, Resources.Messages.cK(), walls, (wall, row) =>
         {
             row.DestinationId = wall.Id.Value;
