@@ -17,6 +17,6 @@ internal sealed class FailureHandling : IFailuresPreprocessor
     }
 
     /// <summary>Attaches a new preprocessor to a started transaction.</summary>
-    internal static void A(Transaction transaction) =>
+    internal static void Enable(Transaction transaction) =>
         transaction.SetFailureHandlingOptions(transaction.GetFailureHandlingOptions().SetFailuresPreprocessor(new FailureHandling()));
 }

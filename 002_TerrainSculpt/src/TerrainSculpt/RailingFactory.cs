@@ -347,7 +347,7 @@ static class RailingFactory
             using Transaction transaction = new Transaction(document, Localization.Messages.ht());
             _ = transaction.Start();
 
-            FailureHandling.A(transaction);
+            FailureHandling.Enable(transaction);
             Autodesk.Revit.DB.Architecture.RailingType sourceType = new FilteredElementCollector(document).OfClass(typeof(Autodesk.Revit.DB.Architecture.RailingType)).Cast<Autodesk.Revit.DB.Architecture.RailingType>().FirstOrDefault() ?? throw new ArgumentException(Localization.Messages.hU());
             // The first railing type in the document is duplicated under a unique name made from
             // eight GUID characters, so existing types are never edited.

@@ -30,7 +30,7 @@ internal static class SlabGridSampler
     {
         // No points means no transaction and a count of 0.
         LicenceGuard.EnsureLicence();var points=SampleSlabPoints(fixture,opt);if(points.Count==0)return 0;
-        using var tr=new Transaction(doc,Localization.Messages.GT());tr.Start();FailureHandling.A(tr);
+        using var tr=new Transaction(doc,Localization.Messages.GT());tr.Start();FailureHandling.Enable(tr);
         // Regenerate refreshes the vertices so each point can be matched within ToFeet(.5) in plan
         // and height; a miss throws before Commit.
         var edit=BrushHelpers.GetShapeEditor(fixture);if(!edit.IsEnabled)edit.Enable();foreach(var p in points)edit.AddPoint(p);doc.Regenerate();

@@ -436,7 +436,7 @@ internal static class SlabPlanner
 
         using var transaction = new Transaction(document, Localization.Messages.GK());
         transaction.Start();
-        FailureHandling.A(transaction);
+        FailureHandling.Enable(transaction);
         var editor = BrushHelpers.GetShapeEditor(element);
         // Points cannot be added until shape editing is enabled.
         if (!editor.IsEnabled)

@@ -321,7 +321,7 @@ namespace TerrainSculpt
                                  ? Localization.Messages.SpaceName
                                  : Localization.Messages.TerrainName);
             _ = Change.Start();
-            FailureHandling.A(Change);
+            FailureHandling.Enable(Change);
 
             if (!Preview)
                 WallShapeSync.SyncWallLinks(Database, Sections, Parameters.Bottom);

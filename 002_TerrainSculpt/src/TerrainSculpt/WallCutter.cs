@@ -248,7 +248,7 @@ namespace TerrainSculpt
 
           using var ttTran = new dax.Transaction( d, Localization.Messages.he() );
           ttTran.Start();
-          FailureHandling.A( ttTran );
+          FailureHandling.Enable( ttTran );
           // Earlier cutters made for this wall are found through the same stored tag that the new
           // cutter receives below.
           var originalCutterIds = new dax.FilteredElementCollector( d )

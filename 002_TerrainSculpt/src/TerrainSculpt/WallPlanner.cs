@@ -334,7 +334,7 @@ namespace TerrainSculpt
                 if (family == null) throw new InvalidOperationException(Localization.Messages.HT());
                 using (var transaction = new Autodesk.Revit.DB.Transaction(document, Localization.Messages.Ht()))
                 {
-                    transaction.Start(); FailureHandling.A(transaction);
+                    transaction.Start(); FailureHandling.Enable(transaction);
                     var ids = plan.Parts.Select(part => part.Wall.UniqueId).ToHashSet();
                     // Finds instances from earlier runs that are tagged with one of these walls
                     // under the key for this edge. Without cutOnly they are removed, so the new

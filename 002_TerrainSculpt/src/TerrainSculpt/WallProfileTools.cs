@@ -132,7 +132,7 @@ try
 {var ag=System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<F.Wall>(System.Linq.Enumerable.Select(ad.Existing,ah=>aa.GetElement(ah))));
 // Existing walls listed in the settings have both end joins disallowed in their own committed
 // transaction before the preview walls are built.
-if(ag.Count>0)using(var ai=new F.Transaction(aa,Localization.Messages.gk())){ai.Start();FailureHandling.A(ai);foreach(var aj in ag){F.WallUtils.DisallowWallJoinAtEnd(aj,0);F.WallUtils.DisallowWallJoinAtEnd(aj,1);}if(ai.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gL());}
+if(ag.Count>0)using(var ai=new F.Transaction(aa,Localization.Messages.gk())){ai.Start();FailureHandling.Enable(ai);foreach(var aj in ag){F.WallUtils.DisallowWallJoinAtEnd(aj,0);F.WallUtils.DisallowWallJoinAtEnd(aj,1);}if(ai.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gL());}
 // The solids are cloned because the rollback deletes the walls they came from.
 return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.SelectMany(CreateWallsFromProfile(aa,ab,ac,ae),ah=>SolidExtractor.CollectSolids(aa.GetElement(ah).get_Geometry(new F.Options{DetailLevel=F.ViewDetailLevel.Fine}))),F.SolidUtils.Clone));
 }finally{af.RollBack();}
@@ -154,7 +154,7 @@ an.Start();
 try
 {var ao=new System.Collections.Generic.List<F.Wall>();
 using(var ap=new F.Transaction(aa,Localization.Messages.gm()))
-{ap.Start();FailureHandling.A(ap);
+{ap.Start();FailureHandling.Enable(ap);
 // Arc walls span from ToFeet(10) below the lowest Bottom to ToFeet(10) above the highest Top, so
 // the void cuts can trim them down to the profile.
 var ar=System.Linq.Enumerable.Min(ai.Bottom)-global::App.Railings.LandscapeBuilder.ToFeet(10);
@@ -188,7 +188,7 @@ for(int bg=0;bg<az.Count;bg+=8)AddVoidCuts(aa,[ao[ay]],System.Linq.Enumerable.To
 // End joins are allowed again only when the run is not a preview.
 FinishWalls(aa,ao,ai,!ad.PreviewOnly);
 using(var bh=new F.Transaction(aa,Localization.Messages.gO()))
-{bh.Start();FailureHandling.A(bh);
+{bh.Start();FailureHandling.Enable(bh);
 if(!ad.PreviewOnly)JoinWalls(aa,ao);
 aa.Regenerate();
 UnjoinWalls(aa,ao);VerifyWalls(ao,ai);
@@ -241,7 +241,7 @@ aa.Regenerate();UnjoinWalls(aa,ab);
 static void FinishWalls(F.Document aa,System.Collections.Generic.List<F.Wall>ab,TerrainProfile ac,bool ad)
 {
 using var ae=new F.Transaction(aa,Localization.Messages.gP());
-ae.Start();FailureHandling.A(ae);UnjoinWalls(aa,ab);VerifyWalls(ab,ac);
+ae.Start();FailureHandling.Enable(ae);UnjoinWalls(aa,ab);VerifyWalls(ab,ac);
 if(ad)
 {foreach(var ag in ab){F.WallUtils.AllowWallJoinAtEnd(ag,0);F.WallUtils.AllowWallJoinAtEnd(ag,1);}aa.Regenerate();UnjoinWalls(aa,ab);}
 if(ae.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gp());
@@ -312,7 +312,7 @@ try
 // The family document is closed and nulled at once, so the finally does not close it a second
 // time.
 var fam=FamilyLoader.LoadRenamedFamily(doc,aa,Localization.Messages.gy());doc.Close(false);doc=null;if(fam==null)throw new System.InvalidOperationException(Localization.Messages.gZ());
-using var gg=new F.Transaction(aa,Localization.Messages.gz()+(ad?Localization.Messages.HA():Localization.Messages.Cj()));gg.Start();FailureHandling.A(gg);var sym=(F.FamilySymbol)aa.GetElement(System.Linq.Enumerable.First(fam.GetFamilySymbolIds()));if(!sym.IsActive)sym.Activate();aa.Regenerate();
+using var gg=new F.Transaction(aa,Localization.Messages.gz()+(ad?Localization.Messages.HA():Localization.Messages.Cj()));gg.Start();FailureHandling.Enable(gg);var sym=(F.FamilySymbol)aa.GetElement(System.Linq.Enumerable.First(fam.GetFamilySymbolIds()));if(!sym.IsActive)sym.Activate();aa.Regenerate();
 // The tag lets UpdateExistingWalls find and delete this wall's cuts later.
 foreach(var w in ab){var zy=aa.Create.NewFamilyInstance(F.XYZ.Zero,sym,F.Structure.StructuralType.NonStructural);StorageSchema.StoreValues(zy,w.UniqueId,ad?Localization.Messages.HB():Localization.Messages.Ha());aa.Regenerate();F.InstanceVoidCutUtils.AddInstanceVoidCut(aa,w,zy);}
 aa.Regenerate();global::App.Railings.RailingUpdater.ApplyHiding(aa);if(gg.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.Hb());}finally{doc?.Close(false);}}
@@ -328,7 +328,7 @@ if(System.Linq.Enumerable.All(aj,ak=>ak==null)){ad.Existing.Clear();return Creat
 if(System.Linq.Enumerable.Any(aj,ak=>ak==null))throw new System.ArgumentException(Localization.Messages.HC());var al=BuildGroundProfile(ab,ac,ad);if(al.Spans.Count!=aj.Count)throw new System.ArgumentException(Localization.Messages.Hc());var am=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(aj,b));using var an=new F.TransactionGroup(d,Localization.Messages.HD());an.Start();
 try
 {using(var ao=new F.Transaction(d,Localization.Messages.Hd()))
-{ao.Start();FailureHandling.A(ao);foreach(var ax in aj)
+{ao.Start();FailureHandling.Enable(ao);foreach(var ax in aj)
 {bool ay(F.ElementId az){var ba=d.GetElement(az);return StorageSchema.ReadValue(ba,Localization.Messages.Ha())==ax.UniqueId||StorageSchema.ReadValue(ba,Localization.Messages.HB())==ax.UniqueId;}
 F.WallUtils.DisallowWallJoinAtEnd(ax,0);F.WallUtils.DisallowWallJoinAtEnd(ax,1);var bb=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(F.InstanceVoidCutUtils.GetCuttingVoidInstances(ax),ay));if(bb.Count>0)d.Delete(bb);if(ax.GetTypeId()!=ad.WallType)ax.ChangeTypeId(ad.WallType);
 // Arc walls are reset to the tall range, ToFeet(10) beyond the profile at both ends, before they
@@ -356,7 +356,7 @@ for(int bl=0;bl<solids.Count;bl+=8)AddVoidCuts(d,[bf],System.Linq.Enumerable.ToL
 aj=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ai,ag=>(F.Wall)d.GetElement(ag)));
 FinishWalls(d,aj,al,true);
 using(var bj=new F.Transaction(d,Localization.Messages.He()))
-{bj.Start();FailureHandling.A(bj);
+{bj.Start();FailureHandling.Enable(bj);
 JoinWalls(d,aj);d.Regenerate();UnjoinWalls(d,aj);VerifyWalls(aj,al);
 // After the commit, wall cuts are recreated from each non-null profile captured at the start.
 global::App.Railings.WallPathData.WritePathRecords(d,d.GetElement(ah),ac,ad,aj);global::App.Railings.RailingUpdater.ApplyHiding(d);if(bj.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HF());}foreach(var bk in am)foreach(var bm in new[]{bk.Item2,bk.Item3})if(bm!=null)WallBuilder.CreateWallCuts(d,[(F.Wall)d.GetElement(bk.Item1)],bm,true);an.Assimilate();return ai;}catch{an.RollBack();throw;}}

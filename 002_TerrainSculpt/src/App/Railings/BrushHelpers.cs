@@ -110,7 +110,7 @@ internal static class BrushHelpers
         transaction.Start();
         // The failure handler is installed before the editor is touched so it covers the Enable
         // call.
-        TerrainSculpt.FailureHandling.A(transaction);
+        TerrainSculpt.FailureHandling.Enable(transaction);
         SlabShapeEditor slabShapeEditor = GetShapeEditor(surface);
         if (!slabShapeEditor.IsEnabled)
         {
@@ -351,7 +351,7 @@ internal static class BrushHelpers
         using (Transaction transaction = new Transaction(document, Localization.Messages.SculptTransactionName))
         {
             transaction.Start();
-            TerrainSculpt.FailureHandling.A(transaction);
+            TerrainSculpt.FailureHandling.Enable(transaction);
             double zero;
             using (SubTransaction subTransaction = new SubTransaction(document))
             {

@@ -28,7 +28,7 @@ internal static class KerbOperations
         if (hosts.Count == 0) return;
         using var transaction = new Transaction(document, Messages.BoundaryReproject());
         _ = transaction.Start();
-        FailureHandling.A(transaction);
+        FailureHandling.Enable(transaction);
         foreach (var host in hosts) {
             var length = host.get_Parameter(LengthParameter);
             // Throwing here leaves the transaction uncommitted, and disposing it rolls back

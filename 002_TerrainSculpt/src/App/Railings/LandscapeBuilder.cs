@@ -59,7 +59,7 @@ namespace App.Railings
                     // Selecting the family type whose name matches the picked symbol, then
                     // regenerating, lets type-driven sketch dimensions take that type's values
                     // before the curves are read.
-                    FailureHandling.A(q);
+                    FailureHandling.Enable(q);
                     foreach (FamilyType s in p.FamilyManager.Types)
                     {
                         if (s.Name == o.Name) { p.FamilyManager.CurrentType = s; break; }
@@ -300,7 +300,7 @@ namespace App.Railings
             using (Transaction v = new Transaction(m, Localization.Messages.jQ()))
             {
                 v.Start();
-                FailureHandling.A(v);
+                FailureHandling.Enable(v);
                 if (r?.Count > 0)
                 {
                     // Picked base curves from different runs throw. Because this happens inside
@@ -337,7 +337,7 @@ namespace App.Railings
             using (Transaction r = new Transaction(m, Localization.Messages.jt()))
             {
                 r.Start();
-                FailureHandling.A(r);
+                FailureHandling.Enable(r);
                 // One copy of the base type, named with a timestamp, is shared by all walls in
                 // this call. The base type itself is never edited.
                 RailingType s = (RailingType)q.Duplicate(Localization.Messages.jU() + DateTime.Now.ToString(Localization.Messages.ju()));

@@ -142,7 +142,7 @@ internal static class RailingSplitter
             using (var transaction = new Transaction(document, Localization.Messages.ke()))
             {
                 transaction.Start();
-                FailureHandling.A(transaction);
+                FailureHandling.Enable(transaction);
                 railing.SetPath(newPath);
                 if (preservedValue.HasValue)
                 {

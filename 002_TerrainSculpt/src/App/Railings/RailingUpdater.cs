@@ -104,7 +104,7 @@ namespace App.Railings
                 if (seats.Count == 0) return;
                 using Transaction transaction = new(document, Localization.Messages.HideRailingsTransaction());
                 transaction.Start();
-                FailureHandling.A(transaction);
+                FailureHandling.Enable(transaction);
                 // Rolls back when nothing was hidden, so opening leaves no change behind.
                 if (Sweep(document, new FilteredElementCollector(document).OfClass(typeof(View)).Cast<View>(), seats) == 0) transaction.RollBack();
                 else transaction.Commit();

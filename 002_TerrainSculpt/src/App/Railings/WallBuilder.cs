@@ -312,7 +312,7 @@ internal static class WallBuilder
             using (var transaction = new Transaction(document, Localization.Messages.SplitWallsTransaction()))
             {
                 transaction.Start();
-                FailureHandling.A(transaction);
+                FailureHandling.Enable(transaction);
                 foreach (var draft in drafts)
                 {
                     var wall = draft.Part.Wall;
@@ -418,7 +418,7 @@ internal static class WallBuilder
             using (var transaction = new Transaction(d, Localization.Messages.SplitPrepareWallsTransaction()))
             {
                 transaction.Start();
-                FailureHandling.A(transaction);
+                FailureHandling.Enable(transaction);
                 foreach (var draft in drafts)
                 {
                     WallUtils.DisallowWallJoinAtEnd(draft.Part.Wall, 0);
@@ -458,7 +458,7 @@ internal static class WallBuilder
             using (var transaction = new Transaction(d, Localization.Messages.SplitEdgeJoinsTransaction()))
             {
                 transaction.Start();
-                FailureHandling.A(transaction);
+                FailureHandling.Enable(transaction);
                 foreach (var draft in drafts)
                 {
                     var wall = (Wall)d.GetElement(draft.Part.WallId);

@@ -260,7 +260,7 @@ internal static class WallSketchEditor
             transaction.Start();
             // Attaches TerrainSculpt.FailureHandling to this transaction before any curve is
             // changed.
-            TerrainSculpt.FailureHandling.A(transaction);
+            TerrainSculpt.FailureHandling.Enable(transaction);
             // The first piece of each segment reuses the existing curve element, so its id stays
             // the same; the true argument overrides the curve's joins.
             foreach (var intermediateCurve in intermediateCurves)
