@@ -13,13 +13,13 @@ namespace TerrainSculpt;
 using F=Autodesk.Revit.DB;static class WallProfileTools
 {
 /// <summary>
-/// Returns one open chain of flat curves, reversed in order and direction when ab is true. Lines
-/// are projected to Z 0, and arcs must have a vertical normal and are shifted down by their start
-/// Z. Any other curve, or a tilted arc, throws.
+/// Returns one open chain of flat curves, reversed in order and direction when reverse is true.
+/// Lines are projected to Z 0, and arcs must have a vertical normal and are shifted down by their
+/// start Z. Any other curve, or a tilted arc, throws.
 /// </summary>
-internal static System.Collections.Generic.List<F.Curve> PrepareCurves(System.Collections.Generic.IEnumerable<F.Curve>aa,bool ab)
+internal static System.Collections.Generic.List<F.Curve> PrepareCurves(System.Collections.Generic.IEnumerable<F.Curve>curves,bool reverse)
 {
-var ac=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(aa,aad=>(F.Curve)(aad is F.Line?F.Line.CreateBound(new(aad.GetEndPoint(0).X,aad.GetEndPoint(0).Y,0),new(aad.GetEndPoint(1).X,aad.GetEndPoint(1).Y,0)):aad is F.Arc{Normal:var aae}aaf&&System.Math.Abs(aae.DotProduct(F.XYZ.BasisZ))>.99999?aad.CreateTransformed(F.Transform.CreateTranslation(F.XYZ.BasisZ*-aad.GetEndPoint(0).Z)):throw new System.ArgumentException(Localization.Messages.LS()))));
+var ac=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(curves,aad=>(F.Curve)(aad is F.Line?F.Line.CreateBound(new(aad.GetEndPoint(0).X,aad.GetEndPoint(0).Y,0),new(aad.GetEndPoint(1).X,aad.GetEndPoint(1).Y,0)):aad is F.Arc{Normal:var aae}aaf&&System.Math.Abs(aae.DotProduct(F.XYZ.BasisZ))>.99999?aad.CreateTransformed(F.Transform.CreateTranslation(F.XYZ.BasisZ*-aad.GetEndPoint(0).Z)):throw new System.ArgumentException(Localization.Messages.LS()))));
 // Distance within which arc midpoints and ends count as matching in the duplicate check below.
 double tolerance=global::App.Railings.LandscapeBuilder.ToFeet(.01);
 // Removes duplicates pairwise. After each removal, ad=-1 and break make the outer ++ restart the
@@ -62,25 +62,25 @@ foreach(var ba in az.GetOverlaps())
 if(!bc(av[aw])||!bc(av[ax]))throw new System.ArgumentException(Localization.Messages.gh());
 }}
 // Reversing both list order and each curve keeps the chain connected end to start.
-return!ab?av:System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Reverse(System.Linq.Enumerable.AsEnumerable(av)),(F.Curve be)=>be.CreateReversed()));
+return!reverse?av:System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Reverse(System.Linq.Enumerable.AsEnumerable(av)),(F.Curve be)=>be.CreateReversed()));
 }
 /// <summary>
 /// Samples the ground under the path into stations (cumulative length) and ground points, then
 /// derives Top and Bottom. Offsets are rejected when non-finite or negative, or when above plus
 /// below is under 100.
 /// </summary>
-internal static TerrainProfile BuildGroundProfile(F.Element aa,System.Collections.Generic.List<F.Curve>ab,WallOffsetSettings ac)
+internal static TerrainProfile BuildGroundProfile(F.Element host,System.Collections.Generic.List<F.Curve>curves,WallOffsetSettings settings)
 {
-if(aa==null)throw new System.ArgumentException(Localization.Messages.gI());
+if(host==null)throw new System.ArgumentException(Localization.Messages.gI());
 // Testing the sum catches a NaN or an infinity in any of the three values with one check.
-if(!double.IsFinite(ac.AboveMm+ac.BelowMm+ac.DepartureMm)||ac.AboveMm<0||ac.BelowMm<0||ac.AboveMm+ac.BelowMm<100||ac.DepartureMm<0)throw new System.ArgumentException(Localization.Messages.gi());
-var ad=PrepareCurves(ab,ac.Reverse);
-var ae=new global::App.Railings.TriangulatedSurface(aa);
+if(!double.IsFinite(settings.AboveMm+settings.BelowMm+settings.DepartureMm)||settings.AboveMm<0||settings.BelowMm<0||settings.AboveMm+settings.BelowMm<100||settings.DepartureMm<0)throw new System.ArgumentException(Localization.Messages.gi());
+var ad=PrepareCurves(curves,settings.Reverse);
+var ae=new global::App.Railings.TriangulatedSurface(host);
 var af=new TerrainProfile();
 // Running length of the earlier curves, so stations continue across curves.
 double ag=0;
-double j(F.XYZ v)=>v.Z+global::App.Railings.LandscapeBuilder.ToFeet(ac.AboveMm);
-double k(F.XYZ v)=>v.Z-global::App.Railings.LandscapeBuilder.ToFeet(ac.BelowMm);
+double j(F.XYZ v)=>v.Z+global::App.Railings.LandscapeBuilder.ToFeet(settings.AboveMm);
+double k(F.XYZ v)=>v.Z-global::App.Railings.LandscapeBuilder.ToFeet(settings.BelowMm);
 foreach(var bf in ad)
 {int ah=System.Math.Max(1,(int)System.Math.Ceiling(bf.Length/global::App.Railings.LandscapeBuilder.ToFeet(250)));
 // For arcs, the step angle is the smaller of 5 degrees (2π/72) and 2·acos(1−s/R), the angle whose
@@ -112,8 +112,8 @@ var aj=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(af.Ground,z=
 var ak=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(af.Ground,y=>k(y)));
 // With Limited set, both lines go through SlopeMath with their own slope bounds and the departure
 // allowance; otherwise the raw offsets are used.
-af.Top=ac.Limited?SlopeMath.ComputeSmoothProfile(af.Stations,aj,ac.TopMinimum,ac.TopMaximum,global::App.Railings.LandscapeBuilder.ToFeet(ac.DepartureMm)):aj;
-af.Bottom=ac.Limited?SlopeMath.ComputeSmoothProfile(af.Stations,ak,ac.BottomMinimum,ac.BottomMaximum,global::App.Railings.LandscapeBuilder.ToFeet(ac.DepartureMm)):ak;
+af.Top=settings.Limited?SlopeMath.ComputeSmoothProfile(af.Stations,aj,settings.TopMinimum,settings.TopMaximum,global::App.Railings.LandscapeBuilder.ToFeet(settings.DepartureMm)):aj;
+af.Bottom=settings.Limited?SlopeMath.ComputeSmoothProfile(af.Stations,ak,settings.BottomMinimum,settings.BottomMaximum,global::App.Railings.LandscapeBuilder.ToFeet(settings.DepartureMm)):ak;
 // Smoothing can bring the lines closer, so the ToFeet(100) minimum gap is checked again at every
 // index.
 if(System.Linq.Enumerable.Any(System.Linq.Enumerable.Where(af.Top,(x,y)=>x-af.Bottom[y]<global::App.Railings.LandscapeBuilder.ToFeet(100))))throw new System.ArgumentException(Localization.Messages.gj());
@@ -123,37 +123,37 @@ return af;
 /// Copies the settings with PreviewOnly set, builds the walls inside a group that the finally
 /// always rolls back, and returns the walls' fine-detail solids.
 /// </summary>
-internal static System.Collections.Generic.List<F.Solid> BuildSolidsPreview(F.Document aa,F.Element ab,System.Collections.Generic.List<F.Curve>ac,WallOffsetSettings ad)
+internal static System.Collections.Generic.List<F.Solid> BuildSolidsPreview(F.Document document,F.Element host,System.Collections.Generic.List<F.Curve>curves,WallOffsetSettings settings)
 {
-var ae=new WallOffsetSettings{WallType=ad.WallType,AboveMm=ad.AboveMm,BelowMm=ad.BelowMm,TopMinimum=ad.TopMinimum,TopMaximum=ad.TopMaximum,BottomMinimum=ad.BottomMinimum,BottomMaximum=ad.BottomMaximum,DepartureMm=ad.DepartureMm,Limited=ad.Limited,Reverse=ad.Reverse,PreviewOnly=true};
-using var af=new F.TransactionGroup(aa,Localization.Messages.gK());
+var ae=new WallOffsetSettings{WallType=settings.WallType,AboveMm=settings.AboveMm,BelowMm=settings.BelowMm,TopMinimum=settings.TopMinimum,TopMaximum=settings.TopMaximum,BottomMinimum=settings.BottomMinimum,BottomMaximum=settings.BottomMaximum,DepartureMm=settings.DepartureMm,Limited=settings.Limited,Reverse=settings.Reverse,PreviewOnly=true};
+using var af=new F.TransactionGroup(document,Localization.Messages.gK());
 af.Start();
 try
-{var ag=System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<F.Wall>(System.Linq.Enumerable.Select(ad.Existing,ah=>aa.GetElement(ah))));
+{var ag=System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<F.Wall>(System.Linq.Enumerable.Select(settings.Existing,ah=>document.GetElement(ah))));
 // Existing walls listed in the settings have both end joins disallowed in their own committed
 // transaction before the preview walls are built.
-if(ag.Count>0)using(var ai=new F.Transaction(aa,Localization.Messages.gk())){ai.Start();FailureHandling.Enable(ai);foreach(var aj in ag){F.WallUtils.DisallowWallJoinAtEnd(aj,0);F.WallUtils.DisallowWallJoinAtEnd(aj,1);}if(ai.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gL());}
+if(ag.Count>0)using(var ai=new F.Transaction(document,Localization.Messages.gk())){ai.Start();FailureHandling.Enable(ai);foreach(var aj in ag){F.WallUtils.DisallowWallJoinAtEnd(aj,0);F.WallUtils.DisallowWallJoinAtEnd(aj,1);}if(ai.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gL());}
 // The solids are cloned because the rollback deletes the walls they came from.
-return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.SelectMany(CreateWallsFromProfile(aa,ab,ac,ae),ah=>SolidExtractor.CollectSolids(aa.GetElement(ah).get_Geometry(new F.Options{DetailLevel=F.ViewDetailLevel.Fine}))),F.SolidUtils.Clone));
+return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.SelectMany(CreateWallsFromProfile(document,host,curves,ae),ah=>SolidExtractor.CollectSolids(document.GetElement(ah).get_Geometry(new F.Options{DetailLevel=F.ViewDetailLevel.Fine}))),F.SolidUtils.Clone));
 }finally{af.RollBack();}
 }
-internal static System.Collections.Generic.List<F.ElementId> CreateWallsFromProfile(F.Document aa,F.Element ab,System.Collections.Generic.List<F.Curve>ac,WallOffsetSettings ad)
+internal static System.Collections.Generic.List<F.ElementId> CreateWallsFromProfile(F.Document document,F.Element host,System.Collections.Generic.List<F.Curve>curves,WallOffsetSettings settings)
 {
 LicenceGuard.EnsureLicence();
 // When the settings list existing walls, they are reshaped instead of new ones being created.
-if(ad.Existing.Count>0)return UpdateExistingWalls(aa,ab,ac,ad);
+if(settings.Existing.Count>0)return UpdateExistingWalls(document,host,curves,settings);
 // The terrain element is fetched again by this id for WritePathRecords.
-var ah=ab.Id;
-var ai=BuildGroundProfile(ab,ac,ad);
-if(aa.GetElement(ad.WallType)is not F.WallType{Kind:F.WallKind.Basic}ak)throw new System.ArgumentException(Localization.Messages.gl());
+var ah=host.Id;
+var ai=BuildGroundProfile(host,curves,settings);
+if(document.GetElement(settings.WallType)is not F.WallType{Kind:F.WallKind.Basic}ak)throw new System.ArgumentException(Localization.Messages.gl());
 // The element's own level is used if it has one; otherwise the level nearest the lowest Bottom
 // value. With no level at all, First throws.
-var am=aa.GetElement(ab.LevelId)as F.Level??System.Linq.Enumerable.First(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Cast<F.Level>(new F.FilteredElementCollector(aa).OfClass(typeof(F.Level))),aj=>System.Math.Abs(aj.Elevation-System.Linq.Enumerable.Min(ai.Bottom))));
-using var an=new F.TransactionGroup(aa,Localization.Messages.gM());
+var am=document.GetElement(host.LevelId)as F.Level??System.Linq.Enumerable.First(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Cast<F.Level>(new F.FilteredElementCollector(document).OfClass(typeof(F.Level))),aj=>System.Math.Abs(aj.Elevation-System.Linq.Enumerable.Min(ai.Bottom))));
+using var an=new F.TransactionGroup(document,Localization.Messages.gM());
 an.Start();
 try
 {var ao=new System.Collections.Generic.List<F.Wall>();
-using(var ap=new F.Transaction(aa,Localization.Messages.gm()))
+using(var ap=new F.Transaction(document,Localization.Messages.gm()))
 {ap.Start();FailureHandling.Enable(ap);
 // Arc walls span from ToFeet(10) below the lowest Bottom to ToFeet(10) above the highest Top, so
 // the void cuts can trim them down to the profile.
@@ -163,10 +163,10 @@ var @as=System.Linq.Enumerable.Max(ai.Top)+global::App.Railings.LandscapeBuilder
 string at=System.Guid.NewGuid().ToString(Localization.Messages.aw());
 foreach(var au in ai.Spans)
 {F.Curve av=au.Curve.CreateTransformed(F.Transform.CreateTranslation(F.XYZ.BasisZ*am.Elevation));
-F.Wall aw=au.Curve is F.Line?CreateProfileWall(aa,ai,au,ak.Id,am.Id):F.Wall.Create(aa,av,ak.Id,am.Id,@as-ar,ar-am.Elevation,false,false);
+F.Wall aw=au.Curve is F.Line?CreateProfileWall(document,ai,au,ak.Id,am.Id):F.Wall.Create(document,av,ak.Id,am.Id,@as-ar,ar-am.Elevation,false,false);
 F.WallUtils.DisallowWallJoinAtEnd(aw,0);F.WallUtils.DisallowWallJoinAtEnd(aw,1);
 StorageSchema.StoreValues(aw,at,Localization.Messages.gN());ao.Add(aw);}
-aa.Regenerate();
+document.Regenerate();
 if(ap.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gn());}
 // Top cuts (false) run first and bottom cuts (true) second. Each wall pairs with ai.Spans[ay]
 // because walls were added in span order.
@@ -184,16 +184,16 @@ var bd=ba.Curve.Clone();
 double be=(ai.Stations[bc]-ai.Stations[ba.First])/ba.Curve.Length,bf=(ai.Stations[bc+1]-ai.Stations[ba.First])/ba.Curve.Length;
 bd.MakeBound(bd.ComputeRawParameter(be),bd.ComputeRawParameter(bf));az.AddRange(WallPlanner.CreatePartSolids(new SculptPart(ao[ay],bd,0),bb[bc],bb[bc+1],bd.Length,ax));}
 // Solids go to AddVoidCuts in batches of eight, one family per batch.
-for(int bg=0;bg<az.Count;bg+=8)AddVoidCuts(aa,[ao[ay]],System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(az,bg),8)),ax);}}
+for(int bg=0;bg<az.Count;bg+=8)AddVoidCuts(document,[ao[ay]],System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(az,bg),8)),ax);}}
 // End joins are allowed again only when the run is not a preview.
-FinishWalls(aa,ao,ai,!ad.PreviewOnly);
-using(var bh=new F.Transaction(aa,Localization.Messages.gO()))
+FinishWalls(document,ao,ai,!settings.PreviewOnly);
+using(var bh=new F.Transaction(document,Localization.Messages.gO()))
 {bh.Start();FailureHandling.Enable(bh);
-if(!ad.PreviewOnly)JoinWalls(aa,ao);
-aa.Regenerate();
-UnjoinWalls(aa,ao);VerifyWalls(ao,ai);
-global::App.Railings.RailingUpdater.ApplyHiding(aa);
-global::App.Railings.WallPathData.WritePathRecords(aa,aa.GetElement(ah),ac,ad,ao);
+if(!settings.PreviewOnly)JoinWalls(document,ao);
+document.Regenerate();
+UnjoinWalls(document,ao);VerifyWalls(ao,ai);
+global::App.Railings.RailingUpdater.ApplyHiding(document);
+global::App.Railings.WallPathData.WritePathRecords(document,document.GetElement(ah),curves,settings,ao);
 if(bh.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.go());}
 // Assimilate merges the inner transactions into one undo step, and the catch rolls the whole group
 // back.
@@ -205,24 +205,24 @@ catch{an.RollBack();throw;}
 /// Removes geometry joins between each listed wall and anything outside the list, keeping joins
 /// among the walls themselves. ToList finishes reading the joins before any are removed.
 /// </summary>
-internal static void UnjoinWalls(F.Document aa,System.Collections.Generic.List<F.Wall>ab)
+internal static void UnjoinWalls(F.Document document,System.Collections.Generic.List<F.Wall>walls)
 {
-var ac=new{own=System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(ab,ad=>ad.Id))};
-foreach(var ad in ab)
-foreach(var ae in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(F.JoinGeometryUtils.GetJoinedElements(aa,ad),ag=>!ac.own.Contains(ag))))
-F.JoinGeometryUtils.UnjoinGeometry(aa,ad,aa.GetElement(ae));
-aa.Regenerate();
+var ac=new{own=System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(walls,ad=>ad.Id))};
+foreach(var ad in walls)
+foreach(var ae in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(F.JoinGeometryUtils.GetJoinedElements(document,ad),ag=>!ac.own.Contains(ag))))
+F.JoinGeometryUtils.UnjoinGeometry(document,ad,document.GetElement(ae));
+document.Regenerate();
 }
 /// <summary>
 /// Allows end joins, then sets a miter at each straight wall end that meets exactly one other
 /// straight wall from the list, when the two are not parallel (cross product above 1e-6).
 /// </summary>
-internal static void JoinWalls(F.Document aa,System.Collections.Generic.List<F.Wall>ab)
+internal static void JoinWalls(F.Document document,System.Collections.Generic.List<F.Wall>walls)
 {
-foreach(var ac in ab){F.WallUtils.AllowWallJoinAtEnd(ac,0);F.WallUtils.AllowWallJoinAtEnd(ac,1);}
-aa.Regenerate();UnjoinWalls(aa,ab);
-var own=System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(ab,ac=>ac.Id));
-foreach(var wall in ab)
+foreach(var ac in walls){F.WallUtils.AllowWallJoinAtEnd(ac,0);F.WallUtils.AllowWallJoinAtEnd(ac,1);}
+document.Regenerate();UnjoinWalls(document,walls);
+var own=System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(walls,ac=>ac.Id));
+foreach(var wall in walls)
 {if(wall.Location is not F.LocationCurve lc)continue;
 if(lc.Curve is not F.Line)continue;
 for(int w=0;w<2;w++)
@@ -232,18 +232,18 @@ var vb=(wll.Location as F.LocationCurve).Curve;
 var vbn=(vb.GetEndPoint(1)-vb.GetEndPoint(0)).Normalize();
 if(va.CrossProduct(vbn).GetLength()>1e-6&&lc.get_JoinType(w)!=F.JoinType.Miter)
 lc.set_JoinType(w,F.JoinType.Miter);}}}
-aa.Regenerate();UnjoinWalls(aa,ab);
+document.Regenerate();UnjoinWalls(document,walls);
 }
 /// <summary>
-/// Unjoins and verifies the walls, and when ad is true allows end joins again, regenerates and
+/// Unjoins and verifies the walls, and when allowJoins is true allows end joins again, regenerates and
 /// strips outside joins once more, all in one committed transaction.
 /// </summary>
-static void FinishWalls(F.Document aa,System.Collections.Generic.List<F.Wall>ab,TerrainProfile ac,bool ad)
+static void FinishWalls(F.Document document,System.Collections.Generic.List<F.Wall>walls,TerrainProfile profile,bool allowJoins)
 {
-using var ae=new F.Transaction(aa,Localization.Messages.gP());
-ae.Start();FailureHandling.Enable(ae);UnjoinWalls(aa,ab);VerifyWalls(ab,ac);
-if(ad)
-{foreach(var ag in ab){F.WallUtils.AllowWallJoinAtEnd(ag,0);F.WallUtils.AllowWallJoinAtEnd(ag,1);}aa.Regenerate();UnjoinWalls(aa,ab);}
+using var ae=new F.Transaction(document,Localization.Messages.gP());
+ae.Start();FailureHandling.Enable(ae);UnjoinWalls(document,walls);VerifyWalls(walls,profile);
+if(allowJoins)
+{foreach(var ag in walls){F.WallUtils.AllowWallJoinAtEnd(ag,0);F.WallUtils.AllowWallJoinAtEnd(ag,1);}document.Regenerate();UnjoinWalls(document,walls);}
 if(ae.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gp());
 }
 /// <summary>
@@ -251,49 +251,49 @@ if(ae.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationE
 /// averaged profile. A gap over ToFeet(1) throws with the values in millimetres (feet × 304.8), and
 /// so does a total volume of 1e-9 or less.
 /// </summary>
-static void VerifyWalls(System.Collections.Generic.List<F.Wall>aa,TerrainProfile ab)
+static void VerifyWalls(System.Collections.Generic.List<F.Wall>walls,TerrainProfile profile)
 {
-for(int ac=0;ac<aa.Count;ac++)
-{var ad=ab.Spans[ac];
+for(int ac=0;ac<walls.Count;ac++)
+{var ad=profile.Spans[ac];
 for(int ae=ad.First;ae<ad.Last;++ae)
-{double af=(ab.Stations[ae]+ab.Stations[ae+1]-2*ab.Stations[ad.First])/(2*ad.Curve.Length),ag=(ab.Top[ae]+ab.Top[ae+1])/2,ah=(ab.Bottom[ae]+ab.Bottom[ae+1])/2,ai=WallPlanner.GetWallEdgeHeight(aa[ac],ad.Curve,af,false),aj=WallPlanner.GetWallEdgeHeight(aa[ac],ad.Curve,af,true);
+{double af=(profile.Stations[ae]+profile.Stations[ae+1]-2*profile.Stations[ad.First])/(2*ad.Curve.Length),ag=(profile.Top[ae]+profile.Top[ae+1])/2,ah=(profile.Bottom[ae]+profile.Bottom[ae+1])/2,ai=WallPlanner.GetWallEdgeHeight(walls[ac],ad.Curve,af,false),aj=WallPlanner.GetWallEdgeHeight(walls[ac],ad.Curve,af,true);
 if(System.Math.Abs(ai-ag)>global::App.Railings.LandscapeBuilder.ToFeet(1)||System.Math.Abs(aj-ah)>global::App.Railings.LandscapeBuilder.ToFeet(1))throw new System.InvalidOperationException(string.Concat(new[]{Localization.Messages.gQ(),ac.ToString(),Localization.Messages.gq(),ae.ToString(),Localization.Messages.gR(),(ag*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gS(),(ah*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gs(),(ai*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gS(),(aj*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gT()}));}
-if(System.Linq.Enumerable.Sum(SolidExtractor.CollectSolids(aa[ac].get_Geometry(new())),ak=>ak.Volume)<=1e-9)throw new System.InvalidOperationException(Localization.Messages.gt());}}
+if(System.Linq.Enumerable.Sum(SolidExtractor.CollectSolids(walls[ac].get_Geometry(new())),ak=>ak.Volume)<=1e-9)throw new System.InvalidOperationException(Localization.Messages.gt());}}
 /// <summary>
 /// Builds a closed outline in the wall plane: simplified Bottom points forward, then simplified Top
 /// points backward, with the last edge wrapping back to the first point.
 /// </summary>
-internal static System.Collections.Generic.List<F.Curve>BuildSpanOutline(F.Document aa,TerrainProfile ab,CurveSpan ac)
-{var d=aa;var points=new System.Collections.Generic.List<F.XYZ>();
+internal static System.Collections.Generic.List<F.Curve>BuildSpanOutline(F.Document document,TerrainProfile profile,CurveSpan span)
+{var points=new System.Collections.Generic.List<F.XYZ>();
 F.XYZ b(int ai,double aj)
-{double ak=(ab.Stations[ai]-ab.Stations[ac.First])/ac.Curve.Length;var al=ac.Curve.Evaluate(System.Math.Clamp(ak,0,1),true);return new(al.X,al.Y,aj);}
+{double ak=(profile.Stations[ai]-profile.Stations[span.First])/span.Curve.Length;var al=span.Curve.Evaluate(System.Math.Clamp(ak,0,1),true);return new(al.X,al.Y,aj);}
 void c(F.XYZ ai)
 {
 // Points within the document's short-curve tolerance of the last point are dropped, since they
 // would make edges too short.
-if(points.Count>0&&ai.DistanceTo(points[^1])<=d.Application.ShortCurveTolerance)return;
+if(points.Count>0&&ai.DistanceTo(points[^1])<=document.Application.ShortCurveTolerance)return;
 // While the last point lies on a straight, same-direction run from its predecessor to the new
 // point, it is removed, so collinear points collapse into one edge.
 while(points.Count>1){var al=points[^1]-points[^2];var am=ai-points[^1];if(al.CrossProduct(am).GetLength()<=1e-9*al.GetLength()*am.GetLength()&&al.DotProduct(am)>0)points.RemoveAt(points.Count-1);else break;}
 points.Add(ai);
 }
-foreach(int ai in global::App.Railings.LineSimplifier.Simplify(ab.Stations,ab.Bottom,ac.First,ac.Last,global::App.Railings.LandscapeBuilder.ToFeet(.15)))c(b(ai,ab.Bottom[ai]));
-foreach(int ai in System.Linq.Enumerable.Reverse(global::App.Railings.LineSimplifier.Simplify(ab.Stations,ab.Top,ac.First,ac.Last,global::App.Railings.LandscapeBuilder.ToFeet(.15))))c(b(ai,ab.Top[ai]));
+foreach(int ai in global::App.Railings.LineSimplifier.Simplify(profile.Stations,profile.Bottom,span.First,span.Last,global::App.Railings.LandscapeBuilder.ToFeet(.15)))c(b(ai,profile.Bottom[ai]));
+foreach(int ai in System.Linq.Enumerable.Reverse(global::App.Railings.LineSimplifier.Simplify(profile.Stations,profile.Top,span.First,span.Last,global::App.Railings.LandscapeBuilder.ToFeet(.15))))c(b(ai,profile.Top[ai]));
 var ae=new System.Collections.Generic.List<F.Curve>();
 for(int ai=0;ai<points.Count;ai++)
 ae.Add(F.Line.CreateBound(points[ai],points[(ai+1)%points.Count]));
 return ae;
 }
-static F.Wall CreateProfileWall(F.Document aa,TerrainProfile ab,CurveSpan ac,F.ElementId ad,F.ElementId ae)
+static F.Wall CreateProfileWall(F.Document document,TerrainProfile groundProfile,CurveSpan span,F.ElementId typeId,F.ElementId levelId)
 {
-var profile=BuildSpanOutline(aa,ab,ac);
+var profile=BuildSpanOutline(document,groundProfile,span);
 // The wall normal is the span direction crossed with Z, which is horizontal and perpendicular to
 // the line.
-var normal=(ac.Curve.GetEndPoint(1)-ac.Curve.GetEndPoint(0)).Normalize().CrossProduct(F.XYZ.BasisZ);
-var aj=F.Wall.Create(aa,profile,ad,ae,false,normal);
-F.Level level=(F.Level)aa.GetElement(ae);
+var normal=(span.Curve.GetEndPoint(1)-span.Curve.GetEndPoint(0)).Normalize().CrossProduct(F.XYZ.BasisZ);
+var aj=F.Wall.Create(document,profile,typeId,levelId,false,normal);
+F.Level level=(F.Level)document.GetElement(levelId);
 // The base offset is placed at the lowest Bottom value in the span, measured from the level.
-double bottomZ=System.Linq.Enumerable.Min(System.Linq.Enumerable.Range(ac.First,ac.Last-ac.First+1),bi=>ab.Bottom[bi]);
+double bottomZ=System.Linq.Enumerable.Min(System.Linq.Enumerable.Range(span.First,span.Last-span.First+1),bi=>groundProfile.Bottom[bi]);
 aj.get_Parameter(F.BuiltInParameter.WALL_BASE_OFFSET).Set(bottomZ-level.Elevation);
 return aj;
 }
@@ -302,47 +302,47 @@ return aj;
 /// and loads the family into the model. It then places one instance per wall at the origin, tags it
 /// with the wall's UniqueId under a top or bottom key, and adds it as a void cut.
 /// </summary>
-static void AddVoidCuts(F.Document aa,System.Collections.Generic.List<F.Wall>ab,System.Collections.Generic.List<F.Solid>ac,bool ad)
+static void AddVoidCuts(F.Document document,System.Collections.Generic.List<F.Wall>walls,System.Collections.Generic.List<F.Solid>solids,bool bottom)
 {
-string path=System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),Localization.Messages.gU(),Localization.Messages.gu()+aa.Application.VersionNumber,Localization.Messages.gV(),Localization.Messages.gv(),Localization.Messages.gW());
+string path=System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),Localization.Messages.gU(),Localization.Messages.gu()+document.Application.VersionNumber,Localization.Messages.gV(),Localization.Messages.gv(),Localization.Messages.gW());
 if(!System.IO.File.Exists(path))throw new System.IO.FileNotFoundException(Localization.Messages.gw(),path);
 F.Document doc=null;
 try
-{doc=aa.Application.NewFamilyDocument(path);using(var tr=new F.Transaction(doc,Localization.Messages.gX())){tr.Start();((F.Element)doc.OwnerFamily).get_Parameter(F.BuiltInParameter.FAMILY_ALLOW_CUT_WITH_VOIDS).Set(1);foreach(var s in ac)if(F.FreeFormElement.Create(doc,s).get_Parameter(F.BuiltInParameter.ELEMENT_IS_CUTTING)?.Set(1)!=true)throw new System.InvalidOperationException(Localization.Messages.gx());if(tr.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gY());}
+{doc=document.Application.NewFamilyDocument(path);using(var tr=new F.Transaction(doc,Localization.Messages.gX())){tr.Start();((F.Element)doc.OwnerFamily).get_Parameter(F.BuiltInParameter.FAMILY_ALLOW_CUT_WITH_VOIDS).Set(1);foreach(var s in solids)if(F.FreeFormElement.Create(doc,s).get_Parameter(F.BuiltInParameter.ELEMENT_IS_CUTTING)?.Set(1)!=true)throw new System.InvalidOperationException(Localization.Messages.gx());if(tr.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gY());}
 // The family document is closed and nulled at once, so the finally does not close it a second
 // time.
-var fam=FamilyLoader.LoadRenamedFamily(doc,aa,Localization.Messages.gy());doc.Close(false);doc=null;if(fam==null)throw new System.InvalidOperationException(Localization.Messages.gZ());
-using var gg=new F.Transaction(aa,Localization.Messages.gz()+(ad?Localization.Messages.HA():Localization.Messages.Cj()));gg.Start();FailureHandling.Enable(gg);var sym=(F.FamilySymbol)aa.GetElement(System.Linq.Enumerable.First(fam.GetFamilySymbolIds()));if(!sym.IsActive)sym.Activate();aa.Regenerate();
+var fam=FamilyLoader.LoadRenamedFamily(doc,document,Localization.Messages.gy());doc.Close(false);doc=null;if(fam==null)throw new System.InvalidOperationException(Localization.Messages.gZ());
+using var gg=new F.Transaction(document,Localization.Messages.gz()+(bottom?Localization.Messages.HA():Localization.Messages.Cj()));gg.Start();FailureHandling.Enable(gg);var sym=(F.FamilySymbol)document.GetElement(System.Linq.Enumerable.First(fam.GetFamilySymbolIds()));if(!sym.IsActive)sym.Activate();document.Regenerate();
 // The tag lets UpdateExistingWalls find and delete this wall's cuts later.
-foreach(var w in ab){var zy=aa.Create.NewFamilyInstance(F.XYZ.Zero,sym,F.Structure.StructuralType.NonStructural);StorageSchema.StoreValues(zy,w.UniqueId,ad?Localization.Messages.HB():Localization.Messages.Ha());aa.Regenerate();F.InstanceVoidCutUtils.AddInstanceVoidCut(aa,w,zy);}
-aa.Regenerate();global::App.Railings.RailingUpdater.ApplyHiding(aa);if(gg.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.Hb());}finally{doc?.Close(false);}}
-static System.Collections.Generic.List<F.ElementId>UpdateExistingWalls(F.Document aa,F.Element ab,System.Collections.Generic.List<F.Curve>ac,WallOffsetSettings ad)
-{var d=aa;
-F.Wall gw(F.ElementId ag)=>d.GetElement(ag)as F.Wall;
-(F.ElementId,DisplaySettings,DisplaySettings)b(F.Wall ag)=>(ag.Id,SweepProfiles.FindProfile(d,ag,false),SweepProfiles.FindProfile(d,ag,true));
-var ah=ab.Id;var ai=System.Linq.Enumerable.ToList(ad.Existing);
+foreach(var w in walls){var zy=document.Create.NewFamilyInstance(F.XYZ.Zero,sym,F.Structure.StructuralType.NonStructural);StorageSchema.StoreValues(zy,w.UniqueId,bottom?Localization.Messages.HB():Localization.Messages.Ha());document.Regenerate();F.InstanceVoidCutUtils.AddInstanceVoidCut(document,w,zy);}
+document.Regenerate();global::App.Railings.RailingUpdater.ApplyHiding(document);if(gg.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.Hb());}finally{doc?.Close(false);}}
+static System.Collections.Generic.List<F.ElementId>UpdateExistingWalls(F.Document document,F.Element host,System.Collections.Generic.List<F.Curve>curves,WallOffsetSettings settings)
+{
+F.Wall gw(F.ElementId ag)=>document.GetElement(ag)as F.Wall;
+(F.ElementId,DisplaySettings,DisplaySettings)b(F.Wall ag)=>(ag.Id,SweepProfiles.FindProfile(document,ag,false),SweepProfiles.FindProfile(document,ag,true));
+var ah=host.Id;var ai=System.Linq.Enumerable.ToList(settings.Existing);
 var aj=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ai,gw));
 // If every listed wall is gone, the list is cleared and new walls are created. If only some are
 // gone, or the span count differs from the wall count, the call throws.
-if(System.Linq.Enumerable.All(aj,ak=>ak==null)){ad.Existing.Clear();return CreateWallsFromProfile(aa,d.GetElement(ah),ac,ad);}
-if(System.Linq.Enumerable.Any(aj,ak=>ak==null))throw new System.ArgumentException(Localization.Messages.HC());var al=BuildGroundProfile(ab,ac,ad);if(al.Spans.Count!=aj.Count)throw new System.ArgumentException(Localization.Messages.Hc());var am=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(aj,b));using var an=new F.TransactionGroup(d,Localization.Messages.HD());an.Start();
+if(System.Linq.Enumerable.All(aj,ak=>ak==null)){settings.Existing.Clear();return CreateWallsFromProfile(document,document.GetElement(ah),curves,settings);}
+if(System.Linq.Enumerable.Any(aj,ak=>ak==null))throw new System.ArgumentException(Localization.Messages.HC());var al=BuildGroundProfile(host,curves,settings);if(al.Spans.Count!=aj.Count)throw new System.ArgumentException(Localization.Messages.Hc());var am=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(aj,b));using var an=new F.TransactionGroup(document,Localization.Messages.HD());an.Start();
 try
-{using(var ao=new F.Transaction(d,Localization.Messages.Hd()))
+{using(var ao=new F.Transaction(document,Localization.Messages.Hd()))
 {ao.Start();FailureHandling.Enable(ao);foreach(var ax in aj)
-{bool ay(F.ElementId az){var ba=d.GetElement(az);return StorageSchema.ReadValue(ba,Localization.Messages.Ha())==ax.UniqueId||StorageSchema.ReadValue(ba,Localization.Messages.HB())==ax.UniqueId;}
-F.WallUtils.DisallowWallJoinAtEnd(ax,0);F.WallUtils.DisallowWallJoinAtEnd(ax,1);var bb=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(F.InstanceVoidCutUtils.GetCuttingVoidInstances(ax),ay));if(bb.Count>0)d.Delete(bb);if(ax.GetTypeId()!=ad.WallType)ax.ChangeTypeId(ad.WallType);
+{bool ay(F.ElementId az){var ba=document.GetElement(az);return StorageSchema.ReadValue(ba,Localization.Messages.Ha())==ax.UniqueId||StorageSchema.ReadValue(ba,Localization.Messages.HB())==ax.UniqueId;}
+F.WallUtils.DisallowWallJoinAtEnd(ax,0);F.WallUtils.DisallowWallJoinAtEnd(ax,1);var bb=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(F.InstanceVoidCutUtils.GetCuttingVoidInstances(ax),ay));if(bb.Count>0)document.Delete(bb);if(ax.GetTypeId()!=settings.WallType)ax.ChangeTypeId(settings.WallType);
 // Arc walls are reset to the tall range, ToFeet(10) beyond the profile at both ends, before they
 // are cut again.
 if(((F.LocationCurve)ax.Location).Curve is F.Arc)
-{var level=(F.Level)d.GetElement(ax.LevelId);double baseZ=System.Linq.Enumerable.Min(al.Bottom)-global::App.Railings.LandscapeBuilder.ToFeet(10);var baseParam=ax.get_Parameter(F.BuiltInParameter.WALL_BASE_OFFSET);baseParam.Set(baseZ-level.Elevation);var topParam=ax.get_Parameter(F.BuiltInParameter.WALL_USER_HEIGHT_PARAM);topParam.Set(System.Linq.Enumerable.Max(al.Top)+global::App.Railings.LandscapeBuilder.ToFeet(10)-baseZ);}
+{var level=(F.Level)document.GetElement(ax.LevelId);double baseZ=System.Linq.Enumerable.Min(al.Bottom)-global::App.Railings.LandscapeBuilder.ToFeet(10);var baseParam=ax.get_Parameter(F.BuiltInParameter.WALL_BASE_OFFSET);baseParam.Set(baseZ-level.Elevation);var topParam=ax.get_Parameter(F.BuiltInParameter.WALL_USER_HEIGHT_PARAM);topParam.Set(System.Linq.Enumerable.Max(al.Top)+global::App.Railings.LandscapeBuilder.ToFeet(10)-baseZ);}
 else if(ax.SketchId==F.ElementId.InvalidElementId)ax.CreateProfileSketch();}
-d.Regenerate();
+document.Regenerate();
 if(ao.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HE());}
-for(int be=0;be<ai.Count;be++){F.Wall bf=(F.Wall)d.GetElement(ai[be]);CurveSpan bg=al.Spans[be];
+for(int be=0;be<ai.Count;be++){F.Wall bf=(F.Wall)document.GetElement(ai[be]);CurveSpan bg=al.Spans[be];
 if(bg.Curve is F.Line)
-{global::App.Railings.WallSketchEditor.ReshapeWallSketch(d,bf,BuildSpanOutline(d,al,bg));continue;}
+{global::App.Railings.WallSketchEditor.ReshapeWallSketch(document,bf,BuildSpanOutline(document,al,bg));continue;}
 foreach(var bi in new[]{false,true})
-{bf=(F.Wall)d.GetElement(ai[be]);
+{bf=(F.Wall)document.GetElement(ai[be]);
 var bh=bi?al.Bottom:al.Top;
 var solids=new System.Collections.Generic.List<F.Solid>();
 for(int bo=bg.First;bo<bg.Last;++bo)
@@ -351,13 +351,13 @@ var bp=bg.Curve.Clone();
 double bq=(al.Stations[bo]-al.Stations[bg.First])/bg.Curve.Length,br=(al.Stations[bo+1]-al.Stations[bg.First])/bg.Curve.Length;
 bp.MakeBound(bp.ComputeRawParameter(bq),bp.ComputeRawParameter(br));
 solids.AddRange(WallPlanner.CreatePartSolids(new SculptPart(bf,bp,0),bh[bo],bh[bo+1],bp.Length,bi));}
-for(int bl=0;bl<solids.Count;bl+=8)AddVoidCuts(d,[bf],System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(solids,bl),8)),bi);}
+for(int bl=0;bl<solids.Count;bl+=8)AddVoidCuts(document,[bf],System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(solids,bl),8)),bi);}
 }
-aj=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ai,ag=>(F.Wall)d.GetElement(ag)));
-FinishWalls(d,aj,al,true);
-using(var bj=new F.Transaction(d,Localization.Messages.He()))
+aj=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ai,ag=>(F.Wall)document.GetElement(ag)));
+FinishWalls(document,aj,al,true);
+using(var bj=new F.Transaction(document,Localization.Messages.He()))
 {bj.Start();FailureHandling.Enable(bj);
-JoinWalls(d,aj);d.Regenerate();UnjoinWalls(d,aj);VerifyWalls(aj,al);
+JoinWalls(document,aj);document.Regenerate();UnjoinWalls(document,aj);VerifyWalls(aj,al);
 // After the commit, wall cuts are recreated from each non-null profile captured at the start.
-global::App.Railings.WallPathData.WritePathRecords(d,d.GetElement(ah),ac,ad,aj);global::App.Railings.RailingUpdater.ApplyHiding(d);if(bj.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HF());}foreach(var bk in am)foreach(var bm in new[]{bk.Item2,bk.Item3})if(bm!=null)WallBuilder.CreateWallCuts(d,[(F.Wall)d.GetElement(bk.Item1)],bm,true);an.Assimilate();return ai;}catch{an.RollBack();throw;}}
+global::App.Railings.WallPathData.WritePathRecords(document,document.GetElement(ah),curves,settings,aj);global::App.Railings.RailingUpdater.ApplyHiding(document);if(bj.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HF());}foreach(var bk in am)foreach(var bm in new[]{bk.Item2,bk.Item3})if(bm!=null)WallBuilder.CreateWallCuts(document,[(F.Wall)document.GetElement(bk.Item1)],bm,true);an.Assimilate();return ai;}catch{an.RollBack();throw;}}
 }
