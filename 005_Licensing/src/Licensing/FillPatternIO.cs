@@ -7,27 +7,27 @@
  * builds one from the same array layout.
  */
 using Velrivia.WallsExchange;
-using Z = Autodesk.Revit.DB;
+using Autodesk.Revit.DB;
 
 namespace Licensing;
 
 internal static class FillPatternIO
 {
-    internal static List<PatDefinition> ReadPatterns(Z.Document document)
+    internal static List<PatDefinition> ReadPatterns(Document document)
     {
         List<PatDefinition> patterns = new();
-        foreach (Z.FillPatternElement element in new Z.FilteredElementCollector(document).OfClass(typeof(Z.FillPatternElement)).Cast<Z.FillPatternElement>())
+        foreach (FillPatternElement element in new FilteredElementCollector(document).OfClass(typeof(FillPatternElement)).Cast<FillPatternElement>())
         {
-            using Z.FillPattern pattern = element.GetFillPattern();
+            using FillPattern pattern = element.GetFillPattern();
             if (pattern.IsSolidFill)
                 continue;
             PatDefinition definition = new()
             {
                 Name = pattern.Name,
-                Target = pattern.Target == Z.FillPatternTarget.Model ? Resources.Messages.Iw() : Resources.Messages.IX(),
+                Target = pattern.Target == FillPatternTarget.Model ? Resources.Messages.Iw() : Resources.Messages.IX(),
                 Source = Resources.Messages.iX()
             };
-            foreach (Z.FillGrid grid in pattern.GetFillGrids())
+            foreach (FillGrid grid in pattern.GetFillGrids())
             {
                 // Layout is [angle, originU, originV, shift, offset, segments...]; an angle of π/4
                 // radians is stored as 45, and FindOrCreatePattern reads indices 0 to 4 in this
@@ -48,28 +48,28 @@ internal static class FillPatternIO
         return patterns;
     }
 
-    private static double ToMillimeters(double value) => Z.UnitUtils.ConvertFromInternalUnits(value, Z.UnitTypeId.Millimeters);
+    private static double ToMillimeters(double value) => UnitUtils.ConvertFromInternalUnits(value, UnitTypeId.Millimeters);
 
-    internal static Z.ElementId FindOrCreatePattern(Z.Document document, LayerSpec layer)
+    internal static ElementId FindOrCreatePattern(Document document, LayerSpec layer)
     {
         Velrivia.WallsExchange.PatDefinition definition = layer.Pat.Transform(layer.PatternScale, layer.PatternRotation);
         // The first 16 hex characters of a SHA-256 over the exported text make the name suffix, so
         // the same transformed definition always gets the same name and repeat calls reuse it.
         string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(definition.Export()))).Substring(0, 16);
         string name = Resources.Messages.JP() + definition.Name + Resources.Messages.FV() + hash;
-        Z.FillPatternTarget target = definition.Target == Resources.Messages.Iw() ? Z.FillPatternTarget.Model : Z.FillPatternTarget.Drafting;
+        FillPatternTarget target = definition.Target == Resources.Messages.Iw() ? FillPatternTarget.Model : FillPatternTarget.Drafting;
         // Both name and target must match; an element with this name but the other target is
         // ignored and a new one is created.
-        Z.FillPatternElement existing = new Z.FilteredElementCollector(document).OfClass(typeof(Z.FillPatternElement)).Cast<Z.FillPatternElement>().FirstOrDefault(element => element.Name == name && element.GetFillPattern().Target == target);
+        FillPatternElement existing = new FilteredElementCollector(document).OfClass(typeof(FillPatternElement)).Cast<FillPatternElement>().FirstOrDefault(element => element.Name == name && element.GetFillPattern().Target == target);
         if (existing != null)
             return existing.Id;
-        using Z.FillPattern pattern = new(name, target, Z.FillPatternHostOrientation.ToHost);
-        List<Z.FillGrid> grids = new();
+        using FillPattern pattern = new(name, target, FillPatternHostOrientation.ToHost);
+        List<FillGrid> grids = new();
         foreach (double[] values in definition.Grids)
         {
-            Z.FillGrid grid = new(values[0] * Math.PI / 180d, App.Revit.WallTypeBuilder.ToInternalLength(values[4]))
+            FillGrid grid = new(values[0] * Math.PI / 180d, App.Revit.WallTypeBuilder.ToInternalLength(values[4]))
             {
-                Origin = new Z.UV(App.Revit.WallTypeBuilder.ToInternalLength(values[1]), App.Revit.WallTypeBuilder.ToInternalLength(values[2])),
+                Origin = new UV(App.Revit.WallTypeBuilder.ToInternalLength(values[1]), App.Revit.WallTypeBuilder.ToInternalLength(values[2])),
                 Shift = App.Revit.WallTypeBuilder.ToInternalLength(values[3])
             };
             // A grid with exactly five values gets no segments set.
@@ -78,7 +78,7 @@ internal static class FillPatternIO
             grids.Add(grid);
         }
         pattern.SetFillGrids(grids);
-        return Z.FillPatternElement.Create(document, pattern).Id;
+        return FillPatternElement.Create(document, pattern).Id;
     }
 
 }
