@@ -7,14 +7,13 @@
  * undo stack, clears redo and raises Changed. Undo, Redo and ClearStrokes swap whole copies
  * through Restore.
  */
-using Y = System.Windows;
-using YW = System.Windows;
-using YM = System.Windows.Media;
-using YI = System.Windows.Input;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media;
 
 namespace Licensing;
 
-internal sealed class PatternSketchCanvas : Y.FrameworkElement
+internal sealed class PatternSketchCanvas : FrameworkElement
 {
     /// <summary>
     /// start is the grid point where the current drag began and is null when no drag is active;
@@ -48,7 +47,7 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
         ClipToBounds = true;
     }
 
-    private YW.Rect Area
+    private Rect Area
     {
         get
         {
@@ -58,24 +57,24 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
             double width = Math.Max(1, ActualWidth - 36), height = Math.Max(1, ActualHeight - 36);
             width = Math.Min(width, height * TileAspect);
             height = width / TileAspect;
-            return new YW.Rect((ActualWidth - width) / 2, 18, width, height);
+            return new Rect((ActualWidth - width) / 2, 18, width, height);
         }
     }
 
-    private Velrivia.WallsExchange.SketchPoint ToGrid(YW.Point point)
+    private Velrivia.WallsExchange.SketchPoint ToGrid(Point point)
     {
-        YW.Rect area = Area;
+        Rect area = Area;
         // Normalises to 0..1 within Area, clamps, scales by Divisions and rounds, flipping Y. With
         // Area at x 18, width 364 and Divisions 20, pointer X 109 gives 91/364 = 0.25, which
         // becomes grid X 5.
         return new Velrivia.WallsExchange.SketchPoint((int)Math.Round(Math.Clamp((point.X - area.X) / area.Width, 0, 1) * Divisions), (int)Math.Round(Math.Clamp(1 - (point.Y - area.Y) / area.Height, 0, 1) * Divisions));
     }
 
-    private YW.Point ToScreen(Velrivia.WallsExchange.SketchPoint point)
+    private Point ToScreen(Velrivia.WallsExchange.SketchPoint point)
     {
-        YW.Rect area = Area;
+        Rect area = Area;
         // The inverse of ToGrid, with no clamping.
-        return new YW.Point(area.Left + point.X * area.Width / Divisions, area.Bottom - point.Y * area.Height / Divisions);
+        return new Point(area.Left + point.X * area.Width / Divisions, area.Bottom - point.Y * area.Height / Divisions);
     }
 
     /// <summary>
@@ -128,32 +127,32 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
         InvalidateVisual();
     }
 
-    protected override void OnRender(YM.DrawingContext dc)
+    protected override void OnRender(DrawingContext dc)
     {
         base.OnRender(dc);
-        dc.DrawRectangle(YM.Brushes.White, null, new YW.Rect(RenderSize));
-        YW.Rect area = Area;
-        YM.Pen grid = new(YM.Brushes.Gainsboro, .6);
+        dc.DrawRectangle(Brushes.White, null, new Rect(RenderSize));
+        Rect area = Area;
+        Pen grid = new(Brushes.Gainsboro, .6);
         // Divisions + 1 lines each way, so the outer ones fall on the border of Area.
         for (int i = 0; i <= Divisions; i++)
         {
             double x = area.Left + area.Width * i / Divisions, y = area.Top + area.Height * i / Divisions;
-            dc.DrawLine(grid, new YW.Point(x, area.Top), new YW.Point(x, area.Bottom));
-            dc.DrawLine(grid, new YW.Point(area.Left, y), new YW.Point(area.Right, y));
+            dc.DrawLine(grid, new Point(x, area.Top), new Point(x, area.Bottom));
+            dc.DrawLine(grid, new Point(area.Left, y), new Point(area.Right, y));
         }
-        dc.DrawRectangle(null, new YM.Pen(YM.Brushes.SteelBlue, 1.4), area);
-        YM.Pen pen = new(YM.Brushes.DarkSlateGray, 2);
+        dc.DrawRectangle(null, new Pen(Brushes.SteelBlue, 1.4), area);
+        Pen pen = new(Brushes.DarkSlateGray, 2);
         foreach (Velrivia.WallsExchange.SketchEdge edge in Strokes.SelectMany(stroke => stroke))
             dc.DrawLine(pen, ToScreen(edge.Start), ToScreen(edge.End));
         if (start.HasValue && hover.HasValue)
         {
-            YM.Pen preview = new(YM.Brushes.DodgerBlue, 1.5);
+            Pen preview = new(Brushes.DodgerBlue, 1.5);
             // Preview of the four-edge tool: a box from start to hover, matching the edges built
             // on release.
             if (Tool == global::Resources.Messages.Jp())
             {
-                YW.Point corner = ToScreen(start.Value), opposite = ToScreen(hover.Value);
-                dc.DrawRectangle(null, preview, new YW.Rect(corner, opposite));
+                Point corner = ToScreen(start.Value), opposite = ToScreen(hover.Value);
+                dc.DrawRectangle(null, preview, new Rect(corner, opposite));
             }
             else if (Tool == global::Resources.Messages.JQ())
             {
@@ -166,10 +165,10 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
                 dc.DrawLine(preview, ToScreen(start.Value), ToScreen(hover.Value));
         }
         if (polyStart.HasValue)
-            dc.DrawEllipse(YM.Brushes.DodgerBlue, null, ToScreen(polyStart.Value), 4, 4);
+            dc.DrawEllipse(Brushes.DodgerBlue, null, ToScreen(polyStart.Value), 4, 4);
     }
 
-    protected override void OnMouseLeftButtonDown(YI.MouseButtonEventArgs e)
+    protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
     {
         base.OnMouseLeftButtonDown(e);
         Focus();
@@ -193,7 +192,7 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
         e.Handled = true;
     }
 
-    protected override void OnMouseMove(YI.MouseEventArgs e)
+    protected override void OnMouseMove(MouseEventArgs e)
     {
         base.OnMouseMove(e);
         if (!start.HasValue) return;
@@ -204,7 +203,7 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
         InvalidateVisual();
     }
 
-    protected override void OnMouseLeftButtonUp(YI.MouseButtonEventArgs e)
+    protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
     {
         base.OnMouseLeftButtonUp(e);
         if (!start.HasValue) return;
@@ -233,10 +232,10 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
         AddStroke(edges);
     }
 
-    protected override void OnKeyDown(YI.KeyEventArgs e)
+    protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);
-        if (e.Key == YI.Key.Escape)
+        if (e.Key == Key.Escape)
         {
             start = null;
             polyStart = null;
@@ -246,8 +245,8 @@ internal sealed class PatternSketchCanvas : Y.FrameworkElement
             InvalidateVisual();
         }
         // Modifiers must equal Control alone, so Ctrl+Shift+Z does nothing.
-        if (YI.Keyboard.Modifiers == YI.ModifierKeys.Control && e.Key == YI.Key.Z) Undo();
-        if (YI.Keyboard.Modifiers == YI.ModifierKeys.Control && e.Key == YI.Key.Y) Redo();
+        if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.Z) Undo();
+        if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.Y) Redo();
     }
 
     private void AddStroke(List<Velrivia.WallsExchange.SketchEdge> edges)
