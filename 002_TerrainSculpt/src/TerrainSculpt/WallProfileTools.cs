@@ -10,16 +10,16 @@
  */
 #nullable disable
 namespace TerrainSculpt;
-using F=Autodesk.Revit.DB;static class WallProfileTools
+using Autodesk.Revit.DB;static class WallProfileTools
 {
 /// <summary>
 /// Returns one open chain of flat curves, reversed in order and direction when reverse is true.
 /// Lines are projected to Z 0, and arcs must have a vertical normal and are shifted down by their
 /// start Z. Any other curve, or a tilted arc, throws.
 /// </summary>
-internal static System.Collections.Generic.List<F.Curve> PrepareCurves(System.Collections.Generic.IEnumerable<F.Curve>curves,bool reverse)
+internal static System.Collections.Generic.List<Curve> PrepareCurves(System.Collections.Generic.IEnumerable<Curve>curves,bool reverse)
 {
-var ac=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(curves,aad=>(F.Curve)(aad is F.Line?F.Line.CreateBound(new(aad.GetEndPoint(0).X,aad.GetEndPoint(0).Y,0),new(aad.GetEndPoint(1).X,aad.GetEndPoint(1).Y,0)):aad is F.Arc{Normal:var aae}aaf&&System.Math.Abs(aae.DotProduct(F.XYZ.BasisZ))>.99999?aad.CreateTransformed(F.Transform.CreateTranslation(F.XYZ.BasisZ*-aad.GetEndPoint(0).Z)):throw new System.ArgumentException(Localization.Messages.LS()))));
+var ac=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(curves,aad=>(Curve)(aad is Line?Line.CreateBound(new(aad.GetEndPoint(0).X,aad.GetEndPoint(0).Y,0),new(aad.GetEndPoint(1).X,aad.GetEndPoint(1).Y,0)):aad is Arc{Normal:var aae}aaf&&System.Math.Abs(aae.DotProduct(XYZ.BasisZ))>.99999?aad.CreateTransformed(Transform.CreateTranslation(XYZ.BasisZ*-aad.GetEndPoint(0).Z)):throw new System.ArgumentException(Localization.Messages.LS()))));
 // Distance within which arc midpoints and ends count as matching in the duplicate check below.
 double tolerance=global::App.Railings.LandscapeBuilder.ToFeet(.01);
 // Removes duplicates pairwise. After each removal, ad=-1 and break make the outer ++ restart the
@@ -29,11 +29,11 @@ for(int ae=ad+1;ae<ac.Count;ae++)
 {var cu=ac[ad];var af=ac[ae];var ag=false;
 // For overlapping collinear lines, the first line is rebuilt from its start along its own
 // direction between the distances am and an, and the second line is then dropped.
-if(cu is F.Line&&af is F.Line)
-{var ah=cu.GetEndPoint(0);var ai=cu.GetEndPoint(1);var aj=af.GetEndPoint(0);var ak=af.GetEndPoint(1);if(LineGeometry.TryGetOverlap(ah.X,ah.Y,ai.X,ai.Y,aj.X,aj.Y,ak.X,ak.Y,global::App.Railings.LandscapeBuilder.ToFeet(.01),out var am,out var an)){var ao=(ai-ah).Normalize();ac[ad]=F.Line.CreateBound(ah+ao*am,ah+ao*an);ag=true;}}
-else if(cu is F.Arc&&af is F.Arc)
+if(cu is Line&&af is Line)
+{var ah=cu.GetEndPoint(0);var ai=cu.GetEndPoint(1);var aj=af.GetEndPoint(0);var ak=af.GetEndPoint(1);if(LineGeometry.TryGetOverlap(ah.X,ah.Y,ai.X,ai.Y,aj.X,aj.Y,ak.X,ak.Y,global::App.Railings.LandscapeBuilder.ToFeet(.01),out var am,out var an)){var ao=(ai-ah).Normalize();ac[ad]=Line.CreateBound(ah+ao*am,ah+ao*an);ag=true;}}
+else if(cu is Arc&&af is Arc)
 {
-bool ar(F.XYZ p,F.XYZ q)=>p.DistanceTo(q)<tolerance;
+bool ar(XYZ p,XYZ q)=>p.DistanceTo(q)<tolerance;
 // Arcs are duplicates when their midpoints match and their ends match in the same or the opposite
 // direction.
 ag=ar(cu.Evaluate(.5,true),af.Evaluate(.5,true))&&((ar(cu.GetEndPoint(0),af.GetEndPoint(0))&&ar(cu.GetEndPoint(1),af.GetEndPoint(1)))||(ar(cu.GetEndPoint(0),af.GetEndPoint(1))&&ar(cu.GetEndPoint(1),af.GetEndPoint(0))));
@@ -51,25 +51,25 @@ if(av[0].GetEndPoint(0).DistanceTo(av[av.Count-1].GetEndPoint(1))<global::App.Ra
 // an end of both curves, which is where neighbours meet.
 for(int aw=0;aw<av.Count;++aw)
 for(int ax=aw+1;ax<av.Count;++ax)
-{if(av[aw]is F.Line a1&&av[ax]is F.Line a2&&a1.Direction.CrossProduct(a2.Direction)is var ay&&ay.GetLength()<1e-9&&(a2.GetEndPoint(0)-a1.GetEndPoint(0)).CrossProduct(a1.Direction).GetLength()<global::App.Railings.LandscapeBuilder.ToFeet(.01))continue;
+{if(av[aw]is Line a1&&av[ax]is Line a2&&a1.Direction.CrossProduct(a2.Direction)is var ay&&ay.GetLength()<1e-9&&(a2.GetEndPoint(0)-a1.GetEndPoint(0)).CrossProduct(a1.Direction).GetLength()<global::App.Railings.LandscapeBuilder.ToFeet(.01))continue;
 // The intersection result is disposable, hence the using.
-using var az=av[aw].Intersect(av[ax],F.CurveIntersectResultOption.Detailed);
-if(az.Result==F.SetComparisonResult.Disjoint)continue;
-if(az.Result is F.SetComparisonResult.Subset or F.SetComparisonResult.Superset or F.SetComparisonResult.Equal)
+using var az=av[aw].Intersect(av[ax],CurveIntersectResultOption.Detailed);
+if(az.Result==SetComparisonResult.Disjoint)continue;
+if(az.Result is SetComparisonResult.Subset or SetComparisonResult.Superset or SetComparisonResult.Equal)
 throw new System.ArgumentException(Localization.Messages.gH());
 foreach(var ba in az.GetOverlaps())
-{var bb=ba;bool bc(F.Curve @as){var bd=global::App.Railings.LandscapeBuilder.ToFeet(.5);return System.Math.Min(@as.GetEndPoint(0).DistanceTo(bb.Point),@as.GetEndPoint(1).DistanceTo(bb.Point))<bd;}
+{var bb=ba;bool bc(Curve @as){var bd=global::App.Railings.LandscapeBuilder.ToFeet(.5);return System.Math.Min(@as.GetEndPoint(0).DistanceTo(bb.Point),@as.GetEndPoint(1).DistanceTo(bb.Point))<bd;}
 if(!bc(av[aw])||!bc(av[ax]))throw new System.ArgumentException(Localization.Messages.gh());
 }}
 // Reversing both list order and each curve keeps the chain connected end to start.
-return!reverse?av:System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Reverse(System.Linq.Enumerable.AsEnumerable(av)),(F.Curve be)=>be.CreateReversed()));
+return!reverse?av:System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Reverse(System.Linq.Enumerable.AsEnumerable(av)),(Curve be)=>be.CreateReversed()));
 }
 /// <summary>
 /// Samples the ground under the path into stations (cumulative length) and ground points, then
 /// derives Top and Bottom. Offsets are rejected when non-finite or negative, or when above plus
 /// below is under 100.
 /// </summary>
-internal static TerrainProfile BuildGroundProfile(F.Element host,System.Collections.Generic.List<F.Curve>curves,WallOffsetSettings settings)
+internal static TerrainProfile BuildGroundProfile(Element host,System.Collections.Generic.List<Curve>curves,WallOffsetSettings settings)
 {
 if(host==null)throw new System.ArgumentException(Localization.Messages.gI());
 // Testing the sum catches a NaN or an infinity in any of the three values with one check.
@@ -79,14 +79,14 @@ var ae=new global::App.Railings.TriangulatedSurface(host);
 var af=new TerrainProfile();
 // Running length of the earlier curves, so stations continue across curves.
 double ag=0;
-double j(F.XYZ v)=>v.Z+global::App.Railings.LandscapeBuilder.ToFeet(settings.AboveMm);
-double k(F.XYZ v)=>v.Z-global::App.Railings.LandscapeBuilder.ToFeet(settings.BelowMm);
+double j(XYZ v)=>v.Z+global::App.Railings.LandscapeBuilder.ToFeet(settings.AboveMm);
+double k(XYZ v)=>v.Z-global::App.Railings.LandscapeBuilder.ToFeet(settings.BelowMm);
 foreach(var bf in ad)
 {int ah=System.Math.Max(1,(int)System.Math.Ceiling(bf.Length/global::App.Railings.LandscapeBuilder.ToFeet(250)));
 // For arcs, the step angle is the smaller of 5 degrees (2π/72) and 2·acos(1−s/R), the angle whose
 // sagitta is s = ToFeet(.25). The clamp keeps acos defined when s exceeds 2R. A quarter arc with a
 // 5 degree step gets 18 segments.
-if(bf is F.Arc bg){double bh=System.Math.Min(2*System.Math.PI/72,2*System.Math.Acos(System.Math.Clamp(1-global::App.Railings.LandscapeBuilder.ToFeet(.25)/bg.Radius,-1,1)));ah=System.Math.Max(ah,(int)System.Math.Ceiling(bg.Length/bg.Radius/System.Math.Max(bh,1e-5)));}
+if(bf is Arc bg){double bh=System.Math.Min(2*System.Math.PI/72,2*System.Math.Acos(System.Math.Clamp(1-global::App.Railings.LandscapeBuilder.ToFeet(.25)/bg.Radius,-1,1)));ah=System.Math.Max(ah,(int)System.Math.Ceiling(bg.Length/bg.Radius/System.Math.Max(bh,1e-5)));}
 if(af.Ground.Count+ah>4000)throw new System.ArgumentException(Localization.Messages.gJ());
 // Index of this curve's first ground point. It is the previous curve's last point, because l skips
 // a repeated station.
@@ -97,11 +97,11 @@ int ai=System.Math.Max(0,af.Ground.Count-1);
 var bj=System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Concat(ae.CurveParameters(bf),System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0,ah+1),bi=>(double)bi/ah)),bi=>bi));var bk=new System.Collections.Generic.List<double>();foreach(var v in bj)if(bk.Count==0||(v-bk[bk.Count-1])*bf.Length>global::App.Railings.LandscapeBuilder.ToFeet(1))bk.Add(v);if(bk[bk.Count-1]<1){if((1-bk[bk.Count-1])*bf.Length<global::App.Railings.LandscapeBuilder.ToFeet(1))bk.RemoveAt(bk.Count-1);bk.Add(1);}
 // Adds one ground point and its station. A station equal to the last one within 1e-9 is skipped,
 // and the call throws when no elevation is found or when there are more than 4001 points.
-void l(double v){F.XYZ m=ae.ElevationAt(bf.Evaluate(v,true))??throw new System.ArgumentException(Localization.Messages.Ls());if(af.Ground.Count>0&&System.Math.Abs(ag+bf.Length*v-af.Stations[^1])<1e-9)return;af.Ground.Add(m);af.Stations.Add(ag+bf.Length*v);if(af.Ground.Count>4001)throw new System.ArgumentException(Localization.Messages.LT());}
+void l(double v){XYZ m=ae.ElevationAt(bf.Evaluate(v,true))??throw new System.ArgumentException(Localization.Messages.Ls());if(af.Ground.Count>0&&System.Math.Abs(ag+bf.Length*v-af.Stations[^1])<1e-9)return;af.Ground.Add(m);af.Stations.Add(ag+bf.Length*v);if(af.Ground.Count>4001)throw new System.ArgumentException(Localization.Messages.LT());}
 // Adaptive refinement: if the ground at the midpoint differs from the average of the two ends by
 // more than ToFeet(.25), the interval is halved recursively. It throws at depth 12 or below
 // ToFeet(2) of length. Only the right end is added, because the left end was already added.
-void n(double v,double x,int bh){F.XYZ q(double w){F.XYZ g=ae.ElevationAt(bf.Evaluate(w,true))??throw new System.ArgumentException(Localization.Messages.Ls());return g;}F.XYZ m=q(v),o=q(x);double p=(v+x)*.5,r=q(p).Z;if(System.Math.Abs(r-(m.Z+o.Z)*.5)>global::App.Railings.LandscapeBuilder.ToFeet(.25)){if(bh>=12||(x-v)*bf.Length<global::App.Railings.LandscapeBuilder.ToFeet(2))throw new System.ArgumentException(Localization.Messages.Lt());n(v,p,bh+1);n(p,x,bh+1);return;}l(x);}
+void n(double v,double x,int bh){XYZ q(double w){XYZ g=ae.ElevationAt(bf.Evaluate(w,true))??throw new System.ArgumentException(Localization.Messages.Ls());return g;}XYZ m=q(v),o=q(x);double p=(v+x)*.5,r=q(p).Z;if(System.Math.Abs(r-(m.Z+o.Z)*.5)>global::App.Railings.LandscapeBuilder.ToFeet(.25)){if(bh>=12||(x-v)*bf.Length<global::App.Railings.LandscapeBuilder.ToFeet(2))throw new System.ArgumentException(Localization.Messages.Lt());n(v,p,bh+1);n(p,x,bh+1);return;}l(x);}
 l(0);
 for(int s=1;s<bk.Count;s++)n(bk[s-1],bk[s],0);
 // A span records the first and last ground index of its curve.
@@ -123,21 +123,21 @@ return af;
 /// Copies the settings with PreviewOnly set, builds the walls inside a group that the finally
 /// always rolls back, and returns the walls' fine-detail solids.
 /// </summary>
-internal static System.Collections.Generic.List<F.Solid> BuildSolidsPreview(F.Document document,F.Element host,System.Collections.Generic.List<F.Curve>curves,WallOffsetSettings settings)
+internal static System.Collections.Generic.List<Solid> BuildSolidsPreview(Document document,Element host,System.Collections.Generic.List<Curve>curves,WallOffsetSettings settings)
 {
 var ae=new WallOffsetSettings{WallType=settings.WallType,AboveMm=settings.AboveMm,BelowMm=settings.BelowMm,TopMinimum=settings.TopMinimum,TopMaximum=settings.TopMaximum,BottomMinimum=settings.BottomMinimum,BottomMaximum=settings.BottomMaximum,DepartureMm=settings.DepartureMm,Limited=settings.Limited,Reverse=settings.Reverse,PreviewOnly=true};
-using var af=new F.TransactionGroup(document,Localization.Messages.gK());
+using var af=new TransactionGroup(document,Localization.Messages.gK());
 af.Start();
 try
-{var ag=System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<F.Wall>(System.Linq.Enumerable.Select(settings.Existing,ah=>document.GetElement(ah))));
+{var ag=System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<Wall>(System.Linq.Enumerable.Select(settings.Existing,ah=>document.GetElement(ah))));
 // Existing walls listed in the settings have both end joins disallowed in their own committed
 // transaction before the preview walls are built.
-if(ag.Count>0)using(var ai=new F.Transaction(document,Localization.Messages.gk())){ai.Start();FailureHandling.Enable(ai);foreach(var aj in ag){F.WallUtils.DisallowWallJoinAtEnd(aj,0);F.WallUtils.DisallowWallJoinAtEnd(aj,1);}if(ai.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gL());}
+if(ag.Count>0)using(var ai=new Transaction(document,Localization.Messages.gk())){ai.Start();FailureHandling.Enable(ai);foreach(var aj in ag){WallUtils.DisallowWallJoinAtEnd(aj,0);WallUtils.DisallowWallJoinAtEnd(aj,1);}if(ai.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gL());}
 // The solids are cloned because the rollback deletes the walls they came from.
-return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.SelectMany(CreateWallsFromProfile(document,host,curves,ae),ah=>SolidExtractor.CollectSolids(document.GetElement(ah).get_Geometry(new F.Options{DetailLevel=F.ViewDetailLevel.Fine}))),F.SolidUtils.Clone));
+return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.SelectMany(CreateWallsFromProfile(document,host,curves,ae),ah=>SolidExtractor.CollectSolids(document.GetElement(ah).get_Geometry(new Options{DetailLevel=ViewDetailLevel.Fine}))),SolidUtils.Clone));
 }finally{af.RollBack();}
 }
-internal static System.Collections.Generic.List<F.ElementId> CreateWallsFromProfile(F.Document document,F.Element host,System.Collections.Generic.List<F.Curve>curves,WallOffsetSettings settings)
+internal static System.Collections.Generic.List<ElementId> CreateWallsFromProfile(Document document,Element host,System.Collections.Generic.List<Curve>curves,WallOffsetSettings settings)
 {
 LicenceGuard.EnsureLicence();
 // When the settings list existing walls, they are reshaped instead of new ones being created.
@@ -145,15 +145,15 @@ if(settings.Existing.Count>0)return UpdateExistingWalls(document,host,curves,set
 // The terrain element is fetched again by this id for WritePathRecords.
 var ah=host.Id;
 var ai=BuildGroundProfile(host,curves,settings);
-if(document.GetElement(settings.WallType)is not F.WallType{Kind:F.WallKind.Basic}ak)throw new System.ArgumentException(Localization.Messages.gl());
+if(document.GetElement(settings.WallType)is not WallType{Kind:WallKind.Basic}ak)throw new System.ArgumentException(Localization.Messages.gl());
 // The element's own level is used if it has one; otherwise the level nearest the lowest Bottom
 // value. With no level at all, First throws.
-var am=document.GetElement(host.LevelId)as F.Level??System.Linq.Enumerable.First(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Cast<F.Level>(new F.FilteredElementCollector(document).OfClass(typeof(F.Level))),aj=>System.Math.Abs(aj.Elevation-System.Linq.Enumerable.Min(ai.Bottom))));
-using var an=new F.TransactionGroup(document,Localization.Messages.gM());
+var am=document.GetElement(host.LevelId)as Level??System.Linq.Enumerable.First(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Cast<Level>(new FilteredElementCollector(document).OfClass(typeof(Level))),aj=>System.Math.Abs(aj.Elevation-System.Linq.Enumerable.Min(ai.Bottom))));
+using var an=new TransactionGroup(document,Localization.Messages.gM());
 an.Start();
 try
-{var ao=new System.Collections.Generic.List<F.Wall>();
-using(var ap=new F.Transaction(document,Localization.Messages.gm()))
+{var ao=new System.Collections.Generic.List<Wall>();
+using(var ap=new Transaction(document,Localization.Messages.gm()))
 {ap.Start();FailureHandling.Enable(ap);
 // Arc walls span from ToFeet(10) below the lowest Bottom to ToFeet(10) above the highest Top, so
 // the void cuts can trim them down to the profile.
@@ -162,18 +162,18 @@ var @as=System.Linq.Enumerable.Max(ai.Top)+global::App.Railings.LandscapeBuilder
 // One GUID shared by every wall of this run, stored on each.
 string at=System.Guid.NewGuid().ToString(Localization.Messages.aw());
 foreach(var au in ai.Spans)
-{F.Curve av=au.Curve.CreateTransformed(F.Transform.CreateTranslation(F.XYZ.BasisZ*am.Elevation));
-F.Wall aw=au.Curve is F.Line?CreateProfileWall(document,ai,au,ak.Id,am.Id):F.Wall.Create(document,av,ak.Id,am.Id,@as-ar,ar-am.Elevation,false,false);
-F.WallUtils.DisallowWallJoinAtEnd(aw,0);F.WallUtils.DisallowWallJoinAtEnd(aw,1);
+{Curve av=au.Curve.CreateTransformed(Transform.CreateTranslation(XYZ.BasisZ*am.Elevation));
+Wall aw=au.Curve is Line?CreateProfileWall(document,ai,au,ak.Id,am.Id):Wall.Create(document,av,ak.Id,am.Id,@as-ar,ar-am.Elevation,false,false);
+WallUtils.DisallowWallJoinAtEnd(aw,0);WallUtils.DisallowWallJoinAtEnd(aw,1);
 StorageSchema.StoreValues(aw,at,Localization.Messages.gN());ao.Add(aw);}
 document.Regenerate();
-if(ap.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gn());}
+if(ap.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gn());}
 // Top cuts (false) run first and bottom cuts (true) second. Each wall pairs with ai.Spans[ay]
 // because walls were added in span order.
 foreach(bool ax in new[]{false,true})for(int ay=0;ay<ao.Count;ay++)
-{var az=new System.Collections.Generic.List<F.Solid>();
+{var az=new System.Collections.Generic.List<Solid>();
 var ba=ai.Spans[ay];
-if(ba.Curve is not F.Line)
+if(ba.Curve is not Line)
 {var bb=ax?ai.Bottom:ai.Top;
 for(int bc=ba.First;bc<ba.Last;++bc)
 {
@@ -187,14 +187,14 @@ bd.MakeBound(bd.ComputeRawParameter(be),bd.ComputeRawParameter(bf));az.AddRange(
 for(int bg=0;bg<az.Count;bg+=8)AddVoidCuts(document,[ao[ay]],System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(az,bg),8)),ax);}}
 // End joins are allowed again only when the run is not a preview.
 FinishWalls(document,ao,ai,!settings.PreviewOnly);
-using(var bh=new F.Transaction(document,Localization.Messages.gO()))
+using(var bh=new Transaction(document,Localization.Messages.gO()))
 {bh.Start();FailureHandling.Enable(bh);
 if(!settings.PreviewOnly)JoinWalls(document,ao);
 document.Regenerate();
 UnjoinWalls(document,ao);VerifyWalls(ao,ai);
 global::App.Railings.RailingUpdater.ApplyHiding(document);
 global::App.Railings.WallPathData.WritePathRecords(document,document.GetElement(ah),curves,settings,ao);
-if(bh.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.go());}
+if(bh.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.go());}
 // Assimilate merges the inner transactions into one undo step, and the catch rolls the whole group
 // back.
 an.Assimilate();
@@ -205,53 +205,53 @@ catch{an.RollBack();throw;}
 /// Removes geometry joins between each listed wall and anything outside the list, keeping joins
 /// among the walls themselves. ToList finishes reading the joins before any are removed.
 /// </summary>
-internal static void UnjoinWalls(F.Document document,System.Collections.Generic.List<F.Wall>walls)
+internal static void UnjoinWalls(Document document,System.Collections.Generic.List<Wall>walls)
 {
 var ac=new{own=System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(walls,ad=>ad.Id))};
 foreach(var ad in walls)
-foreach(var ae in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(F.JoinGeometryUtils.GetJoinedElements(document,ad),ag=>!ac.own.Contains(ag))))
-F.JoinGeometryUtils.UnjoinGeometry(document,ad,document.GetElement(ae));
+foreach(var ae in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(JoinGeometryUtils.GetJoinedElements(document,ad),ag=>!ac.own.Contains(ag))))
+JoinGeometryUtils.UnjoinGeometry(document,ad,document.GetElement(ae));
 document.Regenerate();
 }
 /// <summary>
 /// Allows end joins, then sets a miter at each straight wall end that meets exactly one other
 /// straight wall from the list, when the two are not parallel (cross product above 1e-6).
 /// </summary>
-internal static void JoinWalls(F.Document document,System.Collections.Generic.List<F.Wall>walls)
+internal static void JoinWalls(Document document,System.Collections.Generic.List<Wall>walls)
 {
-foreach(var ac in walls){F.WallUtils.AllowWallJoinAtEnd(ac,0);F.WallUtils.AllowWallJoinAtEnd(ac,1);}
+foreach(var ac in walls){WallUtils.AllowWallJoinAtEnd(ac,0);WallUtils.AllowWallJoinAtEnd(ac,1);}
 document.Regenerate();UnjoinWalls(document,walls);
 var own=System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(walls,ac=>ac.Id));
 foreach(var wall in walls)
-{if(wall.Location is not F.LocationCurve lc)continue;
-if(lc.Curve is not F.Line)continue;
+{if(wall.Location is not LocationCurve lc)continue;
+if(lc.Curve is not Line)continue;
 for(int w=0;w<2;w++)
-{if(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.OfType<F.Wall>(System.Linq.Enumerable.Cast<F.Element>(lc.get_ElementsAtJoin(w))),ad=>ad.Id!=wall.Id&&own.Contains(ad.Id))) is [F.Wall{Location:F.LocationCurve{Curve:F.Line}}wll])
+{if(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.OfType<Wall>(System.Linq.Enumerable.Cast<Element>(lc.get_ElementsAtJoin(w))),ad=>ad.Id!=wall.Id&&own.Contains(ad.Id))) is [Wall{Location:LocationCurve{Curve:Line}}wll])
 {var va=(lc.Curve.GetEndPoint(1)-lc.Curve.GetEndPoint(0)).Normalize();
-var vb=(wll.Location as F.LocationCurve).Curve;
+var vb=(wll.Location as LocationCurve).Curve;
 var vbn=(vb.GetEndPoint(1)-vb.GetEndPoint(0)).Normalize();
-if(va.CrossProduct(vbn).GetLength()>1e-6&&lc.get_JoinType(w)!=F.JoinType.Miter)
-lc.set_JoinType(w,F.JoinType.Miter);}}}
+if(va.CrossProduct(vbn).GetLength()>1e-6&&lc.get_JoinType(w)!=JoinType.Miter)
+lc.set_JoinType(w,JoinType.Miter);}}}
 document.Regenerate();UnjoinWalls(document,walls);
 }
 /// <summary>
 /// Unjoins and verifies the walls, and when allowJoins is true allows end joins again, regenerates and
 /// strips outside joins once more, all in one committed transaction.
 /// </summary>
-static void FinishWalls(F.Document document,System.Collections.Generic.List<F.Wall>walls,TerrainProfile profile,bool allowJoins)
+static void FinishWalls(Document document,System.Collections.Generic.List<Wall>walls,TerrainProfile profile,bool allowJoins)
 {
-using var ae=new F.Transaction(document,Localization.Messages.gP());
+using var ae=new Transaction(document,Localization.Messages.gP());
 ae.Start();FailureHandling.Enable(ae);UnjoinWalls(document,walls);VerifyWalls(walls,profile);
 if(allowJoins)
-{foreach(var ag in walls){F.WallUtils.AllowWallJoinAtEnd(ag,0);F.WallUtils.AllowWallJoinAtEnd(ag,1);}document.Regenerate();UnjoinWalls(document,walls);}
-if(ae.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gp());
+{foreach(var ag in walls){WallUtils.AllowWallJoinAtEnd(ag,0);WallUtils.AllowWallJoinAtEnd(ag,1);}document.Regenerate();UnjoinWalls(document,walls);}
+if(ae.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gp());
 }
 /// <summary>
 /// For each segment, compares the wall's top and bottom edge heights at its mid-parameter with the
 /// averaged profile. A gap over ToFeet(1) throws with the values in millimetres (feet × 304.8), and
 /// so does a total volume of 1e-9 or less.
 /// </summary>
-static void VerifyWalls(System.Collections.Generic.List<F.Wall>walls,TerrainProfile profile)
+static void VerifyWalls(System.Collections.Generic.List<Wall>walls,TerrainProfile profile)
 {
 for(int ac=0;ac<walls.Count;ac++)
 {var ad=profile.Spans[ac];
@@ -263,11 +263,11 @@ if(System.Linq.Enumerable.Sum(SolidExtractor.CollectSolids(walls[ac].get_Geometr
 /// Builds a closed outline in the wall plane: simplified Bottom points forward, then simplified Top
 /// points backward, with the last edge wrapping back to the first point.
 /// </summary>
-internal static System.Collections.Generic.List<F.Curve>BuildSpanOutline(F.Document document,TerrainProfile profile,CurveSpan span)
-{var points=new System.Collections.Generic.List<F.XYZ>();
-F.XYZ b(int ai,double aj)
+internal static System.Collections.Generic.List<Curve>BuildSpanOutline(Document document,TerrainProfile profile,CurveSpan span)
+{var points=new System.Collections.Generic.List<XYZ>();
+XYZ b(int ai,double aj)
 {double ak=(profile.Stations[ai]-profile.Stations[span.First])/span.Curve.Length;var al=span.Curve.Evaluate(System.Math.Clamp(ak,0,1),true);return new(al.X,al.Y,aj);}
-void c(F.XYZ ai)
+void c(XYZ ai)
 {
 // Points within the document's short-curve tolerance of the last point are dropped, since they
 // would make edges too short.
@@ -279,22 +279,22 @@ points.Add(ai);
 }
 foreach(int ai in global::App.Railings.LineSimplifier.Simplify(profile.Stations,profile.Bottom,span.First,span.Last,global::App.Railings.LandscapeBuilder.ToFeet(.15)))c(b(ai,profile.Bottom[ai]));
 foreach(int ai in System.Linq.Enumerable.Reverse(global::App.Railings.LineSimplifier.Simplify(profile.Stations,profile.Top,span.First,span.Last,global::App.Railings.LandscapeBuilder.ToFeet(.15))))c(b(ai,profile.Top[ai]));
-var ae=new System.Collections.Generic.List<F.Curve>();
+var ae=new System.Collections.Generic.List<Curve>();
 for(int ai=0;ai<points.Count;ai++)
-ae.Add(F.Line.CreateBound(points[ai],points[(ai+1)%points.Count]));
+ae.Add(Line.CreateBound(points[ai],points[(ai+1)%points.Count]));
 return ae;
 }
-static F.Wall CreateProfileWall(F.Document document,TerrainProfile groundProfile,CurveSpan span,F.ElementId typeId,F.ElementId levelId)
+static Wall CreateProfileWall(Document document,TerrainProfile groundProfile,CurveSpan span,ElementId typeId,ElementId levelId)
 {
 var profile=BuildSpanOutline(document,groundProfile,span);
 // The wall normal is the span direction crossed with Z, which is horizontal and perpendicular to
 // the line.
-var normal=(span.Curve.GetEndPoint(1)-span.Curve.GetEndPoint(0)).Normalize().CrossProduct(F.XYZ.BasisZ);
-var aj=F.Wall.Create(document,profile,typeId,levelId,false,normal);
-F.Level level=(F.Level)document.GetElement(levelId);
+var normal=(span.Curve.GetEndPoint(1)-span.Curve.GetEndPoint(0)).Normalize().CrossProduct(XYZ.BasisZ);
+var aj=Wall.Create(document,profile,typeId,levelId,false,normal);
+Level level=(Level)document.GetElement(levelId);
 // The base offset is placed at the lowest Bottom value in the span, measured from the level.
 double bottomZ=System.Linq.Enumerable.Min(System.Linq.Enumerable.Range(span.First,span.Last-span.First+1),bi=>groundProfile.Bottom[bi]);
-aj.get_Parameter(F.BuiltInParameter.WALL_BASE_OFFSET).Set(bottomZ-level.Elevation);
+aj.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).Set(bottomZ-level.Elevation);
 return aj;
 }
 /// <summary>
@@ -302,49 +302,49 @@ return aj;
 /// and loads the family into the model. It then places one instance per wall at the origin, tags it
 /// with the wall's UniqueId under a top or bottom key, and adds it as a void cut.
 /// </summary>
-static void AddVoidCuts(F.Document document,System.Collections.Generic.List<F.Wall>walls,System.Collections.Generic.List<F.Solid>solids,bool bottom)
+static void AddVoidCuts(Document document,System.Collections.Generic.List<Wall>walls,System.Collections.Generic.List<Solid>solids,bool bottom)
 {
 string path=System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),Localization.Messages.gU(),Localization.Messages.gu()+document.Application.VersionNumber,Localization.Messages.gV(),Localization.Messages.gv(),Localization.Messages.gW());
 if(!System.IO.File.Exists(path))throw new System.IO.FileNotFoundException(Localization.Messages.gw(),path);
-F.Document doc=null;
+Document doc=null;
 try
-{doc=document.Application.NewFamilyDocument(path);using(var tr=new F.Transaction(doc,Localization.Messages.gX())){tr.Start();((F.Element)doc.OwnerFamily).get_Parameter(F.BuiltInParameter.FAMILY_ALLOW_CUT_WITH_VOIDS).Set(1);foreach(var s in solids)if(F.FreeFormElement.Create(doc,s).get_Parameter(F.BuiltInParameter.ELEMENT_IS_CUTTING)?.Set(1)!=true)throw new System.InvalidOperationException(Localization.Messages.gx());if(tr.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gY());}
+{doc=document.Application.NewFamilyDocument(path);using(var tr=new Transaction(doc,Localization.Messages.gX())){tr.Start();((Element)doc.OwnerFamily).get_Parameter(BuiltInParameter.FAMILY_ALLOW_CUT_WITH_VOIDS).Set(1);foreach(var s in solids)if(FreeFormElement.Create(doc,s).get_Parameter(BuiltInParameter.ELEMENT_IS_CUTTING)?.Set(1)!=true)throw new System.InvalidOperationException(Localization.Messages.gx());if(tr.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gY());}
 // The family document is closed and nulled at once, so the finally does not close it a second
 // time.
 var fam=FamilyLoader.LoadRenamedFamily(doc,document,Localization.Messages.gy());doc.Close(false);doc=null;if(fam==null)throw new System.InvalidOperationException(Localization.Messages.gZ());
-using var gg=new F.Transaction(document,Localization.Messages.gz()+(bottom?Localization.Messages.HA():Localization.Messages.Cj()));gg.Start();FailureHandling.Enable(gg);var sym=(F.FamilySymbol)document.GetElement(System.Linq.Enumerable.First(fam.GetFamilySymbolIds()));if(!sym.IsActive)sym.Activate();document.Regenerate();
+using var gg=new Transaction(document,Localization.Messages.gz()+(bottom?Localization.Messages.HA():Localization.Messages.Cj()));gg.Start();FailureHandling.Enable(gg);var sym=(FamilySymbol)document.GetElement(System.Linq.Enumerable.First(fam.GetFamilySymbolIds()));if(!sym.IsActive)sym.Activate();document.Regenerate();
 // The tag lets UpdateExistingWalls find and delete this wall's cuts later.
-foreach(var w in walls){var zy=document.Create.NewFamilyInstance(F.XYZ.Zero,sym,F.Structure.StructuralType.NonStructural);StorageSchema.StoreValues(zy,w.UniqueId,bottom?Localization.Messages.HB():Localization.Messages.Ha());document.Regenerate();F.InstanceVoidCutUtils.AddInstanceVoidCut(document,w,zy);}
-document.Regenerate();global::App.Railings.RailingUpdater.ApplyHiding(document);if(gg.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.Hb());}finally{doc?.Close(false);}}
-static System.Collections.Generic.List<F.ElementId>UpdateExistingWalls(F.Document document,F.Element host,System.Collections.Generic.List<F.Curve>curves,WallOffsetSettings settings)
+foreach(var w in walls){var zy=document.Create.NewFamilyInstance(XYZ.Zero,sym,Autodesk.Revit.DB.Structure.StructuralType.NonStructural);StorageSchema.StoreValues(zy,w.UniqueId,bottom?Localization.Messages.HB():Localization.Messages.Ha());document.Regenerate();InstanceVoidCutUtils.AddInstanceVoidCut(document,w,zy);}
+document.Regenerate();global::App.Railings.RailingUpdater.ApplyHiding(document);if(gg.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.Hb());}finally{doc?.Close(false);}}
+static System.Collections.Generic.List<ElementId>UpdateExistingWalls(Document document,Element host,System.Collections.Generic.List<Curve>curves,WallOffsetSettings settings)
 {
-F.Wall gw(F.ElementId ag)=>document.GetElement(ag)as F.Wall;
-(F.ElementId,DisplaySettings,DisplaySettings)b(F.Wall ag)=>(ag.Id,SweepProfiles.FindProfile(document,ag,false),SweepProfiles.FindProfile(document,ag,true));
+Wall gw(ElementId ag)=>document.GetElement(ag)as Wall;
+(ElementId,DisplaySettings,DisplaySettings)b(Wall ag)=>(ag.Id,SweepProfiles.FindProfile(document,ag,false),SweepProfiles.FindProfile(document,ag,true));
 var ah=host.Id;var ai=System.Linq.Enumerable.ToList(settings.Existing);
 var aj=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ai,gw));
 // If every listed wall is gone, the list is cleared and new walls are created. If only some are
 // gone, or the span count differs from the wall count, the call throws.
 if(System.Linq.Enumerable.All(aj,ak=>ak==null)){settings.Existing.Clear();return CreateWallsFromProfile(document,document.GetElement(ah),curves,settings);}
-if(System.Linq.Enumerable.Any(aj,ak=>ak==null))throw new System.ArgumentException(Localization.Messages.HC());var al=BuildGroundProfile(host,curves,settings);if(al.Spans.Count!=aj.Count)throw new System.ArgumentException(Localization.Messages.Hc());var am=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(aj,b));using var an=new F.TransactionGroup(document,Localization.Messages.HD());an.Start();
+if(System.Linq.Enumerable.Any(aj,ak=>ak==null))throw new System.ArgumentException(Localization.Messages.HC());var al=BuildGroundProfile(host,curves,settings);if(al.Spans.Count!=aj.Count)throw new System.ArgumentException(Localization.Messages.Hc());var am=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(aj,b));using var an=new TransactionGroup(document,Localization.Messages.HD());an.Start();
 try
-{using(var ao=new F.Transaction(document,Localization.Messages.Hd()))
+{using(var ao=new Transaction(document,Localization.Messages.Hd()))
 {ao.Start();FailureHandling.Enable(ao);foreach(var ax in aj)
-{bool ay(F.ElementId az){var ba=document.GetElement(az);return StorageSchema.ReadValue(ba,Localization.Messages.Ha())==ax.UniqueId||StorageSchema.ReadValue(ba,Localization.Messages.HB())==ax.UniqueId;}
-F.WallUtils.DisallowWallJoinAtEnd(ax,0);F.WallUtils.DisallowWallJoinAtEnd(ax,1);var bb=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(F.InstanceVoidCutUtils.GetCuttingVoidInstances(ax),ay));if(bb.Count>0)document.Delete(bb);if(ax.GetTypeId()!=settings.WallType)ax.ChangeTypeId(settings.WallType);
+{bool ay(ElementId az){var ba=document.GetElement(az);return StorageSchema.ReadValue(ba,Localization.Messages.Ha())==ax.UniqueId||StorageSchema.ReadValue(ba,Localization.Messages.HB())==ax.UniqueId;}
+WallUtils.DisallowWallJoinAtEnd(ax,0);WallUtils.DisallowWallJoinAtEnd(ax,1);var bb=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(InstanceVoidCutUtils.GetCuttingVoidInstances(ax),ay));if(bb.Count>0)document.Delete(bb);if(ax.GetTypeId()!=settings.WallType)ax.ChangeTypeId(settings.WallType);
 // Arc walls are reset to the tall range, ToFeet(10) beyond the profile at both ends, before they
 // are cut again.
-if(((F.LocationCurve)ax.Location).Curve is F.Arc)
-{var level=(F.Level)document.GetElement(ax.LevelId);double baseZ=System.Linq.Enumerable.Min(al.Bottom)-global::App.Railings.LandscapeBuilder.ToFeet(10);var baseParam=ax.get_Parameter(F.BuiltInParameter.WALL_BASE_OFFSET);baseParam.Set(baseZ-level.Elevation);var topParam=ax.get_Parameter(F.BuiltInParameter.WALL_USER_HEIGHT_PARAM);topParam.Set(System.Linq.Enumerable.Max(al.Top)+global::App.Railings.LandscapeBuilder.ToFeet(10)-baseZ);}
-else if(ax.SketchId==F.ElementId.InvalidElementId)ax.CreateProfileSketch();}
+if(((LocationCurve)ax.Location).Curve is Arc)
+{var level=(Level)document.GetElement(ax.LevelId);double baseZ=System.Linq.Enumerable.Min(al.Bottom)-global::App.Railings.LandscapeBuilder.ToFeet(10);var baseParam=ax.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET);baseParam.Set(baseZ-level.Elevation);var topParam=ax.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM);topParam.Set(System.Linq.Enumerable.Max(al.Top)+global::App.Railings.LandscapeBuilder.ToFeet(10)-baseZ);}
+else if(ax.SketchId==ElementId.InvalidElementId)ax.CreateProfileSketch();}
 document.Regenerate();
-if(ao.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HE());}
-for(int be=0;be<ai.Count;be++){F.Wall bf=(F.Wall)document.GetElement(ai[be]);CurveSpan bg=al.Spans[be];
-if(bg.Curve is F.Line)
+if(ao.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HE());}
+for(int be=0;be<ai.Count;be++){Wall bf=(Wall)document.GetElement(ai[be]);CurveSpan bg=al.Spans[be];
+if(bg.Curve is Line)
 {global::App.Railings.WallSketchEditor.ReshapeWallSketch(document,bf,BuildSpanOutline(document,al,bg));continue;}
 foreach(var bi in new[]{false,true})
-{bf=(F.Wall)document.GetElement(ai[be]);
+{bf=(Wall)document.GetElement(ai[be]);
 var bh=bi?al.Bottom:al.Top;
-var solids=new System.Collections.Generic.List<F.Solid>();
+var solids=new System.Collections.Generic.List<Solid>();
 for(int bo=bg.First;bo<bg.Last;++bo)
 {
 var bp=bg.Curve.Clone();
@@ -353,11 +353,11 @@ bp.MakeBound(bp.ComputeRawParameter(bq),bp.ComputeRawParameter(br));
 solids.AddRange(WallPlanner.CreatePartSolids(new SculptPart(bf,bp,0),bh[bo],bh[bo+1],bp.Length,bi));}
 for(int bl=0;bl<solids.Count;bl+=8)AddVoidCuts(document,[bf],System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(solids,bl),8)),bi);}
 }
-aj=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ai,ag=>(F.Wall)document.GetElement(ag)));
+aj=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ai,ag=>(Wall)document.GetElement(ag)));
 FinishWalls(document,aj,al,true);
-using(var bj=new F.Transaction(document,Localization.Messages.He()))
+using(var bj=new Transaction(document,Localization.Messages.He()))
 {bj.Start();FailureHandling.Enable(bj);
 JoinWalls(document,aj);document.Regenerate();UnjoinWalls(document,aj);VerifyWalls(aj,al);
 // After the commit, wall cuts are recreated from each non-null profile captured at the start.
-global::App.Railings.WallPathData.WritePathRecords(document,document.GetElement(ah),curves,settings,aj);global::App.Railings.RailingUpdater.ApplyHiding(document);if(bj.Commit()!=F.TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HF());}foreach(var bk in am)foreach(var bm in new[]{bk.Item2,bk.Item3})if(bm!=null)WallBuilder.CreateWallCuts(document,[(F.Wall)document.GetElement(bk.Item1)],bm,true);an.Assimilate();return ai;}catch{an.RollBack();throw;}}
+global::App.Railings.WallPathData.WritePathRecords(document,document.GetElement(ah),curves,settings,aj);global::App.Railings.RailingUpdater.ApplyHiding(document);if(bj.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HF());}foreach(var bk in am)foreach(var bm in new[]{bk.Item2,bk.Item3})if(bm!=null)WallBuilder.CreateWallCuts(document,[(Wall)document.GetElement(bk.Item1)],bm,true);an.Assimilate();return ai;}catch{an.RollBack();throw;}}
 }
