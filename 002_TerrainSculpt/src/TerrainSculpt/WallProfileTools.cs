@@ -207,10 +207,10 @@ catch{an.RollBack();throw;}
 /// </summary>
 internal static void UnjoinWalls(Document document,System.Collections.Generic.List<Wall>walls)
 {
-var ac=new{own=System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(walls,ad=>ad.Id))};
-foreach(var ad in walls)
-foreach(var ae in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(JoinGeometryUtils.GetJoinedElements(document,ad),ag=>!ac.own.Contains(ag))))
-JoinGeometryUtils.UnjoinGeometry(document,ad,document.GetElement(ae));
+var own=System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(walls,wall=>wall.Id));
+foreach(var wall in walls)
+foreach(var joinedId in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(JoinGeometryUtils.GetJoinedElements(document,wall),id=>!own.Contains(id))))
+JoinGeometryUtils.UnjoinGeometry(document,wall,document.GetElement(joinedId));
 document.Regenerate();
 }
 /// <summary>
@@ -219,32 +219,32 @@ document.Regenerate();
 /// </summary>
 internal static void JoinWalls(Document document,System.Collections.Generic.List<Wall>walls)
 {
-foreach(var ac in walls){WallUtils.AllowWallJoinAtEnd(ac,0);WallUtils.AllowWallJoinAtEnd(ac,1);}
+foreach(var wall in walls){WallUtils.AllowWallJoinAtEnd(wall,0);WallUtils.AllowWallJoinAtEnd(wall,1);}
 document.Regenerate();UnjoinWalls(document,walls);
 var own=System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(walls,ac=>ac.Id));
 foreach(var wall in walls)
 {if(wall.Location is not LocationCurve lc)continue;
 if(lc.Curve is not Line)continue;
 for(int w=0;w<2;w++)
-{if(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.OfType<Wall>(System.Linq.Enumerable.Cast<Element>(lc.get_ElementsAtJoin(w))),ad=>ad.Id!=wall.Id&&own.Contains(ad.Id))) is [Wall{Location:LocationCurve{Curve:Line}}wll])
+{if(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.OfType<Wall>(System.Linq.Enumerable.Cast<Element>(lc.get_ElementsAtJoin(w))),other=>other.Id!=wall.Id&&own.Contains(other.Id))) is [Wall{Location:LocationCurve{Curve:Line}}neighbour])
 {var va=(lc.Curve.GetEndPoint(1)-lc.Curve.GetEndPoint(0)).Normalize();
-var vb=(wll.Location as LocationCurve).Curve;
+var vb=(neighbour.Location as LocationCurve).Curve;
 var vbn=(vb.GetEndPoint(1)-vb.GetEndPoint(0)).Normalize();
 if(va.CrossProduct(vbn).GetLength()>1e-6&&lc.get_JoinType(w)!=JoinType.Miter)
 lc.set_JoinType(w,JoinType.Miter);}}}
 document.Regenerate();UnjoinWalls(document,walls);
 }
 /// <summary>
-/// Unjoins and verifies the walls, and when allowJoins is true allows end joins again, regenerates and
-/// strips outside joins once more, all in one committed transaction.
+/// Unjoins and verifies the walls, and when allowJoins is true allows end joins again, regenerates
+/// and strips outside joins once more, all in one committed transaction.
 /// </summary>
 static void FinishWalls(Document document,System.Collections.Generic.List<Wall>walls,TerrainProfile profile,bool allowJoins)
 {
-using var ae=new Transaction(document,Localization.Messages.gP());
-ae.Start();FailureHandling.Enable(ae);UnjoinWalls(document,walls);VerifyWalls(walls,profile);
+using var transaction=new Transaction(document,Localization.Messages.gP());
+transaction.Start();FailureHandling.Enable(transaction);UnjoinWalls(document,walls);VerifyWalls(walls,profile);
 if(allowJoins)
-{foreach(var ag in walls){WallUtils.AllowWallJoinAtEnd(ag,0);WallUtils.AllowWallJoinAtEnd(ag,1);}document.Regenerate();UnjoinWalls(document,walls);}
-if(ae.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gp());
+{foreach(var wall in walls){WallUtils.AllowWallJoinAtEnd(wall,0);WallUtils.AllowWallJoinAtEnd(wall,1);}document.Regenerate();UnjoinWalls(document,walls);}
+if(transaction.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gp());
 }
 /// <summary>
 /// For each segment, compares the wall's top and bottom edge heights at its mid-parameter with the
@@ -253,36 +253,36 @@ if(ae.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationExc
 /// </summary>
 static void VerifyWalls(System.Collections.Generic.List<Wall>walls,TerrainProfile profile)
 {
-for(int ac=0;ac<walls.Count;ac++)
-{var ad=profile.Spans[ac];
-for(int ae=ad.First;ae<ad.Last;++ae)
-{double af=(profile.Stations[ae]+profile.Stations[ae+1]-2*profile.Stations[ad.First])/(2*ad.Curve.Length),ag=(profile.Top[ae]+profile.Top[ae+1])/2,ah=(profile.Bottom[ae]+profile.Bottom[ae+1])/2,ai=WallPlanner.GetWallEdgeHeight(walls[ac],ad.Curve,af,false),aj=WallPlanner.GetWallEdgeHeight(walls[ac],ad.Curve,af,true);
-if(System.Math.Abs(ai-ag)>global::App.Railings.LandscapeBuilder.ToFeet(1)||System.Math.Abs(aj-ah)>global::App.Railings.LandscapeBuilder.ToFeet(1))throw new System.InvalidOperationException(string.Concat(new[]{Localization.Messages.gQ(),ac.ToString(),Localization.Messages.gq(),ae.ToString(),Localization.Messages.gR(),(ag*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gS(),(ah*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gs(),(ai*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gS(),(aj*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gT()}));}
-if(System.Linq.Enumerable.Sum(SolidExtractor.CollectSolids(walls[ac].get_Geometry(new())),ak=>ak.Volume)<=1e-9)throw new System.InvalidOperationException(Localization.Messages.gt());}}
+for(int index=0;index<walls.Count;index++)
+{var span=profile.Spans[index];
+for(int segment=span.First;segment<span.Last;++segment)
+{double parameter=(profile.Stations[segment]+profile.Stations[segment+1]-2*profile.Stations[span.First])/(2*span.Curve.Length),top=(profile.Top[segment]+profile.Top[segment+1])/2,bottom=(profile.Bottom[segment]+profile.Bottom[segment+1])/2,wallTop=WallPlanner.GetWallEdgeHeight(walls[index],span.Curve,parameter,false),wallBottom=WallPlanner.GetWallEdgeHeight(walls[index],span.Curve,parameter,true);
+if(System.Math.Abs(wallTop-top)>global::App.Railings.LandscapeBuilder.ToFeet(1)||System.Math.Abs(wallBottom-bottom)>global::App.Railings.LandscapeBuilder.ToFeet(1))throw new System.InvalidOperationException(string.Concat(new[]{Localization.Messages.gQ(),index.ToString(),Localization.Messages.gq(),segment.ToString(),Localization.Messages.gR(),(top*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gS(),(bottom*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gs(),(wallTop*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gS(),(wallBottom*304.8).ToString(Localization.Messages.gr()),Localization.Messages.gT()}));}
+if(System.Linq.Enumerable.Sum(SolidExtractor.CollectSolids(walls[index].get_Geometry(new())),solid=>solid.Volume)<=1e-9)throw new System.InvalidOperationException(Localization.Messages.gt());}}
 /// <summary>
 /// Builds a closed outline in the wall plane: simplified Bottom points forward, then simplified Top
 /// points backward, with the last edge wrapping back to the first point.
 /// </summary>
 internal static System.Collections.Generic.List<Curve>BuildSpanOutline(Document document,TerrainProfile profile,CurveSpan span)
 {var points=new System.Collections.Generic.List<XYZ>();
-XYZ b(int ai,double aj)
-{double ak=(profile.Stations[ai]-profile.Stations[span.First])/span.Curve.Length;var al=span.Curve.Evaluate(System.Math.Clamp(ak,0,1),true);return new(al.X,al.Y,aj);}
-void c(XYZ ai)
+XYZ PointAt(int station,double z)
+{double fraction=(profile.Stations[station]-profile.Stations[span.First])/span.Curve.Length;var point=span.Curve.Evaluate(System.Math.Clamp(fraction,0,1),true);return new(point.X,point.Y,z);}
+void AddPoint(XYZ point)
 {
 // Points within the document's short-curve tolerance of the last point are dropped, since they
 // would make edges too short.
-if(points.Count>0&&ai.DistanceTo(points[^1])<=document.Application.ShortCurveTolerance)return;
+if(points.Count>0&&point.DistanceTo(points[^1])<=document.Application.ShortCurveTolerance)return;
 // While the last point lies on a straight, same-direction run from its predecessor to the new
 // point, it is removed, so collinear points collapse into one edge.
-while(points.Count>1){var al=points[^1]-points[^2];var am=ai-points[^1];if(al.CrossProduct(am).GetLength()<=1e-9*al.GetLength()*am.GetLength()&&al.DotProduct(am)>0)points.RemoveAt(points.Count-1);else break;}
-points.Add(ai);
+while(points.Count>1){var previous=points[^1]-points[^2];var next=point-points[^1];if(previous.CrossProduct(next).GetLength()<=1e-9*previous.GetLength()*next.GetLength()&&previous.DotProduct(next)>0)points.RemoveAt(points.Count-1);else break;}
+points.Add(point);
 }
-foreach(int ai in global::App.Railings.LineSimplifier.Simplify(profile.Stations,profile.Bottom,span.First,span.Last,global::App.Railings.LandscapeBuilder.ToFeet(.15)))c(b(ai,profile.Bottom[ai]));
-foreach(int ai in System.Linq.Enumerable.Reverse(global::App.Railings.LineSimplifier.Simplify(profile.Stations,profile.Top,span.First,span.Last,global::App.Railings.LandscapeBuilder.ToFeet(.15))))c(b(ai,profile.Top[ai]));
-var ae=new System.Collections.Generic.List<Curve>();
-for(int ai=0;ai<points.Count;ai++)
-ae.Add(Line.CreateBound(points[ai],points[(ai+1)%points.Count]));
-return ae;
+foreach(int station in global::App.Railings.LineSimplifier.Simplify(profile.Stations,profile.Bottom,span.First,span.Last,global::App.Railings.LandscapeBuilder.ToFeet(.15)))AddPoint(PointAt(station,profile.Bottom[station]));
+foreach(int station in System.Linq.Enumerable.Reverse(global::App.Railings.LineSimplifier.Simplify(profile.Stations,profile.Top,span.First,span.Last,global::App.Railings.LandscapeBuilder.ToFeet(.15))))AddPoint(PointAt(station,profile.Top[station]));
+var outline=new System.Collections.Generic.List<Curve>();
+for(int i=0;i<points.Count;i++)
+outline.Add(Line.CreateBound(points[i],points[(i+1)%points.Count]));
+return outline;
 }
 static Wall CreateProfileWall(Document document,TerrainProfile groundProfile,CurveSpan span,ElementId typeId,ElementId levelId)
 {
@@ -290,12 +290,12 @@ var profile=BuildSpanOutline(document,groundProfile,span);
 // The wall normal is the span direction crossed with Z, which is horizontal and perpendicular to
 // the line.
 var normal=(span.Curve.GetEndPoint(1)-span.Curve.GetEndPoint(0)).Normalize().CrossProduct(XYZ.BasisZ);
-var aj=Wall.Create(document,profile,typeId,levelId,false,normal);
+var wall=Wall.Create(document,profile,typeId,levelId,false,normal);
 Level level=(Level)document.GetElement(levelId);
 // The base offset is placed at the lowest Bottom value in the span, measured from the level.
 double bottomZ=System.Linq.Enumerable.Min(System.Linq.Enumerable.Range(span.First,span.Last-span.First+1),bi=>groundProfile.Bottom[bi]);
-aj.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).Set(bottomZ-level.Elevation);
-return aj;
+wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).Set(bottomZ-level.Elevation);
+return wall;
 }
 /// <summary>
 /// Creates a family document from a template file, adds each solid as a cutting free-form element,
