@@ -19,50 +19,50 @@ using Autodesk.Revit.DB;static class WallProfileTools
 /// </summary>
 internal static System.Collections.Generic.List<Curve> PrepareCurves(System.Collections.Generic.IEnumerable<Curve>curves,bool reverse)
 {
-var ac=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(curves,aad=>(Curve)(aad is Line?Line.CreateBound(new(aad.GetEndPoint(0).X,aad.GetEndPoint(0).Y,0),new(aad.GetEndPoint(1).X,aad.GetEndPoint(1).Y,0)):aad is Arc{Normal:var aae}aaf&&System.Math.Abs(aae.DotProduct(XYZ.BasisZ))>.99999?aad.CreateTransformed(Transform.CreateTranslation(XYZ.BasisZ*-aad.GetEndPoint(0).Z)):throw new System.ArgumentException(Localization.Messages.LS()))));
+var flat=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(curves,curve=>(Curve)(curve is Line?Line.CreateBound(new(curve.GetEndPoint(0).X,curve.GetEndPoint(0).Y,0),new(curve.GetEndPoint(1).X,curve.GetEndPoint(1).Y,0)):curve is Arc{Normal:var normal}arc&&System.Math.Abs(normal.DotProduct(XYZ.BasisZ))>.99999?curve.CreateTransformed(Transform.CreateTranslation(XYZ.BasisZ*-curve.GetEndPoint(0).Z)):throw new System.ArgumentException(Localization.Messages.LS()))));
 // Distance within which arc midpoints and ends count as matching in the duplicate check below.
 double tolerance=global::App.Railings.LandscapeBuilder.ToFeet(.01);
-// Removes duplicates pairwise. After each removal, ad=-1 and break make the outer ++ restart the
-// scan at 0, so indices stay valid after RemoveAt shortens the list.
-for(int ad=0;ad<ac.Count;ad++)
-for(int ae=ad+1;ae<ac.Count;ae++)
-{var cu=ac[ad];var af=ac[ae];var ag=false;
+// Removes duplicates pairwise. After each removal, first=-1 and break make the outer ++ restart
+// the scan at 0, so indices stay valid after RemoveAt shortens the list.
+for(int first=0;first<flat.Count;first++)
+for(int second=first+1;second<flat.Count;second++)
+{var firstCurve=flat[first];var secondCurve=flat[second];var duplicate=false;
 // For overlapping collinear lines, the first line is rebuilt from its start along its own
-// direction between the distances am and an, and the second line is then dropped.
-if(cu is Line&&af is Line)
-{var ah=cu.GetEndPoint(0);var ai=cu.GetEndPoint(1);var aj=af.GetEndPoint(0);var ak=af.GetEndPoint(1);if(LineGeometry.TryGetOverlap(ah.X,ah.Y,ai.X,ai.Y,aj.X,aj.Y,ak.X,ak.Y,global::App.Railings.LandscapeBuilder.ToFeet(.01),out var am,out var an)){var ao=(ai-ah).Normalize();ac[ad]=Line.CreateBound(ah+ao*am,ah+ao*an);ag=true;}}
-else if(cu is Arc&&af is Arc)
+// direction between the distances from and to, and the second line is then dropped.
+if(firstCurve is Line&&secondCurve is Line)
+{var firstStart=firstCurve.GetEndPoint(0);var firstEnd=firstCurve.GetEndPoint(1);var secondStart=secondCurve.GetEndPoint(0);var secondEnd=secondCurve.GetEndPoint(1);if(LineGeometry.TryGetOverlap(firstStart.X,firstStart.Y,firstEnd.X,firstEnd.Y,secondStart.X,secondStart.Y,secondEnd.X,secondEnd.Y,global::App.Railings.LandscapeBuilder.ToFeet(.01),out var from,out var to)){var direction=(firstEnd-firstStart).Normalize();flat[first]=Line.CreateBound(firstStart+direction*from,firstStart+direction*to);duplicate=true;}}
+else if(firstCurve is Arc&&secondCurve is Arc)
 {
-bool ar(XYZ p,XYZ q)=>p.DistanceTo(q)<tolerance;
+bool Near(XYZ p,XYZ q)=>p.DistanceTo(q)<tolerance;
 // Arcs are duplicates when their midpoints match and their ends match in the same or the opposite
 // direction.
-ag=ar(cu.Evaluate(.5,true),af.Evaluate(.5,true))&&((ar(cu.GetEndPoint(0),af.GetEndPoint(0))&&ar(cu.GetEndPoint(1),af.GetEndPoint(1)))||(ar(cu.GetEndPoint(0),af.GetEndPoint(1))&&ar(cu.GetEndPoint(1),af.GetEndPoint(0))));
+duplicate=Near(firstCurve.Evaluate(.5,true),secondCurve.Evaluate(.5,true))&&((Near(firstCurve.GetEndPoint(0),secondCurve.GetEndPoint(0))&&Near(firstCurve.GetEndPoint(1),secondCurve.GetEndPoint(1)))||(Near(firstCurve.GetEndPoint(0),secondCurve.GetEndPoint(1))&&Near(firstCurve.GetEndPoint(1),secondCurve.GetEndPoint(0))));
 }
-if(ag){ac.RemoveAt(ae);ad=-1;break;}}
+if(duplicate){flat.RemoveAt(second);first=-1;break;}}
 // The remaining curves must form exactly one non-empty chain, or the call throws.
-var au=global::App.Railings.LandscapeBuilder.SplitIntoLoops(ac);
-if(au.Count!=1||au[0].Count==0)throw new System.ArgumentException(Localization.Messages.gG());
-var av=au[0];
+var chains=global::App.Railings.LandscapeBuilder.SplitIntoLoops(flat);
+if(chains.Count!=1||chains[0].Count==0)throw new System.ArgumentException(Localization.Messages.gG());
+var chain=chains[0];
 // A chain whose first start lies within ToFeet(.5) of its last end is rejected, so a path that
 // closes on itself is refused.
-if(av[0].GetEndPoint(0).DistanceTo(av[av.Count-1].GetEndPoint(1))<global::App.Railings.LandscapeBuilder.ToFeet(.5))throw new System.ArgumentException(Localization.Messages.gg());
+if(chain[0].GetEndPoint(0).DistanceTo(chain[chain.Count-1].GetEndPoint(1))<global::App.Railings.LandscapeBuilder.ToFeet(.5))throw new System.ArgumentException(Localization.Messages.gg());
 // Self-intersection check over every pair. Parallel lines whose second start lies on the first
 // line are skipped, and overlapping pieces throw. A crossing is allowed only within ToFeet(.5) of
 // an end of both curves, which is where neighbours meet.
-for(int aw=0;aw<av.Count;++aw)
-for(int ax=aw+1;ax<av.Count;++ax)
-{if(av[aw]is Line a1&&av[ax]is Line a2&&a1.Direction.CrossProduct(a2.Direction)is var ay&&ay.GetLength()<1e-9&&(a2.GetEndPoint(0)-a1.GetEndPoint(0)).CrossProduct(a1.Direction).GetLength()<global::App.Railings.LandscapeBuilder.ToFeet(.01))continue;
+for(int i=0;i<chain.Count;++i)
+for(int j=i+1;j<chain.Count;++j)
+{if(chain[i]is Line line1&&chain[j]is Line line2&&line1.Direction.CrossProduct(line2.Direction)is var cross&&cross.GetLength()<1e-9&&(line2.GetEndPoint(0)-line1.GetEndPoint(0)).CrossProduct(line1.Direction).GetLength()<global::App.Railings.LandscapeBuilder.ToFeet(.01))continue;
 // The intersection result is disposable, hence the using.
-using var az=av[aw].Intersect(av[ax],CurveIntersectResultOption.Detailed);
-if(az.Result==SetComparisonResult.Disjoint)continue;
-if(az.Result is SetComparisonResult.Subset or SetComparisonResult.Superset or SetComparisonResult.Equal)
+using var intersection=chain[i].Intersect(chain[j],CurveIntersectResultOption.Detailed);
+if(intersection.Result==SetComparisonResult.Disjoint)continue;
+if(intersection.Result is SetComparisonResult.Subset or SetComparisonResult.Superset or SetComparisonResult.Equal)
 throw new System.ArgumentException(Localization.Messages.gH());
-foreach(var ba in az.GetOverlaps())
-{var bb=ba;bool bc(Curve @as){var bd=global::App.Railings.LandscapeBuilder.ToFeet(.5);return System.Math.Min(@as.GetEndPoint(0).DistanceTo(bb.Point),@as.GetEndPoint(1).DistanceTo(bb.Point))<bd;}
-if(!bc(av[aw])||!bc(av[ax]))throw new System.ArgumentException(Localization.Messages.gh());
+foreach(var overlap in intersection.GetOverlaps())
+{bool NearEnd(Curve piece){var reach=global::App.Railings.LandscapeBuilder.ToFeet(.5);return System.Math.Min(piece.GetEndPoint(0).DistanceTo(overlap.Point),piece.GetEndPoint(1).DistanceTo(overlap.Point))<reach;}
+if(!NearEnd(chain[i])||!NearEnd(chain[j]))throw new System.ArgumentException(Localization.Messages.gh());
 }}
 // Reversing both list order and each curve keeps the chain connected end to start.
-return!reverse?av:System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Reverse(System.Linq.Enumerable.AsEnumerable(av)),(Curve be)=>be.CreateReversed()));
+return!reverse?chain:System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Reverse(System.Linq.Enumerable.AsEnumerable(chain)),(Curve curve)=>curve.CreateReversed()));
 }
 /// <summary>
 /// Samples the ground under the path into stations (cumulative length) and ground points, then
