@@ -74,50 +74,50 @@ internal static TerrainProfile BuildGroundProfile(Element host,System.Collection
 if(host==null)throw new System.ArgumentException(Localization.Messages.gI());
 // Testing the sum catches a NaN or an infinity in any of the three values with one check.
 if(!double.IsFinite(settings.AboveMm+settings.BelowMm+settings.DepartureMm)||settings.AboveMm<0||settings.BelowMm<0||settings.AboveMm+settings.BelowMm<100||settings.DepartureMm<0)throw new System.ArgumentException(Localization.Messages.gi());
-var ad=PrepareCurves(curves,settings.Reverse);
-var ae=new global::App.Railings.TriangulatedSurface(host);
-var af=new TerrainProfile();
+var path=PrepareCurves(curves,settings.Reverse);
+var surface=new global::App.Railings.TriangulatedSurface(host);
+var profile=new TerrainProfile();
 // Running length of the earlier curves, so stations continue across curves.
-double ag=0;
-double j(XYZ v)=>v.Z+global::App.Railings.LandscapeBuilder.ToFeet(settings.AboveMm);
-double k(XYZ v)=>v.Z-global::App.Railings.LandscapeBuilder.ToFeet(settings.BelowMm);
-foreach(var bf in ad)
-{int ah=System.Math.Max(1,(int)System.Math.Ceiling(bf.Length/global::App.Railings.LandscapeBuilder.ToFeet(250)));
+double startStation=0;
+double TopOf(XYZ point)=>point.Z+global::App.Railings.LandscapeBuilder.ToFeet(settings.AboveMm);
+double BottomOf(XYZ point)=>point.Z-global::App.Railings.LandscapeBuilder.ToFeet(settings.BelowMm);
+foreach(var curve in path)
+{int segments=System.Math.Max(1,(int)System.Math.Ceiling(curve.Length/global::App.Railings.LandscapeBuilder.ToFeet(250)));
 // For arcs, the step angle is the smaller of 5 degrees (2π/72) and 2·acos(1−s/R), the angle whose
 // sagitta is s = ToFeet(.25). The clamp keeps acos defined when s exceeds 2R. A quarter arc with a
 // 5 degree step gets 18 segments.
-if(bf is Arc bg){double bh=System.Math.Min(2*System.Math.PI/72,2*System.Math.Acos(System.Math.Clamp(1-global::App.Railings.LandscapeBuilder.ToFeet(.25)/bg.Radius,-1,1)));ah=System.Math.Max(ah,(int)System.Math.Ceiling(bg.Length/bg.Radius/System.Math.Max(bh,1e-5)));}
-if(af.Ground.Count+ah>4000)throw new System.ArgumentException(Localization.Messages.gJ());
-// Index of this curve's first ground point. It is the previous curve's last point, because l skips
-// a repeated station.
-int ai=System.Math.Max(0,af.Ground.Count-1);
+if(curve is Arc arc){double stepAngle=System.Math.Min(2*System.Math.PI/72,2*System.Math.Acos(System.Math.Clamp(1-global::App.Railings.LandscapeBuilder.ToFeet(.25)/arc.Radius,-1,1)));segments=System.Math.Max(segments,(int)System.Math.Ceiling(arc.Length/arc.Radius/System.Math.Max(stepAngle,1e-5)));}
+if(profile.Ground.Count+segments>4000)throw new System.ArgumentException(Localization.Messages.gJ());
+// Index of this curve's first ground point. It is the previous curve's last point, because
+// AddGround skips a repeated station.
+int firstIndex=System.Math.Max(0,profile.Ground.Count-1);
 // Merges the surface's own parameters on the curve with the even split, sorts them, and keeps only
 // values more than ToFeet(1) apart along the curve. The end value 1 is always kept and replaces a
 // last kept value that lies within ToFeet(1) of it.
-var bj=System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Concat(ae.CurveParameters(bf),System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0,ah+1),bi=>(double)bi/ah)),bi=>bi));var bk=new System.Collections.Generic.List<double>();foreach(var v in bj)if(bk.Count==0||(v-bk[bk.Count-1])*bf.Length>global::App.Railings.LandscapeBuilder.ToFeet(1))bk.Add(v);if(bk[bk.Count-1]<1){if((1-bk[bk.Count-1])*bf.Length<global::App.Railings.LandscapeBuilder.ToFeet(1))bk.RemoveAt(bk.Count-1);bk.Add(1);}
+var candidates=System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Concat(surface.CurveParameters(curve),System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0,segments+1),t=>(double)t/segments)),t=>t));var kept=new System.Collections.Generic.List<double>();foreach(var value in candidates)if(kept.Count==0||(value-kept[kept.Count-1])*curve.Length>global::App.Railings.LandscapeBuilder.ToFeet(1))kept.Add(value);if(kept[kept.Count-1]<1){if((1-kept[kept.Count-1])*curve.Length<global::App.Railings.LandscapeBuilder.ToFeet(1))kept.RemoveAt(kept.Count-1);kept.Add(1);}
 // Adds one ground point and its station. A station equal to the last one within 1e-9 is skipped,
 // and the call throws when no elevation is found or when there are more than 4001 points.
-void l(double v){XYZ m=ae.ElevationAt(bf.Evaluate(v,true))??throw new System.ArgumentException(Localization.Messages.Ls());if(af.Ground.Count>0&&System.Math.Abs(ag+bf.Length*v-af.Stations[^1])<1e-9)return;af.Ground.Add(m);af.Stations.Add(ag+bf.Length*v);if(af.Ground.Count>4001)throw new System.ArgumentException(Localization.Messages.LT());}
+void AddGround(double t){XYZ ground=surface.ElevationAt(curve.Evaluate(t,true))??throw new System.ArgumentException(Localization.Messages.Ls());if(profile.Ground.Count>0&&System.Math.Abs(startStation+curve.Length*t-profile.Stations[^1])<1e-9)return;profile.Ground.Add(ground);profile.Stations.Add(startStation+curve.Length*t);if(profile.Ground.Count>4001)throw new System.ArgumentException(Localization.Messages.LT());}
 // Adaptive refinement: if the ground at the midpoint differs from the average of the two ends by
 // more than ToFeet(.25), the interval is halved recursively. It throws at depth 12 or below
 // ToFeet(2) of length. Only the right end is added, because the left end was already added.
-void n(double v,double x,int bh){XYZ q(double w){XYZ g=ae.ElevationAt(bf.Evaluate(w,true))??throw new System.ArgumentException(Localization.Messages.Ls());return g;}XYZ m=q(v),o=q(x);double p=(v+x)*.5,r=q(p).Z;if(System.Math.Abs(r-(m.Z+o.Z)*.5)>global::App.Railings.LandscapeBuilder.ToFeet(.25)){if(bh>=12||(x-v)*bf.Length<global::App.Railings.LandscapeBuilder.ToFeet(2))throw new System.ArgumentException(Localization.Messages.Lt());n(v,p,bh+1);n(p,x,bh+1);return;}l(x);}
-l(0);
-for(int s=1;s<bk.Count;s++)n(bk[s-1],bk[s],0);
+void Refine(double start,double end,int depth){XYZ GroundAt(double t)=>surface.ElevationAt(curve.Evaluate(t,true))??throw new System.ArgumentException(Localization.Messages.Ls());XYZ startPoint=GroundAt(start),endPoint=GroundAt(end);double middle=(start+end)*.5,middleZ=GroundAt(middle).Z;if(System.Math.Abs(middleZ-(startPoint.Z+endPoint.Z)*.5)>global::App.Railings.LandscapeBuilder.ToFeet(.25)){if(depth>=12||(end-start)*curve.Length<global::App.Railings.LandscapeBuilder.ToFeet(2))throw new System.ArgumentException(Localization.Messages.Lt());Refine(start,middle,depth+1);Refine(middle,end,depth+1);return;}AddGround(end);}
+AddGround(0);
+for(int i=1;i<kept.Count;i++)Refine(kept[i-1],kept[i],0);
 // A span records the first and last ground index of its curve.
-af.Spans.Add(new(bf,ai,af.Ground.Count-1));
-ag+=bf.Length;}
+profile.Spans.Add(new(curve,firstIndex,profile.Ground.Count-1));
+startStation+=curve.Length;}
 // Top is ground Z plus the above offset, and Bottom is ground Z minus the below offset.
-var aj=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(af.Ground,z=>j(z)));
-var ak=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(af.Ground,y=>k(y)));
+var top=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(profile.Ground,ground=>TopOf(ground)));
+var bottom=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(profile.Ground,ground=>BottomOf(ground)));
 // With Limited set, both lines go through SlopeMath with their own slope bounds and the departure
 // allowance; otherwise the raw offsets are used.
-af.Top=settings.Limited?SlopeMath.ComputeSmoothProfile(af.Stations,aj,settings.TopMinimum,settings.TopMaximum,global::App.Railings.LandscapeBuilder.ToFeet(settings.DepartureMm)):aj;
-af.Bottom=settings.Limited?SlopeMath.ComputeSmoothProfile(af.Stations,ak,settings.BottomMinimum,settings.BottomMaximum,global::App.Railings.LandscapeBuilder.ToFeet(settings.DepartureMm)):ak;
+profile.Top=settings.Limited?SlopeMath.ComputeSmoothProfile(profile.Stations,top,settings.TopMinimum,settings.TopMaximum,global::App.Railings.LandscapeBuilder.ToFeet(settings.DepartureMm)):top;
+profile.Bottom=settings.Limited?SlopeMath.ComputeSmoothProfile(profile.Stations,bottom,settings.BottomMinimum,settings.BottomMaximum,global::App.Railings.LandscapeBuilder.ToFeet(settings.DepartureMm)):bottom;
 // Smoothing can bring the lines closer, so the ToFeet(100) minimum gap is checked again at every
 // index.
-if(System.Linq.Enumerable.Any(System.Linq.Enumerable.Where(af.Top,(x,y)=>x-af.Bottom[y]<global::App.Railings.LandscapeBuilder.ToFeet(100))))throw new System.ArgumentException(Localization.Messages.gj());
-return af;
+if(System.Linq.Enumerable.Any(System.Linq.Enumerable.Where(profile.Top,(height,index)=>height-profile.Bottom[index]<global::App.Railings.LandscapeBuilder.ToFeet(100))))throw new System.ArgumentException(Localization.Messages.gj());
+return profile;
 }
 /// <summary>
 /// Copies the settings with PreviewOnly set, builds the walls inside a group that the finally
