@@ -143,63 +143,63 @@ LicenceGuard.EnsureLicence();
 // When the settings list existing walls, they are reshaped instead of new ones being created.
 if(settings.Existing.Count>0)return UpdateExistingWalls(document,host,curves,settings);
 // The terrain element is fetched again by this id for WritePathRecords.
-var ah=host.Id;
-var ai=BuildGroundProfile(host,curves,settings);
-if(document.GetElement(settings.WallType)is not WallType{Kind:WallKind.Basic}ak)throw new System.ArgumentException(Localization.Messages.gl());
+var hostId=host.Id;
+var profile=BuildGroundProfile(host,curves,settings);
+if(document.GetElement(settings.WallType)is not WallType{Kind:WallKind.Basic}wallType)throw new System.ArgumentException(Localization.Messages.gl());
 // The element's own level is used if it has one; otherwise the level nearest the lowest Bottom
 // value. With no level at all, First throws.
-var am=document.GetElement(host.LevelId)as Level??System.Linq.Enumerable.First(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Cast<Level>(new FilteredElementCollector(document).OfClass(typeof(Level))),aj=>System.Math.Abs(aj.Elevation-System.Linq.Enumerable.Min(ai.Bottom))));
-using var an=new TransactionGroup(document,Localization.Messages.gM());
-an.Start();
+var level=document.GetElement(host.LevelId)as Level??System.Linq.Enumerable.First(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Cast<Level>(new FilteredElementCollector(document).OfClass(typeof(Level))),candidate=>System.Math.Abs(candidate.Elevation-System.Linq.Enumerable.Min(profile.Bottom))));
+using var group=new TransactionGroup(document,Localization.Messages.gM());
+group.Start();
 try
-{var ao=new System.Collections.Generic.List<Wall>();
-using(var ap=new Transaction(document,Localization.Messages.gm()))
-{ap.Start();FailureHandling.Enable(ap);
+{var walls=new System.Collections.Generic.List<Wall>();
+using(var transaction=new Transaction(document,Localization.Messages.gm()))
+{transaction.Start();FailureHandling.Enable(transaction);
 // Arc walls span from ToFeet(10) below the lowest Bottom to ToFeet(10) above the highest Top, so
 // the void cuts can trim them down to the profile.
-var ar=System.Linq.Enumerable.Min(ai.Bottom)-global::App.Railings.LandscapeBuilder.ToFeet(10);
-var @as=System.Linq.Enumerable.Max(ai.Top)+global::App.Railings.LandscapeBuilder.ToFeet(10);
+var baseZ=System.Linq.Enumerable.Min(profile.Bottom)-global::App.Railings.LandscapeBuilder.ToFeet(10);
+var topZ=System.Linq.Enumerable.Max(profile.Top)+global::App.Railings.LandscapeBuilder.ToFeet(10);
 // One GUID shared by every wall of this run, stored on each.
-string at=System.Guid.NewGuid().ToString(Localization.Messages.aw());
-foreach(var au in ai.Spans)
-{Curve av=au.Curve.CreateTransformed(Transform.CreateTranslation(XYZ.BasisZ*am.Elevation));
-Wall aw=au.Curve is Line?CreateProfileWall(document,ai,au,ak.Id,am.Id):Wall.Create(document,av,ak.Id,am.Id,@as-ar,ar-am.Elevation,false,false);
-WallUtils.DisallowWallJoinAtEnd(aw,0);WallUtils.DisallowWallJoinAtEnd(aw,1);
-StorageSchema.StoreValues(aw,at,Localization.Messages.gN());ao.Add(aw);}
+string runId=System.Guid.NewGuid().ToString(Localization.Messages.aw());
+foreach(var span in profile.Spans)
+{Curve levelCurve=span.Curve.CreateTransformed(Transform.CreateTranslation(XYZ.BasisZ*level.Elevation));
+Wall wall=span.Curve is Line?CreateProfileWall(document,profile,span,wallType.Id,level.Id):Wall.Create(document,levelCurve,wallType.Id,level.Id,topZ-baseZ,baseZ-level.Elevation,false,false);
+WallUtils.DisallowWallJoinAtEnd(wall,0);WallUtils.DisallowWallJoinAtEnd(wall,1);
+StorageSchema.StoreValues(wall,runId,Localization.Messages.gN());walls.Add(wall);}
 document.Regenerate();
-if(ap.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gn());}
-// Top cuts (false) run first and bottom cuts (true) second. Each wall pairs with ai.Spans[ay]
-// because walls were added in span order.
-foreach(bool ax in new[]{false,true})for(int ay=0;ay<ao.Count;ay++)
-{var az=new System.Collections.Generic.List<Solid>();
-var ba=ai.Spans[ay];
-if(ba.Curve is not Line)
-{var bb=ax?ai.Bottom:ai.Top;
-for(int bc=ba.First;bc<ba.Last;++bc)
+if(transaction.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gn());}
+// Top cuts (false) run first and bottom cuts (true) second. Each wall pairs with
+// profile.Spans[index] because walls were added in span order.
+foreach(bool bottom in new[]{false,true})for(int index=0;index<walls.Count;index++)
+{var solids=new System.Collections.Generic.List<Solid>();
+var span=profile.Spans[index];
+if(span.Curve is not Line)
+{var heights=bottom?profile.Bottom:profile.Top;
+for(int segment=span.First;segment<span.Last;++segment)
 {
-var bd=ba.Curve.Clone();
+var piece=span.Curve.Clone();
 // Stations are normalised over the span. With a span starting at station 8, a curve length of 8
-// and a segment from 10 to 12, be=0.25 and bf=0.5, and ComputeRawParameter maps these to the arc's
-// raw range.
-double be=(ai.Stations[bc]-ai.Stations[ba.First])/ba.Curve.Length,bf=(ai.Stations[bc+1]-ai.Stations[ba.First])/ba.Curve.Length;
-bd.MakeBound(bd.ComputeRawParameter(be),bd.ComputeRawParameter(bf));az.AddRange(WallPlanner.CreatePartSolids(new SculptPart(ao[ay],bd,0),bb[bc],bb[bc+1],bd.Length,ax));}
+// and a segment from 10 to 12, from=0.25 and to=0.5, and ComputeRawParameter maps these to the
+// arc's raw range.
+double from=(profile.Stations[segment]-profile.Stations[span.First])/span.Curve.Length,to=(profile.Stations[segment+1]-profile.Stations[span.First])/span.Curve.Length;
+piece.MakeBound(piece.ComputeRawParameter(from),piece.ComputeRawParameter(to));solids.AddRange(WallPlanner.CreatePartSolids(new SculptPart(walls[index],piece,0),heights[segment],heights[segment+1],piece.Length,bottom));}
 // Solids go to AddVoidCuts in batches of eight, one family per batch.
-for(int bg=0;bg<az.Count;bg+=8)AddVoidCuts(document,[ao[ay]],System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(az,bg),8)),ax);}}
+for(int i=0;i<solids.Count;i+=8)AddVoidCuts(document,[walls[index]],System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(solids,i),8)),bottom);}}
 // End joins are allowed again only when the run is not a preview.
-FinishWalls(document,ao,ai,!settings.PreviewOnly);
-using(var bh=new Transaction(document,Localization.Messages.gO()))
-{bh.Start();FailureHandling.Enable(bh);
-if(!settings.PreviewOnly)JoinWalls(document,ao);
+FinishWalls(document,walls,profile,!settings.PreviewOnly);
+using(var transaction=new Transaction(document,Localization.Messages.gO()))
+{transaction.Start();FailureHandling.Enable(transaction);
+if(!settings.PreviewOnly)JoinWalls(document,walls);
 document.Regenerate();
-UnjoinWalls(document,ao);VerifyWalls(ao,ai);
+UnjoinWalls(document,walls);VerifyWalls(walls,profile);
 global::App.Railings.RailingUpdater.ApplyHiding(document);
-global::App.Railings.WallPathData.WritePathRecords(document,document.GetElement(ah),curves,settings,ao);
-if(bh.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.go());}
+global::App.Railings.WallPathData.WritePathRecords(document,document.GetElement(hostId),curves,settings,walls);
+if(transaction.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.go());}
 // Assimilate merges the inner transactions into one undo step, and the catch rolls the whole group
 // back.
-an.Assimilate();
-return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ao,a=>a.Id));}
-catch{an.RollBack();throw;}
+group.Assimilate();
+return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(walls,wall=>wall.Id));}
+catch{group.RollBack();throw;}
 }
 /// <summary>
 /// Removes geometry joins between each listed wall and anything outside the list, keeping joins
