@@ -306,58 +306,58 @@ static void AddVoidCuts(Document document,System.Collections.Generic.List<Wall>w
 {
 string path=System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),Localization.Messages.gU(),Localization.Messages.gu()+document.Application.VersionNumber,Localization.Messages.gV(),Localization.Messages.gv(),Localization.Messages.gW());
 if(!System.IO.File.Exists(path))throw new System.IO.FileNotFoundException(Localization.Messages.gw(),path);
-Document doc=null;
+Document familyDocument=null;
 try
-{doc=document.Application.NewFamilyDocument(path);using(var tr=new Transaction(doc,Localization.Messages.gX())){tr.Start();((Element)doc.OwnerFamily).get_Parameter(BuiltInParameter.FAMILY_ALLOW_CUT_WITH_VOIDS).Set(1);foreach(var s in solids)if(FreeFormElement.Create(doc,s).get_Parameter(BuiltInParameter.ELEMENT_IS_CUTTING)?.Set(1)!=true)throw new System.InvalidOperationException(Localization.Messages.gx());if(tr.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gY());}
+{familyDocument=document.Application.NewFamilyDocument(path);using(var familyTransaction=new Transaction(familyDocument,Localization.Messages.gX())){familyTransaction.Start();((Element)familyDocument.OwnerFamily).get_Parameter(BuiltInParameter.FAMILY_ALLOW_CUT_WITH_VOIDS).Set(1);foreach(var solid in solids)if(FreeFormElement.Create(familyDocument,solid).get_Parameter(BuiltInParameter.ELEMENT_IS_CUTTING)?.Set(1)!=true)throw new System.InvalidOperationException(Localization.Messages.gx());if(familyTransaction.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gY());}
 // The family document is closed and nulled at once, so the finally does not close it a second
 // time.
-var fam=FamilyLoader.LoadRenamedFamily(doc,document,Localization.Messages.gy());doc.Close(false);doc=null;if(fam==null)throw new System.InvalidOperationException(Localization.Messages.gZ());
-using var gg=new Transaction(document,Localization.Messages.gz()+(bottom?Localization.Messages.HA():Localization.Messages.Cj()));gg.Start();FailureHandling.Enable(gg);var sym=(FamilySymbol)document.GetElement(System.Linq.Enumerable.First(fam.GetFamilySymbolIds()));if(!sym.IsActive)sym.Activate();document.Regenerate();
+var family=FamilyLoader.LoadRenamedFamily(familyDocument,document,Localization.Messages.gy());familyDocument.Close(false);familyDocument=null;if(family==null)throw new System.InvalidOperationException(Localization.Messages.gZ());
+using var transaction=new Transaction(document,Localization.Messages.gz()+(bottom?Localization.Messages.HA():Localization.Messages.Cj()));transaction.Start();FailureHandling.Enable(transaction);var symbol=(FamilySymbol)document.GetElement(System.Linq.Enumerable.First(family.GetFamilySymbolIds()));if(!symbol.IsActive)symbol.Activate();document.Regenerate();
 // The tag lets UpdateExistingWalls find and delete this wall's cuts later.
-foreach(var w in walls){var zy=document.Create.NewFamilyInstance(XYZ.Zero,sym,Autodesk.Revit.DB.Structure.StructuralType.NonStructural);StorageSchema.StoreValues(zy,w.UniqueId,bottom?Localization.Messages.HB():Localization.Messages.Ha());document.Regenerate();InstanceVoidCutUtils.AddInstanceVoidCut(document,w,zy);}
-document.Regenerate();global::App.Railings.RailingUpdater.ApplyHiding(document);if(gg.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.Hb());}finally{doc?.Close(false);}}
+foreach(var wall in walls){var instance=document.Create.NewFamilyInstance(XYZ.Zero,symbol,Autodesk.Revit.DB.Structure.StructuralType.NonStructural);StorageSchema.StoreValues(instance,wall.UniqueId,bottom?Localization.Messages.HB():Localization.Messages.Ha());document.Regenerate();InstanceVoidCutUtils.AddInstanceVoidCut(document,wall,instance);}
+document.Regenerate();global::App.Railings.RailingUpdater.ApplyHiding(document);if(transaction.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.Hb());}finally{familyDocument?.Close(false);}}
 static System.Collections.Generic.List<ElementId>UpdateExistingWalls(Document document,Element host,System.Collections.Generic.List<Curve>curves,WallOffsetSettings settings)
 {
-Wall gw(ElementId ag)=>document.GetElement(ag)as Wall;
-(ElementId,DisplaySettings,DisplaySettings)b(Wall ag)=>(ag.Id,SweepProfiles.FindProfile(document,ag,false),SweepProfiles.FindProfile(document,ag,true));
-var ah=host.Id;var ai=System.Linq.Enumerable.ToList(settings.Existing);
-var aj=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ai,gw));
+Wall WallOf(ElementId id)=>document.GetElement(id)as Wall;
+(ElementId,DisplaySettings,DisplaySettings)CaptureProfiles(Wall wall)=>(wall.Id,SweepProfiles.FindProfile(document,wall,false),SweepProfiles.FindProfile(document,wall,true));
+var hostId=host.Id;var ids=System.Linq.Enumerable.ToList(settings.Existing);
+var walls=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ids,WallOf));
 // If every listed wall is gone, the list is cleared and new walls are created. If only some are
 // gone, or the span count differs from the wall count, the call throws.
-if(System.Linq.Enumerable.All(aj,ak=>ak==null)){settings.Existing.Clear();return CreateWallsFromProfile(document,document.GetElement(ah),curves,settings);}
-if(System.Linq.Enumerable.Any(aj,ak=>ak==null))throw new System.ArgumentException(Localization.Messages.HC());var al=BuildGroundProfile(host,curves,settings);if(al.Spans.Count!=aj.Count)throw new System.ArgumentException(Localization.Messages.Hc());var am=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(aj,b));using var an=new TransactionGroup(document,Localization.Messages.HD());an.Start();
+if(System.Linq.Enumerable.All(walls,wall=>wall==null)){settings.Existing.Clear();return CreateWallsFromProfile(document,document.GetElement(hostId),curves,settings);}
+if(System.Linq.Enumerable.Any(walls,wall=>wall==null))throw new System.ArgumentException(Localization.Messages.HC());var profile=BuildGroundProfile(host,curves,settings);if(profile.Spans.Count!=walls.Count)throw new System.ArgumentException(Localization.Messages.Hc());var savedProfiles=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(walls,CaptureProfiles));using var group=new TransactionGroup(document,Localization.Messages.HD());group.Start();
 try
-{using(var ao=new Transaction(document,Localization.Messages.Hd()))
-{ao.Start();FailureHandling.Enable(ao);foreach(var ax in aj)
-{bool ay(ElementId az){var ba=document.GetElement(az);return StorageSchema.ReadValue(ba,Localization.Messages.Ha())==ax.UniqueId||StorageSchema.ReadValue(ba,Localization.Messages.HB())==ax.UniqueId;}
-WallUtils.DisallowWallJoinAtEnd(ax,0);WallUtils.DisallowWallJoinAtEnd(ax,1);var bb=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(InstanceVoidCutUtils.GetCuttingVoidInstances(ax),ay));if(bb.Count>0)document.Delete(bb);if(ax.GetTypeId()!=settings.WallType)ax.ChangeTypeId(settings.WallType);
+{using(var transaction=new Transaction(document,Localization.Messages.Hd()))
+{transaction.Start();FailureHandling.Enable(transaction);foreach(var wall in walls)
+{bool CutsWall(ElementId id){var element=document.GetElement(id);return StorageSchema.ReadValue(element,Localization.Messages.Ha())==wall.UniqueId||StorageSchema.ReadValue(element,Localization.Messages.HB())==wall.UniqueId;}
+WallUtils.DisallowWallJoinAtEnd(wall,0);WallUtils.DisallowWallJoinAtEnd(wall,1);var cuts=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(InstanceVoidCutUtils.GetCuttingVoidInstances(wall),CutsWall));if(cuts.Count>0)document.Delete(cuts);if(wall.GetTypeId()!=settings.WallType)wall.ChangeTypeId(settings.WallType);
 // Arc walls are reset to the tall range, ToFeet(10) beyond the profile at both ends, before they
 // are cut again.
-if(((LocationCurve)ax.Location).Curve is Arc)
-{var level=(Level)document.GetElement(ax.LevelId);double baseZ=System.Linq.Enumerable.Min(al.Bottom)-global::App.Railings.LandscapeBuilder.ToFeet(10);var baseParam=ax.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET);baseParam.Set(baseZ-level.Elevation);var topParam=ax.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM);topParam.Set(System.Linq.Enumerable.Max(al.Top)+global::App.Railings.LandscapeBuilder.ToFeet(10)-baseZ);}
-else if(ax.SketchId==ElementId.InvalidElementId)ax.CreateProfileSketch();}
+if(((LocationCurve)wall.Location).Curve is Arc)
+{var level=(Level)document.GetElement(wall.LevelId);double baseZ=System.Linq.Enumerable.Min(profile.Bottom)-global::App.Railings.LandscapeBuilder.ToFeet(10);var baseParam=wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET);baseParam.Set(baseZ-level.Elevation);var topParam=wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM);topParam.Set(System.Linq.Enumerable.Max(profile.Top)+global::App.Railings.LandscapeBuilder.ToFeet(10)-baseZ);}
+else if(wall.SketchId==ElementId.InvalidElementId)wall.CreateProfileSketch();}
 document.Regenerate();
-if(ao.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HE());}
-for(int be=0;be<ai.Count;be++){Wall bf=(Wall)document.GetElement(ai[be]);CurveSpan bg=al.Spans[be];
-if(bg.Curve is Line)
-{global::App.Railings.WallSketchEditor.ReshapeWallSketch(document,bf,BuildSpanOutline(document,al,bg));continue;}
-foreach(var bi in new[]{false,true})
-{bf=(Wall)document.GetElement(ai[be]);
-var bh=bi?al.Bottom:al.Top;
+if(transaction.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HE());}
+for(int index=0;index<ids.Count;index++){Wall wall=(Wall)document.GetElement(ids[index]);CurveSpan span=profile.Spans[index];
+if(span.Curve is Line)
+{global::App.Railings.WallSketchEditor.ReshapeWallSketch(document,wall,BuildSpanOutline(document,profile,span));continue;}
+foreach(var bottom in new[]{false,true})
+{wall=(Wall)document.GetElement(ids[index]);
+var heights=bottom?profile.Bottom:profile.Top;
 var solids=new System.Collections.Generic.List<Solid>();
-for(int bo=bg.First;bo<bg.Last;++bo)
+for(int segment=span.First;segment<span.Last;++segment)
 {
-var bp=bg.Curve.Clone();
-double bq=(al.Stations[bo]-al.Stations[bg.First])/bg.Curve.Length,br=(al.Stations[bo+1]-al.Stations[bg.First])/bg.Curve.Length;
-bp.MakeBound(bp.ComputeRawParameter(bq),bp.ComputeRawParameter(br));
-solids.AddRange(WallPlanner.CreatePartSolids(new SculptPart(bf,bp,0),bh[bo],bh[bo+1],bp.Length,bi));}
-for(int bl=0;bl<solids.Count;bl+=8)AddVoidCuts(document,[bf],System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(solids,bl),8)),bi);}
+var piece=span.Curve.Clone();
+double from=(profile.Stations[segment]-profile.Stations[span.First])/span.Curve.Length,to=(profile.Stations[segment+1]-profile.Stations[span.First])/span.Curve.Length;
+piece.MakeBound(piece.ComputeRawParameter(from),piece.ComputeRawParameter(to));
+solids.AddRange(WallPlanner.CreatePartSolids(new SculptPart(wall,piece,0),heights[segment],heights[segment+1],piece.Length,bottom));}
+for(int i=0;i<solids.Count;i+=8)AddVoidCuts(document,[wall],System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Skip(solids,i),8)),bottom);}
 }
-aj=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ai,ag=>(Wall)document.GetElement(ag)));
-FinishWalls(document,aj,al,true);
-using(var bj=new Transaction(document,Localization.Messages.He()))
-{bj.Start();FailureHandling.Enable(bj);
-JoinWalls(document,aj);document.Regenerate();UnjoinWalls(document,aj);VerifyWalls(aj,al);
+walls=System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(ids,id=>(Wall)document.GetElement(id)));
+FinishWalls(document,walls,profile,true);
+using(var transaction=new Transaction(document,Localization.Messages.He()))
+{transaction.Start();FailureHandling.Enable(transaction);
+JoinWalls(document,walls);document.Regenerate();UnjoinWalls(document,walls);VerifyWalls(walls,profile);
 // After the commit, wall cuts are recreated from each non-null profile captured at the start.
-global::App.Railings.WallPathData.WritePathRecords(document,document.GetElement(ah),curves,settings,aj);global::App.Railings.RailingUpdater.ApplyHiding(document);if(bj.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HF());}foreach(var bk in am)foreach(var bm in new[]{bk.Item2,bk.Item3})if(bm!=null)WallBuilder.CreateWallCuts(document,[(Wall)document.GetElement(bk.Item1)],bm,true);an.Assimilate();return ai;}catch{an.RollBack();throw;}}
+global::App.Railings.WallPathData.WritePathRecords(document,document.GetElement(hostId),curves,settings,walls);global::App.Railings.RailingUpdater.ApplyHiding(document);if(transaction.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.HF());}foreach(var saved in savedProfiles)foreach(var cutProfile in new[]{saved.Item2,saved.Item3})if(cutProfile!=null)WallBuilder.CreateWallCuts(document,[(Wall)document.GetElement(saved.Item1)],cutProfile,true);group.Assimilate();return ids;}catch{group.RollBack();throw;}}
 }
