@@ -125,17 +125,17 @@ return profile;
 /// </summary>
 internal static System.Collections.Generic.List<Solid> BuildSolidsPreview(Document document,Element host,System.Collections.Generic.List<Curve>curves,WallOffsetSettings settings)
 {
-var ae=new WallOffsetSettings{WallType=settings.WallType,AboveMm=settings.AboveMm,BelowMm=settings.BelowMm,TopMinimum=settings.TopMinimum,TopMaximum=settings.TopMaximum,BottomMinimum=settings.BottomMinimum,BottomMaximum=settings.BottomMaximum,DepartureMm=settings.DepartureMm,Limited=settings.Limited,Reverse=settings.Reverse,PreviewOnly=true};
-using var af=new TransactionGroup(document,Localization.Messages.gK());
-af.Start();
+var previewSettings=new WallOffsetSettings{WallType=settings.WallType,AboveMm=settings.AboveMm,BelowMm=settings.BelowMm,TopMinimum=settings.TopMinimum,TopMaximum=settings.TopMaximum,BottomMinimum=settings.BottomMinimum,BottomMaximum=settings.BottomMaximum,DepartureMm=settings.DepartureMm,Limited=settings.Limited,Reverse=settings.Reverse,PreviewOnly=true};
+using var group=new TransactionGroup(document,Localization.Messages.gK());
+group.Start();
 try
-{var ag=System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<Wall>(System.Linq.Enumerable.Select(settings.Existing,ah=>document.GetElement(ah))));
+{var existing=System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<Wall>(System.Linq.Enumerable.Select(settings.Existing,id=>document.GetElement(id))));
 // Existing walls listed in the settings have both end joins disallowed in their own committed
 // transaction before the preview walls are built.
-if(ag.Count>0)using(var ai=new Transaction(document,Localization.Messages.gk())){ai.Start();FailureHandling.Enable(ai);foreach(var aj in ag){WallUtils.DisallowWallJoinAtEnd(aj,0);WallUtils.DisallowWallJoinAtEnd(aj,1);}if(ai.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gL());}
+if(existing.Count>0)using(var transaction=new Transaction(document,Localization.Messages.gk())){transaction.Start();FailureHandling.Enable(transaction);foreach(var wall in existing){WallUtils.DisallowWallJoinAtEnd(wall,0);WallUtils.DisallowWallJoinAtEnd(wall,1);}if(transaction.Commit()!=TransactionStatus.Committed)throw new System.InvalidOperationException(Localization.Messages.gL());}
 // The solids are cloned because the rollback deletes the walls they came from.
-return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.SelectMany(CreateWallsFromProfile(document,host,curves,ae),ah=>SolidExtractor.CollectSolids(document.GetElement(ah).get_Geometry(new Options{DetailLevel=ViewDetailLevel.Fine}))),SolidUtils.Clone));
-}finally{af.RollBack();}
+return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.SelectMany(CreateWallsFromProfile(document,host,curves,previewSettings),id=>SolidExtractor.CollectSolids(document.GetElement(id).get_Geometry(new Options{DetailLevel=ViewDetailLevel.Fine}))),SolidUtils.Clone));
+}finally{group.RollBack();}
 }
 internal static System.Collections.Generic.List<ElementId> CreateWallsFromProfile(Document document,Element host,System.Collections.Generic.List<Curve>curves,WallOffsetSettings settings)
 {
