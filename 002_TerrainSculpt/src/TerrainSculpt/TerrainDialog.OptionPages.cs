@@ -25,68 +25,68 @@ internal sealed partial class TerrainDialog : Window
 /// <summary>
 /// 縁石の立体は入力が変わらない限り作り直さず使い回す。
 /// </summary>
-private List<Solid> GetKerbPreview(List<Curve> aa,SlopeSettings ab,List<Curve> ac)
-{if(ab.ControlledSlope)return App.Railings.RailingFactory.CreateSolids(doc,aa,ab,doc.GetElement(state.KerbHost));
+private List<Solid> GetKerbPreview(List<Curve> curves,SlopeSettings settings,List<Curve> profile)
+{if(settings.ControlledSlope)return App.Railings.RailingFactory.CreateSolids(doc,curves,settings,doc.GetElement(state.KerbHost));
 // The controlled-slope case above returns fresh solids and never touches the cache. Otherwise the
 // key concatenates kind, profile, every numeric setting formatted with Messages.bf(), the reverse
 // flag, the host id and each curve's text, all joined with Messages.at(). On a key change, solids
-// come from state.Paths on the kerb host when paths exist and the host is valid; otherwise aa is
-// swept along ac. Both the cache and the key are then replaced together.
-string ae=ab.Kind+Localization.Messages.at()+ab.Profile?.ToString()+Localization.Messages.at()+ab.Width.ToString(Localization.Messages.bf())+Localization.Messages.at()+ab.Height.ToString(Localization.Messages.bf())+Localization.Messages.at()+ab.Offset.ToString(Localization.Messages.bf())+Localization.Messages.at()+ab.Vertical.ToString(Localization.Messages.bf())+Localization.Messages.at()+ab.Rotation.ToString(Localization.Messages.bf())+Localization.Messages.at()+ab.StartOffset.ToString(Localization.Messages.bf())+Localization.Messages.at()+ab.EndOffset.ToString(Localization.Messages.bf())+Localization.Messages.at()+ab.Reverse.ToString()+Localization.Messages.at()+state.KerbHost?.ToString()+Localization.Messages.at()+string.Join(Localization.Messages.CA(),aa.Select(ag=>ag.ToString()));if(ae!=kerbPreviewKey){var af=state.Paths.Count>0&&state.KerbHost!=ElementId.InvalidElementId?RailingFactory.CreateSolids(doc,state.Paths,ab,state.KerbHost):RailingFactory.SweepAlongCurves(aa,ab,ac);kerbPreviewCache=af;kerbPreviewKey=ae;}return kerbPreviewCache;}
+// come from state.Paths on the kerb host when paths exist and the host is valid; otherwise profile
+// is swept along curves. Both the cache and the key are then replaced together.
+string key=settings.Kind+Localization.Messages.at()+settings.Profile?.ToString()+Localization.Messages.at()+settings.Width.ToString(Localization.Messages.bf())+Localization.Messages.at()+settings.Height.ToString(Localization.Messages.bf())+Localization.Messages.at()+settings.Offset.ToString(Localization.Messages.bf())+Localization.Messages.at()+settings.Vertical.ToString(Localization.Messages.bf())+Localization.Messages.at()+settings.Rotation.ToString(Localization.Messages.bf())+Localization.Messages.at()+settings.StartOffset.ToString(Localization.Messages.bf())+Localization.Messages.at()+settings.EndOffset.ToString(Localization.Messages.bf())+Localization.Messages.at()+settings.Reverse.ToString()+Localization.Messages.at()+state.KerbHost?.ToString()+Localization.Messages.at()+string.Join(Localization.Messages.CA(),curves.Select(curve=>curve.ToString()));if(key!=kerbPreviewKey){var solids=state.Paths.Count>0&&state.KerbHost!=ElementId.InvalidElementId?RailingFactory.CreateSolids(doc,state.Paths,settings,state.KerbHost):RailingFactory.SweepAlongCurves(curves,settings,profile);kerbPreviewCache=solids;kerbPreviewKey=key;}return kerbPreviewCache;}
 /// <summary>
 /// Reports whether the named action can run. The actions matching bz() and bZ() need a live terrain
 /// element or end wall, and any action other than bw() is always allowed.
 /// </summary>
-private bool IsActionAvailable(string aa)
-{if(aa==Localization.Messages.bz())return state.TerrainElement?.IsValidObject==true;if(aa==Localization.Messages.bZ())return state.EndWall?.IsValidObject==true;if(aa!=Localization.Messages.bw())return true;
+private bool IsActionAvailable(string action)
+{if(action==Localization.Messages.bz())return state.TerrainElement?.IsValidObject==true;if(action==Localization.Messages.bZ())return state.EndWall?.IsValidObject==true;if(action!=Localization.Messages.bw())return true;
 // For the bw() action, the requirement depends on the current mode. Each branch checks that the
 // elements it needs still exist (IsValidObject) or that paths were picked. One branch also needs a
 // single wall unless multi-wall sculpting is on. Modes not listed here allow the action.
-if(mode==Localization.Messages.BU())return state.TerrainElement?.IsValidObject==true&&state.Paths.Count>0;if(mode==Localization.Messages.By())return state.Paths.Count>0;if(mode==Localization.Messages.ba())return state.NativeCapping?state.Paths.Count>0:state.Walls.Any(a=>a.IsValidObject);if(mode==Localization.Messages.by())return state.Walls.Any(a=>a.IsValidObject);if(mode==Localization.Messages.BQ())return state.SculptReady&&(state.SculptMultiple||state.Walls.Count==1);if(mode==Localization.Messages.Bp())return state.TerrainElement?.IsValidObject==true&&(state.StartPoint!=null||state.Terrain.Pending.Count>0);return true;}
+if(mode==Localization.Messages.BU())return state.TerrainElement?.IsValidObject==true&&state.Paths.Count>0;if(mode==Localization.Messages.By())return state.Paths.Count>0;if(mode==Localization.Messages.ba())return state.NativeCapping?state.Paths.Count>0:state.Walls.Any(wall=>wall.IsValidObject);if(mode==Localization.Messages.by())return state.Walls.Any(wall=>wall.IsValidObject);if(mode==Localization.Messages.BQ())return state.SculptReady&&(state.SculptMultiple||state.Walls.Count==1);if(mode==Localization.Messages.Bp())return state.TerrainElement?.IsValidObject==true&&(state.StartPoint!=null||state.Terrain.Pending.Count>0);return true;}
 /// <summary>
 /// Shows the text in red and disables every commit button, so nothing can be committed while an
 /// error is displayed.
 /// </summary>
-private void ShowError(string aa)
-{message.Foreground=Brushes.Firebrick;message.Text=aa;foreach(var ac in commitButtons)ac.IsEnabled=false;}
+private void ShowError(string text)
+{message.Foreground=Brushes.Firebrick;message.Text=text;foreach(var button in commitButtons)button.IsEnabled=false;}
 /// <summary>
 /// Adds a bold heading with extra space above it, to the current options panel.
 /// </summary>
-private void AddSectionHeader(string A){options.Children.Add(new TextBlock{Text=A,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,8,0,5)});}
+private void AddSectionHeader(string text){options.Children.Add(new TextBlock{Text=text,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,8,0,5)});}
 /// <summary>
 /// Adds wrapping grey helper text to the current options panel.
 /// </summary>
-private void AddHint(string a){options.Children.Add(new TextBlock{Text=a,TextWrapping=TextWrapping.Wrap,Foreground=Brushes.SlateGray,Margin=new Thickness(0,5,0,8)});}
+private void AddHint(string text){options.Children.Add(new TextBlock{Text=text,TextWrapping=TextWrapping.Wrap,Foreground=Brushes.SlateGray,Margin=new Thickness(0,5,0,8)});}
 /// <summary>
-/// Adds a two-column row: label B on the left and a 120-pixel text box on the right. The box shows
-/// C formatted with Messages.Ca() in invariant culture, so decimals do not follow the user's
-/// locale. It is stored under key A, replacing any earlier box with that key, and its value is read
+/// Adds a two-column row: the label on the left and a 120-pixel text box on the right. The box shows
+/// value formatted with Messages.Ca() in invariant culture, so decimals do not follow the user's
+/// locale. It is stored under key, replacing any earlier box with that key, and its value is read
 /// when focus leaves it.
 /// </summary>
-private void AddNumberRow(string A,string B,double C)
-{var a=new Grid{Margin=new Thickness(0,3,0,3)};a.ColumnDefinitions.Add(new ColumnDefinition());a.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(120)});a.Children.Add(new TextBlock{Text=B,VerticalAlignment=VerticalAlignment.Center});var b=new TextBox{Text=C.ToString(Localization.Messages.Ca(),System.Globalization.CultureInfo.InvariantCulture),Padding=new Thickness(6)};numbers[A]=b;Grid.SetColumn(b,1);a.Children.Add(b);options.Children.Add(a);b.LostKeyboardFocus+=OnFocusChanged;}
+private void AddNumberRow(string key,string label,double value)
+{var row=new Grid{Margin=new Thickness(0,3,0,3)};row.ColumnDefinitions.Add(new ColumnDefinition());row.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(120)});row.Children.Add(new TextBlock{Text=label,VerticalAlignment=VerticalAlignment.Center});var box=new TextBox{Text=value.ToString(Localization.Messages.Ca(),System.Globalization.CultureInfo.InvariantCulture),Padding=new Thickness(6)};numbers[key]=box;Grid.SetColumn(box,1);row.Children.Add(box);options.Children.Add(row);box.LostKeyboardFocus+=OnFocusChanged;}
 /// <summary>
 /// Adds a labelled combo box whose SelectionHandler remembers this dialog and the key so that
-/// changes can be reported back. If ad is null or not among the items, SelectedIndex stays below
+/// changes can be reported back. If selected is null or not among the items, SelectedIndex stays below
 /// zero and the first item is selected instead. The combo replaces any earlier one under the same
 /// key in choices.
 /// </summary>
-private void AddChoiceRow(string aa,string ab,IEnumerable<object> ac,object ad=null)
-{var ag=new SelectionHandler();ag.owner=this;ag.key=aa;var ae=new Grid{Margin=new Thickness(0,4,0,4)};ae.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(130)});ae.ColumnDefinitions.Add(new ColumnDefinition());ae.Children.Add(new TextBlock{Text=ab,VerticalAlignment=VerticalAlignment.Center,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,8,0)});ag.combo=new ComboBox{ItemsSource=ac.ToList(),SelectedItem=ad,MinHeight=29};if(ag.combo.SelectedIndex<0)ag.combo.SelectedIndex=0;choices[ag.key]=ag.combo;Grid.SetColumn(ag.combo,1);ae.Children.Add(ag.combo);options.Children.Add(ae);ag.combo.SelectionChanged+=ag.OnSelectionChanged;}
+private void AddChoiceRow(string key,string label,IEnumerable<object> items,object selected=null)
+{var handler=new SelectionHandler();handler.owner=this;handler.key=key;var row=new Grid{Margin=new Thickness(0,4,0,4)};row.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(130)});row.ColumnDefinitions.Add(new ColumnDefinition());row.Children.Add(new TextBlock{Text=label,VerticalAlignment=VerticalAlignment.Center,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,8,0)});handler.combo=new ComboBox{ItemsSource=items.ToList(),SelectedItem=selected,MinHeight=29};if(handler.combo.SelectedIndex<0)handler.combo.SelectedIndex=0;choices[handler.key]=handler.combo;Grid.SetColumn(handler.combo,1);row.Children.Add(handler.combo);options.Children.Add(row);handler.combo.SelectionChanged+=handler.OnSelectionChanged;}
 /// <summary>
-/// Adds a check box that starts with value c and stores it in checks under key a.
+/// Adds a check box that starts with value and stores it in checks under key.
 /// </summary>
-private void AddCheckRow(string a,string b,bool c)
-{var d=new CheckBox{Content=b,IsChecked=c,Margin=new Thickness(0,6,0,6)};checks[a]=d;options.Children.Add(d);d.Click+=OnCloseClick;}
+private void AddCheckRow(string key,string label,bool value)
+{var box=new CheckBox{Content=label,IsChecked=value,Margin=new Thickness(0,6,0,6)};checks[key]=box;options.Children.Add(box);box.Click+=OnCloseClick;}
 /// <summary>
 /// Returns an entry with an invalid element id, so choosing it carries no type id.
 /// </summary>
-private ElementLabel CreateKeepTypeOption(string aa="Keep project type")=>new ElementLabel(ElementId.InvalidElementId,aa);
+private ElementLabel CreateKeepTypeOption(string label="Keep project type")=>new ElementLabel(ElementId.InvalidElementId,label);
 /// <summary>
 /// Lists every element type of class T in the document, sorted by name, as id/name labels. The list
 /// is empty if the project has none.
 /// </summary>
-private List<ElementLabel> LoadElementTypes<T>() where T:ElementType=>new FilteredElementCollector(doc).OfClass(typeof(T)).Cast<ElementType>().OrderBy(a=>a.Name).Select(a=>new ElementLabel(a.Id,a.Name)).ToList();
+private List<ElementLabel> LoadElementTypes<T>() where T:ElementType=>new FilteredElementCollector(doc).OfClass(typeof(T)).Cast<ElementType>().OrderBy(type=>type.Name).Select(type=>new ElementLabel(type.Id,type.Name)).ToList();
 /// <summary>
 /// Splits the railing options over four tabs. Each tab is filled by pointing options at its page.
 /// The original panel is saved in old so it can be restored at the end.
@@ -166,18 +166,18 @@ private void BuildSculptPanel()
  options.Children.Add(CreateActionButton(Localization.Messages.Bt(),Localization.Messages.ck(),false));AddHint(Localization.Messages.cL());}
 /// <summary>
 /// Uses the plan's last or first point, or the origin when there is no plan. The height in
-/// millimetres becomes feet (aa/304.8) at that XY, is sampled against the grid reference, and the
+/// millimetres becomes feet (heightMm/304.8) at that XY, is sampled against the grid reference, and the
 /// resulting Z is shown multiplied by .3048.
 /// </summary>
-private string FormatSculptHeight(double aa,bool ab){var ac=state.SculptPlan==null?XYZ.Zero:ab?state.SculptPlan.Last:state.SculptPlan.First;return ElevationGrid.FormatLength(ElevationReference.ToReference(doc,new XYZ(ac.X,ac.Y,aa/304.8),state.Terrain.Grid.Reference).Z*.3048);}
+private string FormatSculptHeight(double heightMm,bool last){var point=state.SculptPlan==null?XYZ.Zero:last?state.SculptPlan.Last:state.SculptPlan.First;return ElevationGrid.FormatLength(ElevationReference.ToReference(doc,new XYZ(point.X,point.Y,heightMm/304.8),state.Terrain.Grid.Reference).Z*.3048);}
 /// <summary>
 /// Does the reverse of FormatSculptHeight. The ground Z is sampled at the same XY, the parsed text
 /// is divided by .3048, the ground Z is subtracted, and the result is multiplied by 304.8. For
 /// example, text 12.5 with ground Z 40 gives 12.5/.3048 = 41.0105, minus 40 = 1.0105, times 304.8 ≈
 /// 308.0.
 /// </summary>
-private double ParseSculptHeight(string aa,bool ab)
-{var ac=state.SculptPlan==null?XYZ.Zero:ab?state.SculptPlan.Last:state.SculptPlan.First;var ad=ElevationReference.ToReference(doc,new XYZ(ac.X,ac.Y,0),state.Terrain.Grid.Reference).Z;return(ElevationGrid.ParseLength(aa)/.3048-ad)*304.8;}
+private double ParseSculptHeight(string text,bool last)
+{var point=state.SculptPlan==null?XYZ.Zero:last?state.SculptPlan.Last:state.SculptPlan.First;var groundZ=ElevationReference.ToReference(doc,new XYZ(point.X,point.Y,0),state.Terrain.Grid.Reference).Z;return(ElevationGrid.ParseLength(text)/.3048-groundZ)*304.8;}
 /// <summary>
 /// Builds the capping panel in the current options panel. The first choice row's default follows
 /// state.NativeCapping, which also decides, in IsActionAvailable, whether paths or walls are
@@ -203,7 +203,7 @@ private void BuildCapPanel()
  AddChoiceRow(Localization.Messages.DC(),Localization.Messages.Dc(),new object[]{Localization.Messages.DD(),Localization.Messages.Dd(),Localization.Messages.DE()},state.ActiveCap.Kind);
  // The cap profile list starts with the keep entry. If IsActiveCapProfile matches nothing,
  // AddChoiceRow falls back to that entry.
- var aa=new List<ElementLabel>{CreateKeepTypeOption(Localization.Messages.De())};aa.AddRange(profiles);AddChoiceRow(Localization.Messages.DF(),Localization.Messages.Df(),aa.Cast<object>(),aa.FirstOrDefault(IsActiveCapProfile));
+ var capProfiles=new List<ElementLabel>{CreateKeepTypeOption(Localization.Messages.De())};capProfiles.AddRange(profiles);AddChoiceRow(Localization.Messages.DF(),Localization.Messages.Df(),capProfiles.Cast<object>(),capProfiles.FirstOrDefault(IsActiveCapProfile));
  options.Children.Add(CreateActionButton(Localization.Messages.DG(),Localization.Messages.Cy(),false));
  AddNumberRow(Localization.Messages.Dg(),Localization.Messages.DH(),state.ActiveCap.Width);AddNumberRow(Localization.Messages.Dh(),Localization.Messages.DI(),state.ActiveCap.Height);
  AddNumberRow(Localization.Messages.Di(),Localization.Messages.DJ(),state.ActiveCap.Offset);AddNumberRow(Localization.Messages.Dj(),Localization.Messages.DK(),state.ActiveCap.Vertical);
