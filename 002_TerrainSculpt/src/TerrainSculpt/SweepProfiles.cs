@@ -22,7 +22,7 @@ namespace TerrainSculpt;
 internal static class SweepProfiles
 {
     private static readonly Guid SchemaGuid = new(Localization.Messages.FP());
-    internal static string GetSideKey(bool aa) => aa ? Localization.Messages.Fl() : Localization.Messages.FL();
+    internal static string GetSideKey(bool bottom) => bottom ? Localization.Messages.Fl() : Localization.Messages.FL();
 
     /// <summary>
     /// Reuses the schema already registered under the GUID and builds it only when the lookup finds
@@ -30,117 +30,117 @@ internal static class SweepProfiles
     /// </summary>
     private static Schema GetSchema()
     {
-        Schema ab = Schema.Lookup(SchemaGuid);
-        if (ab != null)
+        Schema schema = Schema.Lookup(SchemaGuid);
+        if (schema != null)
         {
-            return ab;
+            return schema;
         }
 
-        SchemaBuilder ab2 = new(SchemaGuid);
-        ab2.SetSchemaName(Localization.Messages.FM());
-        ab2.SetReadAccessLevel(AccessLevel.Public);
-        ab2.SetWriteAccessLevel(AccessLevel.Public);
-        ab2.AddSimpleField(Localization.Messages.Fm(), typeof(string));
-        return ab2.Finish();
+        SchemaBuilder builder = new(SchemaGuid);
+        builder.SetSchemaName(Localization.Messages.FM());
+        builder.SetReadAccessLevel(AccessLevel.Public);
+        builder.SetWriteAccessLevel(AccessLevel.Public);
+        builder.AddSimpleField(Localization.Messages.Fm(), typeof(string));
+        return builder.Finish();
     }
 
     /// <summary>
     /// The profile id is stored as its raw long value so it survives JSON, and Chains records the
     /// loop count that ApplyProfile later compares against.
     /// </summary>
-    private static void StoreSettings(ModelCurve aa, DisplaySettings ab, int ac)
+    private static void StoreSettings(ModelCurve curve, DisplaySettings settings, int chains)
     {
-        Schema ad = GetSchema();
-        Entity ae = new(ad);
-        ae.Set(ad.GetField(Localization.Messages.Fm()), JsonSerializer.Serialize(new ProfileSettings { Kind = ab.Kind, Bottom = ab.Bottom, Profile = ab.Profile.Value, Width = ab.Width, Height = ab.Height, Offset = ab.Offset, Vertical = ab.Vertical, Chains = ac }));
-        aa.SetEntity(ae);
+        Schema schema = GetSchema();
+        Entity entity = new(schema);
+        entity.Set(schema.GetField(Localization.Messages.Fm()), JsonSerializer.Serialize(new ProfileSettings { Kind = settings.Kind, Bottom = settings.Bottom, Profile = settings.Profile.Value, Width = settings.Width, Height = settings.Height, Offset = settings.Offset, Vertical = settings.Vertical, Chains = chains }));
+        curve.SetEntity(entity);
     }
 
     /// <summary>
     /// Returns null both when the schema is not registered and when the curve carries no valid
     /// entity of it, so callers treat either as "not a profile curve".
     /// </summary>
-    internal static ProfileSettings LoadSettings(ModelCurve aa)
+    internal static ProfileSettings LoadSettings(ModelCurve curve)
     {
-        Schema ab = Schema.Lookup(SchemaGuid);
-        if (ab == null)
+        Schema schema = Schema.Lookup(SchemaGuid);
+        if (schema == null)
         {
             return null;
         }
 
-        Entity ac = aa.GetEntity(ab);
-        return !ac.IsValid() ? null : JsonSerializer.Deserialize<ProfileSettings>(ac.Get<string>(ab.GetField(Localization.Messages.Fm())));
+        Entity entity = curve.GetEntity(schema);
+        return !entity.IsValid() ? null : JsonSerializer.Deserialize<ProfileSettings>(entity.Get<string>(schema.GetField(Localization.Messages.Fm())));
     }
 
-    internal static DisplaySettings FindProfile(Document aa, Wall ab, bool ac)
+    internal static DisplaySettings FindProfile(Document document, Wall wall, bool bottom)
     {
         // The first matching curve that has settings wins, and its Chains value is dropped because
         // display settings have no such field.
-        ProfileSettings ad = GetProfileCurves(aa, ab, ac).Select(LoadSettings).FirstOrDefault(aa => aa != null);
-        return ad == null ? null : new DisplaySettings { Kind = ad.Kind, Bottom = ad.Bottom, Profile = new ElementId(ad.Profile), Width = ad.Width, Height = ad.Height, Offset = ad.Offset, Vertical = ad.Vertical };
+        ProfileSettings stored = GetProfileCurves(document, wall, bottom).Select(LoadSettings).FirstOrDefault(settings => settings != null);
+        return stored == null ? null : new DisplaySettings { Kind = stored.Kind, Bottom = stored.Bottom, Profile = new ElementId(stored.Profile), Width = stored.Width, Height = stored.Height, Offset = stored.Offset, Vertical = stored.Vertical };
     }
 
     /// <summary>
     /// Scans every curve element in the document; matching on the side key keeps a wall's top and
     /// bottom paths apart.
     /// </summary>
-    internal static List<ModelCurve> GetProfileCurves(Document aa, Wall ab, bool ac) =>
-        new FilteredElementCollector(aa).OfClass(typeof(CurveElement)).OfType<ModelCurve>().Where(aa => StorageSchema.ReadValue(aa, GetSideKey(ac)) == ab.UniqueId).ToList();
+    internal static List<ModelCurve> GetProfileCurves(Document document, Wall wall, bool bottom) =>
+        new FilteredElementCollector(document).OfClass(typeof(CurveElement)).OfType<ModelCurve>().Where(curve => StorageSchema.ReadValue(curve, GetSideKey(bottom)) == wall.UniqueId).ToList();
 
-    internal static void RebuildProfile(Document aa, Wall ab, DisplaySettings ac)
+    internal static void RebuildProfile(Document document, Wall wall, DisplaySettings settings)
     {
-        List<ModelCurve> ad = GetProfileCurves(aa, ab, ac.Bottom);
+        List<ModelCurve> oldCurves = GetProfileCurves(document, wall, settings.Bottom);
         // Plane ids are captured before the curves are deleted, because the curves can no longer
         // be asked for them afterwards.
-        List<ElementId> ae = ad.Select(aa => aa.SketchPlane?.Id)
-            .Where(aa => aa != null).Distinct().ToList();
-        if (ad.Count > 0)
+        List<ElementId> planeIds = oldCurves.Select(curve => curve.SketchPlane?.Id)
+            .Where(id => id != null).Distinct().ToList();
+        if (oldCurves.Count > 0)
         {
-            aa.Delete(ad.Select(aa => aa.Id).ToList());
+            document.Delete(oldCurves.Select(curve => curve.Id).ToList());
         }
 
-        foreach (ElementId id in ae)
+        foreach (ElementId id in planeIds)
         {
             // A plane is removed only if it is tagged for this wall and no remaining model curve
             // still sits on it.
-            if (aa.GetElement(id) is SketchPlane ah && StorageSchema.ReadValue(ah, Localization.Messages.FN()) == ab.UniqueId && !new FilteredElementCollector(aa).OfClass(typeof(CurveElement)).OfType<ModelCurve>().Any(aa => aa.SketchPlane?.Id == id))
+            if (document.GetElement(id) is SketchPlane plane && StorageSchema.ReadValue(plane, Localization.Messages.FN()) == wall.UniqueId && !new FilteredElementCollector(document).OfClass(typeof(CurveElement)).OfType<ModelCurve>().Any(curve => curve.SketchPlane?.Id == id))
             {
-                aa.Delete(id);
+                document.Delete(id);
             }
         }
 
-        List<Curve> ae2 = WallBuilder.BuildWallCurves(ab, ac.Bottom);
+        List<Curve> curves = WallBuilder.BuildWallCurves(wall, settings.Bottom);
         // Loop count of the freshly built curves, written onto each curve as Chains.
-        int ah2 = LandscapeBuilder.SplitIntoLoops(ae2).Count;
-        foreach (Curve aj in ae2)
+        int chains = LandscapeBuilder.SplitIntoLoops(curves).Count;
+        foreach (Curve curve in curves)
         {
-            Transform ak = aj.ComputeDerivatives(0, true);
+            Transform derivatives = curve.ComputeDerivatives(0, true);
             // For a line, tangent × Z gives a normal that makes the plane vertical and containing
             // the line; other curves use BasisZ of the derivative transform.
-            XYZ al = aj is Line ? ak.BasisX.CrossProduct(XYZ.BasisZ) : ak.BasisZ;
+            XYZ normal = curve is Line ? derivatives.BasisX.CrossProduct(XYZ.BasisZ) : derivatives.BasisZ;
             // A vertical line has tangent (0,0,1), so tangent × Z is zero; any normal shorter than
             // 1e-8 falls back to the X axis.
-            SketchPlane am = SketchPlane.Create(aa, Plane.CreateByNormalAndOrigin((al.GetLength() < 1e-8 ? XYZ.BasisX : al).Normalize(), ak.Origin));
-            StorageSchema.StoreValues(am, ab.UniqueId, Localization.Messages.FN());
-            ModelCurve ax = aa.Create.NewModelCurve(aj, am);
-            StorageSchema.StoreValues(ax, ab.UniqueId, GetSideKey(ac.Bottom));
-            StoreSettings(ax, ac, ah2);
+            SketchPlane plane = SketchPlane.Create(document, Plane.CreateByNormalAndOrigin((normal.GetLength() < 1e-8 ? XYZ.BasisX : normal).Normalize(), derivatives.Origin));
+            StorageSchema.StoreValues(plane, wall.UniqueId, Localization.Messages.FN());
+            ModelCurve modelCurve = document.Create.NewModelCurve(curve, plane);
+            StorageSchema.StoreValues(modelCurve, wall.UniqueId, GetSideKey(settings.Bottom));
+            StoreSettings(modelCurve, settings, chains);
         }
     }
 
-    internal static void ApplyProfile(Document aa, ModelCurve ab)
+    internal static void ApplyProfile(Document document, ModelCurve curve)
     {
-        ProfileSettings settings = LoadSettings(ab);
+        ProfileSettings settings = LoadSettings(curve);
         if (settings == null)
         {
             return;
         }
 
-        string ad = StorageSchema.ReadValue(ab, GetSideKey(settings.Bottom));
-        Wall wall = ad == null
+        string wallId = StorageSchema.ReadValue(curve, GetSideKey(settings.Bottom));
+        Wall wall = wallId == null
             ? throw new ArgumentException(Localization.Messages.Fn())
-            : (aa.GetElement(ad) as Wall ?? throw new ArgumentException(Localization.Messages.Fn()));
-        List<Curve> paths = GetProfileCurves(aa, wall, settings.Bottom).Select(aa => aa.GeometryCurve).ToList();
+            : (document.GetElement(wallId) as Wall ?? throw new ArgumentException(Localization.Messages.Fn()));
+        List<Curve> paths = GetProfileCurves(document, wall, settings.Bottom).Select(pathCurve => pathCurve.GeometryCurve).ToList();
         // Rejects the edit when no paths remain or they now split into a different number of loops
         // than were recorded at build time.
         if (paths.Count == 0 || LandscapeBuilder.SplitIntoLoops(paths).Count != settings.Chains)
@@ -148,59 +148,59 @@ internal static class SweepProfiles
             throw new ArgumentException(Localization.Messages.FO());
         }
 
-        List<Solid> av = SolidExtractor.CollectSolids(wall.get_Geometry(new Options { DetailLevel = ViewDetailLevel.Fine }));
+        List<Solid> solids = SolidExtractor.CollectSolids(wall.get_Geometry(new Options { DetailLevel = ViewDetailLevel.Fine }));
         // Keeps only faces whose normal at the centre of their UV box points down (bottom side) or
         // up (top side); |Z| ≤ 0.05 excludes near-vertical faces.
-        List<Face> ae = av.SelectMany(aa => aa.Faces.Cast<Face>()).Where(aa => IsSweepFace(aa, settings.Bottom)).ToList();
-        foreach (Curve al in paths)
+        List<Face> faces = solids.SelectMany(solid => solid.Faces.Cast<Face>()).Where(face => IsSweepFace(face, settings.Bottom)).ToList();
+        foreach (Curve path in paths)
         {
             // Samples nine points at normalized parameters 0, 0.125, … 1; each one must lie near
             // some candidate face, or the whole path is rejected.
-            for (int am = 0; am <= 8; am++)
+            for (int sample = 0; sample <= 8; sample++)
             {
-                XYZ an = al.Evaluate(am / 8d, true);
-                if (!ae.Any(aa => IsNearFace(aa, an)))
+                XYZ point = path.Evaluate(sample / 8d, true);
+                if (!faces.Any(face => IsNearFace(face, point)))
                 {
                     throw new ArgumentException(Localization.Messages.Fo());
                 }
             }
         }
 
-        DisplaySettings o = new() { Kind = settings.Kind, Bottom = settings.Bottom, Profile = new ElementId(settings.Profile), Width = settings.Width, Height = settings.Height, Offset = settings.Offset, Vertical = settings.Vertical };
+        DisplaySettings display = new() { Kind = settings.Kind, Bottom = settings.Bottom, Profile = new ElementId(settings.Profile), Width = settings.Width, Height = settings.Height, Offset = settings.Offset, Vertical = settings.Vertical };
         // An invalid profile id means the section is built from the stored dimensions; otherwise
         // its curves come from the profile element.
-        List<Curve> af = o.Profile == ElementId.InvalidElementId ? WallBuilder.CreateSectionCurves(o) : LandscapeBuilder.ExtractProfileCurves(aa, o.Profile);
-        List<Wall> ag = WallShapeSync.CollectWallsByShapes(aa, [wall], o.Bottom);
+        List<Curve> section = display.Profile == ElementId.InvalidElementId ? WallBuilder.CreateSectionCurves(display) : LandscapeBuilder.ExtractProfileCurves(document, display.Profile);
+        List<Wall> walls = WallShapeSync.CollectWallsByShapes(document, [wall], display.Bottom);
         // The edited wall uses the paths already validated above, while the other walls read their
         // own stored curves for the same side.
-        Dictionary<Wall, List<Curve>> ah = ag.ToDictionary(w => w, a =>
-            a.Id == wall.Id ? paths : GetProfileCurves(aa, a, o.Bottom).Select(b => b.GeometryCurve).ToList());
-        foreach (Wall ap in ag)
+        Dictionary<Wall, List<Curve>> pathsByWall = walls.ToDictionary(w => w, other =>
+            other.Id == wall.Id ? paths : GetProfileCurves(document, other, display.Bottom).Select(pathCurve => pathCurve.GeometryCurve).ToList());
+        foreach (Wall other in walls)
         {
             // Walls with no stored paths fall back to curves built directly from the wall.
-            if (ah[ap].Count == 0)
+            if (pathsByWall[other].Count == 0)
             {
-                ah[ap] = WallBuilder.BuildWallCurves(ap, o.Bottom);
+                pathsByWall[other] = WallBuilder.BuildWallCurves(other, display.Bottom);
             }
         }
 
-        Dictionary<Wall, List<Solid>> ai = WallShapeSync.BuildWallSolids(ag, o, af, ah);
-        WallShapeSync.WriteWallShapes(aa, ai, o, false);
+        Dictionary<Wall, List<Solid>> solidsByWall = WallShapeSync.BuildWallSolids(walls, display, section, pathsByWall);
+        WallShapeSync.WriteWallShapes(document, solidsByWall, display, false);
     }
 
-    private static bool IsSweepFace(Face aa, bool bottom)
+    private static bool IsSweepFace(Face face, bool bottom)
     {
-        BoundingBoxUV ab = aa.GetBoundingBox();
-        double ac = aa.ComputeNormal((ab.Min + ab.Max) * 0.5).Z;
-        return bottom ? ac < -0.05 : ac > 0.05;
+        BoundingBoxUV box = face.GetBoundingBox();
+        double normalZ = face.ComputeNormal((box.Min + box.Max) * 0.5).Z;
+        return bottom ? normalZ < -0.05 : normalZ > 0.05;
     }
 
-    private static bool IsNearFace(Face aa, XYZ ab)
+    private static bool IsNearFace(Face face, XYZ point)
     {
-        IntersectionResult ac = aa.Project(ab);
+        IntersectionResult projection = face.Project(point);
         // Project can return null; the projected point must also fall inside the face's bounds and
         // lie closer than ToFeet(0.5).
-        return ac != null && aa.IsInside(ac.UVPoint) && ac.Distance < LandscapeBuilder.ToFeet(0.5);
+        return projection != null && face.IsInside(projection.UVPoint) && projection.Distance < LandscapeBuilder.ToFeet(0.5);
     }
 
 
