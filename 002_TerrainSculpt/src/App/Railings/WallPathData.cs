@@ -26,149 +26,149 @@ static readonly Guid Id = new Guid(Messages.Ja());
 /// </summary>
 static Schema GetOrCreateSchema()
 {
-Schema m = Schema.Lookup(Id);
-if (m != null) return m;
-SchemaBuilder n = new SchemaBuilder(Id);
-n.SetSchemaName(Messages.iZ());
-n.SetReadAccessLevel(AccessLevel.Public);
-n.SetWriteAccessLevel(AccessLevel.Public);
-n.AddSimpleField(Messages.iz(), typeof(string));
-return n.Finish();
+Schema schema = Schema.Lookup(Id);
+if (schema != null) return schema;
+SchemaBuilder builder = new SchemaBuilder(Id);
+builder.SetSchemaName(Messages.iZ());
+builder.SetReadAccessLevel(AccessLevel.Public);
+builder.SetWriteAccessLevel(AccessLevel.Public);
+builder.AddSimpleField(Messages.iz(), typeof(string));
+return builder.Finish();
 }
 /// <summary>
 /// Returns null when the schema is not registered or the wall carries no valid entity.
 /// </summary>
-internal static WallPathRecord ReadPathRecord(Wall m)
+internal static WallPathRecord ReadPathRecord(Wall wall)
 {
-Schema n = Schema.Lookup(Id);
-if (n == null) return null;
-Entity o = m.GetEntity(n);
-if (!o.IsValid()) return null;
-return JsonSerializer.Deserialize<WallPathRecord>(o.Get<string>(n.GetField(Messages.iz())));
+Schema schema = Schema.Lookup(Id);
+if (schema == null) return null;
+Entity entity = wall.GetEntity(schema);
+if (!entity.IsValid()) return null;
+return JsonSerializer.Deserialize<WallPathRecord>(entity.Get<string>(schema.GetField(Messages.iz())));
 }
 /// <summary>
-/// The position of a wall in q becomes its stored Index, which restore later uses to sort the
+/// The position of a wall in walls becomes its stored Index, which restore later uses to sort the
 /// walls.
 /// </summary>
-internal static void WritePathRecords(Document m, Element n, List<Curve> o, WallOffsetSettings p, List<Wall> q)
+internal static void WritePathRecords(Document document, Element host, List<Curve> curves, WallOffsetSettings settings, List<Wall> walls)
 {
-List<double[]> r = o.Select(CurveToArray).ToList();
-Schema s = GetOrCreateSchema();
-for (int t = 0; t < q.Count; t++)
+List<double[]> paths = curves.Select(CurveToArray).ToList();
+Schema schema = GetOrCreateSchema();
+for (int index = 0; index < walls.Count; index++)
 {
-WallPathRecord u = new WallPathRecord
+WallPathRecord record = new WallPathRecord
 {
-Host = n.UniqueId,
-Type = p.WallType.Value,
-Index = t,
-Limited = p.Limited,
-Reverse = p.Reverse,
+Host = host.UniqueId,
+Type = settings.WallType.Value,
+Index = index,
+Limited = settings.Limited,
+Reverse = settings.Reverse,
 Values = new double[]
 {
-p.AboveMm,
-p.BelowMm,
-p.TopMinimum,
-p.TopMaximum,
-p.BottomMinimum,
-p.BottomMaximum,
-p.DepartureMm
+settings.AboveMm,
+settings.BelowMm,
+settings.TopMinimum,
+settings.TopMaximum,
+settings.BottomMinimum,
+settings.BottomMaximum,
+settings.DepartureMm
 },
-Paths = r
+Paths = paths
 };
-Entity v = new Entity(s);
-v.Set(s.GetField(Messages.iz()), JsonSerializer.Serialize(u));
-q[t].SetEntity(v);
+Entity entity = new Entity(schema);
+entity.Set(schema.GetField(Messages.iz()), JsonSerializer.Serialize(record));
+walls[index].SetEntity(entity);
 }
 }
-internal static void RestoreWallPaths(Document m, Wall n, SculptState o)
+internal static void RestoreWallPaths(Document document, Wall wall, SculptState state)
 {
 // The chosen wall must carry a group value; the matching set below includes the chosen wall
 // itself.
-string p = StorageSchema.ReadValue(n, Messages.gN()) ?? throw new ArgumentException(Messages.JA());
-List<Wall> q = new FilteredElementCollector(m).OfClass(typeof(Wall)).Cast<Wall>().Where(w => StorageSchema.ReadValue(w, Messages.gN()) == p).ToList();
-WallPathRecord r = ReadPathRecord(n);
-WallOffsetSettings u = o.NewWall;
-if (r != null)
+string group = StorageSchema.ReadValue(wall, Messages.gN()) ?? throw new ArgumentException(Messages.JA());
+List<Wall> walls = new FilteredElementCollector(document).OfClass(typeof(Wall)).Cast<Wall>().Where(other => StorageSchema.ReadValue(other, Messages.gN()) == group).ToList();
+WallPathRecord record = ReadPathRecord(wall);
+WallOffsetSettings settings = state.NewWall;
+if (record != null)
 {
-o.TerrainReference = ElementId.InvalidElementId;
-o.TerrainElement = m.GetElement(r.Host);
+state.TerrainReference = ElementId.InvalidElementId;
+state.TerrainElement = document.GetElement(record.Host);
 // Falls back to the chosen wall's own type when the stored id no longer resolves to a WallType.
-u.WallType = m.GetElement(new ElementId(r.Type)) is WallType ? new ElementId(r.Type) : n.GetTypeId();
-u.Limited = r.Limited;
-u.Reverse = r.Reverse;
-u.AboveMm = r.Values[0];
-u.BelowMm = r.Values[1];
-u.TopMinimum = r.Values[2];
-u.TopMaximum = r.Values[3];
-u.BottomMinimum = r.Values[4];
-u.BottomMaximum = r.Values[5];
-u.DepartureMm = r.Values[6];
-o.Paths = r.Paths.Select(ArrayToCurve).ToList();
+settings.WallType = document.GetElement(new ElementId(record.Type)) is WallType ? new ElementId(record.Type) : wall.GetTypeId();
+settings.Limited = record.Limited;
+settings.Reverse = record.Reverse;
+settings.AboveMm = record.Values[0];
+settings.BelowMm = record.Values[1];
+settings.TopMinimum = record.Values[2];
+settings.TopMaximum = record.Values[3];
+settings.BottomMinimum = record.Values[4];
+settings.BottomMaximum = record.Values[5];
+settings.DepartureMm = record.Values[6];
+state.Paths = record.Paths.Select(ArrayToCurve).ToList();
 // Walls without a readable record sort last through int.MaxValue, which keeps Existing in stored
 // order.
-q = q.OrderBy(GetWallIndex).ToList();
+walls = walls.OrderBy(GetWallIndex).ToList();
 }
 else
 {
-u.WallType = n.GetTypeId();
-u.Reverse = false;
-o.Paths = WallProfileTools.PrepareCurves(q.Select(GetWallCurve), false);
+settings.WallType = wall.GetTypeId();
+settings.Reverse = false;
+state.Paths = WallProfileTools.PrepareCurves(walls.Select(GetWallCurve), false);
 // Each derived path is paired with the wall whose midpoint lies closest in plan.
-q = o.Paths.Select(c => FindNearestWall(q, c)).ToList();
+walls = state.Paths.Select(path => FindNearestWall(walls, path)).ToList();
 }
-u.Existing = q.Select(GetWallId).ToList();
-o.PathCoordinates.Clear();
-o.ModelPaths.Clear();
-o.Walls.Clear();
-TerrainDialog.NormalizeState(m, o);
+settings.Existing = walls.Select(GetWallId).ToList();
+state.PathCoordinates.Clear();
+state.ModelPaths.Clear();
+state.Walls.Clear();
+TerrainDialog.NormalizeState(document, state);
 }
 /// <summary>
 /// A line from (0,0,0) to (10,0,0) becomes [0,0,0,10,0,0], and any other curve adds its normalized
 /// midpoint as three more values.
 /// </summary>
-static double[] CurveToArray(Curve m)
+static double[] CurveToArray(Curve curve)
 {
-XYZ n = m.GetEndPoint(0);
-XYZ o = m.GetEndPoint(1);
-if (m is Line) return new double[] { n.X, n.Y, n.Z, o.X, o.Y, o.Z };
-XYZ p = m.Evaluate(0.5, true);
-return new double[] { n.X, n.Y, n.Z, o.X, o.Y, o.Z, p.X, p.Y, p.Z };
+XYZ start = curve.GetEndPoint(0);
+XYZ end = curve.GetEndPoint(1);
+if (curve is Line) return new double[] { start.X, start.Y, start.Z, end.X, end.Y, end.Z };
+XYZ middle = curve.Evaluate(0.5, true);
+return new double[] { start.X, start.Y, start.Z, end.X, end.Y, end.Z, middle.X, middle.Y, middle.Z };
 }
-static Curve ArrayToCurve(double[] m)
+static Curve ArrayToCurve(double[] values)
 {
 // Any length other than six is rebuilt as an arc through both endpoints and the stored midpoint.
-if (m.Length != 6) return Arc.Create(new XYZ(m[0], m[1], m[2]), new XYZ(m[3], m[4], m[5]), new XYZ(m[6], m[7], m[8]));
-return Line.CreateBound(new XYZ(m[0], m[1], m[2]), new XYZ(m[3], m[4], m[5]));
+if (values.Length != 6) return Arc.Create(new XYZ(values[0], values[1], values[2]), new XYZ(values[3], values[4], values[5]), new XYZ(values[6], values[7], values[8]));
+return Line.CreateBound(new XYZ(values[0], values[1], values[2]), new XYZ(values[3], values[4], values[5]));
 }
-static int GetWallIndex(Wall m) => ReadPathRecord(m)?.Index ?? int.MaxValue;
-static Curve GetWallCurve(Wall m) => ((LocationCurve)m.Location).Curve;
-static ElementId GetWallId(Wall m) => m.Id;
+static int GetWallIndex(Wall wall) => ReadPathRecord(wall)?.Index ?? int.MaxValue;
+static Curve GetWallCurve(Wall wall) => ((LocationCurve)wall.Location).Curve;
+static ElementId GetWallId(Wall wall) => wall.Id;
 static Wall FindNearestWall(List<Wall> walls, Curve path) => walls.OrderBy(w => DistanceToCurve(w, path)).First();
 /// <summary>
 /// Ignores height, so midpoints (0,0,5) and (3,4,0) are 5 apart.
 /// </summary>
-static double DistanceToCurve(Wall m, Curve path)
+static double DistanceToCurve(Wall wall, Curve path)
 {
-Curve p = ((LocationCurve)m.Location).Curve;
-XYZ n = path.Evaluate(0.5, true);
-XYZ o = p.Evaluate(0.5, true);
-return new XYZ(n.X - o.X, n.Y - o.Y, 0d).GetLength();
+Curve wallCurve = ((LocationCurve)wall.Location).Curve;
+XYZ pathMiddle = path.Evaluate(0.5, true);
+XYZ wallMiddle = wallCurve.Evaluate(0.5, true);
+return new XYZ(pathMiddle.X - wallMiddle.X, pathMiddle.Y - wallMiddle.Y, 0d).GetLength();
 }
 internal sealed class WallPathRecord
 {
-string agd;
-long age;
-int agf;
-bool agg;
-bool agh;
-double[] agi;
-List<double[]> agj;
-public string Host { get => agd; set => agd = value; }
-public long Type { get => age; set => age = value; }
-public int Index { get => agf; set => agf = value; }
-public bool Limited { get => agg; set => agg = value; }
-public bool Reverse { get => agh; set => agh = value; }
-public double[] Values { get => agi; set => agi = value; }
-public List<double[]> Paths { get => agj; set => agj = value; }
+string host;
+long type;
+int index;
+bool limited;
+bool reverse;
+double[] values;
+List<double[]> paths;
+public string Host { get => host; set => host = value; }
+public long Type { get => type; set => type = value; }
+public int Index { get => index; set => index = value; }
+public bool Limited { get => limited; set => limited = value; }
+public bool Reverse { get => reverse; set => reverse = value; }
+public double[] Values { get => values; set => values = value; }
+public List<double[]> Paths { get => paths; set => paths = value; }
 }
 }
