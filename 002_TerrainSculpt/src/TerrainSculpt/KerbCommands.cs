@@ -60,7 +60,7 @@ namespace TerrainSculpt
         /// vertically count as near. The limit is LandscapeBuilder.ToFeet(2) in Revit's internal
         /// units.
         /// </summary>
-        internal static bool IsNearPoint(XYZ aa, XYZ ab) => new XYZ(aa.X - ab.X, aa.Y - ab.Y, 0).GetLength() < LandscapeBuilder.ToFeet(2);
+        internal static bool IsNearPoint(XYZ first, XYZ second) => new XYZ(first.X - second.X, first.Y - second.Y, 0).GetLength() < LandscapeBuilder.ToFeet(2);
         /// <summary>
         /// Runs until an action returns. Cancelled picks and failed actions do not end the command;
         /// they reopen the dialog with the same state.

@@ -24,9 +24,9 @@ internal sealed class ProfileUpdater : IUpdater
         id = new UpdaterId(addon, new Guid(Localization.Messages.Fp()));
     }
 
-    internal static void Register(AddInId aa)
+    internal static void Register(AddInId addInId)
     {
-        instance = new ProfileUpdater(aa);
+        instance = new ProfileUpdater(addInId);
         // The failure definition is created before registration so that Execute can post it.
         _ = FailureDefinition.CreateFailureDefinition(InvalidPath, FailureSeverity.Error, Localization.Messages.FQ());
         // The true argument registers the updater as optional.
@@ -53,26 +53,26 @@ internal sealed class ProfileUpdater : IUpdater
             return;
         }
 
-        Document aa = data.GetDocument();
-        HashSet<string> ab = [];
-        foreach (ModelCurve ae in data.GetModifiedElementIds().Select(aa.GetElement).OfType<ModelCurve>())
+        Document document = data.GetDocument();
+        HashSet<string> rebuilt = [];
+        foreach (ModelCurve curve in data.GetModifiedElementIds().Select(document.GetElement).OfType<ModelCurve>())
         {
-            SweepProfiles.ProfileSettings af = SweepProfiles.LoadSettings(ae);
-            if (af == null)
+            SweepProfiles.ProfileSettings settings = SweepProfiles.LoadSettings(curve);
+            if (settings == null)
             {
                 continue;
             }
 
-            string ag = StorageSchema.ReadValue(ae, SweepProfiles.GetSideKey(af.Bottom));
-            if (ag == null)
+            string wallId = StorageSchema.ReadValue(curve, SweepProfiles.GetSideKey(settings.Bottom));
+            if (wallId == null)
             {
                 continue;
             }
 
             // The key joins the wall id and the side, so several edited curves of one path trigger
             // only one rebuild.
-            string item = ag + Localization.Messages.at() + af.Bottom;
-            if (!ab.Add(item))
+            string item = wallId + Localization.Messages.at() + settings.Bottom;
+            if (!rebuilt.Add(item))
             {
                 continue;
             }
@@ -81,13 +81,13 @@ internal sealed class ProfileUpdater : IUpdater
             // reported as an error on the edited curve instead of escaping the updater.
             try
             {
-                SweepProfiles.ApplyProfile(aa, ae);
+                SweepProfiles.ApplyProfile(document, curve);
             }
             catch (Exception)
             {
-                FailureMessage ai = new(InvalidPath);
-                ai.SetFailingElement(ae.Id);
-                aa.PostFailure(ai);
+                FailureMessage failure = new(InvalidPath);
+                failure.SetFailingElement(curve.Id);
+                document.PostFailure(failure);
             }
         }
     }

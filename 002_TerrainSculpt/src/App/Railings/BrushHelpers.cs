@@ -210,10 +210,10 @@ internal static class BrushHelpers
         return result;
     }
 
-    private static double PlanarDistance(XYZ m, XYZ n)
+    private static double PlanarDistance(XYZ first, XYZ second)
     {
         // Z is ignored: (0,0,5) and (3,4,0) are 5 apart.
-        return Math.Sqrt(Math.Pow(m.X - n.X, 2.0) + Math.Pow(m.Y - n.Y, 2.0));
+        return Math.Sqrt(Math.Pow(first.X - second.X, 2.0) + Math.Pow(first.Y - second.Y, 2.0));
     }
 
     /// <summary>
