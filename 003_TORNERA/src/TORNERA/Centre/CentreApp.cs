@@ -119,17 +119,17 @@ namespace TORNERA.Centre
                 // Fallback key from the assembly name; null when no known fragment matches, and
                 // then only a valid descriptor can register the assembly.
                 string n=a.GetName().Name;string key=n.Contains("DoorFraming",StringComparison.OrdinalIgnoreCase)?"doors":n.Contains("BWIC",StringComparison.OrdinalIgnoreCase)?"bwic":(n.Contains("WallFraming",StringComparison.OrdinalIgnoreCase)||n.Contains("WallsExchange",StringComparison.OrdinalIgnoreCase))?"walls":null;
-                string descriptorPath=Path.Combine(Path.GetDirectoryName(a.Location),"TORNERA.Product.json");string fallback=key;
+                string descriptorPath=Path.Combine(Path.GetDirectoryName(a.Location),"TORNERA.Product.json");
                 if(File.Exists(descriptorPath))try{
                     using(JsonDocument d=JsonDocument.Parse(File.ReadAllText(descriptorPath))){var r=d.RootElement;
                         // Only schema version 1 is read. Other versions, missing properties or
                         // malformed JSON fall through to the name-based path below.
                         if(r.GetProperty("schemaVersion").GetInt32()==1){
-                            key=r.GetProperty("id").GetString();
+                            string id=r.GetProperty("id").GetString();
                             // A blank id skips this assembly entirely, without the name-based
                             // fallback.
-                            if(string.IsNullOrWhiteSpace(key))continue;
-                            var p=new Product{Key=key,Name=r.GetProperty("name").GetString(),Assembly=a};
+                            if(string.IsNullOrWhiteSpace(id))continue;
+                            var p=new Product{Key=id,Name=r.GetProperty("name").GetString(),Assembly=a};
                             string root=Path.GetDirectoryName(a.Location);
                             p.Guide=Document(root,r,"guide");p.Agreement=Document(root,r,"agreement");
                             JsonElement command,status;
@@ -138,10 +138,10 @@ namespace TORNERA.Centre
                             if(r.TryGetProperty("licenceCommand",out command)){Type t=a.GetType(command.GetString());if(t!=null&&typeof(IExternalCommand).IsAssignableFrom(t))p.LicenceCommand=t;}
                             if(r.TryGetProperty("statusProvider",out status))p.StatusProvider=status.GetString();
                             // The descriptor entry replaces any earlier product with the same key.
-                            Items[key]=p;continue;
+                            Items[id]=p;continue;
                         }
                     }
-                }catch{key=fallback;}
+                }catch{}
                 if(key==null)continue;
                 // An existing entry under the key is updated in place, and it keeps the Assembly
                 // it was first created with.
