@@ -280,7 +280,7 @@ namespace App.Revit
         /// Diffuse layer texture plus a faint white highlight that is brighter and tighter when the
         /// material name contains "Mortar joint" in any letter case.
         /// </summary>
-        static Material World(LayerSpec l,double mw,double mh){var m=new MaterialGroup();m.Children.Add(new DiffuseMaterial(CreateLayerBrush(l,mw,mh)));m.Children.Add(new SpecularMaterial(new SolidColorBrush(Color.FromArgb(l.Material.IndexOf("Mortar joint",StringComparison.OrdinalIgnoreCase)>=0?(byte)100:(byte)22,255,255,255)),l.Material.IndexOf("Mortar joint",StringComparison.OrdinalIgnoreCase)>=0?60:12));return m;}
+        static Material World(LayerSpec l,double mw,double mh){bool mortar=l.Material.IndexOf("Mortar joint",StringComparison.OrdinalIgnoreCase)>=0;var m=new MaterialGroup();m.Children.Add(new DiffuseMaterial(CreateLayerBrush(l,mw,mh)));m.Children.Add(new SpecularMaterial(new SolidColorBrush(Color.FromArgb(mortar?(byte)100:(byte)22,255,255,255)),mortar?60:12));return m;}
         static Material Flat(Color c) { return new DiffuseMaterial(new SolidColorBrush(c)); }
         /// <summary>
         /// A diagonal grey gradient with strong specular gives the frame steel a metallic sheen.
