@@ -181,8 +181,9 @@ internal static class WallShapeSync
                 shapeElement = matches[0];
                 if (matches.Count > 1)
                 {
-                    document.Delete(matches.Skip(1).Select(shape => shape.Id).ToList());
-                    retained.RemoveAll(shape => matches.Skip(1).Contains(shape));
+                    List<DirectShape> extra = matches.Skip(1).ToList();
+                    document.Delete(extra.Select(shape => shape.Id).ToList());
+                    retained.RemoveAll(extra.Contains);
                 }
             }
             else shapeElement = LandscapeBuilder.CreateDirectShape(document, item.Value[0], options.Bottom ? Ls("SlopedRetainingWall.28.Wordefb3c883f2683aa8") : Ls("SlopedRetainingWall.29.Word91b6c3ade57cbe51"), Guid.NewGuid().ToString(Ls("SlopedRetainingWall.30.Wordecd80502e5f3df35")));
