@@ -3,7 +3,8 @@
  * viewport with its rotation slider and message line, and the action buttons, then fills the
  * options for the chosen tool. In the viewport, a click on a grid node snaps the start point to
  * the nearest terrain vertex, and a press on the blue arrow starts a drag. During the drag, cached
- * mesh vertices are offset in place every frame, and StartMm is updated as the mouse moves.
+ * mesh vertices are offset in place every frame, and StartMm (EndMm for the second arrow) is
+ * updated as the mouse moves.
  * Preview solids and the control grid are cached under string keys, so they are rebuilt only when
  * their inputs change. RebuildScene redraws everything from the shared state after each committed
  * step.
@@ -448,9 +449,9 @@ namespace TerrainSculpt
                     item.Mesh.Positions[index] = new Point3D(point.X, point.Y, point.Z + amount * weight);
                 }
             }
-            // The state and the text box hold the live value, so ending the drag needs no further
-            // write.
-            SetStartMm(arrowCurrentMm);
+            // The state (and for the start, its text box) holds the live value, so ending the drag
+            // needs no further write.
+            if (arrowSecond) state.Terrain.EndMm = arrowCurrentMm; else SetStartMm(arrowCurrentMm);
             message.Text = Localization.Messages.bR() + FormatMm(arrowCurrentMm, null) + Localization.Messages.br() + state.Terrain.Grid.Reference + Localization.Messages.bS();
         }
 

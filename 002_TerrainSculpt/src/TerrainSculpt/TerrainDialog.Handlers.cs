@@ -141,8 +141,10 @@ internal sealed partial class TerrainDialog : Window
                     throw new ArgumentException(Messages.LI());
                 dialog.EnterBrushMode();
                 // The base is the end value when the second arrow is active, otherwise the start:
-                // with a base of 1000, a step of 50 and a direction of -1 the new value is 950.
-                dialog.SetStartMm((dialog.ArrowSecond ? dialog.state.Terrain.EndMm : dialog.state.Terrain.StartMm) + item.Item2 * step);
+                // with a base of 1000, a step of 50 and a direction of -1 the new value is 950. The
+                // new value goes back to the same end or start.
+                if (dialog.ArrowSecond) dialog.state.Terrain.EndMm += item.Item2 * step;
+                else dialog.SetStartMm(dialog.state.Terrain.StartMm + item.Item2 * step);
                 dialog.RebuildScene();
             }
             catch (Exception ex)
